@@ -31,8 +31,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using DrawingColor = System.Drawing.Color;
-using QWColor = QuestPDF.Infrastructure.Color;
-using QWColors = QuestPDF.Helpers.Colors;
 using DrawingBitmap = System.Drawing.Bitmap;
 using WpfDataGrid = System.Windows.Controls.DataGrid;
 using WpfButton = System.Windows.Controls.Button;

@@ -52,7 +52,6 @@ using UserControl = System.Windows.Controls.UserControl;
 using TextChangedEventArgs = System.Windows.Controls.TextChangedEventArgs;
 using IOPath = System.IO.Path;
 using CloudRole = NorviLin.Core.Services.Cloud.OrganizationRole;
-using PdfColor = QuestPDF.Infrastructure.Color;
 namespace NorviLin.UI.Panels;
 
 public partial class ApuPanel : UserControl

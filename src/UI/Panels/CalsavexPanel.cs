@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.Common;
 using System.Globalization;
-using QuestPDF.Drawing;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;

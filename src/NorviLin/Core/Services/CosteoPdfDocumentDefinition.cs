@@ -21,6 +21,13 @@ public sealed class CosteoPdfSectionDefinition
     public CosteoPdfTablaOptions Tabla { get; set; } = new();
     public CosteoPdfTextoOptions Texto { get; set; } = new();
     public CosteoPdfSimpleOptions Simple { get; set; } = new();
+    public string Title { get; set; } = string.Empty;
+    public string Body { get; set; } = string.Empty;
+    public string RichTitleHtml { get; set; } = string.Empty;
+    public string RichBodyHtml { get; set; } = string.Empty;
+    public string ParentId { get; set; } = string.Empty;
+    public CosteoPdfSectionGeometry Geometry { get; set; } = new();
+    public Dictionary<string, string> Settings { get; set; } = new(StringComparer.OrdinalIgnoreCase);
 }
 
 public sealed class CosteoPdfFormularioOptions
