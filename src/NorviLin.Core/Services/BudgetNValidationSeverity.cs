@@ -1,0 +1,7 @@
+namespace NorviLin.Core.Services;
+
+public enum BudgetNValidationSeverity
+{
+    Warning,
+    Error
+}

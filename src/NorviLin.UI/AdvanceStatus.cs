@@ -1,0 +1,10 @@
+namespace NorviLin.UI;
+
+public enum AdvanceStatus
+{
+    None,
+    EnEjecucion,
+    Terminado,
+    Atrasado,
+    Modificar
+}
