@@ -34,7 +34,7 @@ namespace NorviLin.Core.Services
 
     internal static class CosteoAiNarrationService
     {
-        private const string Endpoint = "https://api.openai.com/v1/responses";
+        private static string Endpoint => OpenAiSettingsService.GetEndpoint();
 
         private static readonly HttpClient HttpClient = new HttpClient();
 

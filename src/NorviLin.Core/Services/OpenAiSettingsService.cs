@@ -5,6 +5,8 @@ namespace NorviLin.Core.Services;
 internal static class OpenAiSettingsService
 {
     public const string DefaultModel = "gpt-5-mini";
+    public const string DefaultEndpoint = "https://api.openai.com/v1/responses";
+    public const string EndpointEnvironmentVariable = "NORVILIN_OPENAI_ENDPOINT";
 
     private static string SettingsPath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorviLin", "openai_settings_v1.json");
@@ -15,6 +17,13 @@ internal static class OpenAiSettingsService
     {
         var model = Load().Model;
         return string.IsNullOrWhiteSpace(model) ? DefaultModel : model.Trim();
+    }
+
+    public static string GetEndpoint()
+    {
+        var endpoint = Environment.GetEnvironmentVariable(EndpointEnvironmentVariable);
+        endpoint = string.IsNullOrWhiteSpace(endpoint) ? Load().Endpoint : endpoint;
+        return string.IsNullOrWhiteSpace(endpoint) ? DefaultEndpoint : endpoint.Trim();
     }
 
     public static bool HasApiKey() => !string.IsNullOrWhiteSpace(GetApiKey());
@@ -46,5 +55,6 @@ internal static class OpenAiSettingsService
     {
         public string? ApiKey { get; set; }
         public string? Model { get; set; }
+        public string? Endpoint { get; set; }
     }
 }

@@ -274,7 +274,7 @@ public partial class CalsavexPanel
         try
         {
             var cacheBuster = DateTime.Now.ToString("yyyyMMddHHmmss", System.Globalization.CultureInfo.InvariantCulture);
-            var url = "https://erp.example/api/products_full?_t=" + cacheBuster;
+            var url = _userProductsStore.Load().ProductsFeedUrl + "?_t=" + cacheBuster;
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
             request.Headers.TryAddWithoutValidation("Accept", "application/json+v6");
             request.Headers.TryAddWithoutValidation("Cache-Control", "no-cache");
@@ -454,6 +454,7 @@ public partial class CalsavexPanel
             state.ApiSettings = current.ApiSettings ?? new NorviLin.Core.Services.Products.ProductApiSettings();
             state.ApiProfiles = current.ApiProfiles ?? new List<NorviLin.Core.Services.Products.ProductApiProfile>();
             state.SelectedApiProfileId = current.SelectedApiProfileId ?? string.Empty;
+            state.ProductsFeedUrl = current.ProductsFeedUrl;
 
             _userProductsStore.Save(state);
         }

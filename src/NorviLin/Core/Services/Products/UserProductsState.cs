@@ -13,4 +13,5 @@ public sealed class UserProductsState
     public List<ProductApiProfile> ApiProfiles { get; set; } = new();
     public string SelectedApiProfileId { get; set; } = string.Empty;
     public List<UserProductRow> ApiDraftSelection { get; set; } = new();
+    public string ProductsFeedUrl { get; set; } = "https://erp.example/api/products_full";
 }
