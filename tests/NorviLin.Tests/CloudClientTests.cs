@@ -4,14 +4,13 @@ using Servers;
 
 namespace NorviLin.Tests;
 
-// Starts the local servers on a free loopback port and points the plug-in's settings (in a temp data folder) at them.
+// Starts the local servers on a free loopback port and points the plug-in's settings at them (data folder: TestEnvironment).
 public sealed class LocalServers : IAsyncLifetime
 {
     private WebApplication _app = null!;
 
     public async Task InitializeAsync()
     {
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("norvilin-servers-").FullName);
         (_app, var url) = await ServerApp.StartAsync("http://127.0.0.1:0");
         Environment.SetEnvironmentVariable(CalsavexCloudSettingsService.ApiBaseUrlEnvironmentVariable, url);
         Environment.SetEnvironmentVariable(NorviLin.Core.Services.OpenAiSettingsService.EndpointEnvironmentVariable, url + "/v1/responses");

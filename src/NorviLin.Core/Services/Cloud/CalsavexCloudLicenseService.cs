@@ -367,7 +367,7 @@ internal sealed class CalsavexCloudLicenseService
             throw new InvalidOperationException("La sesion cloud expiro y no existe refresh token.");
         }
 
-        using var refreshGate = new Semaphore(1, 1, "Global\\CalsavexCloud.Auth.Refresh");
+        using var refreshGate = new Semaphore(1, 1, OperatingSystem.IsWindows() ? "Global\\CalsavexCloud.Auth.Refresh" : null);
         var gateTaken = false;
         try
         {
