@@ -26,8 +26,8 @@ internal static class CosteoPdfExportService
             new List<CosteoPdfSectionDefinition>
             {
                 new() { Kind = CosteoPdfSectionKind.Formulario },
-                new() { Kind = CosteoPdfSectionKind.Tabla },
-                new() { Kind = CosteoPdfSectionKind.Texto }
+                new() { Kind = CosteoPdfSectionKind.Tabla, LayoutOrder = 1 },
+                new() { Kind = CosteoPdfSectionKind.Texto, LayoutOrder = 2 }
             });
     }
 

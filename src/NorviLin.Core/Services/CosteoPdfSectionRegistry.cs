@@ -3,7 +3,7 @@ namespace NorviLin.Core.Services;
 public static class CosteoPdfSectionRegistry
 {
     public static bool IsContainer(CosteoPdfSectionKind kind)
-        => kind is CosteoPdfSectionKind.Seccion or CosteoPdfSectionKind.Contenedor;
+        => kind == CosteoPdfSectionKind.Seccion;
 
     public static string GetPdfSectionTitle(CosteoPdfSectionKind kind, string? displayTitle)
     {
@@ -14,7 +14,7 @@ public static class CosteoPdfSectionRegistry
         {
             CosteoPdfSectionKind.Encabezado => "Encabezado",
             CosteoPdfSectionKind.Formulario => "Formulario",
-            CosteoPdfSectionKind.Seccion or CosteoPdfSectionKind.Contenedor => "Contenedor",
+            CosteoPdfSectionKind.Seccion => "Contenedor",
             CosteoPdfSectionKind.Tabla => "Tabla",
             CosteoPdfSectionKind.Texto => "Texto",
             CosteoPdfSectionKind.Totales => "Totales",
