@@ -2,15 +2,15 @@ using System.Text.Json;
 
 namespace NorviLin.Core.Services.Cloud;
 
-internal sealed record CachedLicenseValidationState(
-    bool IsTrustedNow,
-    DateTimeOffset? TrustedUntilUtc,
-    string SessionFingerprint,
-    bool IsActive,
-    string Status);
-
 internal static class CalsavexCloudSettingsService
 {
+    internal sealed record CachedLicenseValidationState(
+        bool IsTrustedNow,
+        DateTimeOffset? TrustedUntilUtc,
+        string SessionFingerprint,
+        bool IsActive,
+        string Status);
+
     public const string DefaultServiceId = "norvilin";
     public const string ApiBaseUrlEnvironmentVariable = "CALSAVEX_CLOUD_API_BASE_URL";
 
