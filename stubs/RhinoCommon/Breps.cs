@@ -141,6 +141,47 @@ namespace Rhino.Geometry
             }
             return result;
         }
+        // Corner triples of a face, by ear clipping in its plane after bridging each hole into the outer loop.
+        internal static List<Point3d> Triangles(Point3d[][] loops)
+        {
+            var pl = PlaneOf(loops);
+            var tris = new List<Point3d>();
+            if (!pl.IsValid) return tris;
+            static double Cross(Point3d o, Point3d a, Point3d b) => (a.X - o.X) * (b.Y - o.Y) - (a.Y - o.Y) * (b.X - o.X);
+            double Area(List<Point3d> l) => l.Select((p, i) => Cross(Point3d.Origin, pl.ToLocal(p), pl.ToLocal(l[(i + 1) % l.Count]))).Sum();
+            List<Point3d> Oriented(Point3d[] l, bool ccw) { var q = l.ToList(); if (Area(q) > 0 != ccw) q.Reverse(); return q; }
+            bool Crosses(Point3d a, Point3d b) => loops.SelectMany(Segments).Any(s =>
+            {
+                if (s.A == a || s.A == b || s.B == a || s.B == b) return false;
+                Point3d p = pl.ToLocal(a), q = pl.ToLocal(b), r = pl.ToLocal(s.A), t = pl.ToLocal(s.B);
+                return Cross(p, q, r) * Cross(p, q, t) < 0 && Cross(r, t, p) * Cross(r, t, q) < 0;
+            });
+            var poly = Oriented(loops[0], true);
+            foreach (var hole in loops.Skip(1).Select(h => Oriented(h, false)).OrderByDescending(h => h.Max(p => pl.ToLocal(p).X)))
+            {
+                int m = hole.IndexOf(hole.MaxBy(p => pl.ToLocal(p).X));
+                var best = poly.Select((p, i) => (p, i)).Where(x => !Crosses(x.p, hole[m])).OrderBy(x => x.p.DistanceTo(hole[m])).Select(x => x.i + 1).FirstOrDefault();
+                if (best > 0) poly.InsertRange(best, hole.Skip(m).Concat(hole.Take(m + 1)).Append(poly[best - 1]).ToList());
+            }
+            var pts = poly.Select(pl.ToLocal).ToList();
+            var idx = Enumerable.Range(0, poly.Count).ToList();
+            bool Corner(int j, params int[] abc) => abc.Any(k => j == k || poly[j] == poly[k]);
+            bool InTri(Point3d p, Point3d a, Point3d b, Point3d c) => Cross(a, b, p) >= 0 && Cross(b, c, p) >= 0 && Cross(c, a, p) >= 0;
+            while (idx.Count >= 3)
+            {
+                int n = idx.Count, k = 0, a = 0, b = 0, c = 0;
+                for (; k < n; k++)
+                {
+                    (a, b, c) = (idx[(k + n - 1) % n], idx[k], idx[(k + 1) % n]);
+                    if (Cross(pts[a], pts[b], pts[c]) > 0 && !idx.Any(j => !Corner(j, a, b, c) && InTri(pts[j], pts[a], pts[b], pts[c]))) break;
+                }
+                if (k < n) tris.AddRange(new[] { poly[a], poly[b], poly[c] });
+                else k = Enumerable.Range(0, n).FirstOrDefault(i => Math.Abs(Cross(pts[idx[(i + n - 1) % n]], pts[idx[i]], pts[idx[(i + 1) % n]])) < 1e-12, -1);
+                if (k < 0) break;
+                idx.RemoveAt(k);
+            }
+            return tris;
+        }
         internal static Point3d[][] Clone(Point3d[][] f) => f.Select(l => (Point3d[])l.Clone()).ToArray();
         internal static Point3d[] Map(Point3d[] l, Transform x) => l.Select(p => x.Apply(p)).ToArray();
     }
@@ -376,6 +417,15 @@ namespace Rhino.Geometry
         internal override void Xform(Transform xform) => _faces = _faces.Select(f => f.Select(l => Facets.Map(l, xform)).ToArray()).ToList();
         internal override void DeepCopy() => _faces = _faces.Select(Facets.Clone).ToList();
         public MeshVertexList Vertices => new(ExtentPoints().Distinct().ToList());
+        // Triangles whose corners index Vertices.
+        public MeshFaceList Faces
+        {
+            get
+            {
+                var at = Vertices.Select((p, i) => (p, i)).ToDictionary(x => x.p, x => x.i);
+                return new(_faces.SelectMany(Facets.Triangles).Select(p => at[p]).ToList());
+            }
+        }
         // As in RhinoCommon, one mesh per Brep face.
         public static Mesh[]? CreateFromBrep(Brep brep, MeshingParameters meshingParameters) =>
             brep?.F.Count > 0 ? brep.F.Select(f => new Mesh(new List<Point3d[][]> { Facets.Clone(f) })).ToArray() : null;
@@ -470,6 +520,14 @@ namespace Rhino.Geometry.Collections
     public class BrepLoopList : ReadOnlyItems<BrepLoop> { internal BrepLoopList(List<BrepLoop> items) : base(items) { } }
     public class BrepTrimList : ReadOnlyItems<BrepTrim> { internal BrepTrimList(List<BrepTrim> items) : base(items) { } }
     public class BrepVertexList : ReadOnlyItems<BrepVertex> { internal BrepVertexList(List<BrepVertex> items) : base(items) { } }
+    public class MeshFaceList
+    {
+        private readonly List<int> _corners;
+        internal MeshFaceList(List<int> corners) => _corners = corners;
+        public int Count => _corners.Count / 3;
+        // Triangles as A, B, C (asTriangles) or A, B, C, C (the quad form Rhino gives a triangle).
+        public int[] ToIntArray(bool asTriangles) => asTriangles ? _corners.ToArray() : _corners.Chunk(3).SelectMany(t => t.Append(t[2])).ToArray();
+    }
     public class MeshVertexList : ReadOnlyItems<Point3d>
     {
         internal MeshVertexList(List<Point3d> items) : base(items) { }

@@ -30,7 +30,8 @@ namespace NorviLin.Core.Services.Cloud
         public enum OpenResult
         {
             OpenedConnector,
-            OpenedPackageManager
+            OpenedPackageManager,
+            OpenedInstalledHelper = OpenedConnector
         }
 
         public static OpenResult OpenConnectorOrPackageManager()

@@ -1,0 +1,8 @@
+using NorviLin.Core.Dto;
+
+namespace NorviLin.Core.Services;
+
+public interface IObjectSearchService
+{
+    IReadOnlyList<ObjectInfoDto> Search(ObjectSearchCriteria criteria);
+}
