@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Controls;
 using NorviLin.Core.Dto;
 using NorviLin.Core.Services;
-using NorviLin.UI.Panels.ApuPanel;
+using static NorviLin.UI.Panels.ApuPanel;
 
 namespace NorviLin.UI.Windows;
 

@@ -1,6 +1,6 @@
 using Microsoft.Win32;
 using NorviLin.Core.Services;
-using NorviLin.UI.Panels.ApuPanel;
+using static NorviLin.UI.Panels.ApuPanel;
 using System.Collections.Immutable;
 using System.Globalization;
 using System.Text.Json;

@@ -11,7 +11,7 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using NorviLin.Core.Dto;
 using NorviLin.Core.Services;
-using NorviLin.UI.Panels.ApuPanel;
+using static NorviLin.UI.Panels.ApuPanel;
 
 namespace NorviLin.UI.Windows;
 

@@ -7,7 +7,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using NorviLin.Core.Dto;
 using NorviLin.Core.Services;
-using NorviLin.UI.Panels.ApuPanel;
+using static NorviLin.UI.Panels.ApuPanel;
 
 namespace NorviLin.UI.Windows
 {

@@ -8,7 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using NorviLin.Core.Dto;
 using NorviLin.Core.Services;
-using NorviLin.UI.Panels.ApuPanel;
+using static NorviLin.UI.Panels.ApuPanel;
 
 namespace NorviLin.UI.Windows;
 
