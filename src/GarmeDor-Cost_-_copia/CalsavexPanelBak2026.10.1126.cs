@@ -14,7 +14,7 @@ using Rhino.Geometry;
 
 #nullable disable
 namespace NorviLin.UI.Panels;
-public partial class CalsavexPanel : UserControl, IComponentConnector, IStyleConnector
+public partial class CalsavexPanel : UserControl
 {
     private static List<CalsavexPanel.InsContainer> FindClosedBrepContainers(RhinoDoc doc, string search)
     {

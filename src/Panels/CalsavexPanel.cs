@@ -10,7 +10,6 @@ using UserControl = System.Windows.Controls.UserControl;
 
 namespace NorviLin.UI.Panels
 {
-    [Guid("8be62f03-d63d-4be6-a866-2d23c8cf42fc")]
     public partial class CalsavexPanel : UserControl
     {
         private sealed partial record ArmSelectionRef;

@@ -11,7 +11,7 @@ namespace NorviLin.UI.Panels
 {
     public partial class CalsavexPanel : UserControl
     {
-        private async void ArmFindButton_Click(object sender, RoutedEventArgs e)
+        private async void OnArmFindClick(object sender, RoutedEventArgs e)
         {
             if (_armIsFiltering)
                 return;
@@ -97,7 +97,7 @@ namespace NorviLin.UI.Panels
             }
         }
 
-        private async void InsFindButton_Click(object sender, RoutedEventArgs e)
+        private async void OnInsFindClick(object sender, RoutedEventArgs e)
         {
             if (_insIsFiltering)
                 return;

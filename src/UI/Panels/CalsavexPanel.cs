@@ -54,16 +54,13 @@ using KeyEventHandler = System.Windows.Input.KeyEventHandler;
 
 namespace NorviLin.UI.Panels
 {
-    [Guid("8be62f03-d63d-4be6-a866-2d23c8cf42fc")]
     public partial class CalsavexPanel : UserControl
 	{
         private DataTable _insTable;
         private Dictionary<string, List<string>> _insDisplayNameMap = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
         private DataTable _armSummaryTable;
         private DataTable _armTable;
-        private static readonly int[] ArmDiameterOrder = { 6, 8, 10, 12, 16, 20, 25, 32 };
 
-        internal System.Windows.Controls.TabControl ArmTabControl;
 
         private static bool TryGetPositiveCountFromValue(object value, out int count)
         {

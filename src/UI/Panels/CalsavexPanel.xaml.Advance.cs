@@ -9,7 +9,6 @@ using Rhino.Geometry;
 
 namespace NorviLin.UI.Panels;
 
-[System.Runtime.InteropServices.Guid("8be62f03-d63d-4be6-a866-2d23c8cf42fc")]
 public partial class CalsavexPanel
 {
     private const string AdvanceAuditKey = "NorviLin.Advance.Audit";

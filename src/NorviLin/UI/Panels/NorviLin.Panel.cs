@@ -24,7 +24,7 @@ using Vector3d = Rhino.Geometry.Vector3d;
 
 namespace NorviLin.UI.Panels
 {
-    public partial class CalsavexPanel : UserControl, IComponentConnector, IStyleConnector
+    public partial class CalsavexPanel : UserControl
     {
         private static bool TryGetReferencePlane(Brep brep, out Plane plane)
         {

@@ -205,7 +205,7 @@ public partial class CalsavexPanel : UserControl
 
         foreach (var key in keys)
         {
-            var value = GetUserString(attributes, geometry, key);
+            var value = GetObjectUserString(attributes, geometry, key);
             if (!string.IsNullOrWhiteSpace(value))
                 return value;
         }
