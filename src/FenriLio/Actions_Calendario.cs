@@ -4,7 +4,6 @@ using DocumentFormat.OpenXml.Spreadsheet;
 using Rhino;
 using Rhino.Commands;
 using NorviLin.Plugin;
-using NorviLin.Services;
 using NorviLin.UI;
 using NorviLin.UI.Panels;
 

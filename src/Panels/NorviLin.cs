@@ -24,8 +24,6 @@ using DocumentFormat.OpenXml.Wordprocessing;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
-using SharpGLTF.IO;
-using SharpGLTF.Schema2;
 using System;
 using System.Collections;
 using System.Collections.Generic;

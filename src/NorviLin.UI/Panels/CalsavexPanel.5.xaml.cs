@@ -17,23 +17,16 @@ using Microsoft.Win32;
 using NorviLin.Core.Dto;
 using NorviLin.Core.Services;
 using NorviLin.UI.Models;
-using NorviLin.UI.Utils;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.Input.Custom;
 using PdfiumViewer;
-using SharpGLTF.Schema2;
 using QRCoder;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
-using SharpGLTF.Geometry;
-using SharpGLTF.Geometry.VertexTypes;
-using SharpGLTF.Materials;
-using SharpGLTF.Scenes;
-using GltfMesh = SharpGLTF.Schema2.Mesh;
 
 namespace NorviLin.UI.Panels
 {

@@ -18,7 +18,6 @@ using DataGrid = System.Windows.Controls.DataGrid;
 using MenuItem = System.Windows.Controls.MenuItem;
 using NorviLin.Core.Services;
 using NorviLin.Core.Dto;
-using NorviLin.UI.Dialogs;
 using OpenXmlAlignment = DocumentFormat.OpenXml.Spreadsheet.Alignment;
 using OpenXmlWorkbook = DocumentFormat.OpenXml.Spreadsheet.Workbook;
 using OpenXmlColors = DocumentFormat.OpenXml.Spreadsheet.Colors;
@@ -56,7 +55,6 @@ using Rhino.Geometry;
 using Rhino.PlugIns;
 using Rhino.Render;
 using Rhino.UI;
-using SharpGLTF.Schema2;
 
 namespace NorviLin.UI.Panels
 {

@@ -15,8 +15,6 @@ using Rhino.Geometry;
 using Rhino.UI;
 using Rhino.UI.Controls;
 using NorviLin;
-using NorviLin.Core.Configuration;
-using NorviLin.UI.Controls;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;

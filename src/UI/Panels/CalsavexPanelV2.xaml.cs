@@ -1,9 +1,5 @@
 using Microsoft.Data.Sqlite;
-using NorviLin.Domain;
-using NorviLin.Services;
 using NorviLin.UI;
-using NorviLin.UI.Drawing;
-using NorviLin.UI.Effects;
 using NorviLin.UI.Models;
 using NorviLin.UI.Windows;
 using PdfiumViewer;

@@ -17,7 +17,6 @@ using System.Windows.Media;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
 using NorviLin;
-using NorviLin.UI.Dialogs;
 using PdfiumViewer;
 using QRCoder;
 using QuestPDF.Fluent;

@@ -11,10 +11,7 @@ using System.Windows.Markup;
 
 using Microsoft.Win32;
 
-using NorviLin.Core.Application;
 using NorviLin.Core.Dto;
-using NorviLin.Core.Exports;
-using NorviLin.Rhino.Commands;
 using NorviLin.UI.Models;
 using NorviLin.UI.Rendering;
 
