@@ -12,6 +12,6 @@ namespace NorviLin.Commands
     {
         public override string EnglishName => "NorviLinIDPlusManual";
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
-            => IDPlusCommand.RunInternal(doc, mode, selectionManual: true);
+            => IDPlusCommand.RunInternal(doc, mode, manualMode: true);
     }
 }

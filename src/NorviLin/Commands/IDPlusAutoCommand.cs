@@ -13,7 +13,7 @@ namespace NorviLin.Commands
 
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
-            return IDPlusCommand.RunInternal(doc, mode, promptDatabaseBackup: false);
+            return IDPlusCommand.RunInternal(doc, mode, manualMode: false);
         }
     }
 }
