@@ -416,29 +416,126 @@ namespace Rhino.Geometry
         }
     }
 
-    // Hidden-line drawing is beyond the planar stand-in: Compute answers null, as RhinoCommon does when it fails.
+    // Hidden lines of planar-faced Breps seen in a parallel view. Each edge is cut where its projection crosses another
+    // edge's; a piece is Hidden when a face lies in front of its middle, Duplicate when a nearer visible piece covers it,
+    // else Visible; a visible piece with open space on one side is on the scene's outline. Flattened curves lie in the
+    // view's frame (x right, y up, z 0).
     public class HiddenLineDrawingParameters
     {
+        internal readonly List<Brep> Breps = new();
+        internal ViewportInfo? Viewport;
         public double AbsoluteTolerance { get; set; }
         public bool Flatten { get; set; }
         public bool IncludeHiddenCurves { get; set; }
         public bool IncludeTangentEdges { get; set; }
         public bool IncludeTangentSeams { get; set; }
-        public bool AddGeometry(GeometryBase geometry, Transform xform, object tag) => geometry != null;
-        public bool SetViewport(ViewportInfo viewport) => viewport != null;
+        public bool AddGeometry(GeometryBase geometry, Transform xform, object tag)
+        {
+            var b = geometry switch { Brep br => br.DuplicateBrep(), Extrusion e => e.ToBrep(), BrepFace f => f.DuplicateFace(false), _ => null };
+            if (b == null) return geometry != null;
+            b.Transform(xform);
+            Breps.Add(b);
+            return true;
+        }
+        public bool SetViewport(ViewportInfo viewport) { Viewport = viewport; return viewport != null; }
     }
 
     public class HiddenLineDrawing : IDisposable
     {
+        private readonly List<HiddenLineDrawingSegment> _segments = new();
         private HiddenLineDrawing() { }
-        public static HiddenLineDrawing? Compute(HiddenLineDrawingParameters parameters, bool multipleThreads) => null;
-        public IEnumerable<HiddenLineDrawingSegment> Segments => Array.Empty<HiddenLineDrawingSegment>();
+        public IEnumerable<HiddenLineDrawingSegment> Segments => _segments;
         public void Dispose() { }
+
+        public static HiddenLineDrawing? Compute(HiddenLineDrawingParameters parameters, bool multipleThreads)
+        {
+            var vp = parameters.Viewport;
+            if (vp == null) return null;
+            double tol = Math.Max(parameters.AbsoluteTolerance, 1e-9);
+            var right = Vector3d.CrossProduct(vp.CameraDirection, vp.CameraUp);
+            var view = new Plane(Point3d.Origin, right, Vector3d.CrossProduct(right.Unit(), vp.CameraDirection)); // z toward the camera
+            var faces = parameters.Breps.SelectMany(b => b.F).Select(f => f.Select(l => l.Select(view.ToLocal).ToArray()).ToArray()).ToList();
+            var normals = faces.Select(f => Facets.Newell(f[0]).Unit()).ToList();
+            var edges = new Dictionary<(Point3d, Point3d), List<int>>();
+            for (int i = 0; i < faces.Count; i++)
+                foreach (var (a, b) in faces[i].SelectMany(Facets.Segments))
+                {
+                    var key = Facets.Less(a, b) ? (a, b) : (b, a);
+                    if (!edges.TryGetValue(key, out var adj)) edges[key] = adj = new List<int>();
+                    adj.Add(i);
+                }
+            var list = edges.Where(e => Flat(e.Key.Item1).DistanceTo(Flat(e.Key.Item2)) > tol).ToList();
+            bool Seen(int f) => Math.Abs(normals[f].Z) > 1e-9;
+            double DepthAt(int f, Point3d p)
+            {
+                var o = faces[f][0][0]; var n = normals[f];
+                return o.Z - (n.X * (p.X - o.X) + n.Y * (p.Y - o.Y)) / n.Z;
+            }
+            bool Covers(int f, Point3d p, double margin) => Seen(f) && Facets.InLoops(faces[f], Plane.WorldXY, Flat(p))
+                && faces[f].SelectMany(Facets.Segments).All(s => Dist2d(p, s.A, s.B) > margin);
+
+            var pieces = new List<(Point3d A, Point3d B, List<int> Faces, bool Occluded)>();
+            foreach (var e in list)
+            {
+                Point3d a = e.Key.Item1, b = e.Key.Item2;
+                var cuts = new List<double> { 0, 1 };
+                foreach (var o in list) cuts.AddRange(Crossings(a, b, o.Key.Item1, o.Key.Item2));
+                cuts = cuts.Distinct().OrderBy(t => t).ToList();
+                for (int i = 0; i + 1 < cuts.Count; i++)
+                {
+                    Point3d p = a + (b - a) * cuts[i], q = a + (b - a) * cuts[i + 1], m = a + (b - a) * ((cuts[i] + cuts[i + 1]) / 2);
+                    if (Flat(p).DistanceTo(Flat(q)) <= tol) continue;
+                    bool hidden = Enumerable.Range(0, faces.Count).Any(f => !e.Value.Contains(f) && Covers(f, m, tol) && DepthAt(f, m) > m.Z + tol);
+                    pieces.Add((p, q, e.Value, hidden));
+                }
+            }
+            var hld = new HiddenLineDrawing();
+            foreach (var pc in pieces)
+            {
+                var m = pc.A + (pc.B - pc.A) * 0.5;
+                bool duplicate = pieces.Any(o => !o.Occluded && !ReferenceEquals(o.Faces, pc.Faces) && Dist2d(m, o.A, o.B) <= tol
+                    && Math.Abs(Vector3d.CrossProduct(Flat(pc.B) - Flat(pc.A), Flat(o.B) - Flat(o.A)).Z) <= tol * Flat(o.A).DistanceTo(Flat(o.B))
+                    && o.A.Z + (o.B.Z - o.A.Z) * Param(m, o.A, o.B) > m.Z + tol);
+                var vis = duplicate ? HiddenLineDrawingSegment.Visibility.Duplicate
+                    : pc.Occluded ? HiddenLineDrawingSegment.Visibility.Hidden : HiddenLineDrawingSegment.Visibility.Visible;
+                if (vis == HiddenLineDrawingSegment.Visibility.Hidden && !parameters.IncludeHiddenCurves) continue;
+                var side = Vector3d.CrossProduct(Vector3d.ZAxis, Flat(pc.B) - Flat(pc.A)).Unit() * (10 * tol);
+                bool outline = vis == HiddenLineDrawingSegment.Visibility.Visible
+                    && new[] { m + side, m - side }.Any(s => !Enumerable.Range(0, faces.Count).Any(f => Covers(f, s, 0)));
+                Point3d from = parameters.Flatten ? Flat(pc.A) : pc.A, to = parameters.Flatten ? Flat(pc.B) : pc.B;
+                hld._segments.Add(new HiddenLineDrawingSegment(new LineCurve(from, to), vis, outline,
+                    new HiddenLineDrawingObjectCurve(pc.Faces.Count == 1 ? SilhouetteType.Boundary : SilhouetteType.Crease)));
+            }
+            return hld;
+        }
+
+        private static Point3d Flat(Point3d p) => new(p.X, p.Y, 0);
+        private static double Param(Point3d p, Point3d a, Point3d b)
+        {
+            var d = Flat(b) - Flat(a); double l2 = d * d;
+            return l2 > 0 ? Math.Clamp(((Flat(p) - Flat(a)) * d) / l2, 0, 1) : 0;
+        }
+        private static double Dist2d(Point3d p, Point3d a, Point3d b) => Flat(p).DistanceTo(Flat(a) + (Flat(b) - Flat(a)) * Param(p, a, b));
+        // Parameters on a-b (strictly between 0 and 1) where the projection of c-d crosses or touches it.
+        private static IEnumerable<double> Crossings(Point3d a, Point3d b, Point3d c, Point3d d)
+        {
+            Vector3d r = Flat(b) - Flat(a), s = Flat(d) - Flat(c), w = Flat(c) - Flat(a);
+            double den = Vector3d.CrossProduct(r, s).Z, rr = r * r;
+            IEnumerable<double> ts;
+            if (Math.Abs(den) > 1e-12 * rr)
+            {
+                double t = Vector3d.CrossProduct(w, s).Z / den, u = Vector3d.CrossProduct(w, r).Z / den;
+                ts = u >= -1e-9 && u <= 1 + 1e-9 ? new[] { t } : Array.Empty<double>();
+            }
+            else ts = Math.Abs(Vector3d.CrossProduct(w, r).Z) <= 1e-9 * rr ? new[] { (w * r) / rr, ((Flat(d) - Flat(a)) * r) / rr } : Array.Empty<double>();
+            return ts.Where(t => t > 1e-9 && t < 1 - 1e-9);
+        }
     }
 
     public class HiddenLineDrawingSegment
     {
-        private HiddenLineDrawingSegment() { }
+        internal HiddenLineDrawingSegment(Curve curve, Visibility visibility, bool sceneSilhouette, HiddenLineDrawingObjectCurve parent)
+        { CurveGeometry = curve; SegmentVisibility = visibility; IsSceneSilhouette = sceneSilhouette; ParentCurve = parent; }
         public enum Visibility { Visible, Hidden, Duplicate, Projecting, Clipped }
         public Curve? CurveGeometry { get; }
         public bool IsSceneSilhouette { get; }
@@ -448,7 +545,7 @@ namespace Rhino.Geometry
 
     public class HiddenLineDrawingObjectCurve
     {
-        private HiddenLineDrawingObjectCurve() { }
+        internal HiddenLineDrawingObjectCurve(SilhouetteType type) { SilhouetteType = type; ClippingPlaneIndex = -1; }
         public int ClippingPlaneIndex { get; }
         public bool IsProjecting { get; }
         public SilhouetteType SilhouetteType { get; }

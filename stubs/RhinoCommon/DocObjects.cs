@@ -176,12 +176,14 @@ namespace Rhino.DocObjects
     }
 
     // Camera set-up for hidden-line drawing, which the stand-in does not compute: the setters only check their input.
+    // Only parallel views are kept: the camera's direction and up (hidden-line drawing reads them).
     public class ViewportInfo
     {
+        internal Vector3d CameraDirection = -Vector3d.ZAxis, CameraUp = Vector3d.YAxis;
         public bool ChangeToParallelProjection(bool symmetricFrustum) => true;
         public bool SetCameraLocation(Point3d location) => location.IsValid;
-        public bool SetCameraDirection(Vector3d direction) => !direction.IsZero;
-        public bool SetCameraUp(Vector3d up) => !up.IsZero;
+        public bool SetCameraDirection(Vector3d direction) { if (direction.IsZero) return false; CameraDirection = direction.Unit(); return true; }
+        public bool SetCameraUp(Vector3d up) { if (up.IsZero) return false; CameraUp = up.Unit(); return true; }
         public bool SetFrustum(double left, double right, double bottom, double top, double nearDistance, double farDistance) =>
             left < right && bottom < top && nearDistance < farDistance;
         public bool SetFrustumNearFar(BoundingBox box) => box.IsValid;
