@@ -1,21 +1,13 @@
 using Microsoft.Win32;
-using NorviLin.Core.Models;
-using NorviLin.Core.Normalization;
-using NorviLin.Core.Plans;
 using NorviLin.Core.Services;
 using NorviLin.Core.Services.Cloud;
-using NorviLin.Core.Services.External;
 using NorviLin.Plugin;
-using NorviLin.Plugin.Rhino;
-using NorviLin.UI.Dialogs;
-using NorviLin.UI.ViewModels;
 using Rhino;
 using Rhino.Display;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.UI;
-using SharpGLTF.Schema2;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -122,80 +114,6 @@ public partial class CalsavexPanel : UserControl
     {
         public string Code { get; set; } = string.Empty;
         public string Alias { get; set; } = string.Empty;
-    }
-    public CalsavexPanel()
-    {
-        InitializeComponent();
-        InitializeIfcViewer();
-        InsSearchBox.TextChanged += (_, _) => RefreshInsSearchSuggestions();
-        ArmSearchBox.TextChanged += (_, _) => RefreshArmSearchSuggestions();
-        _lastSessionPresent = CalsavexCloudSettingsService.GetSession() is not null;
-        _lastSessionFingerprint = BuildSessionFingerprint(CalsavexCloudSettingsService.GetSession());
-        var sessionWatcherTimer = new DispatcherTimer
-        {
-            Interval = TimeSpan.FromSeconds(2)
-        };
-        sessionWatcherTimer.Tick += (_, _) =>
-        {
-            var session = CalsavexCloudSettingsService.GetSession();
-            var hasSession = session is not null;
-            var fingerprint = BuildSessionFingerprint(session);
-            if (hasSession != _lastSessionPresent || !string.Equals(fingerprint, _lastSessionFingerprint, StringComparison.Ordinal))
-            {
-                _lastSessionPresent = hasSession;
-                _lastSessionFingerprint = fingerprint;
-
-                if (hasSession && !CanUseSessionForOnlineCloud(session))
-                {
-                    RestoreTrustedLicenseStateFromCache(session);
-                    _cloudLicenseLastErrorMessage = GetOnlineCloudSessionUnavailableMessage(session);
-                    CalsavexCloudSettingsService.ClearFeatureAccess();
-                    ApplyCloudLicenseGating();
-                    UpdateConfigCloudSummary();
-                    SetCloudValidationProgressUi(
-                        "Sesion CalsavexCloudLogin vencida.",
-                        _cloudLicenseLastErrorMessage,
-                        "Calsavex Cloud: sesion vencida. Renueva CalsavexCloudLogin.");
-                    return;
-                }
-
-                _cloudLicenseValidatedThisSession = false;
-                _cloudLicenseLastErrorMessage = string.Empty;
-                CalsavexCloudSettingsService.ClearLicenseValidationCache(true);
-                CalsavexCloudSettingsService.ClearFeatureAccess();
-                ApuPanelControl?.SetCloudWorkspaceAvailability(false, "Licencia NorviLin no validada aún.");
-                ApplyCloudLicenseGating();
-                UpdateConfigCloudSummary();
-                SetCloudValidationProgressUi(
-                    "Validando licencia NorviLin...",
-                    "Sesión detectada. Consultando autorización del servicio NorviLin.",
-                    "Calsavex Cloud: validando licencia NorviLin...");
-                if (!hasSession || _isConfigCloudRefreshInFlight)
-                {
-                    return;
-                }
-
-                _ = Dispatcher.BeginInvoke(new Action(async () =>
-                {
-                    UpdateConfigCloudSummary();
-                    await RefreshConfigLicenseSummaryAsync().ConfigureAwait(true);
-                    UpdateConfigCloudSummary();
-                }), DispatcherPriority.Background);
-            }
-        };
-        Loaded += (_, _) =>
-        {
-            UpdateConfigCloudSummary();
-            _ = Dispatcher.BeginInvoke(new Action(async () =>
-            {
-                UpdateConfigCloudSummary();
-                await RefreshConfigLicenseSummaryAsync().ConfigureAwait(true);
-                UpdateConfigCloudSummary();
-            }), DispatcherPriority.Background);
-            sessionWatcherTimer.Start();
-        };
-        Unloaded += (_, _) => PersistExplorerStateIfPending();
-        Unloaded += (_, _) => sessionWatcherTimer.Stop();
     }
     internal static string? GetObjectUserString(ObjectAttributes? attributes, GeometryBase? geometry, string key)
     {

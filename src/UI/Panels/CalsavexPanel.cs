@@ -22,8 +22,6 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using Microsoft.Data.Sqlite;
 using Microsoft.Win32;
-using NorviLin.Integrations;
-using NorviLin.Costing;
 using PdfiumViewer;
 using QRCoder;
 using QuestPDF.Fluent;
@@ -38,10 +36,6 @@ using Rhino.Input;
 using Rhino.Input.Custom;
 using Rhino.UI;
 using Text3d = Rhino.Geometry.Text3d;
-using SharpGLTF.Geometry;
-using SharpGLTF.Geometry.VertexTypes;
-using SharpGLTF.Materials;
-using SharpGLTF.Scenes;
 using Point3d = Rhino.Geometry.Point3d;
 using Transform = Rhino.Geometry.Transform;
 using Color = System.Windows.Media.Color;
@@ -54,16 +48,13 @@ using KeyEventHandler = System.Windows.Input.KeyEventHandler;
 
 namespace NorviLin.UI.Panels
 {
-    [Guid("8be62f03-d63d-4be6-a866-2d23c8cf42fc")]
     public partial class CalsavexPanel : UserControl
 	{
         private DataTable _insTable;
         private Dictionary<string, List<string>> _insDisplayNameMap = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
         private DataTable _armSummaryTable;
         private DataTable _armTable;
-        private static readonly int[] ArmDiameterOrder = { 6, 8, 10, 12, 16, 20, 25, 32 };
 
-        internal System.Windows.Controls.TabControl ArmTabControl;
 
         private static bool TryGetPositiveCountFromValue(object value, out int count)
         {
