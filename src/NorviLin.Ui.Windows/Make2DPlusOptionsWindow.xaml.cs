@@ -110,6 +110,33 @@ public partial class Make2DPlusOptionsWindow : Window, INotifyPropertyChanged
     public Make2DPlusOptionsWindow.Make2DPlusOptions SelectedOptions { get; private set; }
     public bool Accepted { get; private set; }
     public ObservableCollection<FaceOption> FaceOptions { get; }
+
+    public Make2DPlusOptionsWindow(
+        IEnumerable<BlockChoice> blockChoices,
+        IEnumerable<FaceOption> faceOptions,
+        IReadOnlyDictionary<string, string> savedFaceTargets = null,
+        UnitSystem layoutUnitSystem = UnitSystem.Millimeters)
+    {
+        _blockChoices = blockChoices?.ToList() ?? new List<BlockChoice>();
+        _savedFaceTargets = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (KeyValuePair<string, string> pair in savedFaceTargets ?? new Dictionary<string, string>())
+            _savedFaceTargets[pair.Key] = pair.Value;
+        FaceOptions = new ObservableCollection<FaceOption>(faceOptions ?? Array.Empty<FaceOption>());
+        foreach (FaceOption face in FaceOptions)
+            face.PropertyChanged += OnFaceOptionPropertyChanged;
+
+        InitializeComponent();
+        ApplyRhinoTheme();
+
+        _suppressEvents = true;
+        LayoutUnitsComboBox.ItemsSource = new[] { UnitSystem.Millimeters, UnitSystem.Centimeters, UnitSystem.Meters };
+        LayoutUnitsComboBox.SelectedItem = layoutUnitSystem;
+        VignetteBlockComboBox.ItemsSource = _blockChoices;
+        _suppressEvents = false;
+        if (_blockChoices.Count > 0)
+            VignetteBlockComboBox.SelectedIndex = 0;
+    }
+
     private void ApplyRhinoTheme()
     {
         Color panelBackground = Rhino.ApplicationSettings.AppearanceSettings.GetPaintColor(PaintColor.PanelBackground);

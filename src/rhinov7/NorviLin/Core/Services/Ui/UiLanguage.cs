@@ -1,0 +1,8 @@
+namespace NorviLin.Core.Services.Ui
+{
+    public enum UiLanguage
+    {
+        Spanish,
+        English
+    }
+}
