@@ -12,6 +12,18 @@ internal sealed class BudgetNTablePreviewRow
     public string Total { get; init; } = string.Empty;
     public string Weight { get; init; } = string.Empty;
     public string Volume { get; init; } = string.Empty;
+    public NorviLin.UI.Panels.ApuPanel.BudgetRowVm? BudgetRow { get; init; }
+
+    public static BudgetNTablePreviewRow From(NorviLin.UI.Panels.ApuPanel.BudgetRowVm row) => new()
+    {
+        Item = row.Item,
+        Origin = row.Origen ?? string.Empty,
+        Piece = row.Descripcion ?? string.Empty,
+        Quantity = row.CantidadText,
+        UnitPrice = row.PrecioUnitarioText,
+        Total = row.TotalText,
+        BudgetRow = row
+    };
 
     public static BudgetNTablePreviewRow From(CosteoNarrationRow row)
     {

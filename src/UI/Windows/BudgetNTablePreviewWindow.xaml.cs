@@ -1,15 +1,17 @@
+using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using NorviLin.Core.Services;
+using NorviLin.UI.Panels;
 
 namespace NorviLin.UI.Windows
 {
     public partial class BudgetNTablePreviewWindow : Window
     {
-        private readonly IReadOnlyList<BudgetNTablePreviewRow> _rows;
+        private IReadOnlyList<BudgetNTablePreviewRow> _rows;
         private readonly CosteoPdfTablaOptions _options;
 
         internal BudgetNTablePreviewWindow(string source, IReadOnlyList<CosteoNarrationRow> rows, CosteoPdfTablaOptions options)
@@ -30,6 +32,99 @@ namespace NorviLin.UI.Windows
             ShowWeightCheckBox.IsChecked = options.ShowWeight;
             ShowVolumeCheckBox.IsChecked = options.ShowVolume;
             RebuildColumns();
+        }
+
+        private readonly IList<ApuPanel.BudgetRowVm>? _budgetRows;
+        private readonly Action? _addRow;
+        private readonly Action<IReadOnlyList<ApuPanel.BudgetRowVm>>? _deleteRows;
+        private readonly Action? _clearRows;
+        private readonly Action? _syncRows;
+        private readonly Action<IReadOnlyList<ApuPanel.BudgetRowVm>>? _groupRows;
+        private readonly Action<IReadOnlyList<ApuPanel.BudgetRowVm>>? _ungroupRows;
+        private readonly Action<ApuPanel.BudgetTableViewMode>? _modeChanged;
+
+        // Tabla del presupuesto (o del itemizado, solo lectura) con las acciones que el panel aplica a sus filas.
+        internal BudgetNTablePreviewWindow(
+            IList<ApuPanel.BudgetRowVm> rows,
+            string source,
+            ApuPanel.BudgetTableViewMode mode,
+            Action addRow,
+            Action<IReadOnlyList<ApuPanel.BudgetRowVm>> deleteRows,
+            Action clearRows,
+            Action syncRows,
+            Action<IReadOnlyList<ApuPanel.BudgetRowVm>> groupRows,
+            Action<IReadOnlyList<ApuPanel.BudgetRowVm>> ungroupRows,
+            Action<ApuPanel.BudgetTableViewMode> modeChanged,
+            bool isItemizado)
+            : this(source, Array.Empty<CosteoNarrationRow>(), new CosteoPdfTablaOptions())
+        {
+            _budgetRows = rows;
+            _addRow = addRow;
+            _deleteRows = deleteRows;
+            _clearRows = clearRows;
+            _syncRows = syncRows;
+            _groupRows = groupRows;
+            _ungroupRows = ungroupRows;
+            _modeChanged = modeChanged;
+            ShowWeightCheckBox.IsChecked = false;
+            ShowVolumeCheckBox.IsChecked = false;
+            ModeComboBox.ItemsSource = Enum.GetValues(typeof(ApuPanel.BudgetTableViewMode));
+            ModeComboBox.SelectedItem = mode;
+            ModeComboBox.SelectionChanged += OnModeChanged;
+            BudgetActionsPanel.Visibility = isItemizado ? Visibility.Collapsed : Visibility.Visible;
+            RefreshBudgetRows();
+        }
+
+        private void RefreshBudgetRows()
+        {
+            _rows = (_budgetRows ?? Array.Empty<ApuPanel.BudgetRowVm>()).Select(BudgetNTablePreviewRow.From).ToList();
+            RowCountTextBlock.Text = _rows.Count.ToString(CultureInfo.InvariantCulture);
+            RebuildColumns();
+        }
+
+        private List<ApuPanel.BudgetRowVm> SelectedBudgetRows() =>
+            TableGrid.SelectedItems.OfType<BudgetNTablePreviewRow>().Select(row => row.BudgetRow).OfType<ApuPanel.BudgetRowVm>().ToList();
+
+        private void RunBudgetAction(Action? action)
+        {
+            action?.Invoke();
+            RefreshBudgetRows();
+        }
+
+        private void OnAddRowClick(object sender, RoutedEventArgs e) => RunBudgetAction(_addRow);
+
+        private void OnDeleteRowsClick(object sender, RoutedEventArgs e)
+        {
+            var selected = SelectedBudgetRows();
+            if (selected.Count == 0)
+            {
+                StatusTextBlock.Text = "Selecciona las filas a eliminar.";
+                return;
+            }
+
+            RunBudgetAction(() => _deleteRows?.Invoke(selected));
+        }
+
+        private void OnClearRowsClick(object sender, RoutedEventArgs e) => RunBudgetAction(_clearRows);
+
+        private void OnSyncRowsClick(object sender, RoutedEventArgs e) => RunBudgetAction(_syncRows);
+
+        private void OnGroupRowsClick(object sender, RoutedEventArgs e)
+        {
+            var selected = SelectedBudgetRows();
+            RunBudgetAction(() => _groupRows?.Invoke(selected));
+        }
+
+        private void OnUngroupRowsClick(object sender, RoutedEventArgs e)
+        {
+            var selected = SelectedBudgetRows();
+            RunBudgetAction(() => _ungroupRows?.Invoke(selected));
+        }
+
+        private void OnModeChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (ModeComboBox.SelectedItem is ApuPanel.BudgetTableViewMode mode)
+                RunBudgetAction(() => _modeChanged?.Invoke(mode));
         }
 
         private void RebuildColumns()

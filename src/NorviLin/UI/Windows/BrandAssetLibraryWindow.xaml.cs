@@ -56,7 +56,7 @@ namespace NorviLin.UI.Windows
             {
                 Status = "Cargando recursos…";
                 RefreshBindings();
-                var items = await _api.GetBrandAssetsAsync(_config, _session.AccessToken);
+                var items = await _api.GetBrandAssetsAsync(_config, _session.AccessToken, CancellationToken.None);
                 Assets.Clear();
                 foreach(var asset in items.OrderByDescending(x => x.CreatedAt))
                 {
@@ -109,7 +109,7 @@ namespace NorviLin.UI.Windows
                 var kind = "logo";
                 var bytes = await System.IO.File.ReadAllBytesAsync(dialog.FileName);
                 var name = System.IO.Path.GetFileNameWithoutExtension(filename);
-                var created = await _api.UploadBrandAssetAsync(_config, _session.AccessToken, filename, mime, kind, name, bytes);
+                var created = await _api.UploadBrandAssetAsync(_config, _session.AccessToken, filename, mime, kind, name, bytes, CancellationToken.None);
 
                 await _cache.EnsureCachedAsync(created.Id, created.Url, created.MimeType);
                 Status = "Recurso subido correctamente.";
@@ -135,7 +135,7 @@ namespace NorviLin.UI.Windows
             }
             try
             {
-                await _api.DeleteBrandAssetAsync(_config, _session.AccessToken, SelectedAsset.Id);
+                await _api.DeleteBrandAssetAsync(_config, _session.AccessToken, SelectedAsset.Id, CancellationToken.None);
                 Assets.Remove(SelectedAsset);
                 Status = "Recurso eliminado.";
                 RefreshBindings();
