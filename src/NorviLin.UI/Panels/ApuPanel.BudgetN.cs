@@ -504,7 +504,7 @@ public partial class ApuPanel
         _budgetNDragAdornerLayer = AdornerLayer.GetAdornerLayer(BudgetNBlocksListBox);
         if (_budgetNDragAdornerLayer is null) return;
 
-        _budgetNDragAdorner = new BudgetNDragAdorner(BudgetNBlocksListBox, dragged, insertionIsVisible: true);
+        _budgetNDragAdorner = new BudgetNDragAdorner(BudgetNBlocksListBox, dragged, showGhost: true);
         _budgetNDragAdornerLayer.Add(_budgetNDragAdorner);
         if (draggedContainer is not null)
         {
@@ -548,7 +548,7 @@ public partial class ApuPanel
     {
         _budgetNDropIndex = CalculateBudgetNDropIndex(pointer);
         var insertDistance = CalculateBudgetNInsertionY(pointer, _budgetNDropIndex);
-        _budgetNDragAdorner?.Update(pointer, insertDistance, insertionIsVisible: true);
+        _budgetNDragAdorner?.Update(pointer, insertDistance, showInsertion: true);
     }
 
     private int CalculateBudgetNDropIndex(Point pointer)

@@ -53,7 +53,7 @@ public partial class BudgetNDocumentEditorWindow : Window
             var insertY = target.IsContainer
                 ? targetPoint.Y + 6
                 : targetPoint.Y + (_dropAfter ? border.ActualHeight : 0);
-            _canvasDragAdorner.Update(pagePoint, insertY, showInsertionLine: !target.IsContainer);
+            _canvasDragAdorner.Update(pagePoint, insertY, showInsertion: !target.IsContainer);
             if (target.IsContainer)
             {
                 var columns = Math.Max(1, target.SectionLayout.Columns);
