@@ -64,7 +64,7 @@ namespace NorviLin.UI.Windows
                     string? path = _cache.GetCachedPath(asset.Id);
                     if(path == null)
                     {
-                        try { path = await _cache.EnsureCachedAsync(asset.Id, asset.Url, asset.MimeType); }
+                        try { path = await _cache.EnsureCachedAsync(asset.Id, asset.Url, asset.MimeType, CancellationToken.None); }
                         catch { /* leave the URL as preview */ }
                     }
                     Assets.Add(new BrandAssetVm(asset, path));
@@ -111,7 +111,7 @@ namespace NorviLin.UI.Windows
                 var name = System.IO.Path.GetFileNameWithoutExtension(filename);
                 var created = await _api.UploadBrandAssetAsync(_config, _session.AccessToken, filename, mime, kind, name, bytes, CancellationToken.None);
 
-                await _cache.EnsureCachedAsync(created.Id, created.Url, created.MimeType);
+                await _cache.EnsureCachedAsync(created.Id, created.Url, created.MimeType, CancellationToken.None);
                 Status = "Recurso subido correctamente.";
                 await RefreshAsync();
             }
