@@ -3,11 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using Rhino.UI;
-using NorviLin.UI.Services;
-using NorviLin.Core.Persistence;
-using NorviLin.Core.Git;
 using NorviLin.UI.Windows;
-using NorviLin.UI.Shell;
 using Rhino;
 using System.Windows;
 using System.Windows.Controls;
@@ -15,10 +11,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using Rhino.Geometry;
 using NorviLin.Core.Dto;
-using NorviLin.Core.Services.Analysis;
-using NorviLin.Core.Models;
-using NorviLin.Core.Llm.Models;
-using NorviLin.Core.Extraction;
 using NorviLin.Core.Services.Products;
 namespace NorviLin.UI.Panels;
 public partial class ApuPanel : UserControl
@@ -285,7 +277,7 @@ private void OnCatalogEditClick(object? sender, RoutedEventArgs e)
 {
 if (sender is not Button b || b.Tag is not string code)
 return;
-LoadApuByCode(code, overwriteDescription: false);
+LoadApuByCode(code, forceReload: true);
 ApuStatusTextBlock.Text = $"APU '{code}' cargado para edición.";
 }
 private void OnCatalogCopyClick(object? sender, RoutedEventArgs e)

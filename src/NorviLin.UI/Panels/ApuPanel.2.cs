@@ -8,8 +8,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using NorviLin.Core.Dto;
 using NorviLin.Core.Services.Apu;
-using NorviLin.UI.Filters;
-using NorviLin.UI.Services;
 using Rhino;
 using Rhino.DocObjects;
 using Brushes = System.Windows.Media.Brushes;
@@ -143,7 +141,7 @@ namespace NorviLin.UI.Panels
 
             if (loadForEdit)
             {
-                LoadApuByCode(copy.Codigo, updateStatus: false);
+                LoadApuByCode(copy.Codigo);
             }
 
             return copy.Codigo;

@@ -17,12 +17,6 @@ using Rhino.Input;
 using Rhino.Input.Custom;
 using NorviLin.Core.Dto;
 using NorviLin.Core.Services.Apu;
-using NorviLin.Core.Services.Budget;
-using NorviLin.Core.Services.Gis;
-using NorviLin.UI.Dialogs;
-using NorviLin.UI.ExportServices.Budget;
-using NorviLin.UI.Logging;
-using BUser = global::NorviLin.Core.Database.Models.User;
 namespace NorviLin.UI.Panels;
 
 public partial class ApuPanel

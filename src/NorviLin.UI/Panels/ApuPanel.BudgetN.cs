@@ -224,85 +224,9 @@ public partial class ApuPanel
                 : _budget;
 
             var previewWindow = new BudgetNTablePreviewWindow(
-                previewRows,
                 isItemizado ? "Itemizado" : "Presupuesto",
-                isItemizado ? ApuPanel.BudgetTableViewMode.Unitario : BudgetTableMode,
-                () =>
-                {
-                    var newRow = new BudgetRowVm(new ApuBudgetLine
-                    {
-                        Descripcion = "Nueva línea",
-                        Unidad = "und",
-                        Cantidad = 1,
-                        CantidadBase = 1,
-                        PrecioUnitario = 0,
-                        Origen = "Manual"
-                    });
-                    _budget.Add(newRow);
-                    NormalizeBudgetIdentity();
-                    SaveToDocument();
-                    Recalculate();
-                },
-                selectedRows =>
-                {
-                    foreach (var row in selectedRows)
-                        _budget.Remove(row);
-
-                    NormalizeBudgetIdentity();
-                    SaveToDocument();
-                    Recalculate();
-                },
-                () =>
-                {
-                    _budget.Clear();
-                    NormalizeBudgetIdentity();
-                    SaveToDocument();
-                    Recalculate();
-                },
-                () => OnSyncBudgetFromPieceRowsClick(this, new RoutedEventArgs()),
-                selectedRows =>
-                {
-                    var rows = selectedRows.Distinct().ToList();
-                    if (rows.Count < 2) return;
-
-                    var sharedGroupId = Guid.NewGuid().ToString("N");
-                    foreach (var rowVm in rows)
-                        rowVm.BudgetGroupId = sharedGroupId;
-
-                    if (BudgetTableMode == BudgetTableViewMode.Sencillo)
-                        BudgetTableMode = BudgetTableViewMode.Libre;
-                    else
-                        RefreshBudgetTableView();
-
-                    SaveToDocument();
-                    Recalculate();
-                },
-                selectedRows =>
-                {
-                    var selectedGroupIds = selectedRows
-                        .Select(row => row.BudgetGroupId ?? string.Empty)
-                        .Where(id => !string.IsNullOrWhiteSpace(id))
-                        .Distinct(StringComparer.OrdinalIgnoreCase)
-                        .ToList();
-
-                    foreach (var rowVm in _budget)
-                    {
-                        if (selectedGroupIds.Any(id => string.Equals(id, rowVm.BudgetGroupId, StringComparison.OrdinalIgnoreCase)))
-                            rowVm.BudgetGroupId = string.Empty;
-                    }
-
-                    RefreshBudgetTableView();
-                    SaveToDocument();
-                    Recalculate();
-                },
-                mode =>
-                {
-                    BudgetTableMode = mode;
-                    block.TableLayout.RowMode = mode.ToString();
-                    SaveToDocument();
-                    Recalculate();
-                },
-                isItemizado)
+                isItemizado ? BuildItemizadoTableRows() : BuildBudgetNarrationRows(),
+                block.ToSectionDefinition().Tabla)
             {
                 Owner = Window.GetWindow(this)
             };
@@ -504,7 +428,7 @@ public partial class ApuPanel
         _budgetNDragAdornerLayer = AdornerLayer.GetAdornerLayer(BudgetNBlocksListBox);
         if (_budgetNDragAdornerLayer is null) return;
 
-        _budgetNDragAdorner = new BudgetNDragAdorner(BudgetNBlocksListBox, dragged, insertionIsVisible: true);
+        _budgetNDragAdorner = new BudgetNDragAdorner(BudgetNBlocksListBox, dragged);
         _budgetNDragAdornerLayer.Add(_budgetNDragAdorner);
         if (draggedContainer is not null)
         {
@@ -548,7 +472,7 @@ public partial class ApuPanel
     {
         _budgetNDropIndex = CalculateBudgetNDropIndex(pointer);
         var insertDistance = CalculateBudgetNInsertionY(pointer, _budgetNDropIndex);
-        _budgetNDragAdorner?.Update(pointer, insertDistance, insertionIsVisible: true);
+        _budgetNDragAdorner?.Update(pointer, insertDistance, showInsertion: true);
     }
 
     private int CalculateBudgetNDropIndex(Point pointer)

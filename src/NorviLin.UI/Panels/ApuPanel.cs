@@ -80,8 +80,8 @@ public partial class ApuPanel : UserControl
         }
         else
         {
-          double num1 = reset ? 0.0 : Math.Max(0.0, this.ParseDouble(this.ApuCatalogBulkGgTextBox.Text));
-          double num2 = reset ? 0.0 : Math.Max(0.0, this.ParseDouble(this.ApuCatalogBulkUtilTextBox.Text));
+          double num1 = reset ? 0.0 : Math.Max(0.0, ParseDouble(this.ApuCatalogBulkGgTextBox.Text));
+          double num2 = reset ? 0.0 : Math.Max(0.0, ParseDouble(this.ApuCatalogBulkUtilTextBox.Text));
           List<ApuDefinition> list = applyToAll ? this._apus.ToList<ApuDefinition>() : this._apus.Where<ApuDefinition>((Func<ApuDefinition, bool>) (apu => selectedCodes.Contains((apu.Codigo ?? string.Empty).Trim()))).ToList<ApuDefinition>();
           if (list.Count == 0)
           {
@@ -98,7 +98,7 @@ public partial class ApuPanel : UserControl
             {
               apuDefinition.GastosGeneralesPct = num1;
               apuDefinition.UtilidadPct = num2;
-              apuDefinition.Totals = this.ComputeApuTotals(apuDefinition);
+              apuDefinition.Totals = ComputeApuTotals(apuDefinition);
             }
             if (!string.IsNullOrWhiteSpace(this._selectedApuCode) && list.Any<ApuDefinition>((Func<ApuDefinition, bool>) (apu => string.Equals(apu.Codigo, this._selectedApuCode, StringComparison.OrdinalIgnoreCase))))
             {
@@ -419,7 +419,7 @@ public partial class ApuPanel : UserControl
         {
           ProjectName = (this.ProjectNameTextBox.Text ?? string.Empty).Trim(),
           ExportedAtUtc = DateTime.UtcNow,
-          Apus = this._apus.Select<ApuDefinition, ApuDefinition>(new Func<ApuDefinition, ApuDefinition>(this.Clone)).ToList<ApuDefinition>()
+          Apus = this._apus.Select<ApuDefinition, ApuDefinition>(new Func<ApuDefinition, ApuDefinition>(Clone)).ToList<ApuDefinition>()
         };
         string str2 = JsonSerializer.Serialize<ApuPanel.ApuExchangeEnvelope>(exchangeEnvelope, ApuPanel.ExternalJsonOptions);
         using (FileStream destination = File.Create(saveFileDialog.FileName))
@@ -484,7 +484,7 @@ public partial class ApuPanel : UserControl
                   string normalized = (apu.Codigo ?? string.Empty).Trim();
                   if (!string.IsNullOrWhiteSpace(normalized))
                   {
-                    this._apuCatalogService.Upsert(this._apus, this.Clone(apu), normalized);
+                    this._apuCatalogService.Upsert(this._apus, Clone(apu), normalized);
                     ++num;
                   }
                 }
@@ -529,13 +529,13 @@ public partial class ApuPanel : UserControl
       this.ApuUtilTextBox.Text = byCode.UtilidadPct.ToString("0.##", (IFormatProvider) ApuPanel.EsCl);
       this._materials.Clear();
       foreach (ApuResourceItem material in byCode.Materiales)
-        this._materials.Add(this.Clone(material));
+        this._materials.Add(Clone(material));
       this._equipments.Clear();
       foreach (ApuResourceItem equipment in byCode.Equipos)
-        this._equipments.Add(this.Clone(equipment));
+        this._equipments.Add(Clone(equipment));
       this._labor.Clear();
       foreach (ApuResourceItem item in byCode.ManoDeObra)
-        this._labor.Add(this.Clone(item));
+        this._labor.Add(Clone(item));
       this.Recalculate();
     }
 }

@@ -15,8 +15,6 @@ using Rhino;
 using NorviLin.Core.Dto;
 using NorviLin.Core.Services;
 using NorviLin.Core.Services.Cloud;
-using NorviLin.Core.Services.Calculations;
-using NorviLin.UI.ViewModels;
 using Microsoft.Win32;
 using System.IO;
 using NorviLin.UI.Windows;
@@ -327,22 +325,22 @@ public partial class ApuPanel : UserControl
         RecalculatePieceBudgetRows();
         return _pieceBudget
             .Select((row, index) => new CosteoNarrationRow(
-                SectionOrder: index + 1,
-                SectionName: row.Pieza,
-                VolumenM3: 0,
-                FeKg: 0,
-                MoldesM2: 0,
-                QtyPiezas: Math.Max(0, (int)Math.Round(row.CantidadPiezas)),
-                VolumenTotal: Math.Max(0, row.VolumenTotal),
-                Observacion: string.Empty,
-                SourceType: "Itemizado",
-                SourceRef: row.Pieza,
-                UnitPriceOverride: row.PrecioUnitarioItem,
-                TotalOverride: row.PrecioTotalItem,
-                IsTransportLine: false,
-                WeightKgOverride: row.SimulatedWeightKg,
-                VolumeM3Override: row.VolumenTotal,
-                MeasurementM2Override: null))
+                Item: index + 1,
+                Elemento: row.Pieza,
+                A: 0,
+                B: 0,
+                H: 0,
+                Cantidad: Math.Max(0, (int)Math.Round(row.CantidadPiezas)),
+                VolumenM3: Math.Max(0, row.VolumenTotal),
+                Ratio: string.Empty,
+                BudgetSource: "Itemizado",
+                BudgetPiece: row.Pieza,
+                BudgetUnitPrice: row.PrecioUnitarioItem,
+                BudgetTotal: row.PrecioTotalItem,
+                BudgetUnitPriceAsDash: false,
+                BudgetWeightKg: row.SimulatedWeightKg,
+                BudgetVolumeM3: row.VolumenTotal,
+                BudgetDiscount: null))
             .ToList();
     }
 
@@ -504,11 +502,11 @@ public partial class ApuPanel : UserControl
         var payload = BuildCalsavexCloudExportPayload(projectUid, organizationId);
         return new CalsavexCloudLicenseService.CalsavexCloudProjectExportRequest(
             OrganizationId: payload.OrganizationId,
-            ProjectExternalId: payload.Project.ExternalId,
+            ProjectUid: payload.Project.ExternalId,
             Project: new CalsavexCloudLicenseService.CalsavexCloudProjectExportProject(
                 Name: payload.Project.Name,
                 Code: string.Empty,
-                ClientName: payload.Project.ClientName,
+                Client: payload.Project.ClientName,
                 Notes: payload.Project.Notes,
                 WorkspaceJson: payload.Project.WorkspaceJson),
             Budget: new CalsavexCloudLicenseService.CalsavexCloudProjectExportBudget(

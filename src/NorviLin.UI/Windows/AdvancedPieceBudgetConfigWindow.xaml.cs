@@ -9,7 +9,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using Rhino.ApplicationSettings;
-using NorviLin.UI.Panels.ApuPanel;
+using static NorviLin.UI.Panels.ApuPanel;
 
 namespace NorviLin.UI.Windows;
 

@@ -369,7 +369,7 @@ namespace NorviLin.UI.Panels
             }
             else if (e.Key == System.Windows.Input.Key.Escape)
             {
-                row.CommitOrRevertCantidadEdit(textBox.Text, revertFormattedOnInvalid: true);
+                row.CommitOrRevertCantidadEdit(textBox.Text, forceRevert: true);
                 var grid = FindParentDataGrid(sender as DependencyObject);
                 grid?.CancelEdit(DataGridEditingUnit.Cell);
                 grid?.CancelEdit(DataGridEditingUnit.Row);
@@ -390,7 +390,7 @@ namespace NorviLin.UI.Panels
             }
             else if (e.Key == System.Windows.Input.Key.Escape)
             {
-                row.CommitOrRevertDiscountEdit(textBox.Text, revertFormattedOnInvalid: true);
+                row.CommitOrRevertDiscountEdit(textBox.Text, forceRevert: true);
                 var grid = FindParentDataGrid(sender as DependencyObject);
                 grid?.CancelEdit(DataGridEditingUnit.Cell);
                 grid?.CancelEdit(DataGridEditingUnit.Row);
@@ -411,7 +411,7 @@ namespace NorviLin.UI.Panels
             }
             else if (e.Key == System.Windows.Input.Key.Escape)
             {
-                row.CommitOrRevertPrecioUnitarioEdit(textBox.Text, revertFormattedOnInvalid: true);
+                row.CommitOrRevertPrecioUnitarioEdit(textBox.Text, forceRevert: true);
                 var grid = FindParentDataGrid(sender as DependencyObject);
                 grid?.CancelEdit(DataGridEditingUnit.Cell);
                 grid?.CancelEdit(DataGridEditingUnit.Row);

@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Controls;
 using NorviLin.Core.Dto;
 using NorviLin.Core.Services;
-using NorviLin.Services;
 using UWindows = System.Windows;
 using UMessageBox = System.Windows.MessageBox;
 

@@ -344,7 +344,7 @@ public partial class BudgetNBlockEditorWindow : Window
             {
                 return;
             }
-            var templates = await new Cloud.CalsavexCloudApiClient().GetFormTemplatesAsync(Cloud.CalsavexCloudSettingsService.GetConfig(), session.AccessToken);
+            var templates = await new Cloud.CalsavexCloudApiClient().GetFormTemplatesAsync(Cloud.CalsavexCloudSettingsService.GetConfig(), session.AccessToken, CancellationToken.None);
             _cloudFormTemplates.Clear();
             foreach (var template in templates)
             {
@@ -399,7 +399,7 @@ public partial class BudgetNBlockEditorWindow : Window
                 FormTemplateStatusTextBlock.Text = $"Tipo '{name}' guardado localmente. Inicia sesión en CalsavexCloudLogin para sincronizarlo con tu perfil.";
                 return;
             }
-            await new Cloud.CalsavexCloudApiClient().SaveFormTemplateAsync(Cloud.CalsavexCloudSettingsService.GetConfig(), session.AccessToken, name, templateJson);
+            await new Cloud.CalsavexCloudApiClient().SaveFormTemplateAsync(Cloud.CalsavexCloudSettingsService.GetConfig(), session.AccessToken, name, templateJson, CancellationToken.None);
             FormTemplateStatusTextBlock.Text = $"Tipo '{name}' guardado en tu perfil de CalsavexCloud.";
         }
         catch (Exception ex)
@@ -450,7 +450,7 @@ public partial class BudgetNBlockEditorWindow : Window
         {
             var session = Cloud.CalsavexCloudSettingsService.GetSession();
             if (session is null || string.IsNullOrWhiteSpace(session.AccessToken)) return;
-            await new Cloud.CalsavexCloudApiClient().DeleteFormTemplateAsync(Cloud.CalsavexCloudSettingsService.GetConfig(), session.AccessToken, name);
+            await new Cloud.CalsavexCloudApiClient().DeleteFormTemplateAsync(Cloud.CalsavexCloudSettingsService.GetConfig(), session.AccessToken, name, CancellationToken.None);
             _cloudFormTemplates.RemoveAll(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
         }
         catch

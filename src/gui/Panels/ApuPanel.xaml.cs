@@ -150,7 +150,7 @@ namespace NorviLin.UI.Panels
                 }
             }
 
-            if (BudgetTableMode != BudgetTableModeKind.Normal)
+            if (BudgetTableMode != BudgetTableViewMode.Full)
             {
                 RefreshBudgetTableView();
             }

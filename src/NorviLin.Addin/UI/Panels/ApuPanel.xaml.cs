@@ -13,7 +13,6 @@ using System;
 
 using System.Linq;
 using System.Windows.Input;
-using NorviLin.Core.Repositories;
 using NorviLin.Core.Services;
 using Path = System.Windows.Shapes.Path;
 using WFileDialog = System.Windows.Forms.FileDialog;

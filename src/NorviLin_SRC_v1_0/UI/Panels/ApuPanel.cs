@@ -10,12 +10,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using NorviLin.Core.Dto;
 using NorviLin.Core.Services.Apu;
-using NorviLin.Core.Services.BudgetN;
-using NorviLin.Core.Services.Exporters;
-using NorviLin.Core.Services.Planner;
 using NorviLin.Core.Services.Products;
 using NorviLin.UI.Windows;
-using NorviLin.UI.Messaging;
 using Rhino;
 using UserControl = System.Windows.Controls.UserControl;
 
@@ -297,7 +293,7 @@ public partial class ApuPanel : UserControl
         RefreshApuCatalogGrid();
 
         if (!string.IsNullOrWhiteSpace(_selectedApuCode))
-            LoadApuByCode(_selectedApuCode, silent: true);
+            LoadApuByCode(_selectedApuCode, forceReload: true);
 
         Recalculate();
     }

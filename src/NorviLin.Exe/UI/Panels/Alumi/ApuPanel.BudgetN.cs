@@ -8,10 +8,7 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using NorviLin.Adapters;
-using NorviLin.Core.Data.Approved;
 using NorviLin.Core.Dto;
-using NorviLin.Core.Models;
 using NorviLin.Core.Services;
 
 namespace NorviLin.UI.Panels;

@@ -17,15 +17,8 @@ using Rhino;
 using QuestPDF.Fluent;
 using QuestPDF.Infrastructure;
 using QuestPDF.Helpers;
-using NorviLin.Core.Services.A2;
-using NorviLin.Core.Services.Budget;
 using NorviLin.Core.Services.Cloud;
-using NorviLin.Core.Services.Cost;
 using NorviLin.Core.Services.Products;
-using NorviLin.Core.Services.Projects;
-using NorviLin.Core.Services.Providers;
-using NorviLin.Core.Services.Transport;
-using NorviLin.Core.Services.Workspace;
 using NorviLin.UI.Windows;
 using RhinoColor = Rhino.Display.Color4f;
 using WinKeyEventArgs = System.Windows.Input.KeyEventArgs;
@@ -169,7 +162,7 @@ public partial class ApuPanel
             SetOrganizationContextLoadingState();
 
             var licenseService = new CalsavexCloudLicenseService("norvilin");
-            var organizations = await licenseService.GetOrganizationsAsync().ConfigureAwait(true);
+            var organizations = await licenseService.GetOrganizationsAsync(CancellationToken.None).ConfigureAwait(true);
 
             _calsavexOrganizations.Clear();
             _calsavexOrganizations.AddRange(organizations);
@@ -192,7 +185,7 @@ public partial class ApuPanel
             var selectedOrg = ResolveSelectedOrganization();
             if (ProjectSelectComboBox is not null && selectedOrg is not null)
             {
-                var projects = await licenseService.GetOrganizationProjectsAsync(selectedOrg.OrganizationId).ConfigureAwait(true);
+                var projects = await licenseService.GetOrganizationProjectsAsync(selectedOrg.OrganizationId, CancellationToken.None).ConfigureAwait(true);
                 _calsavexProjects.Clear();
                 _calsavexProjects.AddRange(projects);
                 RefreshProjectSelectionUi(projects);
@@ -306,7 +299,7 @@ public partial class ApuPanel
                     ClientId: _cloudPresenceClientId,
                     ClientType: "rhino",
                     DisplayName: string.IsNullOrWhiteSpace(displayName) ? "NorviLin Rhino" : displayName,
-                    ModuleKey: ResolveCloudPresenceModule())).ConfigureAwait(true);
+                    Module: ResolveCloudPresenceModule()), CancellationToken.None).ConfigureAwait(true);
         }
         catch (Exception ex) {
             RhinoApp.WriteLine($"[NorviLin][Presence] No se pudo publicar presencia Rhino: {ex.Message}");
@@ -383,7 +376,7 @@ public partial class ApuPanel
             CalsavexCloudSettingsService.SaveLastOrganizationId(_selectedOrganizationId);
 
             var licenseService = new CalsavexCloudLicenseService("norvilin");
-            var projects = await licenseService.GetOrganizationProjectsAsync(selectedOrg.OrganizationId).ConfigureAwait(true);
+            var projects = await licenseService.GetOrganizationProjectsAsync(selectedOrg.OrganizationId, CancellationToken.None).ConfigureAwait(true);
             _calsavexProjects.Clear();
             _calsavexProjects.AddRange(projects);
             RefreshProjectSelectionUi(projects);
@@ -408,7 +401,7 @@ public partial class ApuPanel
         try
         {
             var licenseService = new CalsavexCloudLicenseService("norvilin");
-            var project = await licenseService.GetProjectAsync(projectUid).ConfigureAwait(true);
+            var project = await licenseService.GetProjectAsync(projectUid, CancellationToken.None).ConfigureAwait(true);
             if (ProjectNameTextBox is not null)
             {
                 ProjectNameTextBox.Text = project.Name;
@@ -455,7 +448,7 @@ public partial class ApuPanel
                 ProjectUid: null,
                 Name: projectName,
                 Code: nextCode,
-                Client: client)).ConfigureAwait(true);
+                Client: client), CancellationToken.None).ConfigureAwait(true);
 
             _calsavexProjects.Insert(0, created);
             RefreshProjectSelectionUi(_calsavexProjects);

@@ -6,7 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using NorviLin.Core.Dto;
 using NorviLin.Core.Services;
-using NorviLin.UI.Panels.ApuPanel;
+using static NorviLin.UI.Panels.ApuPanel;
 
 namespace NorviLin.UI.Windows
 {
