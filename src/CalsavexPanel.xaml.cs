@@ -253,7 +253,7 @@ namespace NorviLin.UI.Panels
                 var armCandidates = FindArmCandidates(
                     doc,
                     ParseArmFilters("ARM"),
-                    includeLocked: false);
+                    visibleOnly: true);
                 if (armCandidates.Count == 0)
                 {
                     CostStatusTextBlock.Text = "No se encontraron barras ARM candidatas.";
@@ -356,7 +356,7 @@ namespace NorviLin.UI.Panels
             var armCandidates = FindArmCandidates(
                 doc,
                 ParseArmFilters("ARM"),
-                includeLocked: false);
+                visibleOnly: true);
             if (armCandidates.Count == 0)
             {
                 foreach (var targetId in targetIds)

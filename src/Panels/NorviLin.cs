@@ -274,7 +274,7 @@ namespace NorviLin.UI.Panels
 
         private void SyncCosteoRowsToApu()
         {
-            ApuPanelControl?.SyncCosteoRows(GetVisibleCosteoRowsForApuSync(), syncResolvedPrices: false);
+            ApuPanelControl?.SyncCosteoRows(GetVisibleCosteoRowsForApuSync(), updateStatus: false);
         }
 
         private void UpdateCostSummaryUi()

@@ -21,6 +21,7 @@ namespace Rhino.Display
         public void DrawCurve(Curve curve, Color color, int thickness) { }
         public void DrawDot(Point3d worldPosition, string text, Color dotColor, Color textColor) { }
         public void DrawLine(Point3d from, Point3d to, Color color, int thickness) { }
+        public void DrawPolygon(IEnumerable<Point3d> points, Color color, bool filled) { }
         public void DrawLineNoClip(Point3d from, Point3d to, Color color, int thickness) { }
         public void DrawText(TextEntity text, Color color) { }
         public void PushDepthTesting(bool enable) { }

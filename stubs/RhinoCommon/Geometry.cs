@@ -244,6 +244,13 @@ namespace Rhino.Geometry
         public bool Contains(BoundingBox box) => IsValid && box.IsValid
             && box.Min.X >= Min.X && box.Min.Y >= Min.Y && box.Min.Z >= Min.Z
             && box.Max.X <= Max.X && box.Max.Y <= Max.Y && box.Max.Z <= Max.Z;
+        public bool Contains(Point3d point) => Contains(new BoundingBox(point, point));
+        public void Inflate(double amount)
+        {
+            if (!IsValid) return;
+            Min = new Point3d(Min.X - amount, Min.Y - amount, Min.Z - amount);
+            Max = new Point3d(Max.X + amount, Max.Y + amount, Max.Z + amount);
+        }
         public Point3d[] GetCorners()
         {
             Point3d a = Min, b = Max;

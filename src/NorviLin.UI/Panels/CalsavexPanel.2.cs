@@ -26,7 +26,6 @@ using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
 using Rhino;
 using Rhino.DocObjects;
-using Export = NorviLin.Core.Dto.Model3dExportDto;
 using Geo = Rhino.Geometry;
 
 namespace NorviLin.UI.Panels;
@@ -509,7 +508,7 @@ public partial class CalsavexPanel : UserControl
 
     private void OnAdvanceManageClick(object sender, RoutedEventArgs e)
     {
-        if (!EnsureAdvanceProjectConfigured(promptIfMissing: true))
+        if (!EnsureAdvanceProjectConfigured(showWarning: true))
         {
             return;
         }
@@ -560,7 +559,7 @@ public partial class CalsavexPanel : UserControl
                         "Quitado de Avance",
                         before.CurrentStatus,
                         null,
-                        note: "Desde seleccion de piezas.");
+                        notes: "Desde seleccion de piezas.");
                 }
             }
 
@@ -575,7 +574,7 @@ public partial class CalsavexPanel : UserControl
                         "AÃ±adido a Avance",
                         null,
                         item.CurrentStatus,
-                        note: "Desde seleccion de piezas.");
+                        notes: "Desde seleccion de piezas.");
                 }
             }
         }

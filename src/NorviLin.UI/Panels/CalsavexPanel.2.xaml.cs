@@ -104,7 +104,7 @@ namespace NorviLin.UI.Panels
                         }
                         _cloudLicenseValidatedThisSession = false;
                         _cloudLicenseLastErrorMessage = string.Empty;
-                        CalsavexCloudSettingsService.ClearLicenseValidationCache(clearRememberedSecret: true);
+                        CalsavexCloudSettingsService.ClearLicenseValidationCache(preserveLastKnown: false);
                         CalsavexCloudSettingsService.ClearFeatureAccess();
                         ApuPanelControl?.SetCloudWorkspaceAvailability(false, "Licencia NorviLin no validada aún.");
                         ApplyCloudLicenseGating();
@@ -244,7 +244,7 @@ namespace NorviLin.UI.Panels
                 AttachApuPanelToHost(ApuMainHost, ApuPanel.SurfaceMode.Apu);
             }
 
-            ApuPanelControl.LoadApuForEditing(code, switchToEditor: true);
+            ApuPanelControl.LoadApuForEditing(code, forceReload: true);
         }
 
         internal void FlushSharedWorkspaceState()

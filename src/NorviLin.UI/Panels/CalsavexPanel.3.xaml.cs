@@ -395,22 +395,22 @@ namespace NorviLin.UI.Panels
                 if (mass == null || mass.Volume <= 0)
                 {
                     updated.Add(refreshed.WithGeometryAndWeight(
-                        MeasuredAlturaM: measuredAlturaM,
-                        MeasuredAnchoM: measuredAnchoM,
-                        MeasuredEspesorM: measuredEspesorM,
-                        WeightKg: null,
-                        MeasuredVolumeM3: null));
+                        measuredAlturaM,
+                        measuredAnchoM,
+                        measuredEspesorM,
+                        null,
+                        null));
                     continue;
                 }
 
                 double measuredVolumeM3 = mass.Volume * toM * toM * toM;
                 double? weight = hasDensity ? density * measuredVolumeM3 : row.WeightKg;
                 updated.Add(refreshed.WithGeometryAndWeight(
-                    MeasuredAlturaM: measuredAlturaM,
-                    MeasuredAnchoM: measuredAnchoM,
-                    MeasuredEspesorM: measuredEspesorM,
-                    WeightKg: weight,
-                    MeasuredVolumeM3: measuredVolumeM3));
+                    measuredAlturaM,
+                    measuredAnchoM,
+                    measuredEspesorM,
+                    weight,
+                    measuredVolumeM3));
             }
 
             return RebuildNameRatios(updated).ToList();

@@ -95,7 +95,7 @@ namespace NorviLin.UI.Panels
             SelectObjectsByIds(preselectedIds);
             if (item.QuantiaArmRefs.Count > 0)
             {
-                SelectArmSelectionRefs(item.QuantiaArmRefs, clearExisting: false, zoomSelected: true);
+                SelectArmSelectionRefs(item.QuantiaArmRefs, replaceSelection: false);
             }
 
             var armCount = Math.Max(item.QuantiaArmRefs.Count, item.QuantiaArmIds.Count);

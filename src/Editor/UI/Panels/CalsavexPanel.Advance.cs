@@ -21,7 +21,7 @@ namespace NorviLin.UI.Panels
   {
     private void OnAdvanceAddSelectionClick(object? sender, RoutedEventArgs e)
     {
-      if (!EnsureAdvanceProjectConfigured(promptSelection: true))
+      if (!EnsureAdvanceProjectConfigured(showWarning: true))
         return;
       var doc = RhinoDoc.ActiveDoc;
       if (doc is null)
@@ -152,7 +152,7 @@ namespace NorviLin.UI.Panels
 
     private void OnAdvanceRefreshRequestsClick(object? sender, RoutedEventArgs e)
     {
-      if (!EnsureAdvanceProjectConfigured(promptSelection: true))
+      if (!EnsureAdvanceProjectConfigured(showWarning: true))
         return;
 
       var doc = RhinoDoc.ActiveDoc;
@@ -185,7 +185,7 @@ namespace NorviLin.UI.Panels
 
     private void OnAdvanceViewRequestsNewsClick(object sender, RoutedEventArgs e)
     {
-      if (!EnsureAdvanceProjectConfigured(promptSelection: true))
+      if (!EnsureAdvanceProjectConfigured(showWarning: true))
         return;
 
       RefreshAdvanceRequestsNews();
@@ -284,7 +284,7 @@ namespace NorviLin.UI.Panels
 
     private void OnAdvanceRemoveClick(object? sender, RoutedEventArgs e)
     {
-      if (!EnsureAdvanceProjectConfigured(promptSelection: true))
+      if (!EnsureAdvanceProjectConfigured(showWarning: true))
         return;
 
       // Multi-selección real del DataGrid: quitar todos los marcados. Si no hay
@@ -335,7 +335,7 @@ namespace NorviLin.UI.Panels
 
     private void OpenAdvanceHistory(AdvanceItem item)
     {
-      if (!EnsureAdvanceProjectConfigured(promptSelection: true))
+      if (!EnsureAdvanceProjectConfigured(showWarning: true))
         return;
 
       var doc = RhinoDoc.ActiveDoc;
@@ -442,7 +442,7 @@ namespace NorviLin.UI.Panels
       UpdateAdvanceExportButtons();
       UpdateObjExportButtons();
       UpdateInsExportButtons();
-      UpdateAdvanceState("Historial actualizado.", item.Id);
+      UpdateAdvanceState("Historial actualizado.", new[] { item.Id });
       doc.Views.Redraw();
     }
 
@@ -458,7 +458,7 @@ namespace NorviLin.UI.Panels
 
     private void OnAdvanceStatusMenuItemClick(object? sender, RoutedEventArgs e)
     {
-      if (!EnsureAdvanceProjectConfigured(promptSelection: true))
+      if (!EnsureAdvanceProjectConfigured(showWarning: true))
         return;
 
       if (sender is not MenuItem menuItem)
@@ -488,12 +488,12 @@ namespace NorviLin.UI.Panels
         doc.Views.Redraw();
       }
       SaveAdvanceToDocument();
-      UpdateAdvanceState("Estado actualizado.", item.Id);
+      UpdateAdvanceState("Estado actualizado.", new[] { item.Id });
     }
 
     private void OnAdvanceSortByDateClick(object? sender, RoutedEventArgs e)
     {
-      if (!EnsureAdvanceProjectConfigured(promptSelection: true))
+      if (!EnsureAdvanceProjectConfigured(showWarning: true))
         return;
 
       if (_advanceItems.Count == 0)

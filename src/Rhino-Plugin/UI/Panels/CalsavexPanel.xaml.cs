@@ -358,7 +358,7 @@ namespace NorviLin.UI.Panels
             return false;
         }
 
-        private static void SelectArmSelectionRefs(IEnumerable<ArmSelectionRef> selectionRefs, bool replaceSelection, bool preview)
+        private static void SelectArmSelectionRefs(IEnumerable<ArmSelectionRef> selectionRefs, bool replaceSelection = true, bool preview = false)
         {
             var doc = RhinoDoc.ActiveDoc;
             if (doc == null)

@@ -85,8 +85,8 @@ public partial class CalsavexPanel
 
             CalsavexCloudLicenseService service = new("norvilin");
             (_, CalsavexCloudMyService authorizedService) =
-                await service.EnsureAuthorizedServiceAsync().ConfigureAwait(true);
-            await service.SyncFeatureAccessAsync().ConfigureAwait(true);
+                await service.EnsureAuthorizedServiceAsync(CancellationToken.None).ConfigureAwait(true);
+            await service.SyncFeatureAccessAsync(CancellationToken.None).ConfigureAwait(true);
             CalsavexCloudServiceLicense license = authorizedService.License;
 
             int activeDevices = license.ActiveDeviceIds?.Count ?? 0;
@@ -519,7 +519,7 @@ public partial class CalsavexPanel
     {
         string layerPath = GetLayerPath(doc, obj.Attributes.LayerIndex);
         IReadOnlyDictionary<string, string> userText = ToUserTextDictionary(obj);
-        return ObjectInfoDto.FromRhinoObject(obj, layerPath, userText);
+        return ObjectInfoDto.FromRhinoObject(obj, layerPath, userText, 1, 1);
     }
 
     private static IReadOnlyDictionary<string, string> ToUserTextDictionary(RhinoObject obj)
