@@ -24,6 +24,8 @@ using DocumentFormat.OpenXml.Wordprocessing;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
+using SharpGLTF.IO;
+using SharpGLTF.Schema2;
 using System;
 using System.Collections;
 using System.Collections.Generic;

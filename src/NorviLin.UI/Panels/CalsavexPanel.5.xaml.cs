@@ -23,10 +23,12 @@ using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.Input.Custom;
 using PdfiumViewer;
+using SharpGLTF.Schema2;
 using QRCoder;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
+using GltfMesh = SharpGLTF.Schema2.Mesh;
 
 namespace NorviLin.UI.Panels
 {

@@ -55,6 +55,7 @@ using Rhino.Geometry;
 using Rhino.PlugIns;
 using Rhino.Render;
 using Rhino.UI;
+using SharpGLTF.Schema2;
 
 namespace NorviLin.UI.Panels
 {

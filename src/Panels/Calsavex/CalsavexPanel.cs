@@ -8,6 +8,7 @@ using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.UI;
+using SharpGLTF.Schema2;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
