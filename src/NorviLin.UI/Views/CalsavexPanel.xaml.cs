@@ -55,6 +55,7 @@ using Rhino.Geometry;
 using Rhino.PlugIns;
 using Rhino.Render;
 using Rhino.UI;
+using SharpGLTF.Schema2;
 
 namespace NorviLin.UI.Panels
 {
@@ -95,7 +96,7 @@ namespace NorviLin.UI.Panels
             SelectObjectsByIds(preselectedIds);
             if (item.QuantiaArmRefs.Count > 0)
             {
-                SelectArmSelectionRefs(item.QuantiaArmRefs, clearExisting: false, zoomSelected: true);
+                SelectArmSelectionRefs(item.QuantiaArmRefs, replaceSelection: false);
             }
 
             var armCount = Math.Max(item.QuantiaArmRefs.Count, item.QuantiaArmIds.Count);
