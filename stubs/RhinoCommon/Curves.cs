@@ -147,6 +147,15 @@ namespace Rhino.Geometry
         }
     }
 
+    // A point object (host hook: ObjectTable.AddPoint).
+    public class Point : GeometryBase
+    {
+        public Point(Point3d location) => Location = location;
+        public Point3d Location { get; set; }
+        internal override IEnumerable<Point3d> ExtentPoints() => new[] { Location };
+        internal override void Xform(Transform xform) => Location = xform.Apply(Location);
+    }
+
     public class LineCurve : Curve
     {
         public LineCurve(Point3d from, Point3d to) : base(new[] { from, to }, new[] { 0, from.DistanceTo(to) }) { }

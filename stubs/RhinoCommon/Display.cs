@@ -3,6 +3,7 @@
 using System.Drawing;
 using Rhino.DocObjects;
 using Rhino.Geometry;
+using Point = System.Drawing.Point;
 
 namespace Rhino.Display
 {

@@ -109,6 +109,7 @@ namespace Rhino.DocObjects
         public ObjectType ObjectType => Geometry switch
         {
             Brep b => b.F.Count == 1 ? ObjectType.Surface : ObjectType.Brep,
+            Rhino.Geometry.Point => ObjectType.Point,
             Extrusion => ObjectType.Extrusion,
             Curve => ObjectType.Curve,
             Mesh => ObjectType.Mesh,
@@ -175,7 +176,6 @@ namespace Rhino.DocObjects
         internal bool Accepts(RhinoObject o) => ActiveObjects && (!o.Visible ? HiddenObjects : o.IsLocked ? LockedObjects : NormalObjects);
     }
 
-    // Camera set-up for hidden-line drawing, which the stand-in does not compute: the setters only check their input.
     // Only parallel views are kept: the camera's direction and up (hidden-line drawing reads them).
     public class ViewportInfo
     {

@@ -23,6 +23,7 @@ namespace Rhino.DocObjects.Tables
             geometry == null || !geometry.IsValid ? Guid.Empty : AddObject(new RhinoObject(_doc, geometry.Duplicate(), Attrs(attributes)));
         public Guid AddBrep(Brep brep, ObjectAttributes? attributes) => Add(brep, attributes);
         public Guid AddCurve(Curve curve, ObjectAttributes? attributes) => Add(curve, attributes);
+        public Guid AddPoint(Point3d point, ObjectAttributes? attributes) => Add(new Point(point), attributes);
         public Guid AddLine(Point3d from, Point3d to, ObjectAttributes? attributes) => Add(new LineCurve(from, to), attributes);
         public Guid AddLinearDimension(LinearDimension dimension) => Add(dimension, null);
         public Guid AddText(TextEntity text, ObjectAttributes? attributes) => Add(text, attributes);
