@@ -61,8 +61,13 @@ namespace Rhino
         public static event EventHandler? EscapeKeyPressed;
         internal static void PressEscape() => EscapeKeyPressed?.Invoke(null, EventArgs.Empty);
         public static void WriteLine(string message) => Console.WriteLine(message);
-        // There is no separate UI thread here: the call runs at once on the caller's thread.
-        public static void InvokeOnUiThread(Delegate method, params object[] args) => method.DynamicInvoke(args);
+        // There is no separate UI thread here: the call runs at once on the caller's thread, and its exception reaches the caller.
+        public static void InvokeOnUiThread(Delegate method, params object[] args)
+        {
+            try { method.DynamicInvoke(args); }
+            catch (System.Reflection.TargetInvocationException ex) when (ex.InnerException != null)
+            { System.Runtime.ExceptionServices.ExceptionDispatchInfo.Throw(ex.InnerException); }
+        }
         // No main window: a null handle (WPF owners set to it are left without owner).
         public static nint MainWindowHandle() => 0;
         public static ToolbarFileCollection ToolbarFiles { get; } = new();
