@@ -17,7 +17,7 @@ if (args.Length != 2)
     Console.Error.WriteLine("Usage: RhinoHost <CommandEnglishName> <input.json>");
     return 2;
 }
-var input = Host.Parse(File.ReadAllText(args[1]));
+var input = Host.Parse<HostInput>(File.ReadAllText(args[1]));
 var refs = Host.BuildDocument(input);
 Host.LoadPlugIn(Console.Out);
 var type = Host.FindCommand(args[0]);
@@ -49,7 +49,7 @@ public static class Host
     private static readonly JsonSerializerOptions Json = new() { PropertyNameCaseInsensitive = true };
     private static List<Type>? _commandTypes;
 
-    public static HostInput Parse(string json) => JsonSerializer.Deserialize<HostInput>(json, Json)!;
+    public static T Parse<T>(string json) => JsonSerializer.Deserialize<T>(json, Json)!;
 
     // A new active document holding the input's objects; returns their ids by ref (or name).
     public static Dictionary<string, Guid> BuildDocument(HostInput input)
