@@ -10,11 +10,8 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using NorviLin.Commands;
-using NorviLin.Commands.Extrusion;
-using NorviLin.Shared;
 using ListBox = System.Windows.Controls.ListBox;
 using MessageBox = System.Windows.MessageBox;
-using NorviLin.ViewModels;
 using Rhino;
 using Rhino.Display;
 using Rhino.DocObjects;
@@ -98,6 +95,8 @@ public partial class CalsavexLayoutPanel : System.Windows.Controls.UserControl
         public bool FlipX { get; set; }
         public bool FlipY { get; set; }
         public bool IsDefault => RotationSteps % 4 == 0 && !FlipX && !FlipY;
+        public double RotationDeg { get => RotationSteps * 90.0; set => RotationSteps = (int)Math.Round(value / 90.0) % 4; }
+        public void Reset() { RotationSteps = 0; FlipX = false; FlipY = false; }
     }
 
     private sealed class ComputedLayoutPlacement

@@ -296,7 +296,7 @@ namespace NorviLin.UI.Panels
       }
 
       _layoutPreviewPlacedCurves = placedCurves
-        .Select(x => (x.curve.DuplicateCurve(), x.styleKey))
+        .Select(x => (x.Curve.DuplicateCurve(), x.StyleKey))
         .ToList();
       RenderLayoutPreviewCanvas(_m2dLayoutPreviewWindowCanvas, _layoutPreviewTemplate, _layoutPreviewPlacedCurves);
       _m2dLayoutPreviewWindowStatus?.SetCurrentValue(TextBlock.TextProperty, $"Scale global: {scale:0.######} | {status}");

@@ -18,12 +18,10 @@ using Rhino.Input;
 using Rhino.Input.Custom;
 using Rhino.Geometry.Intersect;
 using Rhino.DocObjects;
-using NorviLin.Core.Export;
 using NorviLin.Commands;
 
 namespace NorviLin.UI.Panels
 {
-    [System.Runtime.InteropServices.Guid("2B5CF57D-9946-4DD6-BAD8-A628F6E746DB")]
     public partial class CalsavexLayoutPanel : UserControl
     {
         private const string KeyTemplatePath = "NorviLin.M2D.Panel.TemplatePath";

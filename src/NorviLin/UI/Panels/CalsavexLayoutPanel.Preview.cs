@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Calsavex.Eva.Make2D;
 using NorviLin.Commands;
 using NorviLin.Core;
-using NorviLin.Utilities;
 using Rhino;
 using Rhino.Geometry;
 using Rhino.UI;
