@@ -17,24 +17,15 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Data.Sqlite;
 using NorviLin.Core.Dto;
-using NorviLin.Infrastructure.Http;
-using NorviLin.Infrastructure.Rhino;
-using NorviLin.Infrastructure.Security;
-using NorviLin.Shared.Utils;
 using NorviLin.Core.Services;
 using NorviLin.UI.Models;
 using NorviLin.UI.Windows;
-using SharpGLTF.Geometry;
-using SharpGLTF.Geometry.VertexTypes;
-using SharpGLTF.Materials;
-using SharpGLTF.Scenes;
 using QRCoder;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
 using QuestPDF.Infrastructure;
 using Rhino;
 using Rhino.DocObjects;
-using Export = NorviLin.Core.Dto.Model3dExportDto;
 using Geo = Rhino.Geometry;
 
 namespace NorviLin.UI.Panels;
@@ -517,7 +508,7 @@ public partial class CalsavexPanel : UserControl
 
     private void OnAdvanceManageClick(object sender, RoutedEventArgs e)
     {
-        if (!EnsureAdvanceProjectConfigured(promptIfMissing: true))
+        if (!EnsureAdvanceProjectConfigured(showWarning: true))
         {
             return;
         }
@@ -568,7 +559,7 @@ public partial class CalsavexPanel : UserControl
                         "Quitado de Avance",
                         before.CurrentStatus,
                         null,
-                        note: "Desde seleccion de piezas.");
+                        notes: "Desde seleccion de piezas.");
                 }
             }
 
@@ -583,7 +574,7 @@ public partial class CalsavexPanel : UserControl
                         "AÃ±adido a Avance",
                         null,
                         item.CurrentStatus,
-                        note: "Desde seleccion de piezas.");
+                        notes: "Desde seleccion de piezas.");
                 }
             }
         }

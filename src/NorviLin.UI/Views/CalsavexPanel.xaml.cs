@@ -18,7 +18,6 @@ using DataGrid = System.Windows.Controls.DataGrid;
 using MenuItem = System.Windows.Controls.MenuItem;
 using NorviLin.Core.Services;
 using NorviLin.Core.Dto;
-using NorviLin.UI.Dialogs;
 using OpenXmlAlignment = DocumentFormat.OpenXml.Spreadsheet.Alignment;
 using OpenXmlWorkbook = DocumentFormat.OpenXml.Spreadsheet.Workbook;
 using OpenXmlColors = DocumentFormat.OpenXml.Spreadsheet.Colors;
@@ -97,7 +96,7 @@ namespace NorviLin.UI.Panels
             SelectObjectsByIds(preselectedIds);
             if (item.QuantiaArmRefs.Count > 0)
             {
-                SelectArmSelectionRefs(item.QuantiaArmRefs, clearExisting: false, zoomSelected: true);
+                SelectArmSelectionRefs(item.QuantiaArmRefs, replaceSelection: false);
             }
 
             var armCount = Math.Max(item.QuantiaArmRefs.Count, item.QuantiaArmIds.Count);

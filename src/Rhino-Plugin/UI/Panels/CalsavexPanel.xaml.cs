@@ -11,10 +11,7 @@ using System.Windows.Markup;
 
 using Microsoft.Win32;
 
-using NorviLin.Core.Application;
 using NorviLin.Core.Dto;
-using NorviLin.Core.Exports;
-using NorviLin.Rhino.Commands;
 using NorviLin.UI.Models;
 using NorviLin.UI.Rendering;
 
@@ -361,7 +358,7 @@ namespace NorviLin.UI.Panels
             return false;
         }
 
-        private static void SelectArmSelectionRefs(IEnumerable<ArmSelectionRef> selectionRefs, bool replaceSelection, bool preview)
+        private static void SelectArmSelectionRefs(IEnumerable<ArmSelectionRef> selectionRefs, bool replaceSelection = true, bool preview = false)
         {
             var doc = RhinoDoc.ActiveDoc;
             if (doc == null)
