@@ -467,6 +467,8 @@ public partial class CalsavexPanel
 
     private void UpdateCosteoAiPanelData()
     {
+        if (CosteoAiPanelControl == null) return;
+        CosteoAiPanelControl.SetData(ResolveCosteoProjectName(), BuildCosteoNarrationRows(), BuildCostPreviewTable());
     }
 
     private List<ObjectInfoDto> AppendSelectionToResults(
