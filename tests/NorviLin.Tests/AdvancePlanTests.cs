@@ -3,6 +3,7 @@ using Rhino;
 
 namespace NorviLin.Tests;
 
+[Collection("rhino")]
 public class AdvancePlanTests
 {
     // J35: a linked plan PDF is copied, per version, into the hidden "[H.Planos]" folder beside the document.

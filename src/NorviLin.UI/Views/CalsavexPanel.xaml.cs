@@ -291,7 +291,7 @@ namespace NorviLin.UI.Panels
                 case "Volumen [m3]":
                     keySelector = i => i.VolumeM3;
                     break;
-                case "Cuant\u00C3\u00ADa [Kg/M3]":
+                case "Cuantia [Kg/M3]":
                     keySelector = i => i.QuantiaKgM3 ?? double.MinValue;
                     break;
                 case "X | Y":
