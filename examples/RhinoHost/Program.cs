@@ -76,8 +76,8 @@ public static class Host
         return refs;
     }
 
-    // Rhino creates the plug-in and loads it (OnLoad, then its commands). OnLoad registers a WPF panel with a Windows
-    // icon; where those cannot load, say so and create the commands as Rhino would have.
+    // Rhino creates the plug-in and loads it (OnLoad, then its commands). OnLoad names the WPF panel types and a Windows
+    // icon, so where those cannot load it fails as it is compiled: say so and create the commands as Rhino would have.
     public static void LoadPlugIn(TextWriter log)
     {
         if (_commandTypes != null) return;
@@ -94,7 +94,7 @@ public static class Host
         catch (Exception ex)
         {
             log.WriteLine($"NorviLin: OnLoad failed ({ex.GetType().Name}: {ex.Message.Trim()})");
-            log.WriteLine("NorviLin: its panel registration (a WPF panel with a Windows icon) cannot load here; going on without the panel, creating the commands.");
+            log.WriteLine("NorviLin: OnLoad names the WPF panel types and a Windows icon, so it cannot be compiled here and none of its lines run; going on without the panels, creating the commands.");
             foreach (var t in _commandTypes)
                 try { Activator.CreateInstance(t); }
                 catch (Exception e) { log.WriteLine($"Command {t.Name} could not be created: {e.InnerException?.Message ?? e.Message}"); }

@@ -35,11 +35,13 @@ public sealed class CloudClientTests
     [Fact]
     public async Task SignInThenLicenceCheckReportsNotLicensed()
     {
+        CalsavexCloudSettingsService.SaveLastLicenseState(true, "active");
         var cloud = await SignInAsync("licencia@obra.cl");
         var (session, service) = await cloud.EnsureAuthorizedServiceAsync(default);
         CalsavexCloudSettingsService.SaveLicenseValidationCache(service.License.Licensed, service.License.LicenseStatus, session.RefreshToken, session.Email, DateTimeOffset.UtcNow);
 
-        Assert.False(service.License.Licensed);
+        Assert.Equal(("norvilin", "none"), (service.ServiceId, service.License.LicenseStatus));
+        Assert.Equal((false, "none"), CalsavexCloudSettingsService.GetLastLicenseState());
         Assert.False((await cloud.ActivateCurrentDeviceAsync(default)).Licensed);
         Assert.False(CalsavexCloudSettingsService.GetCachedLicenseValidationState().IsTrustedNow);
     }

@@ -84,14 +84,19 @@ internal static class CalsavexCloudSettingsService
     });
 
     public static void SaveLicenseValidationCache(bool licensed, string status, string sessionFingerprint, string email, DateTimeOffset validatedAtUtc)
-        => Update(state => state.LicenseCache = new LicenseCacheState
+        => Update(state =>
         {
-            Licensed = licensed,
-            Status = status ?? string.Empty,
-            SessionFingerprint = sessionFingerprint ?? string.Empty,
-            Email = email ?? string.Empty,
-            ValidatedAtUtc = validatedAtUtc,
-            TrustedUntilUtc = licensed ? validatedAtUtc + LicenseTrustWindow : null
+            state.LicenseCache = new LicenseCacheState
+            {
+                Licensed = licensed,
+                Status = status ?? string.Empty,
+                SessionFingerprint = sessionFingerprint ?? string.Empty,
+                Email = email ?? string.Empty,
+                ValidatedAtUtc = validatedAtUtc,
+                TrustedUntilUtc = licensed ? validatedAtUtc + LicenseTrustWindow : null
+            };
+            state.LastLicenseActive = licensed;
+            state.LastLicenseStatus = status ?? string.Empty;
         });
 
     public static void ClearLicenseValidationCache(bool preserveLastKnown = false) => Update(state =>
