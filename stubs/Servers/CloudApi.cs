@@ -1,4 +1,4 @@
-// Stand-in for the Calsavex Cloud REST API: sign-in, licence (always not licensed), organisations, projects, audit, presence, brand assets, form templates, maps, releases.
+// Stand-in for the Calsavex Cloud REST API: sign-in (API and the dashboard's /auth page), licence (always not licensed), organisations, projects, audit, presence, brand assets, form templates, maps, releases.
 using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -30,7 +30,7 @@ public static class CloudApi
     sealed record PresenceBody(string? ClientId, string? ClientType, string? DisplayName, string? Module);
     sealed record TemplateBody(string? Name, string? PayloadJson);
     sealed record AutocompleteBody(string? Input);
-    sealed record RouteBody(string? OriginText, string? DestinationText, string? OriginPlaceId, string? DestinationPlaceId, string? MapStyle);
+    sealed record RouteBody(string? OriginText, string? DestinationText, string? OriginPlaceId, string? DestinationPlaceId, string? MapStyle, string[]? Waypoints);
 
     public static void Map(WebApplication app)
     {
@@ -46,12 +46,18 @@ public static class CloudApi
         var templates = new Dictionary<(string UserId, string Name), FormTemplate>();
         var release = BuildReleasePackage();
 
-        object IssueTokens(User user)
+        (string Access, string Refresh) NewTokens(User user)
         {
             var access = NewToken();
             var refresh = NewToken();
             accessTokens[access] = (user.Id, DateTimeOffset.UtcNow.AddSeconds(AccessTokenSeconds));
             refreshTokens[refresh] = user.Id;
+            return (access, refresh);
+        }
+
+        object IssueTokens(User user)
+        {
+            var (access, refresh) = NewTokens(user);
             return new { access_token = access, refresh_token = refresh, expires_in = AccessTokenSeconds, user = new { id = user.Id, email = user.Email, display_name = user.Email.Split('@')[0] } };
         }
 
@@ -87,24 +93,47 @@ public static class CloudApi
             return project;
         }
 
+        // Signs in a known user, or registers a new one; null for a wrong password.
+        User? SignIn(string email, string password)
+        {
+            if (!users.TryGetValue(email.Trim(), out var user))
+            {
+                user = new User(NewId(), email.Trim(), password, NewId());
+                users[user.Email] = user;
+                organizations[user.OrganizationId] = new Organization(user.OrganizationId, "Organización de " + user.Email, user.Id);
+            }
+
+            return user.Password == password ? user : null;
+        }
+
         app.MapPost("/auth/login", (LoginBody body) =>
         {
             if (string.IsNullOrWhiteSpace(body.Email) || string.IsNullOrEmpty(body.Password))
                 return Error(400, "Email y contraseña son obligatorios.");
             lock (gate)
             {
-                if (!users.TryGetValue(body.Email.Trim(), out var user))
-                {
-                    user = new User(NewId(), body.Email.Trim(), body.Password, NewId());
-                    users[user.Email] = user;
-                    organizations[user.OrganizationId] = new Organization(user.OrganizationId, "Organización de " + user.Email, user.Id);
-                }
-                else if (user.Password != body.Password)
-                {
-                    return Error(401, "Credenciales inválidas.");
-                }
+                var user = SignIn(body.Email, body.Password);
+                return user is null ? Error(401, "Credenciales inválidas.") : Results.Json(IssueTokens(user));
+            }
+        });
 
-                return Results.Json(IssueTokens(user));
+        // The dashboard's sign-in page (Dashboard.cs): the form posts back here, and a good sign-in goes to the callback with the tokens.
+        app.MapGet("/auth", (string? callback, string? status) => Dashboard.SignInPage(callback, status == "done" ? "Sesión sincronizada. Puedes volver a Rhino." : null));
+        app.MapGet("/auth/reset-password", () => Dashboard.ResetPasswordPage());
+        app.MapGet("/", () => Results.Redirect("/auth"));
+        app.MapPost("/auth", async (HttpContext ctx) =>
+        {
+            var form = await ctx.Request.ReadFormAsync();
+            string email = form["email"].ToString(), password = form["password"].ToString(), callback = form["callback"].ToString();
+            if (string.IsNullOrWhiteSpace(email) || string.IsNullOrEmpty(password))
+                return Dashboard.SignInPage(callback, "Email y contraseña son obligatorios.");
+            lock (gate)
+            {
+                var user = SignIn(email, password);
+                if (user is null) return Dashboard.SignInPage(callback, "Credenciales inválidas.");
+                if (string.IsNullOrWhiteSpace(callback)) return Dashboard.SignInPage(null, "Sesión iniciada: " + user.Email);
+                var (access, refresh) = NewTokens(user);
+                return Results.Redirect($"{callback}{(callback.Contains('?') ? "&" : "?")}access_token={access}&refresh_token={refresh}&email={Uri.EscapeDataString(user.Email)}");
             }
         });
 
@@ -246,16 +275,11 @@ public static class CloudApi
         app.MapDelete("/me/budgetn/form-templates/{name}", (HttpContext ctx, string name) => Authed(ctx, user =>
             templates.Remove((user.Id, name)) ? Results.NoContent() : Error(404, "Plantilla no encontrada.")));
 
-        // Maps: no routing engine here; suggestions echo the input and routes carry no distance.
-        app.MapPost("/maps/autocomplete", (HttpContext ctx, AutocompleteBody body) => Authed(ctx, _ => Results.Json(string.IsNullOrWhiteSpace(body.Input)
-            ? []
-            : new[] { new { description = body.Input.Trim(), placeId = "local:" + body.Input.Trim() } })));
+        // Maps: the local routing stand-in (Maps.cs) answers from places.json.
+        app.MapPost("/maps/autocomplete", (HttpContext ctx, AutocompleteBody body) => Authed(ctx, _ => Results.Json(Maps.Suggest(body.Input))));
 
-        app.MapPost("/maps/route", (HttpContext ctx, RouteBody body) => Authed(ctx, _ => Results.Json(new
-        {
-            distanceText = "0 km", distanceKmValue = 0.0, durationText = "0 min", tollsText = "Sin peajes", tollsCostValue = 0.0, encodedPolyline = string.Empty,
-            externalRouteUrl = string.Empty, mapImageDataUri = string.Empty, legs = new[] { new { distanceText = "0 km", durationText = "0 min" } }
-        })));
+        app.MapPost("/maps/route", (HttpContext ctx, RouteBody body) => Authed(ctx, _ =>
+            Maps.Route(body.OriginText, body.OriginPlaceId, body.DestinationText, body.DestinationPlaceId, body.Waypoints)));
     }
 
     static string NewId() => Guid.NewGuid().ToString("N");

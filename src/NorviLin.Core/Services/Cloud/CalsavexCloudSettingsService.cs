@@ -13,6 +13,7 @@ internal static class CalsavexCloudSettingsService
 
     public const string DefaultServiceId = "norvilin";
     public const string ApiBaseUrlEnvironmentVariable = "CALSAVEX_CLOUD_API_BASE_URL";
+    public const string DashboardBaseUrlEnvironmentVariable = "CALSAVEX_CLOUD_DASHBOARD_URL";
 
     private static readonly TimeSpan LicenseTrustWindow = TimeSpan.FromHours(72);
     private static readonly JsonSerializerOptions JsonOptions = new() { WriteIndented = true };
@@ -33,9 +34,10 @@ internal static class CalsavexCloudSettingsService
             }
 
             var apiBaseUrl = Environment.GetEnvironmentVariable(ApiBaseUrlEnvironmentVariable);
+            var dashboardBaseUrl = Environment.GetEnvironmentVariable(DashboardBaseUrlEnvironmentVariable);
             return new CalsavexCloudConfig(
                 string.IsNullOrWhiteSpace(apiBaseUrl) ? state.ApiBaseUrl : apiBaseUrl.Trim(),
-                state.DashboardBaseUrl,
+                string.IsNullOrWhiteSpace(dashboardBaseUrl) ? state.DashboardBaseUrl : dashboardBaseUrl.Trim(),
                 string.IsNullOrWhiteSpace(serviceId) ? state.ServiceId : serviceId.Trim(),
                 state.DeviceId);
         }
