@@ -466,7 +466,7 @@ namespace NorviLin.UI.Panels
         private void OnArmGridBeginningEdit(object sender, DataGridBeginningEditEventArgs e)
         {
             // Permite editar solo la columna Observaciones en ARM.
-            if (string.Equals(e.Column?.Header?.ToString(), "OBSERVACIONES", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(SpanishHeader(e.Column?.Header), "OBSERVACIONES", StringComparison.OrdinalIgnoreCase))
             {
                 return;
             }
@@ -476,7 +476,7 @@ namespace NorviLin.UI.Panels
 
         private void OnArmGridCellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
-            if (!string.Equals(e.Column?.Header?.ToString(), "OBSERVACIONES", StringComparison.OrdinalIgnoreCase))
+            if (!string.Equals(SpanishHeader(e.Column?.Header), "OBSERVACIONES", StringComparison.OrdinalIgnoreCase))
             {
                 return;
             }

@@ -41,6 +41,7 @@ public sealed class NorviLinPlugin : PlugIn
         var oldIcon = LoadPanelIcon();
         var newIcon = LoadPanelIcon("Calsavex-Costeo.png");
         Panels.RegisterPanel(this, typeof(NorviLineoPanel), "NorviLin", newIcon ?? oldIcon);
+        Panels.RegisterPanel(this, typeof(CalsavexPanel), "Calsavex", oldIcon);
         Panels.RegisterPanel(this, typeof(CalsavexLayoutPanel), CalsavexLayoutPanel.PanelTitle, oldIcon);
         Panels.RegisterPanel(this, typeof(CalsavexArmaduraPanel), CalsavexArmaduraPanel.PanelTitle, oldIcon);
         if (newIcon != null)

@@ -70,7 +70,7 @@ namespace NorviLin.UI.Panels
 
             foreach (var cellInfo in ArmGrid.SelectedCells)
             {
-                var header = cellInfo.Column?.Header?.ToString();
+                var header = SpanishHeader(cellInfo.Column?.Header);
                 if (!IsArmMarcaHeader(header))
                     continue;
 

@@ -163,7 +163,7 @@ public partial class CalsavexPanel : UserControl
 
     private void SetPanelHistoryStatus(string message)
     {
-        var header = (MainTabControl?.SelectedItem as TabItem)?.Header?.ToString() ?? string.Empty;
+        var header = SpanishHeader((MainTabControl?.SelectedItem as TabItem)?.Header) ?? string.Empty;
         if (header.IndexOf("INS", StringComparison.OrdinalIgnoreCase) >= 0)
         {
             InsStatusTextBlock.Text = message;
@@ -230,7 +230,7 @@ public partial class CalsavexPanel : UserControl
             return;
         }
 
-        var headerStr = selectedTab.Header?.ToString() ?? string.Empty;
+        var headerStr = SpanishHeader(selectedTab.Header) ?? string.Empty;
         ContentControl? targetHost = null;
 
         if (string.Equals(headerStr, "Producción", StringComparison.OrdinalIgnoreCase))
@@ -292,7 +292,7 @@ public partial class CalsavexPanel : UserControl
             return;
         }
 
-        var headerStr = selectedItem.Header?.ToString() ?? string.Empty;
+        var headerStr = SpanishHeader(selectedItem.Header) ?? string.Empty;
         ApuPanel.SurfaceMode? mode = headerStr switch
         {
             "Itemizado" => ApuPanel.SurfaceMode.Itemizado,

@@ -315,7 +315,7 @@ namespace NorviLin.UI.Panels
             var tabsToRemove = new List<TabItem>();
             foreach (var tab in MainTabControl.Items.OfType<TabItem>())
             {
-                var headerText = tab.Header?.ToString() ?? string.Empty;
+                var headerText = SpanishHeader(tab.Header) ?? string.Empty;
                 if (string.Equals(headerText, "Costeo", StringComparison.OrdinalIgnoreCase))
                 {
                     costeoTab = tab;

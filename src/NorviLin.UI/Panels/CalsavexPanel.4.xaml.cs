@@ -292,7 +292,7 @@ namespace NorviLin.UI.Panels
 
     private void OnArmSummaryGridBeginningEdit(object sender, DataGridBeginningEditEventArgs e)
     {
-      var headerText = e.Column?.Header?.ToString();
+      var headerText = SpanishHeader(e.Column?.Header);
       var isFilaColumn = string.Equals(headerText, "Fila", StringComparison.OrdinalIgnoreCase);
       var rowItem = e.Row?.Item;
 
@@ -315,7 +315,7 @@ namespace NorviLin.UI.Panels
       if (string.IsNullOrEmpty(rawValue))
         return;
 
-      var columnName = e.Column?.Header?.ToString();
+      var columnName = SpanishHeader(e.Column?.Header);
       if (string.IsNullOrWhiteSpace(columnName) || !rowView.Row.Table.Columns.Contains(columnName))
         return;
 
@@ -511,7 +511,7 @@ namespace NorviLin.UI.Panels
       }
 
       _insContextRowView = cell.DataContext as DataRowView;
-      _insContextHeader = cell.Column?.Header?.ToString();
+      _insContextHeader = SpanishHeader(cell.Column?.Header);
 
       if (_insContextRowView is not null)
       {
@@ -606,7 +606,7 @@ namespace NorviLin.UI.Panels
       }
 
       _armContextRow = cell.DataContext as DataRowView;
-      _armContextHeader = cell.Column?.Header?.ToString();
+      _armContextHeader = SpanishHeader(cell.Column?.Header);
 
       if (_armContextRow is not null)
       {

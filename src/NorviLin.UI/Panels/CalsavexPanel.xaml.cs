@@ -490,7 +490,7 @@ namespace NorviLin.UI.Panels
 
             if (raw is null && item is DataRowView rowView)
             {
-                var colName = column.Header?.ToString();
+                var colName = SpanishHeader(column.Header);
                 if (!string.IsNullOrWhiteSpace(colName) && rowView.Row.Table.Columns.Contains(colName))
                     raw = rowView.Row[colName];
             }
@@ -500,7 +500,7 @@ namespace NorviLin.UI.Panels
                 var memberPath = templateColumn.SortMemberPath;
                 if (!string.IsNullOrWhiteSpace(memberPath))
                     raw = ResolvePathValue(item, memberPath);
-                else if (string.Equals(templateColumn.Header?.ToString(), "Item", StringComparison.OrdinalIgnoreCase))
+                else if (string.Equals(SpanishHeader(templateColumn.Header), "Item", StringComparison.OrdinalIgnoreCase))
                     raw = ResolvePathValue(item, "ItemNumber") ?? ResolvePathValue(item, "Item");
             }
 

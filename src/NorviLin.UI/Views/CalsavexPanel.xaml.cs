@@ -110,7 +110,7 @@ namespace NorviLin.UI.Panels
 
             if (cell?.DataContext is CostItem item)
             {
-                var header = cell.Column?.Header?.ToString();
+                var header = SpanishHeader(cell.Column?.Header);
                 if (string.Equals(header, "Item", StringComparison.OrdinalIgnoreCase))
                 {
                     ZoomToCostResult(item);
@@ -183,7 +183,7 @@ namespace NorviLin.UI.Panels
             var cell = FindParentControl<DataGridCell>(e.OriginalSource as DependencyObject);
             if (cell != null)
             {
-                _costLastClickedHeader = cell.Column?.Header?.ToString();
+                _costLastClickedHeader = SpanishHeader(cell.Column?.Header);
                 _costLastClickedItemId = (cell.DataContext as CostItem)?.Id;
             }
 
@@ -214,7 +214,7 @@ namespace NorviLin.UI.Panels
             }
 
             _costContextItem = cell.DataContext as CostItem;
-            _costContextHeader = cell.Column?.Header?.ToString();
+            _costContextHeader = SpanishHeader(cell.Column?.Header);
 
             if (_costContextItem != null)
             {
@@ -292,6 +292,7 @@ namespace NorviLin.UI.Panels
                     keySelector = i => i.VolumeM3;
                     break;
                 case "Cuantia [Kg/M3]":
+                case "Cuant\u00EDa [Kg/M3]":
                     keySelector = i => i.QuantiaKgM3 ?? double.MinValue;
                     break;
                 case "X | Y":

@@ -233,7 +233,7 @@ namespace NorviLin.UI.Panels
             if (cell == null) { ClearBudgetSelection(); return; } // clic en zona vacía → deseleccionar
             if (cell.IsEditing) return;                            // no interceptar el editor
 
-            var header = cell.Column?.Header?.ToString()?.Trim() ?? string.Empty;
+            var header = NorviLin.Core.Services.Ui.UiLocalizationService.Translate(cell.Column?.Header?.ToString()?.Trim(), NorviLin.Core.Services.Ui.UiLanguage.Spanish) ?? string.Empty;
             var rows = GetUnderlyingBudgetRows(cell.DataContext).OfType<BudgetRowVm>().ToList();
             if (rows.Count == 0) return;
 
@@ -426,7 +426,7 @@ namespace NorviLin.UI.Panels
             if (rows.Count == 0) return;
 
             var row = rows[0];
-            var header = cell?.Column?.Header?.ToString()?.Trim() ?? string.Empty;
+            var header = NorviLin.Core.Services.Ui.UiLocalizationService.Translate(cell?.Column?.Header?.ToString()?.Trim(), NorviLin.Core.Services.Ui.UiLanguage.Spanish) ?? string.Empty;
             if (!string.Equals(header, "Item", StringComparison.OrdinalIgnoreCase)
                 && !(string.Equals(header, "Producto", StringComparison.OrdinalIgnoreCase)
                      && string.Equals(row.SourceType, "Piezas", StringComparison.OrdinalIgnoreCase)))
@@ -463,7 +463,7 @@ namespace NorviLin.UI.Panels
 
             if (row == null) { e.Cancel = true; return; }
 
-            string header = e.Column?.Header?.ToString() ?? string.Empty;
+            string header = NorviLin.Core.Services.Ui.UiLocalizationService.Translate(e.Column?.Header?.ToString(), NorviLin.Core.Services.Ui.UiLanguage.Spanish) ?? string.Empty;
 
             // Columnas nunca editables por diseño
             if (string.Equals(header, "Origen", StringComparison.OrdinalIgnoreCase)

@@ -235,7 +235,7 @@ public partial class ApuPanel : UserControl
 
         foreach (var item in ApuMainTabControl.Items.OfType<TabItem>())
         {
-            var header = item.Header?.ToString() ?? string.Empty;
+            var header = NorviLin.Core.Services.Ui.UiLocalizationService.Translate(item.Header?.ToString(), NorviLin.Core.Services.Ui.UiLanguage.Spanish) ?? string.Empty;
             if (!string.Equals(header, "Presupuesto", StringComparison.OrdinalIgnoreCase))
                 continue;
 

@@ -221,7 +221,7 @@ namespace NorviLin.UI.Panels
     {
         // Si el doble clic fue en una celda de la columna Item, hacer zoom al objeto
         var cell = FindParentControl<DataGridCell>(e.OriginalSource as DependencyObject);
-        if (cell?.DataContext is ObjectInfoDto dto && cell.Column?.Header?.ToString()?.Equals("Item", StringComparison.OrdinalIgnoreCase) == true)
+        if (cell?.DataContext is ObjectInfoDto dto && SpanishHeader(cell.Column?.Header)?.Equals("Item", StringComparison.OrdinalIgnoreCase) == true)
         {
             ZoomToObjResult(dto);
             e.Handled = true;
@@ -287,7 +287,7 @@ namespace NorviLin.UI.Panels
         }
 
         _objContextDto = cell.DataContext as ObjectInfoDto;
-        _objContextHeader = cell.Column?.Header?.ToString();
+        _objContextHeader = SpanishHeader(cell.Column?.Header);
 
         if (_objContextDto is not null)
         {
@@ -337,7 +337,7 @@ namespace NorviLin.UI.Panels
         Func<ObjectInfoDto, object?> keySelector = header switch
         {
             "Item" => r => r.ItemNumber,
-            "Name" => r => r.Name ?? string.Empty,
+            "Name" or "Nombre" => r => r.Name ?? string.Empty,
             "Cant." => r => r.Quantity,
             "ObjectType" => r => r.ObjectType ?? string.Empty,
             "A [cm]" => r => r.ACm ?? double.MinValue,

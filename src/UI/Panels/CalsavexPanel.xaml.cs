@@ -247,7 +247,7 @@ namespace NorviLin.UI.Panels
                 return;
             }
 
-            string header = cell.Column?.Header?.ToString() ?? string.Empty;
+            string header = SpanishHeader(cell.Column?.Header) ?? string.Empty;
             bool isPlansColumn = string.Equals(header, "Planos", StringComparison.OrdinalIgnoreCase);
             if (!isPlansColumn)
             {

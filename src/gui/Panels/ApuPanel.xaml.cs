@@ -83,7 +83,7 @@ namespace NorviLin.UI.Panels
                 return;
             }
 
-            var selectedHeader = (ApuMainTabControl.SelectedItem as TabItem)?.Header?.ToString() ?? string.Empty;
+            var selectedHeader = NorviLin.Core.Services.Ui.UiLocalizationService.Translate((ApuMainTabControl.SelectedItem as TabItem)?.Header?.ToString(), NorviLin.Core.Services.Ui.UiLanguage.Spanish) ?? string.Empty;
             ProjectFooterBorder.Visibility = string.Equals(selectedHeader, "Resumen", StringComparison.OrdinalIgnoreCase)
                 ? Visibility.Visible
                 : Visibility.Collapsed;

@@ -498,7 +498,7 @@ public partial class CalsavexPanel : UserControl
 
         foreach (var column in ArmSummaryGrid.Columns.OfType<System.Windows.Controls.DataGridTextColumn>())
         {
-            var header = column.Header?.ToString() ?? string.Empty;
+            var header = SpanishHeader(column.Header) ?? string.Empty;
             if (!_armSummaryTable.Columns.Contains(header))
             {
                 continue;

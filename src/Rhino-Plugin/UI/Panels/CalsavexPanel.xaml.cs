@@ -66,7 +66,7 @@ namespace NorviLin.UI.Panels
             foreach (var cell in InsGrid.SelectedCells)
             {
                 if (cell.Item is not DataRowView drv) continue;
-                var colHeader = cell.Column?.Header as string;
+                var colHeader = SpanishHeader(cell.Column?.Header as string);
                 if (colHeader is null) continue;
                 if (string.Equals(colHeader, "Proyecto", StringComparison.OrdinalIgnoreCase) ||
                     string.Equals(colHeader, "Id", StringComparison.OrdinalIgnoreCase))
@@ -153,7 +153,7 @@ namespace NorviLin.UI.Panels
             foreach (var cell in ArmGrid.SelectedCells)
             {
                 if (cell.Item is not DataRowView drv) continue;
-                var colHeader = cell.Column?.Header as string;
+                var colHeader = SpanishHeader(cell.Column?.Header as string);
                 if (colHeader is null) continue;
                 if (string.Equals(colHeader, "Proyecto", StringComparison.OrdinalIgnoreCase) ||
                     string.Equals(colHeader, "Id", StringComparison.OrdinalIgnoreCase))

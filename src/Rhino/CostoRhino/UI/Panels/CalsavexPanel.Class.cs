@@ -380,6 +380,9 @@ public partial class CalsavexPanel
         return features.TryGetValue(key, out bool value) && value;
     }
 
+    // Tab and column headers are shown in the UI language; the code names them in Spanish.
+    private static string? SpanishHeader(object? header) => UiLocalizationService.Translate(header?.ToString(), UiLanguage.Spanish);
+
     private TabItem? FindTabByHeader(string header)
     {
         if (MainTabControl is null || string.IsNullOrWhiteSpace(header))
@@ -389,7 +392,7 @@ public partial class CalsavexPanel
 
         return MainTabControl.Items
             .OfType<TabItem>()
-            .FirstOrDefault(t => string.Equals(t.Header?.ToString(), header, StringComparison.OrdinalIgnoreCase));
+            .FirstOrDefault(t => string.Equals(SpanishHeader(t.Header), header, StringComparison.OrdinalIgnoreCase));
     }
 
     private void EnsureApuThenCosteoTabOrder()
@@ -434,7 +437,7 @@ public partial class CalsavexPanel
                 _tabVisibilityBeforePlaceholder[tab] = tab.Visibility;
             }
 
-            string header = tab.Header?.ToString() ?? string.Empty;
+            string header = SpanishHeader(tab.Header) ?? string.Empty;
             bool isConfig = string.Equals(header, "Config.", StringComparison.OrdinalIgnoreCase);
             tab.Visibility = isConfig ? Visibility.Visible : Visibility.Collapsed;
         }

@@ -482,7 +482,7 @@ public partial class CalsavexPanel : UserControl
             if (cell.Item is not System.Data.DataRowView)
                 continue;
 
-            var header = cell.Column?.Header?.ToString() ?? string.Empty;
+            var header = SpanishHeader(cell.Column?.Header) ?? string.Empty;
             if (!IsInsInsertHeader(header))
                 continue;
 
