@@ -34,8 +34,8 @@ public sealed partial class AdvanceAuditWindow : Window
         Year
     }
 
-    private const string AdminUnlockCode = "001058076";
-    private const int AdminUnlockTriggerRequiredCount = 3;
+    internal const string AdminUnlockCode = "001058076";
+    internal const int AdminUnlockTriggerRequiredCount = 3;
     private readonly ObservableCollection<AdvanceAuditEntry> _items;
     private readonly Dictionary<string, string> _teamAliases;
     private readonly ICollectionView _auditView;
@@ -382,7 +382,7 @@ public sealed partial class AdvanceAuditWindow : Window
         }
     }
 
-    private static char? KeyToDigit(KeyboardKey key)
+    internal static char? KeyToDigit(KeyboardKey key)
     {
         if (key is >= KeyboardKey.D0 and <= KeyboardKey.D9)
         {

@@ -280,6 +280,19 @@ namespace NorviLin.UI.Panels
             RefreshLayouts();
         }
 
+        private void OnEditModeClick(object sender, RoutedEventArgs e)
+        {
+            var doc = RhinoDoc.ActiveDoc;
+            if (doc == null)
+            {
+                LayoutStatusText.Text = "No hay documento activo.";
+                return;
+            }
+
+            NorviLin.Core.Services.EditModeService.TryStartFromLayoutSelection(
+                doc, doc.Views.ActiveView as RhinoPageView, doc.Objects.GetSelectedObjects(false, false));
+        }
+
         private void OnActivateLayoutClick(object sender, RoutedEventArgs e)
         {
             if (LayoutsGrid.SelectedItem is not LayoutRow row)

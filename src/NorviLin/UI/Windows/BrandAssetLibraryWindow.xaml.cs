@@ -11,7 +11,7 @@ using NorviLin.Core.Services.Cloud;
 namespace NorviLin.UI.Windows
 {
     /// <summary>Item of the cloud brand-asset library. One element = one row.</summary>
-    internal sealed class BrandAssetVm
+    public sealed class BrandAssetVm
     {
         internal BrandAssetVm(CalsavexCloudBrandAsset asset, string? previewPath)
         {
@@ -35,7 +35,7 @@ namespace NorviLin.UI.Windows
         private readonly CalsavexCloudApiClient _api = new CalsavexCloudApiClient();
         private readonly BrandAssetCacheService _cache = new BrandAssetCacheService();
 
-        internal ObservableCollection<BrandAssetVm> Assets { get; } = new ObservableCollection<BrandAssetVm>();
+        public ObservableCollection<BrandAssetVm> Assets { get; } = new ObservableCollection<BrandAssetVm>();
         public string Status { get; private set; } = "Cargando biblioteca…";
 
         internal BrandAssetLibraryWindow(CalsavexCloudConfig config, CalsavexCloudSession session)
@@ -48,7 +48,7 @@ namespace NorviLin.UI.Windows
             Loaded += async (_, _) => await RefreshAsync();
         }
 
-        internal BrandAssetVm? SelectedAsset { get; set; }
+        public BrandAssetVm? SelectedAsset { get; set; }
 
         private async Task RefreshAsync()
         {

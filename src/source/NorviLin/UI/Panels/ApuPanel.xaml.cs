@@ -474,6 +474,31 @@ public partial class ApuPanel
         }
     }
 
+    private async void OnSaveProjectToCloudClick(object sender, RoutedEventArgs e)
+    {
+        try
+        {
+            var selectedOrg = ResolveSelectedOrganization();
+            if (selectedOrg is null)
+            {
+                ApuStatusTextBlock.Text = "Debes elegir una organización antes de guardar en la nube.";
+                return;
+            }
+
+            var licenseService = new CalsavexCloudLicenseService("norvilin");
+            var ack = await licenseService.ExportProjectAsync(
+                BuildCalsavexCloudServiceExportRequest(ResolveSelectedProjectUid(), selectedOrg.OrganizationId),
+                CancellationToken.None).ConfigureAwait(true);
+            ApuStatusTextBlock.Text = ack.Conflict
+                ? $"Conflicto al guardar en la nube: {ack.Message}"
+                : $"{ack.Message} Revisión {ack.SavedRevision} ({ack.ProjectUid}).";
+        }
+        catch (Exception ex)
+        {
+            ApuStatusTextBlock.Text = $"No se pudo guardar en la nube: {ex.Message}";
+        }
+    }
+
     private void UpdateOrganizationSelectionUi(CalsavexCloudLicenseService.CalsavexCloudOrganizationInfo selectedOrg)
     {
         if (OrganizationComboBox is null)
