@@ -357,6 +357,8 @@ private void OnImportSyncCosteoClick(object? sender, RoutedEventArgs e)
 
         int updated = 0;
         int added = 0;
+        // Identical pieces come as one row each: within one sync their quantities add up.
+        var syncedIdentities = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         foreach (var src in sourceRows)
         {
@@ -392,7 +394,7 @@ private void OnImportSyncCosteoClick(object? sender, RoutedEventArgs e)
             row.A = a;
             row.B = b;
             row.H = h;
-            row.Cantidad = Math.Max(0, src.Cantidad);
+            row.Cantidad = Math.Max(0, src.Cantidad) + (syncedIdentities.Add(incomingIdentity) ? 0 : row.Cantidad);
             row.VolumeMode = "Auto";
             row.FeMode = "Ratio";
             row.RatioKgM3 = Math.Max(0, quantyPerM3);

@@ -122,6 +122,7 @@ public partial class ApuPanel
 
             int col(string name) => map.TryGetValue(name, out var c) ? c : -1;
 
+            int iId = col("ID");
             int iElemento = col("Elemento");
             int iA = col("A [cm]");
             int iB = col("B [cm]");
@@ -143,6 +144,7 @@ public partial class ApuPanel
 
                 var row = new TakeoffRowVm
                 {
+                    Id = get(iId).Trim(),
                     Elemento = elemento,
                     A = ParseDouble(get(iA)),
                     B = ParseDouble(get(iB)),

@@ -323,7 +323,8 @@ public partial class CalsavexPanel
             {
                 Dictionary<string, CostItem> byId = _costItems
                     .Where(item => !string.IsNullOrWhiteSpace(item.TakeoffId))
-                    .ToDictionary(item => item.TakeoffId!.Trim(), StringComparer.OrdinalIgnoreCase);
+                    .GroupBy(item => item.TakeoffId!.Trim(), StringComparer.OrdinalIgnoreCase)
+                    .ToDictionary(group => group.Key, group => group.First(), StringComparer.OrdinalIgnoreCase);
 
                 foreach (CostItem incoming in imported)
                 {
