@@ -1,5 +1,5 @@
 // Stand-in for the Calsavex Cloud maps proxy (/maps/autocomplete, /maps/route) and the routing service behind it.
-// Places come from places.json (name and coordinates). Suggestions are the places whose name contains the input.
+// Places come from places.json (name and coordinates). Suggestions are the places whose description ("<name>, Chile") contains the input.
 // A route runs origin -> waypoints -> destination; each stretch is the great-circle distance between its two places
 // times a road factor, at a plain average speed. No map image, no link, no tolls.
 using System.Globalization;
@@ -29,7 +29,7 @@ public static class Maps
 
     public static object Suggest(string? input) => string.IsNullOrWhiteSpace(input)
         ? Array.Empty<object>()
-        : Places.Where(p => Contains(p.Name, input.Trim())).Select(p => new { description = p.Name + ", Chile", placeId = PlaceIdPrefix + p.Id }).ToArray();
+        : Places.Where(p => Contains(p.Name + ", Chile", input.Trim())).Select(p => new { description = p.Name + ", Chile", placeId = PlaceIdPrefix + p.Id }).ToArray();
 
     // A place by its id when one is given, else the longest place name that the text holds.
     static Place? Find(string? placeId, string? text) =>

@@ -103,6 +103,18 @@ public sealed class CloudClientTests
     }
 
     [Fact]
+    public async Task TrasladoRouteRunsFromASuggestedOriginToATypedDestination()
+    {
+        var cloud = await SignInAsync("traslado@obra.cl");
+        var origin = (await cloud.GetTrasladoSuggestionsAsync("Santiago", default)).Single();
+        var route = await cloud.ComputeTrasladoRouteAsync(origin.Description, "Puerto Montt, Chile", origin.PlaceId, string.Empty, "roadmap", default);
+
+        Assert.True(route.DistanceKmValue > 0);
+        Assert.EndsWith(" km", route.DistanceText);
+        Assert.Single(route.Legs);
+    }
+
+    [Fact]
     public async Task CloudErrorBodyBecomesTheClientMessage()
     {
         await SignInAsync("error@obra.cl");
