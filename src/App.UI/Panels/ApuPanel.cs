@@ -405,14 +405,14 @@ public partial class ApuPanel : UserControl
 
         public void BeginCantidadEdit()
         {
-            _cantidadEditBackup ??= CantidadBase;
+            _cantidadEditBackup ??= Cantidad;
             _editingCantidadText = CantidadText;
             OnPropertyChanged(nameof(EditingCantidadText));
         }
 
         public void CommitOrRevertCantidadEdit(string? text, bool forceRevert = false)
         {
-            var backup = _cantidadEditBackup ?? CantidadBase;
+            var backup = _cantidadEditBackup ?? Cantidad;
             if (!forceRevert && !string.IsNullOrWhiteSpace(text) && TryParseFlexibleNumber(text, out var parsed))
             {
                 Cantidad = parsed;
