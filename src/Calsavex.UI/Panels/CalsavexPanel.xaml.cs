@@ -446,8 +446,27 @@ public partial class CalsavexPanel : System.Windows.Controls.UserControl
     {
         var values = new System.Collections.Generic.List<string>();
         foreach (var cell in row.Elements<Cell>())
+        {
+            int index = Math.Max(GetExcelColumnIndex(cell.CellReference?.Value), values.Count);
+            while (values.Count < index)
+                values.Add(string.Empty);
             values.Add(ReadExcelCellText(workbookPart, cell));
+        }
         return values;
+    }
+
+    private static int GetExcelColumnIndex(string? reference)
+    {
+        if (string.IsNullOrEmpty(reference))
+            return -1;
+        int index = 0;
+        foreach (char ch in reference)
+        {
+            if (!char.IsLetter(ch))
+                break;
+            index = (index * 26) + (char.ToUpperInvariant(ch) - 'A' + 1);
+        }
+        return index - 1;
     }
 
     private static string ReadExcelCellText(WorkbookPart workbookPart, Cell cell)
