@@ -83,7 +83,7 @@ namespace NorviLin.UI.Panels
                     var candidate = candidateList[idx];
                     var candidateBox = candidate.WorldBox.IsValid
                         ? TransformBoundingBox(candidate.WorldBox, cache.ToLocal)
-                        : new BoundingBox(candidate.Point, candidate.Point);
+                        : TransformBoundingBox(new BoundingBox(candidate.Point, candidate.Point), cache.ToLocal);
 
                     if (!candidateBox.IsValid || !BoundingBoxesIntersect(localBox, candidateBox))
                     {
