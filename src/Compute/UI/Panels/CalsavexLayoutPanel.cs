@@ -120,11 +120,16 @@ namespace NorviLin.UI.Panels
             : $"Zona: {destinationName}";
           zone.MouseEnter += (_, _) =>
           {
+            if (string.Equals(_layoutPreviewHoverDestination, destinationName, StringComparison.OrdinalIgnoreCase))
+              return;
             _layoutPreviewHoverDestination = destinationName;
             RenderLayoutPreviewCanvas(_m2dLayoutPreviewWindowCanvas, _layoutPreviewTemplate, _layoutPreviewPlacedCurves);
           };
           zone.MouseLeave += (_, _) =>
           {
+            if (zone.Parent == null ||
+                !string.Equals(_layoutPreviewHoverDestination, destinationName, StringComparison.OrdinalIgnoreCase))
+              return;
             _layoutPreviewHoverDestination = null;
             RenderLayoutPreviewCanvas(_m2dLayoutPreviewWindowCanvas, _layoutPreviewTemplate, _layoutPreviewPlacedCurves);
           };
