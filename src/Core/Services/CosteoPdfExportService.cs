@@ -630,7 +630,7 @@ internal static class CosteoPdfExportService
     private static string ReadColor(BudgetNFormWidgetState widget, string key, string fallback)
     {
         if (widget.Settings.TryGetValue(key, out var value) && !string.IsNullOrWhiteSpace(value))
-            return value;
+            return SafeColor(value, fallback);
         return fallback;
     }
 
