@@ -110,6 +110,8 @@ namespace Rhino.Display
             PageWidth = width; PageHeight = height;
         }
         public string PageName { get => ActiveViewport.Name; set => ActiveViewport.Name = value; }
+        // No detail is ever made active here, so the page's own viewport is the active one.
+        public RhinoViewport MainViewport => ActiveViewport;
         public double PageWidth { get; }
         public double PageHeight { get; }
         public Guid ActiveViewportID => ActiveViewport.Id;

@@ -308,7 +308,7 @@ namespace NorviLin.UI.Panels
                 return;
             }
 
-            var layout = doc.Views.GetPageViews().FirstOrDefault(view => view.ActiveViewport.Id == row.MainViewportId);
+            var layout = doc.Views.GetPageViews().FirstOrDefault(view => view.MainViewport.Id == row.MainViewportId);
             if (layout == null)
             {
                 LayoutStatusText.Text = "El layout seleccionado ya no existe.";
@@ -338,7 +338,7 @@ namespace NorviLin.UI.Panels
                 return;
             }
 
-            var layout = doc.Views.GetPageViews().FirstOrDefault(view => view.ActiveViewport.Id == row.MainViewportId);
+            var layout = doc.Views.GetPageViews().FirstOrDefault(view => view.MainViewport.Id == row.MainViewportId);
             if (layout == null)
             {
                 LayoutStatusText.Text = "El layout seleccionado ya no existe.";
@@ -382,7 +382,7 @@ namespace NorviLin.UI.Panels
                 return;
             }
 
-            var layout = pageViews.FirstOrDefault(view => view.ActiveViewport.Id == row.MainViewportId);
+            var layout = pageViews.FirstOrDefault(view => view.MainViewport.Id == row.MainViewportId);
             if (layout == null)
             {
                 LayoutStatusText.Text = "El layout seleccionado ya no existe.";
@@ -423,7 +423,7 @@ namespace NorviLin.UI.Panels
                 return;
             }
 
-            var layout = doc.Views.GetPageViews().FirstOrDefault(view => view.ActiveViewport.Id == row.MainViewportId);
+            var layout = doc.Views.GetPageViews().FirstOrDefault(view => view.MainViewport.Id == row.MainViewportId);
             if (layout == null)
             {
                 LayoutStatusText.Text = "El layout seleccionado ya no existe.";
@@ -449,14 +449,14 @@ namespace NorviLin.UI.Panels
                 return;
             }
 
-            var activeViewportId = doc.Views.ActiveView?.ActiveViewport.Id ?? Guid.Empty;
-            foreach (var view in doc.Views.GetPageViews().OrderBy(view => view.ActiveViewport.Name, StringComparer.OrdinalIgnoreCase).ToList())
+            var activeViewportId = (doc.Views.ActiveView as RhinoPageView)?.MainViewport.Id ?? doc.Views.ActiveView?.ActiveViewport.Id ?? Guid.Empty;
+            foreach (var view in doc.Views.GetPageViews().OrderBy(view => view.PageName, StringComparer.OrdinalIgnoreCase).ToList())
             {
                 _layouts.Add(new LayoutRow
                 {
-                    Name = view.ActiveViewport.Name,
-                    IsActive = view.ActiveViewport.Id == activeViewportId,
-                    MainViewportId = view.ActiveViewport.Id,
+                    Name = view.PageName,
+                    IsActive = view.MainViewport.Id == activeViewportId,
+                    MainViewportId = view.MainViewport.Id,
                     PageWidth = view.PageWidth,
                     PageHeight = view.PageHeight,
                     WidthDisplay = FormatNumber(view.PageWidth),
