@@ -144,6 +144,9 @@ namespace NorviLin.UI.Panels
             else if (lastDot >= 0)
             {
                 s = s.Replace(",", string.Empty);
+                var intPart = s.Substring(0, lastDot).TrimStart('-');
+                if (s.IndexOf('.') != lastDot || (s.Length - lastDot - 1 == 3 && intPart.Length > 0 && intPart[0] != '0'))
+                    s = s.Replace(".", string.Empty);
             }
 
             return double.TryParse(
