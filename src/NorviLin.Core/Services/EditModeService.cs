@@ -327,6 +327,7 @@ public static class EditModeService
                 attrs.ViewportId = viewportId;
                 attrs.SetUserString("CALSAVEX_SCALE", session.SelectedScale.ToString("R", CultureInfo.InvariantCulture));
 
+                attrs.LayerIndex = session.PreviousLayerIndex;
                 doc.Objects.Add(geometry, attrs);
             }
 
@@ -361,6 +362,14 @@ public static class EditModeService
         foreach (var tempId in tempObjectIds)
         {
             doc.Objects.Delete(tempId, true);
+        }
+
+        if (!commitChanges)
+        {
+            foreach (var tempModelId in tempModelObjects)
+            {
+                doc.Objects.Delete(tempModelId, true);
+            }
         }
 
         RestoreHiddenObjects(doc, session.HiddenIds);
