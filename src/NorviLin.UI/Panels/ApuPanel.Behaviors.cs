@@ -184,6 +184,19 @@ public partial class ApuPanel
             var values = new List<string>();
             foreach (var cell in row.Elements<Cell>())
             {
+                var reference = cell.CellReference?.Value;
+                if (!string.IsNullOrEmpty(reference))
+                {
+                    var colIndex = 0;
+                    foreach (var ch in reference)
+                    {
+                        if (!char.IsLetter(ch))
+                            break;
+                        colIndex = colIndex * 26 + (char.ToUpperInvariant(ch) - 'A' + 1);
+                    }
+                    while (values.Count < colIndex - 1)
+                        values.Add(string.Empty);
+                }
                 values.Add(ReadExcelCellText(workbookPart, cell));
             }
             return values;
