@@ -352,7 +352,7 @@ public partial class ApuPanel : UserControl
             return;
         }
 
-        var targetIndex = currentIndex + offset;
+        var targetIndex = offset > 0 ? currentIndex + offset + 1 : currentIndex + offset;
         MoveBudgetNBlockToIndex(block, targetIndex);
     }
 
