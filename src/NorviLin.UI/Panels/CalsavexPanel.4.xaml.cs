@@ -327,9 +327,11 @@ namespace NorviLin.UI.Panels
       }
 
       CapturePanelUndoSnapshot();
+      textBox.Text = parsedValue.ToString("R", textBox.Language.GetSpecificCulture());
 
       base.Dispatcher.BeginInvoke(DispatcherPriority.Background, new Action(() =>
       {
+        rowView[columnName] = parsedValue;
         rowView.EndEdit();
 
         if (_armTable is null)
