@@ -154,6 +154,7 @@ namespace NorviLin.UI.Panels
             finally
             {
                 GenerateButton.IsEnabled = true;
+                ExportPdfButton.IsEnabled = !string.IsNullOrWhiteSpace(NarrationTextBox.Text);
             }
         }
 
