@@ -252,7 +252,7 @@ public partial class AdvancedPieceBudgetConfigWindow : Window
         var cultures = new[] { CultureInfo.GetCultureInfo("es-CL"), CultureInfo.CurrentCulture, CultureInfo.InvariantCulture };
         foreach (var culture in cultures)
         {
-            if (double.TryParse(clean, NumberStyles.Any, culture, out value)) return true;
+            if (double.TryParse(clean, NumberStyles.Float, culture, out value)) return true;
         }
         return double.TryParse(
             clean.Replace(".", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator)
