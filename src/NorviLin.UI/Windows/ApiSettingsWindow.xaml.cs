@@ -74,7 +74,7 @@ public partial class ApiSettingsWindow : Window
             var cfg = CalsavexCloudSettingsService.GetConfig(_serviceId);
             SetCloudStatus("Abriendo login web de Calsavex Cloud (Google)...");
             var synced = await CalsavexCloudRhinoSyncService.SyncSessionFromWebAsync(cfg.DashboardBaseUrl, TimeSpan.FromMinutes(3))
-                .ConfigureAwait(false);
+                .ConfigureAwait(true);
             var expiresIn = ResolveExpiresInSeconds(synced.AccessToken);
             CalsavexCloudSettingsService.SaveSession(new CalsavexCloudAuthResponse(
                 synced.AccessToken,
@@ -153,7 +153,7 @@ public partial class ApiSettingsWindow : Window
             var synced = await CalsavexCloudRhinoSyncService.SyncSessionFromWebAsync(
                     cfg.DashboardBaseUrl,
                     TimeSpan.FromMinutes(3))
-                .ConfigureAwait(false);
+                .ConfigureAwait(true);
             var expiresIn = ResolveExpiresInSeconds(synced.AccessToken);
             CalsavexCloudSettingsService.SaveSession(new CalsavexCloudAuthResponse(
                 synced.AccessToken,
@@ -301,18 +301,18 @@ public partial class ApiSettingsWindow : Window
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", session.AccessToken.Trim());
         }
 
-        using var res = await Http.SendAsync(req, cancellationToken).ConfigureAwait(false);
+        using var res = await Http.SendAsync(req, cancellationToken).ConfigureAwait(true);
         res.EnsureSuccessStatusCode();
 
         await using (var fs = File.Create(dialog.FileName))
         {
-            await using (var stream = await res.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(false))
+            await using (var stream = await res.Content.ReadAsStreamAsync(cancellationToken).ConfigureAwait(true))
             {
-                await stream.CopyToAsync(fs, cancellationToken).ConfigureAwait(false);
+                await stream.CopyToAsync(fs, cancellationToken).ConfigureAwait(true);
             }
         }
 
-        var checksum = await ComputeSha256Async(dialog.FileName, cancellationToken).ConfigureAwait(false);
+        var checksum = await ComputeSha256Async(dialog.FileName, cancellationToken).ConfigureAwait(true);
         var expected = release.Sha256?.Trim() ?? string.Empty;
         if (!string.Equals(checksum, expected, StringComparison.OrdinalIgnoreCase))
         {
