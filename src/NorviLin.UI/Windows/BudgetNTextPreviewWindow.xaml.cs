@@ -23,7 +23,7 @@ public partial class BudgetNTextPreviewWindow : Window
     private void OnSaveClick(object sender, RoutedEventArgs e)
     {
         var text = ContentTextBox.Text ?? string.Empty;
-        if (string.Equals(text, Read("DefaultContent") ?? string.Empty, StringComparison.Ordinal))
+        if (string.Equals(text, Read("TextContent") ?? Read("DefaultContent") ?? string.Empty, StringComparison.Ordinal))
             _block.DocumentOverrides.Remove("ContentOverride");
         else
             _block.DocumentOverrides["ContentOverride"] = text;
