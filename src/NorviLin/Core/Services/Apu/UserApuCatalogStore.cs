@@ -15,6 +15,7 @@ namespace NorviLin.Core.Services.Apu
         };
 
         private readonly string _path;
+        private bool _loadFailed;
 
         public UserApuCatalogStore(string path)
         {
@@ -30,6 +31,7 @@ namespace NorviLin.Core.Services.Apu
 
         public List<ApuDefinition> Load()
         {
+            _loadFailed = false;
             try
             {
                 if (!File.Exists(_path))
@@ -48,12 +50,16 @@ namespace NorviLin.Core.Services.Apu
             }
             catch
             {
-                return new List<ApuDefinition>();
+                _loadFailed = true;
+                throw;
             }
         }
 
         public void Save(IEnumerable<ApuDefinition> apus)
         {
+            if (_loadFailed)
+                throw new InvalidOperationException("El catálogo APU de usuario no se pudo leer; no se sobrescribe: " + _path);
+
             var list = (apus ?? Enumerable.Empty<ApuDefinition>())
                 .Where(a => !string.IsNullOrWhiteSpace(a?.Codigo))
                 .GroupBy(a => a.Codigo.Trim(), StringComparer.OrdinalIgnoreCase)
