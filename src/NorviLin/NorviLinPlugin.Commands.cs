@@ -1030,6 +1030,7 @@ namespace NorviLin.Commands
                 if (!string.IsNullOrWhiteSpace(pickedFaceKey))
                 {
                     hud.SetFrontFace(pickedFaceKey);
+                    SetFrontUpForPanel("Auto");
                     hud.SetStatus("Vista frontal asignada: " + pickedFaceKey + ".");
                 }
                 else
