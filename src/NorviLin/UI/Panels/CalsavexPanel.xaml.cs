@@ -197,7 +197,12 @@ public partial class CalsavexPanel : UserControl
 
         foreach (var candidate in candidates)
         {
-            _ = TryParseArmName(candidate.Name, out var elemento, out var tipo);
+            if (!TryParseArmName(candidate.Name, out var elemento, out var tipo))
+            {
+                // Sin elemento/tipo en el nombre: se conservan ARM_Elemento y ARM_Tipo guardados.
+                elemento = -1;
+                tipo = -1;
+            }
             var signature = BuildArmCanonicalSignature(doc, candidate, tol);
             if (string.IsNullOrWhiteSpace(signature) || !signatures.TryGetValue(signature, out var variante))
             {
@@ -406,8 +411,11 @@ public partial class CalsavexPanel : UserControl
         string marca)
     {
         var attributes = obj.Attributes.Duplicate();
-        attributes.SetUserString("ARM_Elemento", elemento.ToString(CultureInfo.InvariantCulture));
-        attributes.SetUserString("ARM_Tipo", tipo.ToString(CultureInfo.InvariantCulture));
+        if (elemento >= 0)
+        {
+            attributes.SetUserString("ARM_Elemento", elemento.ToString(CultureInfo.InvariantCulture));
+            attributes.SetUserString("ARM_Tipo", tipo.ToString(CultureInfo.InvariantCulture));
+        }
         attributes.SetUserString("ARM_Variante", variante.ToString(CultureInfo.InvariantCulture));
         attributes.SetUserString("ARM_Marca", marca);
         doc.Objects.ModifyAttributes(obj, attributes, true);
@@ -432,8 +440,11 @@ public partial class CalsavexPanel : UserControl
             var attrCopy = child.Attributes.Duplicate();
             if (updates.TryGetValue(child.Id, out var update))
             {
-                attrCopy.SetUserString("ARM_Elemento", update.Elemento.ToString(CultureInfo.InvariantCulture));
-                attrCopy.SetUserString("ARM_Tipo", update.Tipo.ToString(CultureInfo.InvariantCulture));
+                if (update.Elemento >= 0)
+                {
+                    attrCopy.SetUserString("ARM_Elemento", update.Elemento.ToString(CultureInfo.InvariantCulture));
+                    attrCopy.SetUserString("ARM_Tipo", update.Tipo.ToString(CultureInfo.InvariantCulture));
+                }
                 attrCopy.SetUserString("ARM_Variante", update.Variante.ToString(CultureInfo.InvariantCulture));
                 attrCopy.SetUserString("ARM_Marca", update.Marca);
             }
