@@ -400,6 +400,11 @@ public partial class ApuPanel : UserControl
         _equipments.Clear();
         _labor.Clear();
         _selectedApuCode = string.Empty;
+        ProjectNameTextBox.Text = string.Empty;
+        ClientTextBox.Text = string.Empty;
+        ObsTextBox.Text = string.Empty;
+        ApuCodeTextBox.Text = string.Empty;
+        ApuNameTextBox.Text = string.Empty;
         _suppressApuQuickSearchLookup = true;
         ApuQuickSearchTextBox.Text = string.Empty;
         _suppressApuQuickSearchLookup = false;
@@ -427,7 +432,8 @@ public partial class ApuPanel : UserControl
         RefreshApuCatalogGrid();
         Recalculate();
         SaveToDocument();
-        ApuStatusTextBlock.Text = $"APU '{saved.Codigo}' guardado.";
+        if (ApuStatusTextBlock.Text != "Error al guardar APU. Revisa permisos/ruta de almacenamiento.")
+            ApuStatusTextBlock.Text = $"APU '{saved.Codigo}' guardado.";
     }
 
     private string GenerateApuCode()
@@ -466,7 +472,8 @@ public partial class ApuPanel : UserControl
         RefreshApuCatalogGrid();
         Recalculate();
         SaveToDocument();
-        ApuStatusTextBlock.Text = $"APU '{saved.Codigo}' actualizado.";
+        if (ApuStatusTextBlock.Text != "Error al guardar APU. Revisa permisos/ruta de almacenamiento.")
+            ApuStatusTextBlock.Text = $"APU '{saved.Codigo}' actualizado.";
     }
 
     private void OnCopyApuDraftClick(object sender, RoutedEventArgs e)
