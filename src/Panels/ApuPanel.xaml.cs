@@ -359,6 +359,7 @@ private void OnImportSyncCosteoClick(object? sender, RoutedEventArgs e)
         int added = 0;
         // Identical pieces come as one row each: within one sync their quantities add up.
         var syncedIdentities = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var syncedRows = new HashSet<TakeoffRowVm>();
 
         foreach (var src in sourceRows)
         {
@@ -369,12 +370,12 @@ private void OnImportSyncCosteoClick(object? sender, RoutedEventArgs e)
             string incomingIdentity = BuildTakeoffId(elemento, a, b, h);
             double quantyPerM3 = src.QuantiaKgM3 ?? 0;
 
-            if (!takeoffByIdentity.TryGetValue(incomingIdentity, out var row))
+            if (!takeoffByIdentity.TryGetValue(incomingIdentity, out var row) || (syncedRows.Contains(row) && !syncedIdentities.Contains(incomingIdentity)))
             {
                 string normalizedElement = NormalizeElementKey(elemento);
-                if (takeoffByElementName.TryGetValue(normalizedElement, out var sameNameRows) && sameNameRows.Count > 0)
+                if (takeoffByElementName.TryGetValue(normalizedElement, out var sameNameRows) && sameNameRows.Any(r => !syncedRows.Contains(r)))
                 {
-                    row = sameNameRows.FirstOrDefault(r => r.IsLinkedToCosteo) ?? sameNameRows[0];
+                    row = sameNameRows.FirstOrDefault(r => r.IsLinkedToCosteo && !syncedRows.Contains(r)) ?? sameNameRows.First(r => !syncedRows.Contains(r));
                     updated++;
                 }
                 else
@@ -403,6 +404,7 @@ private void OnImportSyncCosteoClick(object? sender, RoutedEventArgs e)
             row.Recalculate();
 
             takeoffByIdentity[incomingIdentity] = row;
+            syncedRows.Add(row);
             string normalizedRowElement = NormalizeElementKey(row.Elemento);
             if (!takeoffByElementName.TryGetValue(normalizedRowElement, out var bucket))
             {
