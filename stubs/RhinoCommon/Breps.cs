@@ -268,6 +268,9 @@ namespace Rhino.Geometry
         internal List<Point3d[][]> F;
         private (BrepFaceList Faces, BrepVertexList Vertices)? _topo;
         internal Brep(IEnumerable<Point3d[][]> faces) => F = faces.ToList();
+        public Brep() : this(Array.Empty<Point3d[][]>()) { }
+        // The other Brep's faces are copied in; nothing is joined.
+        public void Append(Brep other) { F.AddRange(other.F.Select(Facets.Clone)); _topo = null; }
         internal override IEnumerable<Point3d> ExtentPoints() => F.SelectMany(f => f.SelectMany(l => l));
         internal override void Xform(Transform xform) { F = F.Select(f => f.Select(l => Facets.Map(l, xform)).ToArray()).ToList(); _topo = null; }
         internal override void DeepCopy() { F = F.Select(Facets.Clone).ToList(); _topo = null; }

@@ -47,6 +47,20 @@ public sealed class CommandTests
     }
 
     [Fact]
+    public void IdPlusNamesABlockInstanceByTheSolidsOfItsDefinition()
+    {
+        var refs = Document();
+        var doc = RhinoDoc.ActiveDoc!;
+        var beam = Brep.CreateFromBox(new BoundingBox(new Point3d(0, 0, 0), new Point3d(400, 30, 60)));
+        int index = doc.InstanceDefinitions.Add("VIGA-TIPO", string.Empty, Point3d.Origin, new GeometryBase[] { beam }, null);
+        refs["bloque"] = doc.Objects.AddInstanceObject(index, Transform.Translation(0, 1000, 0));
+        var (result, line) = Run("NorviLinIDPlus", refs, """[{ "option": "ForzarNombre", "value": "No" }, { "objects": ["bloque"] }]""");
+        Assert.Equal(Result.Success, result);
+        Assert.Equal("V101", Name(refs, "bloque"));
+        Assert.Contains("no solidas=0", line);
+    }
+
+    [Fact]
     public void IdPlusManualNumbersAlongTheQueuedRoute()
     {
         var refs = Document();

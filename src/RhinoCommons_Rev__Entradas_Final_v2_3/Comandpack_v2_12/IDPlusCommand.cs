@@ -636,7 +636,13 @@ namespace NorviLin.Commands
             candidate = null;
 
             Brep brep;
-            if (!TryGetSolidBrep(obj.Geometry, out brep))
+            var instance = obj as InstanceObject;
+            if (instance != null)
+            {
+                if (!TryGetInstanceSolidBrep(instance, out brep))
+                    return false;
+            }
+            else if (!TryGetSolidBrep(obj.Geometry, out brep))
                 return false;
 
             PieceFeature feature;
@@ -645,6 +651,35 @@ namespace NorviLin.Commands
 
             bool isSlabCandidate = IsSlabCandidate(feature, slopePct);
             candidate = new PieceCandidate(obj, feature, isSlabCandidate);
+            return true;
+        }
+
+        private static bool TryGetInstanceSolidBrep(InstanceObject instance, out Brep brep)
+        {
+            brep = null;
+            var definition = instance.InstanceDefinition;
+            if (definition == null)
+                return false;
+
+            var combined = new Brep();
+            foreach (var member in definition.GetObjects())
+            {
+                if (member?.Geometry == null)
+                    continue;
+
+                Brep part;
+                if (!TryGetSolidBrep(member.Geometry, out part))
+                    continue;
+
+                part = part.DuplicateBrep();
+                part.Transform(instance.InstanceXform);
+                combined.Append(part);
+            }
+
+            if (combined.Faces.Count == 0)
+                return false;
+
+            brep = combined;
             return true;
         }
 
