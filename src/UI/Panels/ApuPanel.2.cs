@@ -359,7 +359,7 @@ namespace NorviLin.UI.Panels
             if (e.Key == System.Windows.Input.Key.Enter)
             {
                 row.CommitOrRevertCantidadEdit(textBox.Text);
-                if (FindParentDataGridCell(sender as DependencyObject)?.Parent is DataGridCell)
+                if (FindParentDataGridCell(sender as DependencyObject) is DataGridCell)
                 {
                     var grid = FindParentDataGrid(sender as DependencyObject);
                     grid?.CommitEdit(DataGridEditingUnit.Cell, true);
