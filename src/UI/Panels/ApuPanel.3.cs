@@ -201,7 +201,7 @@ namespace NorviLin.UI.Panels
             {
                 double concreteM3 = Math.Max(0d, GetCurrentTakeoffContractRows()
                     .Where(t => !t.IsSummaryRow)
-                    .Sum(t => Math.Max(0d, t.VolumenUnitario)));
+                    .Sum(t => Math.Max(0d, t.VolumenTotal)));
                 if (concreteM3 <= 0d)
                     concreteM3 = Math.Max(0d, ParseFlexibleNumber(M3TextBox.Text));
 
@@ -213,7 +213,7 @@ namespace NorviLin.UI.Panels
                 SummaryNetTextBlock.Text = Money(net);
 
             if (SummaryGrossTextBlock != null)
-                SummaryGrossTextBlock.Text = Money(net * 1.19);
+                SummaryGrossTextBlock.Text = Money(net * (1d + GetBudgetIvaRate()));
         }
 
         private void RefreshSummary(double budgetNet)
