@@ -77,7 +77,12 @@ namespace NorviLin.UI.Panels
             if (string.IsNullOrWhiteSpace(text))
                 return 0;
 
-            var normalized = text.Trim().Replace(',', '.');
+            var normalized = text.Trim();
+
+            if (normalized.Contains(','))
+                normalized = normalized.Replace(".", "").Replace(',', '.');
+            else if (normalized.Count(c => c == '.') > 1)
+                normalized = normalized.Replace(".", "");
 
             return double.TryParse(
                 normalized,
