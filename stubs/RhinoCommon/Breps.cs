@@ -247,6 +247,8 @@ namespace Rhino.Geometry
         }
         public override Point3d PointAt(double u, double v) => Pl.PointAt(u, v);
         public override Vector3d NormalAt(double u, double v) => Pl.Normal;
+        // A face here has no surface of its own: its normal is already the face's outward one.
+        public bool OrientationIsReversed => false;
         public override bool FrameAt(double u, double v, out Plane frame)
         {
             var pl = Pl;

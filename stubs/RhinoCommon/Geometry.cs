@@ -68,6 +68,7 @@ namespace Rhino.Geometry
             X /= l; Y /= l; Z /= l;
             return true;
         }
+        public bool Reverse() { X = -X; Y = -Y; Z = -Z; return true; }
         public static Vector3d CrossProduct(Vector3d a, Vector3d b) => new(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
         public static double Multiply(Vector3d a, Vector3d b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
         // Angle from a to b measured counter-clockwise around vNormal, in [0, 2*pi).

@@ -595,6 +595,8 @@ namespace NorviLin.UI.Panels
             double v = (face.Domain(1).Min + face.Domain(1).Max) * 0.5;
             var point = face.PointAt(u, v);
             var normal = face.NormalAt(u, v);
+            if (face.OrientationIsReversed)
+                normal.Reverse();
             if (!normal.IsValid || !normal.Unitize())
                 return Plane.Unset;
             return new Plane(point, normal);
@@ -604,7 +606,10 @@ namespace NorviLin.UI.Panels
         {
             double u = (face.Domain(0).Min + face.Domain(0).Max) * 0.5;
             double v = (face.Domain(1).Min + face.Domain(1).Max) * 0.5;
-            return face.NormalAt(u, v);
+            var n = face.NormalAt(u, v);
+            if (face.OrientationIsReversed)
+                n.Reverse();
+            return n;
         }
 
         private static (double U, double V) GetFaceExtentsOnPlane(BrepFace face, Plane plane)
