@@ -175,6 +175,7 @@ namespace Rhino.Geometry
             var m = Id(); m[0, 3] = dx; m[1, 3] = dy; m[2, 3] = dz;
             return new Transform { _m = m };
         }
+        public static Transform Translation(Vector3d motion) => Translation(motion.X, motion.Y, motion.Z);
         public static Transform Scale(Point3d anchor, double scaleFactor) => Scale(new Plane(anchor, Vector3d.XAxis, Vector3d.YAxis), scaleFactor, scaleFactor, scaleFactor);
         public static Transform Scale(Plane plane, double xScaleFactor, double yScaleFactor, double zScaleFactor)
         {

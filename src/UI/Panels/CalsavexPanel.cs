@@ -278,6 +278,15 @@ namespace NorviLin.UI.Panels
 
             if (existingDefinition != null && existingDefinition.Index >= 0)
             {
+                if (bbox.IsValid)
+                {
+                    var recenterTransform = Transform.Translation(Point3d.Origin - bbox.Center);
+                    foreach (var geometry in geometryList)
+                    {
+                        geometry.Transform(recenterTransform);
+                    }
+                }
+
                 if (!doc.InstanceDefinitions.ModifyGeometry(existingDefinition.Index, geometryList, attributesList))
                 {
                     return false;
