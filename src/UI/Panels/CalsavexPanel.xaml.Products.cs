@@ -285,6 +285,8 @@ public partial class CalsavexPanel
             var content = await response.Content.ReadAsStringAsync();
             var mapped = ParseProductsResponse(content);
 
+            var feedKeys = mapped.Select(x => x.Key).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            mapped.AddRange(_productsCatalogItems.Where(x => x != null && _productsSelectedKeys.Contains(x.Key) && !feedKeys.Contains(x.Key)));
             _productsCatalogItems = mapped;
             if (updateSelectionFromCatalog)
             {
@@ -355,7 +357,7 @@ public partial class CalsavexPanel
 
     private static double ParseDoubleSafe(string raw)
     {
-        if (double.TryParse(raw, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out var v))
+        if (double.TryParse(raw, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v))
             return v;
         if (double.TryParse(raw, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.CurrentCulture, out v))
             return v;
