@@ -593,7 +593,7 @@ namespace NorviLin.UI.Panels
         {
             try
             {
-                return await _cloudMapsService.GetTrasladoSuggestionsAsync(input, System.Threading.CancellationToken.None).ConfigureAwait(false);
+                return await _cloudMapsService.GetTrasladoSuggestionsAsync(input, System.Threading.CancellationToken.None).ConfigureAwait(true);
             }
             catch (InvalidOperationException ex) when (IsMapsEndpointFallbackEligible(ex))
             {
@@ -618,7 +618,7 @@ namespace NorviLin.UI.Panels
                         destinationPlaceId,
                         mapStyle,
                         System.Threading.CancellationToken.None)
-                    .ConfigureAwait(false);
+                    .ConfigureAwait(true);
             }
             catch (InvalidOperationException ex) when (IsMapsEndpointFallbackEligible(ex))
             {
