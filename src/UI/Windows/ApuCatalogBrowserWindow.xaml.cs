@@ -174,6 +174,8 @@ public partial class ApuCatalogBrowserWindow : Window
 
     private void OnCellEditEnding(object? sender, DataGridCellEditEndingEventArgs e)
     {
+        if (e.EditAction == DataGridEditAction.Cancel)
+            return;
         if (e.Row.Item is not RowVm row)
             return;
         if (e.EditingElement is not TextBox textBox)
