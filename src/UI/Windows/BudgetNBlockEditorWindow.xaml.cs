@@ -45,6 +45,7 @@ public partial class BudgetNBlockEditorWindow : Window
     private FormWidgetDragAdorner? _formWidgetAdorner;
     private readonly List<BudgetNFormTemplate> _cloudFormTemplates = new();
     private string _selectedLogoAssetId = string.Empty;
+    private bool _loadingFormLayout;
 
     private void ApplyRhinoTheme()
     {
@@ -307,11 +308,13 @@ public partial class BudgetNBlockEditorWindow : Window
     private void LoadFormLayoutIntoEditor()
     {
         var layout = EditedBlock.FormLayout ?? new BudgetNFormLayoutState();
+        _loadingFormLayout = true;
         FormRowsTextBox.Text = layout.Rows.ToString();
         FormColumnsTextBox.Text = layout.Columns.ToString();
         FormCellHeightTextBox.Text = layout.CellHeight.ToString("0.##");
         FormCellGapTextBox.Text = layout.CellGap.ToString("0.##");
         FormPaddingTextBox.Text = layout.Padding.ToString("0.##");
+        _loadingFormLayout = false;
         RefreshFormTemplateList();
         BuildFormPreview();
     }
@@ -388,6 +391,7 @@ public partial class BudgetNBlockEditorWindow : Window
                 ShowExecutiveInfo = EditedBlock.ShowExecutiveInfo,
                 ShowQuoteBox = EditedBlock.ShowQuoteBox
             };
+            RemoveWidgetsOutsideFormGrid(template.Layout);
             string templateJson = System.Text.Json.JsonSerializer.Serialize(template);
             EditedBlock.StyleSnapshotJson = templateJson;
             BudgetNFormTemplateStore.Save(template);
@@ -484,7 +488,7 @@ public partial class BudgetNBlockEditorWindow : Window
 
     private void OnFormStructureChanged(object sender, TextChangedEventArgs e)
     {
-        if (FormPreviewGrid is null || EditedBlock.Kind != CosteoPdfSectionKind.Formulario)
+        if (_loadingFormLayout || FormPreviewGrid is null || EditedBlock.Kind != CosteoPdfSectionKind.Formulario)
         {
             return;
         }
@@ -495,7 +499,6 @@ public partial class BudgetNBlockEditorWindow : Window
         layout.CellHeight = Math.Clamp(ParseDouble(FormCellHeightTextBox.Text, layout.CellHeight), 18, 120);
         layout.CellGap = Math.Clamp(ParseDouble(FormCellGapTextBox.Text, layout.CellGap), 0, 24);
         layout.Padding = Math.Clamp(ParseDouble(FormPaddingTextBox.Text, layout.Padding), 0, 40);
-        RemoveWidgetsOutsideFormGrid(layout);
         BuildFormPreview();
     }
 
@@ -551,6 +554,10 @@ public partial class BudgetNBlockEditorWindow : Window
 
         foreach (BudgetNFormWidgetState widget in layout.Widgets.ToList())
         {
+            if (widget.Row >= layout.Rows || widget.Column >= layout.Columns)
+            {
+                continue;
+            }
             Border widgetView = CreateFormWidgetView(widget);
             Grid.SetRow(widgetView, widget.Row);
             Grid.SetColumn(widgetView, widget.Column);
@@ -865,7 +872,7 @@ public partial class BudgetNBlockEditorWindow : Window
     private Border? FindFormDropCell(Point point)
     {
         int column = Math.Clamp((int)(point.X / Math.Max(1, FormPreviewGrid.ActualWidth / EditedBlock.FormLayout.Columns)), 0, EditedBlock.FormLayout.Columns - 1);
-        int row = Math.Clamp((int)(point.Y / Math.Max(1, EditedBlock.FormLayout.CellHeight + EditedBlock.FormLayout.CellGap)), 0, EditedBlock.FormLayout.Rows - 1);
+        int row = Math.Clamp((int)(point.Y / Math.Max(1, EditedBlock.FormLayout.CellHeight)), 0, EditedBlock.FormLayout.Rows - 1);
         return FormPreviewGrid.Children.OfType<Border>().FirstOrDefault(x => string.Equals(x.Tag as string, $"cell:{row}:{column}", StringComparison.Ordinal));
     }
 
@@ -1016,6 +1023,11 @@ public partial class BudgetNBlockEditorWindow : Window
     private void OnApplyClick(object sender, RoutedEventArgs e)
     {
         SaveAppearanceFromEditor();
+
+        if (EditedBlock.Kind == CosteoPdfSectionKind.Formulario)
+        {
+            RemoveWidgetsOutsideFormGrid(EditedBlock.FormLayout);
+        }
 
         // Tabla
         if (EditedBlock.Kind == CosteoPdfSectionKind.Tabla)
