@@ -133,7 +133,7 @@ namespace NorviLin.UI.Windows
             if (children.Count > 0)
             {
                 var expander = new Button { Content = _collapsedNavigatorIds.Contains(block.Id) ? "›" : "⌄", Width = 22, Padding = new Thickness(2), Margin = new Thickness(0,0,5,0), ToolTip = "Expandir o contraer" };
-                expander.Click += (_, args) => { if (!_collapsedNavigatorIds.Add(block.Id)) _collapsedNavigatorIds.Remove(block.Id); args.Handled = true; RefreshNavigator(); };
+                expander.Click += (_, args) => { if (!_collapsedNavigatorIds.Add(block.Id)) _collapsedNavigatorIds.Remove(block.Id); args.Handled = true; RefreshNavigator(); RefreshLeftPanel(); };
                 content.Children.Add(expander);
             }
             var accent = new Border { Background = block.DisplayAccentBrush, CornerRadius = new CornerRadius(2) };
@@ -150,7 +150,7 @@ namespace NorviLin.UI.Windows
             border.Child = content;
             border.ContextMenu = BuildNavigatorContextMenu(block);
             border.AllowDrop = true;
-            border.PreviewMouseLeftButtonDown += (_, args) => { SelectBlock(block); _navigatorDragStartPoint = args.GetPosition(this); _navigatorDraggedBlock = block; args.Handled = true; };
+            border.PreviewMouseLeftButtonDown += (_, args) => { if (args.OriginalSource is DependencyObject source && content.Children.OfType<Button>().Any(button => ReferenceEquals(button, source) || button.IsAncestorOf(source))) return; SelectBlock(block); _navigatorDragStartPoint = args.GetPosition(this); _navigatorDraggedBlock = block; args.Handled = true; };
             border.PreviewMouseMove += (_, args) => {
                 if (args.LeftButton != MouseButtonState.Pressed || _navigatorDraggedBlock is null) return;
                 var point = args.GetPosition(this);
@@ -208,12 +208,14 @@ namespace NorviLin.UI.Windows
         {
             _collapsedNavigatorIds.Clear();
             RefreshNavigator();
+            RefreshLeftPanel();
         }
         private void OnCollapseNavigatorClick(object sender, RoutedEventArgs e)
         {
             _collapsedNavigatorIds.Clear();
             foreach (var container in _blocks.Where(block => block.IsContainer)) _collapsedNavigatorIds.Add(container.Id);
             RefreshNavigator();
+            RefreshLeftPanel();
         }
         private void OnToggleNavigatorClick(object sender, RoutedEventArgs e)
         {
