@@ -174,7 +174,8 @@ public partial class BudgetNElementLibraryWindow : Window
         }
 
         var screenPoint = new System.Windows.Point(point.X, point.Y);
-        _customGhost?.MoveTo(screenPoint);
+        var dpi = VisualTreeHelper.GetDpi(this);
+        _customGhost?.MoveTo(new System.Windows.Point(point.X / dpi.DpiScaleX, point.Y / dpi.DpiScaleY));
         _onCustomDragMove(screenPoint);
 
         if ((GetAsyncKeyState(0x01) & 0x8000) == 0)
