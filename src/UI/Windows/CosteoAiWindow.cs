@@ -128,10 +128,12 @@ namespace NorviLin.UI.Windows
             catch (OperationCanceledException)
             {
                 StatusTextBlock.Text = "Generacion cancelada.";
+                ExportPdfButton.IsEnabled = true;
             }
             catch (Exception ex)
             {
                 StatusTextBlock.Text = ex.Message;
+                ExportPdfButton.IsEnabled = true;
             }
             finally
             {
