@@ -575,9 +575,11 @@ namespace NorviLin.UI.Windows
             if (prop.ValueKind == JsonValueKind.String)
             {
                 var raw = prop.GetString() ?? string.Empty;
-                if (double.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out value))
+                if (double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out value))
                     return value;
                 if (double.TryParse(raw, NumberStyles.Any, CultureInfo.CurrentCulture, out value))
+                    return value;
+                if (double.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out value))
                     return value;
             }
 
