@@ -213,7 +213,7 @@ public partial class ProductPickerWindow : Window
         var quantity = ParseNumberOrDefault(CustomQtyTextBox?.Text, 1d);
         var discountPct = ParseNumberOrDefault(CustomDiscountTextBox?.Text, 0d);
         var value = ParseNumberOrDefault(CustomValueTextBox?.Text, 0d);
-        var total = quantity * value * (1.0 + (discountPct / 100d));
+        var total = quantity * value * (1.0 - (discountPct / 100d));
         if (CustomTotalTextBox != null)
         {
             CustomTotalTextBox.Text = total.ToString("N2", CultureInfo.CurrentCulture);
