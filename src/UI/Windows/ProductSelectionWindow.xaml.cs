@@ -172,7 +172,7 @@ namespace NorviLin.UI.Windows
         }
         public string PriceDisplay => Price.ToString("N2", System.Globalization.CultureInfo.CurrentCulture);
         public double DiscountPct { get; set; }
-        public double Total => Quantity * Price * (1.0 + (DiscountPct / 100.0));
+        public double Total => Quantity * Price * (1.0 - (DiscountPct / 100.0));
         public string TotalDisplay => Total.ToString("N2", System.Globalization.CultureInfo.CurrentCulture);
         public string ValueDisplay => Value.ToString("N2");
     }
