@@ -460,6 +460,10 @@ namespace NorviLin.UI.Panels
                 {
                     GenerateBudgetNarrationButton.IsEnabled = true;
                 }
+                if (ExportBudgetPdfButton != null)
+                {
+                    ExportBudgetPdfButton.IsEnabled = true;
+                }
             }
         }
 
