@@ -490,12 +490,14 @@ namespace NorviLin.Core.Services.Ui
             switch (node)
             {
                 case TextBlock textBlock:
-                    textBlock.Text = Translate(textBlock.Text, language);
+                    var translatedText = Translate(textBlock.Text, language);
+                    if (!string.Equals(translatedText, textBlock.Text, StringComparison.Ordinal))
+                        textBlock.Text = translatedText;
                     break;
-                case Button button when button.Content is string buttonText:
+                case Button button when button.Content is string buttonText && Translate(buttonText, language) != buttonText:
                     button.Content = Translate(buttonText, language);
                     break;
-                case CheckBox checkBox when checkBox.Content is string checkBoxText:
+                case CheckBox checkBox when checkBox.Content is string checkBoxText && Translate(checkBoxText, language) != checkBoxText:
                     checkBox.Content = Translate(checkBoxText, language);
                     break;
                 case ComboBoxItem comboBoxItem when comboBoxItem.Content is string comboText:
@@ -522,7 +524,7 @@ namespace NorviLin.Core.Services.Ui
                     break;
             }
 
-            if (node is FrameworkElement element && element.ToolTip is string tooltip)
+            if (node is FrameworkElement element && element.ToolTip is string tooltip && Translate(tooltip, language) != tooltip)
                 element.ToolTip = Translate(tooltip, language);
         }
 
