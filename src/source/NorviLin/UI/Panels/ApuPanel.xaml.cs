@@ -245,7 +245,7 @@ public partial class ApuPanel
 
     private string ResolveSelectedProjectUid()
     {
-        var selectedName = (ProjectSelectComboBox?.Text ?? string.Empty).Trim();
+        var selectedName = ((ProjectSelectComboBox?.SelectedItem as string) ?? ProjectSelectComboBox?.Text ?? string.Empty).Trim();
         if (string.IsNullOrWhiteSpace(selectedName))
         {
             return null;
@@ -366,7 +366,9 @@ public partial class ApuPanel
 
         try
         {
-            var selectedOrg = ResolveSelectedOrganization();
+            var selectedOrgName = OrganizationComboBox.SelectedItem as string;
+            var selectedOrg = _calsavexOrganizations.FirstOrDefault(x =>
+                string.Equals(x.Name, selectedOrgName, StringComparison.OrdinalIgnoreCase)) ?? ResolveSelectedOrganization();
             if (selectedOrg is null)
             {
                 return;
