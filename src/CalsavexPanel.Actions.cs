@@ -476,6 +476,8 @@ namespace NorviLin.UI.Panels
 
         private void OnArmGridCellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
         {
+            if (e.EditAction == DataGridEditAction.Cancel)
+                return;
             if (!string.Equals(SpanishHeader(e.Column?.Header), "OBSERVACIONES", StringComparison.OrdinalIgnoreCase))
             {
                 return;

@@ -261,6 +261,8 @@ public partial class ApuPanel : UserControl
 
     private void OnApuCatalogGridCellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
     {
+      if (e.EditAction == DataGridEditAction.Cancel)
+        return;
       object obj = e.Row.Item;
       if (!(obj is ApuPanel.ApuCatalogVm row))
         return;

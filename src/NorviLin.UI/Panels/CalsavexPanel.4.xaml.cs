@@ -304,6 +304,8 @@ namespace NorviLin.UI.Panels
 
     private void OnArmSummaryGridCellEditEnding(object sender, DataGridCellEditEndingEventArgs e)
     {
+      if (e.EditAction == DataGridEditAction.Cancel)
+        return;
       if (!IsArmSummaryEditableRow(e.Row?.Item))
         return;
 
