@@ -36,7 +36,7 @@ namespace NorviLin.Core.Services.Products
             }
             catch
             {
-                return new UserProductsState();
+                throw;
             }
         }
 
