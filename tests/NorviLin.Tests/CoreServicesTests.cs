@@ -128,6 +128,22 @@ public class CoreServicesTests
     }
 
     [Fact]
+    public void An_unreadable_user_catalogue_is_reported_and_not_overwritten()
+    {
+        var folder = TestEnvironment.NewFolder();
+        var apuPath = Path.Combine(folder, "user_apu_catalog_v1.json");
+        File.WriteAllText(apuPath, "{ \"Apus\": [ { \"Codigo\": \"H25\"");
+        var apuStore = new UserApuCatalogStore(apuPath);
+        Assert.ThrowsAny<Exception>(() => apuStore.Load());
+        Assert.ThrowsAny<Exception>(() => apuStore.Save([new ApuDefinition { Codigo = "MOL" }]));
+        Assert.Equal("{ \"Apus\": [ { \"Codigo\": \"H25\"", File.ReadAllText(apuPath));
+
+        var productsPath = Path.Combine(folder, "user_products_v1.json");
+        File.WriteAllText(productsPath, "{ \"Catalog\": [");
+        Assert.ThrowsAny<Exception>(() => new UserProductsStore(productsPath).Load());
+    }
+
+    [Fact]
     public void ApuCatalogService_upserts_duplicates_and_renames()
     {
         var service = new ApuCatalogService();
