@@ -137,11 +137,11 @@ public sealed class NorviLinPlugin : PlugIn
         }
 
         var resourceNames = assembly.GetManifestResourceNames();
-        var exactTail = resourceNames.FirstOrDefault(n =>
+        var fallbackName = resourceNames.FirstOrDefault(n =>
             n.EndsWith(".Resources.Icons." + fileName, StringComparison.OrdinalIgnoreCase))
             ?? resourceNames.FirstOrDefault(n => n.EndsWith("." + fileName, StringComparison.OrdinalIgnoreCase));
 
-        return exactTail != null ? assembly.GetManifestResourceStream(exactTail) : null;
+        return fallbackName != null ? assembly.GetManifestResourceStream(fallbackName) : null;
     }
 
     private static Bitmap CreateIconBitmap(Bitmap source, int targetWidth, int targetHeight)

@@ -337,13 +337,13 @@ namespace NorviLin.Commands
                         separationModelUnits,
                         pickedFaceKey,
                         tempIds,
-                        out string picked_up,
+                        out string pickedUp,
                         out string upStatus))
                 {
                     status = upStatus;
                     return false;
                 }
-                pickedUpKey = picked_up;
+                pickedUpKey = pickedUp;
                 status = $"Vista frontal asignada: {pickedFaceKey} | UP: {pickedUpKey}.";
                 return true;
             }
@@ -438,9 +438,9 @@ namespace NorviLin.Commands
         {
             Point3d projected = plane.ClosestPoint(point);
             Point3d o = plane.Origin;
-            Vector3d vv = projected - o;
+            Vector3d offset = projected - o;
             double threshold = len * 0.08;
-            if (vv.Length <= threshold) return null;
+            if (offset.Length <= threshold) return null;
 
             (string Key, Point3d Start, Point3d End)[] lines =
             {
@@ -980,8 +980,8 @@ namespace NorviLin.Commands
                         MaterialIndex = materialIndex
                     };
                     attr.SetUserString("M2DFrontFaceKey", faceKey);
-                    var idTemp = doc.Objects.AddBrep(faceBrep, attr);
-                    if (idTemp != Guid.Empty) tempIds.Add(idTemp);
+                    var tempId = doc.Objects.AddBrep(faceBrep, attr);
+                    if (tempId != Guid.Empty) tempIds.Add(tempId);
                 }
 
                 if (tempIds.Count == 0)
@@ -1369,9 +1369,9 @@ namespace NorviLin.Commands
 
             foreach (Point3d c in corners)
             {
-                Vector3d vv = c - facePlane.Origin;
-                double u = vv * facePlane.XAxis;
-                double v = vv * facePlane.YAxis;
+                Vector3d offset = c - facePlane.Origin;
+                double u = offset * facePlane.XAxis;
+                double v = offset * facePlane.YAxis;
                 minU = Math.Min(minU, u);
                 maxU = Math.Max(maxU, u);
                 minV = Math.Min(minV, v);
@@ -2033,31 +2033,31 @@ namespace NorviLin.Commands
                 Grid.SetColumnSpan(cfgHeader, 5);
 
                 System.Windows.Media.SolidColorBrush colHeaderBrush = new SolidColorBrush(ColorExtensions.ToMediaColor(System.Drawing.Color.FromArgb(255, 180, 180, 180)));
-                var styleType = new Style(typeof(TextBlock));
-                styleType.Setters.Add(new PropertySetter(TextBlock.FontSizeProperty, 10.0));
-                styleType.Setters.Add(new PropertySetter(TextBlock.ForegroundProperty, colHeaderBrush));
-                styleType.Setters.Add(new PropertySetter(TextBlock.VerticalAlignmentProperty, System.Windows.VerticalAlignment.Center));
-                var hType = new TextBlock { Text = "Crv.Tipo", Style = styleType };
+                var columnHeaderStyle = new Style(typeof(TextBlock));
+                columnHeaderStyle.Setters.Add(new PropertySetter(TextBlock.FontSizeProperty, 10.0));
+                columnHeaderStyle.Setters.Add(new PropertySetter(TextBlock.ForegroundProperty, colHeaderBrush));
+                columnHeaderStyle.Setters.Add(new PropertySetter(TextBlock.VerticalAlignmentProperty, System.Windows.VerticalAlignment.Center));
+                var hType = new TextBlock { Text = "Crv.Tipo", Style = columnHeaderStyle };
                 stylesGrid.Children.Add(hType);
                 Grid.SetRow(hType, 1);
                 Grid.SetColumn(hType, 0);
 
-                var hShow = new TextBlock { Text = "Ver", Style = styleType, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
+                var hShow = new TextBlock { Text = "Ver", Style = columnHeaderStyle, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
                 stylesGrid.Children.Add(hShow);
                 Grid.SetRow(hShow, 1);
                 Grid.SetColumn(hShow, 1);
 
-                var hColor = new TextBlock { Text = "Color", Style = styleType };
+                var hColor = new TextBlock { Text = "Color", Style = columnHeaderStyle };
                 stylesGrid.Children.Add(hColor);
                 Grid.SetRow(hColor, 1);
                 Grid.SetColumn(hColor, 2);
 
-                var hStyle = new TextBlock { Text = "Crv.Style", Style = styleType };
+                var hStyle = new TextBlock { Text = "Crv.Style", Style = columnHeaderStyle };
                 stylesGrid.Children.Add(hStyle);
                 Grid.SetRow(hStyle, 1);
                 Grid.SetColumn(hStyle, 3);
 
-                var hW = new TextBlock { Text = "W", Style = styleType, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
+                var hW = new TextBlock { Text = "W", Style = columnHeaderStyle, HorizontalAlignment = System.Windows.HorizontalAlignment.Center };
                 stylesGrid.Children.Add(hW);
                 Grid.SetRow(hW, 1);
                 Grid.SetColumn(hW, 4);

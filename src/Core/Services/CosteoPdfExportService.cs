@@ -749,7 +749,7 @@ internal static class CosteoPdfExportService
             || r.BudgetUnitPrice.HasValue
             || r.BudgetTotal.HasValue
             || r.BudgetUnitPriceAsDash);
-        var compactSpacing = options.CompactSpacing ? 1.1f : 1.4f;
+        var bodyCellVerticalPadding = options.CompactSpacing ? 1.1f : 1.4f;
 
         column.Item().Table(table =>
         {
@@ -861,7 +861,7 @@ internal static class CosteoPdfExportService
                 foreach (var row in rows)
                 {
                     foreach (var getter in values)
-                        AddBodyCell(table, getter(row), bodyFontSize, bodyColor, compactSpacing);
+                        AddBodyCell(table, getter(row), bodyFontSize, bodyColor, bodyCellVerticalPadding);
                 }
             }
             else
@@ -892,14 +892,14 @@ internal static class CosteoPdfExportService
 
                 foreach (var row in rows)
                 {
-                    AddBodyCell(table, row.Item.ToString(CultureInfo.InvariantCulture), bodyFontSize, bodyColor, compactSpacing);
-                    AddBodyCell(table, row.Elemento, bodyFontSize, bodyColor, compactSpacing);
-                    AddBodyCell(table, row.A.ToString("0.0", PdfCulture), bodyFontSize, bodyColor, compactSpacing);
-                    AddBodyCell(table, row.B.ToString("0.0", PdfCulture), bodyFontSize, bodyColor, compactSpacing);
-                    AddBodyCell(table, row.H.ToString("0.0", PdfCulture), bodyFontSize, bodyColor, compactSpacing);
-                    AddBodyCell(table, row.Cantidad.ToString(CultureInfo.InvariantCulture), bodyFontSize, bodyColor, compactSpacing);
-                    AddBodyCell(table, row.VolumenM3.ToString("0.##", PdfCulture), bodyFontSize, bodyColor, compactSpacing);
-                    AddBodyCell(table, row.Ratio, bodyFontSize, bodyColor, compactSpacing);
+                    AddBodyCell(table, row.Item.ToString(CultureInfo.InvariantCulture), bodyFontSize, bodyColor, bodyCellVerticalPadding);
+                    AddBodyCell(table, row.Elemento, bodyFontSize, bodyColor, bodyCellVerticalPadding);
+                    AddBodyCell(table, row.A.ToString("0.0", PdfCulture), bodyFontSize, bodyColor, bodyCellVerticalPadding);
+                    AddBodyCell(table, row.B.ToString("0.0", PdfCulture), bodyFontSize, bodyColor, bodyCellVerticalPadding);
+                    AddBodyCell(table, row.H.ToString("0.0", PdfCulture), bodyFontSize, bodyColor, bodyCellVerticalPadding);
+                    AddBodyCell(table, row.Cantidad.ToString(CultureInfo.InvariantCulture), bodyFontSize, bodyColor, bodyCellVerticalPadding);
+                    AddBodyCell(table, row.VolumenM3.ToString("0.##", PdfCulture), bodyFontSize, bodyColor, bodyCellVerticalPadding);
+                    AddBodyCell(table, row.Ratio, bodyFontSize, bodyColor, bodyCellVerticalPadding);
                 }
             }
         });

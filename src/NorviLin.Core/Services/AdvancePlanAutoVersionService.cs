@@ -110,13 +110,13 @@ internal static class AdvancePlanAutoVersionService
             if (answer != MessageBoxResult.Yes)
                 continue;
 
-            var affected = CalsavexPanel.IncrementAdvancePlanVersionByPath(doc, path, out var backupWarning);
+            var affected = CalsavexPanel.IncrementAdvancePlanVersionByPath(doc, path, out var backupPath);
             if (affected <= 0)
                 continue;
 
             RhinoApp.WriteLine($"Historial Planos: versionado incrementado en {affected} registro(s).");
-            if (!string.IsNullOrWhiteSpace(backupWarning))
-                RhinoApp.WriteLine($"Historial Planos: backup creado en {backupWarning}");
+            if (!string.IsNullOrWhiteSpace(backupPath))
+                RhinoApp.WriteLine($"Historial Planos: backup creado en {backupPath}");
         }
     }
 

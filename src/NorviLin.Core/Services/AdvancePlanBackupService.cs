@@ -115,10 +115,9 @@ internal static class AdvancePlanBackupService
         }
         else
         {
-            var fallbackFolder = string.IsNullOrWhiteSpace(sourcePdfPath)
+            baseRoot = string.IsNullOrWhiteSpace(sourcePdfPath)
                 ? Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments)
                 : Path.GetDirectoryName(sourcePdfPath) ?? string.Empty;
-            baseRoot = fallbackFolder;
             docBaseName = "DocumentoSinGuardar";
         }
 

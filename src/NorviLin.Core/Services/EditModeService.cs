@@ -249,7 +249,7 @@ public static class EditModeService
         var doc = session.Doc;
 
         var tempObjects = doc.Objects.Where(obj => obj.Attributes.LayerIndex == session.TempLayerIndex).ToList();
-        var tempModelObjects = doc.Objects
+        var newModelObjectIds = doc.Objects
             .Where(obj =>
                 obj.Attributes.Space == ActiveSpace.ModelSpace &&
                 obj.Attributes.LayerIndex != session.TempLayerIndex &&
@@ -331,7 +331,7 @@ public static class EditModeService
                 doc.Objects.Add(geometry, attrs);
             }
 
-            foreach (var tempModelId in tempModelObjects)
+            foreach (var tempModelId in newModelObjectIds)
             {
                 var tempObj = doc.Objects.FindId(tempModelId);
                 if (tempObj == null)
@@ -366,7 +366,7 @@ public static class EditModeService
 
         if (!commitChanges)
         {
-            foreach (var tempModelId in tempModelObjects)
+            foreach (var tempModelId in newModelObjectIds)
             {
                 doc.Objects.Delete(tempModelId, true);
             }
@@ -673,7 +673,7 @@ public static class EditModeService
                 var indicatorX1 = rect.X;
                 var indicatorX2 = rect.X + rect.Width;
                 var indicatorY = rect.Y;
-                e.Display.Draw2dLine(new Point(indicatorX1, indicatorY), new Point(indicatorX2, indicatorY), borderColor, 3f);
+                e.Display.Draw2dLine(new Point(indicatorX1, indicatorY), new Point(indicatorX2, indicatorY), borderColor, borderThickness);
             }
         }
     }

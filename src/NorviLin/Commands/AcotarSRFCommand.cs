@@ -94,10 +94,10 @@ namespace NorviLin.Commands
                     var srf = objRef.Surface();
                     if (srf is not null)
                     {
-                        var sb = srf.ToBrep();
-                        if (sb is not null)
+                        var surfaceBrep = srf.ToBrep();
+                        if (surfaceBrep is not null)
                         {
-                            foreach (var face in sb.Faces)
+                            foreach (var face in surfaceBrep.Faces)
                                 totalDimensions += ProcessFace(doc, face, chosenFirstOffset, chosenRowOffset, chosenFilterDistance, chosenRow1, chosenRow2, chosenRow3);
                         }
                         continue;
@@ -234,15 +234,14 @@ namespace NorviLin.Commands
                 !face.FrameAt(0.5, 0.5, out plane))
                 return false;
 
-            var longestLoop = face.Loops.FirstOrDefault(loop => loop.LoopType == BrepLoopType.Outer);
-            if (longestLoop is null)
+            var outerLoop = face.Loops.FirstOrDefault(loop => loop.LoopType == BrepLoopType.Outer);
+            if (outerLoop is null)
                 return true;
 
-            var dir = GetLongestLoopDirection(longestLoop, plane.Normal);
-            if (dir.IsTiny())
+            var xAxis = GetLongestLoopDirection(outerLoop, plane.Normal);
+            if (xAxis.IsTiny())
                 return true;
 
-            var xAxis = dir;
             if (!xAxis.Unitize())
                 return true;
 
@@ -286,7 +285,7 @@ namespace NorviLin.Commands
 
         private static BoundingBox GetFaceBoundingBoxInPlane(BrepFace face, Plane plane)
         {
-            var geometry = (GeometryBase)face.DuplicateFace(false);
+            var geometry = face.DuplicateFace(false);
             var xform = Transform.PlaneToPlane(plane, Plane.WorldXY);
             geometry.Transform(xform);
             return geometry.GetBoundingBox(true);
@@ -428,7 +427,7 @@ namespace NorviLin.Commands
         private static List<EdgeInfo> BuildBaseEdges(Plane plane, BoundingBox baseBox, Point3d centroid)
         {
             var rect = new Rectangle3d(Plane.WorldXY, baseBox.Min, baseBox.Max);
-            var pts = ((Rhino.Collections.RhinoList<Point3d>)rect.ToPolyline()).ToArray();
+            var pts = rect.ToPolyline().ToArray();
 
             // Pasaremos del plano local (bounding box) al plano real de la cara
             var toReal = Transform.PlaneToPlane(Plane.WorldXY, plane);

@@ -16,18 +16,18 @@ namespace NorviLin.Commands
     public sealed class IDPlusCommand : Command
     {
         private const string SettingsPrefix = "IDPlus";
-        private const string KeyForceName = "IDPlus.ForzarNombre";
-        private const string KeyManualPrefix = "IDPlus.PrefijoManual";
-        private const string KeyManualLevel = "IDPlus.NivelManual";
-        private const string KeyManualUseRoute = "IDPlus.Manual.UsarRecorrido";
-        private const string KeyManualReverseRoute = "IDPlus.Manual.InvertirRecorrido";
-        private const string KeySlabSlopePct = "IDPlus.PendienteLosaPct";
-        private const string KeyWallThicknessMinCm = "IDPlus.EspesorMuroMinCm";
-        private const string KeyWallThicknessMaxCm = "IDPlus.EspesorMuroMaxCm";
-        private const string KeyFoundationBandCm = "IDPlus.BandaFundacionCm";
-        private const string KeyMinFoundationCount = "IDPlus.MinFundaciones";
-        private const string KeyBeamAspectMin = "IDPlus.RelVigaMin";
-        private const string KeyColumnAspectMin = "IDPlus.RelColumnaMin";
+        private const string KeyForceName = SettingsPrefix + ".ForzarNombre";
+        private const string KeyManualPrefix = SettingsPrefix + ".PrefijoManual";
+        private const string KeyManualLevel = SettingsPrefix + ".NivelManual";
+        private const string KeyManualUseRoute = SettingsPrefix + ".Manual.UsarRecorrido";
+        private const string KeyManualReverseRoute = SettingsPrefix + ".Manual.InvertirRecorrido";
+        private const string KeySlabSlopePct = SettingsPrefix + ".PendienteLosaPct";
+        private const string KeyWallThicknessMinCm = SettingsPrefix + ".EspesorMuroMinCm";
+        private const string KeyWallThicknessMaxCm = SettingsPrefix + ".EspesorMuroMaxCm";
+        private const string KeyFoundationBandCm = SettingsPrefix + ".BandaFundacionCm";
+        private const string KeyMinFoundationCount = SettingsPrefix + ".MinFundaciones";
+        private const string KeyBeamAspectMin = SettingsPrefix + ".RelVigaMin";
+        private const string KeyColumnAspectMin = SettingsPrefix + ".RelColumnaMin";
 
         private static readonly Regex FoundationNameRegex = new Regex(
             "^F(?<corr>\\d+)$",
@@ -765,7 +765,7 @@ namespace NorviLin.Commands
         {
             plane = Plane.WorldXY;
 
-            BrepFace planarFace = null;
+            BrepFace largestFace = null;
             double largestArea = 0.0;
 
             foreach (var face in brep.Faces)
@@ -775,17 +775,17 @@ namespace NorviLin.Commands
                 if (area > largestArea)
                 {
                     largestArea = area;
-                    planarFace = face;
+                    largestFace = face;
                 }
             }
 
-            if (planarFace == null)
+            if (largestFace == null)
                 return false;
 
-            double u = planarFace.Domain(0).Mid;
-            double v = planarFace.Domain(1).Mid;
-            Point3d origin = planarFace.PointAt(u, v);
-            Vector3d normal = planarFace.NormalAt(u, v);
+            double u = largestFace.Domain(0).Mid;
+            double v = largestFace.Domain(1).Mid;
+            Point3d origin = largestFace.PointAt(u, v);
+            Vector3d normal = largestFace.NormalAt(u, v);
             if (!normal.Unitize())
                 return false;
 
@@ -793,7 +793,7 @@ namespace NorviLin.Commands
             Vector3d longestEdgeAxis = Vector3d.Unset;
             double longestEdgeLen = 0.0;
 
-            foreach (var loop in planarFace.Loops)
+            foreach (var loop in largestFace.Loops)
             {
                 foreach (var trim in loop.Trims)
                 {
@@ -1048,8 +1048,8 @@ namespace NorviLin.Commands
                 }
 
                 string key = type + level;
-                int authoritative;
-                counters[key] = Math.Max(counters.TryGetValue(key, out authoritative) ? authoritative : 0, corr);
+                int typedCurrent;
+                counters[key] = Math.Max(counters.TryGetValue(key, out typedCurrent) ? typedCurrent : 0, corr);
             }
 
             return counters;

@@ -140,10 +140,9 @@ namespace NorviLin.Core.Services.Apu
                 newCode = $"{source.Codigo}_copia{suffix}";
             }
 
-            var suffixName = suffix;
             var newName = string.IsNullOrWhiteSpace(source.Nombre)
-                ? $"APU_copia{suffixName}"
-                : $"{source.Nombre}_copia{suffixName}";
+                ? $"APU_copia{suffix}"
+                : $"{source.Nombre}_copia{suffix}";
             while (target.Any(a => string.Equals(a.Nombre, newName, StringComparison.OrdinalIgnoreCase)))
             {
                 suffix++;

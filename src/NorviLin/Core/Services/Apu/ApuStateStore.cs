@@ -60,10 +60,10 @@ namespace NorviLin.Core.Services.Apu
                 return "default";
             }
 
-            var dbPath = doc.Path ?? string.Empty;
-            if (!string.IsNullOrWhiteSpace(dbPath))
+            var docPath = doc.Path ?? string.Empty;
+            if (!string.IsNullOrWhiteSpace(docPath))
             {
-                return dbPath.Trim().ToLowerInvariant();
+                return docPath.Trim().ToLowerInvariant();
             }
 
             var existing = doc.Strings.GetValue(DocIdentityKey);
@@ -101,8 +101,7 @@ namespace NorviLin.Core.Services.Apu
             {
                 cmd.CommandText = "SELECT raw_json FROM apu_raw_state WHERE project_id = $p;";
                 cmd.Parameters.AddWithValue("$p", projectId);
-                var raw = cmd.ExecuteScalar() as string;
-                return raw;
+                return cmd.ExecuteScalar() as string;
             }
         }
 

@@ -23,21 +23,14 @@ namespace NorviLin.Core.Services.Products
 
         public UserProductsState Load()
         {
-            try
-            {
-                if (!File.Exists(_path))
-                    return new UserProductsState();
+            if (!File.Exists(_path))
+                return new UserProductsState();
 
-                var raw = File.ReadAllText(_path);
-                if (string.IsNullOrWhiteSpace(raw))
-                    return new UserProductsState();
+            var raw = File.ReadAllText(_path);
+            if (string.IsNullOrWhiteSpace(raw))
+                return new UserProductsState();
 
-                return JsonSerializer.Deserialize<UserProductsState>(raw) ?? new UserProductsState();
-            }
-            catch
-            {
-                throw;
-            }
+            return JsonSerializer.Deserialize<UserProductsState>(raw) ?? new UserProductsState();
         }
 
         public void Save(UserProductsState state)
