@@ -70,7 +70,7 @@ public sealed partial class AdvanceAuditTeamsWindow : Window
             var panelFore = System.Drawing.Color.FromArgb(0xE0, 0xE0, 0xE0);
             var rowBack = System.Drawing.Color.FromArgb(0x3A, 0x3A, 0x3A);
             var rowFore = System.Drawing.Color.FromArgb(0xE8, 0xE8, 0xE8);
-            var borderBrush = System.Drawing.Color.FromArgb(0x3A, 0x3A, 0x3A);
+            var border = System.Drawing.Color.FromArgb(0x3A, 0x3A, 0x3A);
             var headerBack = System.Drawing.Color.FromArgb(0x33, 0x33, 0x33);
             var headerFore = panelFore;
             var selectBack = System.Drawing.Color.FromArgb(0x4A, 0x6A, 0x8A);
@@ -82,7 +82,7 @@ public sealed partial class AdvanceAuditTeamsWindow : Window
             SetBrushResource("PanelForegroundBrush", panelFore);
             SetBrushResource("ControlBackgroundBrush", rowBack);
             SetBrushResource("ControlForegroundBrush", rowFore);
-            SetBrushResource("ControlBorderBrush", borderBrush);
+            SetBrushResource("ControlBorderBrush", border);
             SetBrushResource("HeaderBackgroundBrush", headerBack);
             SetBrushResource("HeaderForegroundBrush", headerFore);
             SetBrushResource("SelectionBrush", selectBack);

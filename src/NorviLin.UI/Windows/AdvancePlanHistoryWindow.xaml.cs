@@ -101,20 +101,20 @@ public sealed partial class AdvancePlanHistoryWindow : Window
         var added = 0;
         var updated = 0;
         var lastBackupMessage = string.Empty;
-        foreach (var fileName in dialog.FileNames)
+        foreach (var selectedPath in dialog.FileNames)
         {
-            if (string.IsNullOrWhiteSpace(fileName))
+            if (string.IsNullOrWhiteSpace(selectedPath))
             {
                 continue;
             }
 
-            var normalized = fileName.Trim();
-            if (!string.Equals(Path.GetExtension(normalized), ".pdf", StringComparison.OrdinalIgnoreCase))
+            var filePath = selectedPath.Trim();
+            if (!string.Equals(Path.GetExtension(filePath), ".pdf", StringComparison.OrdinalIgnoreCase))
             {
                 continue;
             }
 
-            var newFileName = Path.GetFileName(normalized);
+            var newFileName = Path.GetFileName(filePath);
             if (string.IsNullOrWhiteSpace(newFileName))
             {
                 continue;
@@ -136,9 +136,9 @@ public sealed partial class AdvancePlanHistoryWindow : Window
                     existing.Version = Math.Max(1, existing.Version) + 1;
                 }
 
-                existing.FilePath = normalized;
+                existing.FilePath = filePath;
                 existing.AddedOn = DateTime.Now;
-                if (AdvancePlanBackupService.TryCreateBackupIfEnabled(_document, _itemName, normalized, existing.Version, out var message) &&
+                if (AdvancePlanBackupService.TryCreateBackupIfEnabled(_document, _itemName, filePath, existing.Version, out var message) &&
                     !string.IsNullOrWhiteSpace(message))
                 {
                     lastBackupMessage = message;
@@ -147,8 +147,8 @@ public sealed partial class AdvancePlanHistoryWindow : Window
                 continue;
             }
 
-            _items.Add(new PlanLinkItem(normalized, 1, DateTime.Now, string.Empty));
-            if (AdvancePlanBackupService.TryCreateBackupIfEnabled(_document, _itemName, normalized, 1, out var initialMessage) &&
+            _items.Add(new PlanLinkItem(filePath, 1, DateTime.Now, string.Empty));
+            if (AdvancePlanBackupService.TryCreateBackupIfEnabled(_document, _itemName, filePath, 1, out var initialMessage) &&
                 !string.IsNullOrWhiteSpace(initialMessage))
             {
                 lastBackupMessage = initialMessage;

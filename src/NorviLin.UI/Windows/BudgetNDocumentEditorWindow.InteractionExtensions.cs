@@ -217,16 +217,16 @@ public partial class BudgetNDocumentEditorWindow
     {
         if (IsLocked(block)) { StatusTextBlock.Text = "El widget está bloqueado."; return; }
 
-        var deleteContainerOnly = MessageBox.Show(block.IsContainer
+        var answer = MessageBox.Show(block.IsContainer
                 ? $"¿Eliminar la sección '{block.DisplayTitle}'?\n\nSí: conservar widgets y moverlos al documento.\nNo: eliminar también sus widgets.\nCancelar: no modificar nada."
                 : $"¿Eliminar '{block.DisplayTitle}' del documento? Esta acción se aplica al guardar.",
             "Eliminar elemento", block.IsContainer ? MessageBoxButton.YesNoCancel : MessageBoxButton.YesNo, MessageBoxImage.Warning);
-        if (deleteContainerOnly == MessageBoxResult.None || deleteContainerOnly == MessageBoxResult.Cancel || (!block.IsContainer && deleteContainerOnly != MessageBoxResult.Yes)) return;
+        if (answer == MessageBoxResult.None || answer == MessageBoxResult.Cancel || (!block.IsContainer && answer != MessageBoxResult.Yes)) return;
 
         CaptureHistory(); MarkDirty();
         var parentId = block.ContainerId;
         var children = _blocks.Where(x => x.ContainerId == block.Id).ToList();
-        if (block.IsContainer && deleteContainerOnly == MessageBoxResult.No)
+        if (block.IsContainer && answer == MessageBoxResult.No)
         {
             foreach (var item in GetDescendants(block.Id)) _blocks.Remove(item);
         }
@@ -243,7 +243,7 @@ public partial class BudgetNDocumentEditorWindow
         _blocks.Remove(block);
         NormalizeContainerLayout(parentId);
         _selected = null;
-        StatusTextBlock.Text = block.IsContainer && deleteContainerOnly == MessageBoxResult.Yes ? "Contenedor eliminado; sus elementos fueron promovidos al nivel superior." : "Elemento eliminado.";
+        StatusTextBlock.Text = block.IsContainer && answer == MessageBoxResult.Yes ? "Contenedor eliminado; sus elementos fueron promovidos al nivel superior." : "Elemento eliminado.";
         RefreshAll();
     }
 
@@ -266,12 +266,12 @@ public partial class BudgetNDocumentEditorWindow
 
     private void NormalizeContainerLayout(string containerId)
     {
-        var promoted = string.IsNullOrWhiteSpace(containerId);
-        var container = promoted ? null : _blocks.FirstOrDefault(x => x.Id == containerId);
-        if (!promoted && container is null) return;
+        var isRoot = string.IsNullOrWhiteSpace(containerId);
+        var container = isRoot ? null : _blocks.FirstOrDefault(x => x.Id == containerId);
+        if (!isRoot && container is null) return;
 
-        var mode = promoted ? "FlexColumn" : container!.SectionLayout.LayoutMode ?? "Grid";
-        var columns = promoted || mode.Equals("FlexColumn", StringComparison.OrdinalIgnoreCase)
+        var mode = isRoot ? "FlexColumn" : container!.SectionLayout.LayoutMode ?? "Grid";
+        var columns = isRoot || mode.Equals("FlexColumn", StringComparison.OrdinalIgnoreCase)
             || mode.Equals("Column", StringComparison.OrdinalIgnoreCase)
             ? 1 : Math.Max(1, container!.SectionLayout.Columns);
         var occupied = new HashSet<(int Row, int Column)>();
@@ -287,10 +287,10 @@ public partial class BudgetNDocumentEditorWindow
         for (int i = 0; i < ordered.Count; i++)
         {
             var block = ordered[i];
-            int row = promoted ? i : Math.Max(0, block.LayoutRow);
-            int column = promoted ? 0 : Math.Clamp(block.LayoutColumn, 0, columns - 1);
-            int rowSpan = promoted ? 1 : Math.Max(1, block.LayoutRowSpan);
-            int columnSpan = promoted ? 1 : Math.Clamp(block.LayoutColumnSpan, 1, columns - column);
+            int row = isRoot ? i : Math.Max(0, block.LayoutRow);
+            int column = isRoot ? 0 : Math.Clamp(block.LayoutColumn, 0, columns - 1);
+            int rowSpan = isRoot ? 1 : Math.Max(1, block.LayoutRowSpan);
+            int columnSpan = isRoot ? 1 : Math.Clamp(block.LayoutColumnSpan, 1, columns - column);
 
             if (!FitsLayout(occupied, row, column, rowSpan, columnSpan))
             {
@@ -331,7 +331,7 @@ public partial class BudgetNDocumentEditorWindow
         var items = new List<BudgetNBlockVm> { source };
         if (source.IsContainer) items.AddRange(GetDescendants(source.Id));
 
-        var identity = new Dictionary<string, BudgetNBlockVm>(StringComparer.OrdinalIgnoreCase);
+        var cloneById = new Dictionary<string, BudgetNBlockVm>(StringComparer.OrdinalIgnoreCase);
         foreach (var item in items)
         {
             var clone = new BudgetNBlockVm(item.Kind);
@@ -339,7 +339,7 @@ public partial class BudgetNDocumentEditorWindow
             clone.DocumentOverrides.Remove("EditorHidden");
             clone.DocumentOverrides.Remove("EditorLocked");
             if (ReferenceEquals(item, source)) clone.Title = item.Title + " (copia)";
-            identity[item.Id] = clone;
+            cloneById[item.Id] = clone;
         }
 
         var parentId = source.ContainerId;
@@ -351,13 +351,13 @@ public partial class BudgetNDocumentEditorWindow
 
         foreach (var item in items)
         {
-            var clone = identity[item.Id];
-            clone.ContainerId = identity.TryGetValue(item.ContainerId, out var mapped) ? mapped.Id : parentId;
+            var clone = cloneById[item.Id];
+            clone.ContainerId = cloneById.TryGetValue(item.ContainerId, out var mapped) ? mapped.Id : parentId;
             if (ReferenceEquals(item, source)) clone.LayoutOrder = duplicateLayoutOrder;
             _blocks.Insert(Math.Min(_blocks.Count, _blocks.IndexOf(source) + 1 + items.IndexOf(item)), clone);
         }
 
-        var sourceClone = identity[source.Id];
+        var sourceClone = cloneById[source.Id];
         NormalizeContainerLayout(parentId);
         NormalizeContainerLayout(sourceClone.Id);
         _selected = sourceClone;

@@ -95,7 +95,7 @@ public partial class BudgetNDocumentEditorWindow
             && string.Equals(block.ContainerId, container.Id, StringComparison.OrdinalIgnoreCase)));
 
     /// <summary>Bloques de primer nivel; un bloque cuyo contenedor ya no existe cuelga de la raíz.</summary>
-    private List<BudgetNBlockVm> RebuildLayoutIndex()
+    private List<BudgetNBlockVm> GetRootBlocks()
     {
         var containers = _blocks.Where(block => block.IsContainer)
             .Select(block => block.Id)

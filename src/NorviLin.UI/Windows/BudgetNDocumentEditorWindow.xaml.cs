@@ -74,7 +74,7 @@ namespace NorviLin.UI.Windows
 
         private static FrameworkElement BuildFooterPreview(BudgetNBlockVm block)
         {
-            var grid = new DockPanel { Margin = new Thickness(6, 12, 6, 2), LastChildFill = true };
+            var footer = new DockPanel { Margin = new Thickness(6, 12, 6, 2), LastChildFill = true };
             var leftText = ReadPreviewValue(
                 block,
                 "FooterText",
@@ -94,15 +94,15 @@ namespace NorviLin.UI.Windows
                     HorizontalAlignment = HorizontalAlignment.Right,
                 };
                 DockPanel.SetDock(pageText, Dock.Right);
-                grid.Children.Add(pageText);
+                footer.Children.Add(pageText);
             }
-            grid.Children.Add(new TextBlock
+            footer.Children.Add(new TextBlock
             {
                 Text = string.Join(" | ", items),
                 FontSize = GetBodyFontSize(block, 8),
                 Foreground = ParseCanvasBrush(block.Appearance.Foreground, Brushes.DimGray),
             });
-            return grid;
+            return footer;
         }
 
         private static string ReadPreviewValue(BudgetNBlockVm block, string key, string fallback)

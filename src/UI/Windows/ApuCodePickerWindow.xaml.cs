@@ -86,22 +86,22 @@ public partial class ApuCodePickerWindow : Window
         var buttonBackground = ToMediaColor(AppearanceSettings.GetPaintColor(PaintColor.Button));
 
         var surface = panelBackground;
-        var control2 = ToMediaColor(AppearanceSettings.GetPaintColor(PaintColor.ControlBackground));
+        var controlBackground = ToMediaColor(AppearanceSettings.GetPaintColor(PaintColor.ControlBackground));
         var line = ToMediaColor(AppearanceSettings.GetPaintColor(PaintColor.NormalBorder));
-        var grid = ToMediaColor(AppearanceSettings.GetPaintColor(PaintColor.DarkShadow));
+        var gridLine = ToMediaColor(AppearanceSettings.GetPaintColor(PaintColor.DarkShadow));
         var buttonFace = ToMediaColor(AppearanceSettings.GetPaintColor(PaintColor.NormalStart));
 
         SetBrushResource("PanelBackgroundBrush", panelBackground);
         SetBrushResource("PanelForegroundBrush", panelText);
         SetBrushResource("PanelMutedForegroundBrush", panelTextSecondary);
         SetBrushResource("SurfaceBackgroundBrush", surface);
-        SetBrushResource("SurfaceElevatedBackgroundBrush", control2);
+        SetBrushResource("SurfaceElevatedBackgroundBrush", controlBackground);
         SetBrushResource("SurfaceBorderBrush", line);
         SetBrushResource("ControlBackgroundBrush", buttonBackground);
         SetBrushResource("ControlForegroundBrush", panelText);
         SetBrushResource("ControlBorderBrush", line);
-        SetBrushResource("GridLineBrush", grid);
-        SetBrushResource("HeaderBackgroundBrush", control2);
+        SetBrushResource("GridLineBrush", gridLine);
+        SetBrushResource("HeaderBackgroundBrush", controlBackground);
         SetBrushResource("HeaderForegroundBrush", panelText);
         SetBrushResource("ButtonBackgroundBrush", buttonFace);
         SetBrushResource("ButtonForegroundBrush", panelText);

@@ -37,7 +37,7 @@ public partial class BudgetNBlockEditorWindow : Window
     }
 
     public ApuPanel.BudgetNBlockVm EditedBlock { get; }
-    private Point _formPaletteStartPoint;
+    private Point _formDragStartPoint;
     private string? _formPaletteType;
     private BudgetNFormWidgetState? _formDraggedWidget;
     private Border? _formDropCell;
@@ -662,7 +662,7 @@ public partial class BudgetNBlockEditorWindow : Window
             {
                 return;
             }
-            _formPaletteStartPoint = e.GetPosition(null);
+            _formDragStartPoint = e.GetPosition(null);
             _formDraggedWidget = widget;
             e.Handled = true;
         };
@@ -673,7 +673,7 @@ public partial class BudgetNBlockEditorWindow : Window
                 return;
             }
             Point currentPoint = e.GetPosition(null);
-            Vector delta = _formPaletteStartPoint - currentPoint;
+            Vector delta = _formDragStartPoint - currentPoint;
             if (Math.Abs(delta.X) < SystemParameters.MinimumHorizontalDragDistance && Math.Abs(delta.Y) < SystemParameters.MinimumVerticalDragDistance)
             {
                 return;
@@ -770,7 +770,7 @@ public partial class BudgetNBlockEditorWindow : Window
     {
         if (sender is Button button && button.Tag is string type)
         {
-            _formPaletteStartPoint = e.GetPosition(null);
+            _formDragStartPoint = e.GetPosition(null);
             _formPaletteType = type;
         }
     }
@@ -783,7 +783,7 @@ public partial class BudgetNBlockEditorWindow : Window
         }
 
         Point currentPoint = e.GetPosition(null);
-        Vector delta = _formPaletteStartPoint - currentPoint;
+        Vector delta = _formDragStartPoint - currentPoint;
         if (Math.Abs(delta.X) < SystemParameters.MinimumHorizontalDragDistance && Math.Abs(delta.Y) < SystemParameters.MinimumVerticalDragDistance)
         {
             return;

@@ -43,7 +43,7 @@ namespace NorviLin.UI.Windows
             if (LeftTabControl.SelectedIndex == 1)
             {
                 AddSectionLayoutButtons();
-                var navigatorItems = RebuildLayoutIndex();
+                var navigatorItems = GetRootBlocks();
                 foreach (var block in navigatorItems)
                 {
                     AddNavigatorItem(block, 0, LeftPanelHost);
@@ -64,11 +64,11 @@ namespace NorviLin.UI.Windows
                     button.PreviewMouseLeftButtonDown += OnLibraryItemMouseLeftButtonDown;
                     button.PreviewMouseLeftButtonUp += OnLibraryItemMouseLeftButtonUp;
                     button.PreviewMouseMove += OnLibraryItemMouseMove;
-                    var grid = new DockPanel();
-                    grid.Children.Add(new Border { Width = 28, Height = 28, CornerRadius = new CornerRadius(4), Background = new SolidColorBrush(Color.FromArgb(30,231,123,46)), Child = new TextBlock { Text = item.Icon, FontSize = 17, FontWeight = FontWeights.SemiBold, Foreground = new SolidColorBrush(Color.FromRgb(231,123,46)), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } });
+                    var itemLayout = new DockPanel();
+                    itemLayout.Children.Add(new Border { Width = 28, Height = 28, CornerRadius = new CornerRadius(4), Background = new SolidColorBrush(Color.FromArgb(30,231,123,46)), Child = new TextBlock { Text = item.Icon, FontSize = 17, FontWeight = FontWeights.SemiBold, Foreground = new SolidColorBrush(Color.FromRgb(231,123,46)), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center } });
                     var stack = new StackPanel { Margin = new Thickness(8,0,0,0) }; stack.Children.Add(new TextBlock { Text = item.Name, FontWeight = FontWeights.SemiBold }); stack.Children.Add(new TextBlock { Text = item.Hint, TextWrapping = TextWrapping.Wrap, Opacity = .72, FontSize = 10, Margin = new Thickness(0,2,0,0) });
-                    grid.Children.Add(stack);
-                    button.Content = grid;
+                    itemLayout.Children.Add(stack);
+                    button.Content = itemLayout;
                     LeftPanelHost.Children.Add(button);
                 }
             }
@@ -144,9 +144,9 @@ namespace NorviLin.UI.Windows
             text.Children.Add(new TextBlock { Text = block.DisplayType, FontSize = 9, Opacity = .65 });
             Grid.SetColumn(text, 2);
             content.Children.Add(text);
-            var controls = new TextBlock { Text = (IsHidden(block) ? "◉" : string.Empty) + (IsLocked(block) ? "🔒" : string.Empty) + (_navigatorIssues.ContainsKey(block.Id) ? " ⚠" : string.Empty), Foreground = _navigatorIssues.ContainsKey(block.Id) ? Brushes.DarkOrange : Brushes.Gray, VerticalAlignment = VerticalAlignment.Center, ToolTip = _navigatorIssues.TryGetValue(block.Id, out var nodeIssues) ? string.Join(Environment.NewLine, nodeIssues.Select(issue => issue.Message)) : null };
-            Grid.SetColumn(controls, 3);
-            content.Children.Add(controls);
+            var statusIcons = new TextBlock { Text = (IsHidden(block) ? "◉" : string.Empty) + (IsLocked(block) ? "🔒" : string.Empty) + (_navigatorIssues.ContainsKey(block.Id) ? " ⚠" : string.Empty), Foreground = _navigatorIssues.ContainsKey(block.Id) ? Brushes.DarkOrange : Brushes.Gray, VerticalAlignment = VerticalAlignment.Center, ToolTip = _navigatorIssues.TryGetValue(block.Id, out var nodeIssues) ? string.Join(Environment.NewLine, nodeIssues.Select(issue => issue.Message)) : null };
+            Grid.SetColumn(statusIcons, 3);
+            content.Children.Add(statusIcons);
             border.Child = content;
             border.ContextMenu = BuildNavigatorContextMenu(block);
             border.AllowDrop = true;
@@ -175,7 +175,7 @@ namespace NorviLin.UI.Windows
                 if (!_navigatorIssues.TryGetValue(issue.NodeId!, out var issues)) _navigatorIssues[issue.NodeId!] = issues = new List<BudgetNValidationIssue>();
                 issues.Add(issue);
             }
-            foreach (var block in RebuildLayoutIndex()) AddNavigatorItem(block, 0, NavigatorHost);
+            foreach (var block in GetRootBlocks()) AddNavigatorItem(block, 0, NavigatorHost);
         }
         private ContextMenu BuildNavigatorContextMenu(BudgetNBlockVm block)
         {
@@ -188,9 +188,9 @@ namespace NorviLin.UI.Windows
         }
         private void OnNavigatorDragOver(BudgetNBlockVm target, Border border, DragEventArgs e)
         {
-            var library = e.Data.GetDataPresent(typeof(LibraryItem));
-            var block = e.Data.GetDataPresent(BlockDragFormat);
-            e.Effects = library ? DragDropEffects.Copy : block ? DragDropEffects.Move : DragDropEffects.None;
+            var isLibraryDrag = e.Data.GetDataPresent(typeof(LibraryItem));
+            var isBlockDrag = e.Data.GetDataPresent(BlockDragFormat);
+            e.Effects = isLibraryDrag ? DragDropEffects.Copy : isBlockDrag ? DragDropEffects.Move : DragDropEffects.None;
             if (e.Effects == DragDropEffects.None) return;
             var position = e.GetPosition(border);
             _dropAfter = !target.IsContainer && position.Y >= border.ActualHeight / 2;
@@ -231,7 +231,7 @@ namespace NorviLin.UI.Windows
         private void RefreshCanvas()
         {
             CanvasHost.Children.Clear();
-            foreach (var block in RebuildLayoutIndex().Where(x => !IsHidden(x)))
+            foreach (var block in GetRootBlocks().Where(x => !IsHidden(x)))
             {
                 CanvasHost.Children.Add(BuildCanvasBlock(block, 0));
             }

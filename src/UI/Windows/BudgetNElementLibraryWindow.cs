@@ -148,7 +148,7 @@ public partial class BudgetNElementLibraryWindow : Window
         _customDragTag = tag;
         _onCustomDragStart(tag);
 
-        _customGhost = new BudgetNCustomDragGhostWindow(GetLabelFromTag(tag));
+        _customGhost = new BudgetNCustomDragGhostWindow(StripTagPrefix(tag));
         _customGhost.Show();
 
         _customDragTimer = new DispatcherTimer(DispatcherPriority.Input)
@@ -195,7 +195,7 @@ public partial class BudgetNElementLibraryWindow : Window
         _customDragTag = null;
     }
 
-    private static string GetLabelFromTag(string tag)
+    private static string StripTagPrefix(string tag)
     {
         return tag.Contains("Module:", StringComparison.Ordinal)
             ? tag["Module:".Length..]

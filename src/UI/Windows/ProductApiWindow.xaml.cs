@@ -412,7 +412,7 @@ namespace NorviLin.UI.Windows
             return baseUrl + "/" + endpoint + suffix;
         }
 
-        private static readonly string[] ExportColumnOrder =
+        private static readonly string[] GridColumnKeys =
         {
             "name",
             "uom.name",
@@ -443,13 +443,13 @@ namespace NorviLin.UI.Windows
                 list.Add(new ProductApiRowVm
                 {
                     Fields = fields,
-                    Name = ResolveExportText(fields, "name", "default_code"),
-                    Unit = ResolveExportText(fields, "uom.name", "uom", "unit"),
-                    Category = ResolveExportText(fields, "category.name", "category.display_name", "category"),
-                    Diameter = ResolveExportText(fields, "diameter_mm", "diameter"),
-                    Length = ResolveExportText(fields, "length_m", "length"),
-                    Weight = ResolveExportText(fields, "weight_total_t", "weight", "kg_per_ml"),
-                    KgPerMl = ResolveExportText(fields, "kg_per_ml"),
+                    Name = ResolveFieldText(fields, "name", "default_code"),
+                    Unit = ResolveFieldText(fields, "uom.name", "uom", "unit"),
+                    Category = ResolveFieldText(fields, "category.name", "category.display_name", "category"),
+                    Diameter = ResolveFieldText(fields, "diameter_mm", "diameter"),
+                    Length = ResolveFieldText(fields, "length_m", "length"),
+                    Weight = ResolveFieldText(fields, "weight_total_t", "weight", "kg_per_ml"),
+                    KgPerMl = ResolveFieldText(fields, "kg_per_ml"),
                     PricePerKg = GetNullableDouble(row, "price_per_kg") ?? 0,
                     Value = GetBestValue(row)
                 });
@@ -458,7 +458,7 @@ namespace NorviLin.UI.Windows
             return list;
         }
 
-        private static string ResolveExportText(IReadOnlyDictionary<string, string> fields, params string[] candidateKeys)
+        private static string ResolveFieldText(IReadOnlyDictionary<string, string> fields, params string[] candidateKeys)
         {
             foreach (var key in candidateKeys)
             {
@@ -472,7 +472,7 @@ namespace NorviLin.UI.Windows
         private void RebuildGridColumns(DataGrid grid)
         {
             grid.Columns.Clear();
-            foreach (var key in ExportColumnOrder)
+            foreach (var key in GridColumnKeys)
             {
                 grid.Columns.Add(new DataGridTextColumn
                 {

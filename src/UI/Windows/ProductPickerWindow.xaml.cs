@@ -103,15 +103,15 @@ public partial class ProductPickerWindow : Window
 
     private bool CatalogFilter(object obj)
     {
-        if (obj is not ProductSelectionItem i) return false;
-        var q = SearchTextBox.Text?.Trim();
-        if (string.IsNullOrWhiteSpace(q)) return true;
-        return i.Name.Contains(q, System.StringComparison.OrdinalIgnoreCase)
-            || i.Unit.Contains(q, System.StringComparison.OrdinalIgnoreCase)
-            || i.Category.Contains(q, System.StringComparison.OrdinalIgnoreCase)
-            || i.Diameter.Contains(q, System.StringComparison.OrdinalIgnoreCase)
-            || i.Length.Contains(q, System.StringComparison.OrdinalIgnoreCase)
-            || i.Weight.Contains(q, System.StringComparison.OrdinalIgnoreCase);
+        if (obj is not ProductSelectionItem item) return false;
+        var query = SearchTextBox.Text?.Trim();
+        if (string.IsNullOrWhiteSpace(query)) return true;
+        return item.Name.Contains(query, System.StringComparison.OrdinalIgnoreCase)
+            || item.Unit.Contains(query, System.StringComparison.OrdinalIgnoreCase)
+            || item.Category.Contains(query, System.StringComparison.OrdinalIgnoreCase)
+            || item.Diameter.Contains(query, System.StringComparison.OrdinalIgnoreCase)
+            || item.Length.Contains(query, System.StringComparison.OrdinalIgnoreCase)
+            || item.Weight.Contains(query, System.StringComparison.OrdinalIgnoreCase);
     }
 
     private void OnSearchTextChanged(object sender, TextChangedEventArgs e) => _catalogView.Refresh();

@@ -75,15 +75,15 @@ namespace NorviLin.UI.Windows
         {
             if (item == null)
                 return false;
-            var q = SearchTextBox.Text?.Trim();
-            if (string.IsNullOrWhiteSpace(q))
+            var query = SearchTextBox.Text?.Trim();
+            if (string.IsNullOrWhiteSpace(query))
                 return true;
-            return item.Name.Contains(q, StringComparison.OrdinalIgnoreCase) ||
-                   item.Unit.Contains(q, StringComparison.OrdinalIgnoreCase) ||
-                   item.Category.Contains(q, StringComparison.OrdinalIgnoreCase) ||
-                   item.Diameter.Contains(q, StringComparison.OrdinalIgnoreCase) ||
-                   item.Length.Contains(q, StringComparison.OrdinalIgnoreCase) ||
-                   item.Weight.Contains(q, StringComparison.OrdinalIgnoreCase);
+            return item.Name.Contains(query, StringComparison.OrdinalIgnoreCase) ||
+                   item.Unit.Contains(query, StringComparison.OrdinalIgnoreCase) ||
+                   item.Category.Contains(query, StringComparison.OrdinalIgnoreCase) ||
+                   item.Diameter.Contains(query, StringComparison.OrdinalIgnoreCase) ||
+                   item.Length.Contains(query, StringComparison.OrdinalIgnoreCase) ||
+                   item.Weight.Contains(query, StringComparison.OrdinalIgnoreCase);
         }
 
         private void OnSearchTextChanged(object sender, TextChangedEventArgs e)

@@ -408,7 +408,7 @@ public sealed partial class AdvanceSelectionWindow : Window
     private void ApplyRhinoTheme()
     {
         Color panelBg = AppearanceSettings.GetPaintColor(PaintColor.PanelBackground);
-        const int pairOpacity = 255;
+        const int opaqueAlpha = 255;
         Color panelFg;
         Color controlBg;
         Color controlFg;
@@ -425,16 +425,16 @@ public sealed partial class AdvanceSelectionWindow : Window
 
         if (IsDarkColor(panelBg))
         {
-            panelFg = Color.FromArgb(pairOpacity, 224, 224, 224);
-            controlBg = Color.FromArgb(pairOpacity, 58, 58, 58);
-            controlFg = Color.FromArgb(pairOpacity, 232, 232, 232);
-            controlBorder = Color.FromArgb(pairOpacity, 58, 58, 58);
-            gridLine = Color.FromArgb(pairOpacity, 43, 43, 43);
-            headerBg = Color.FromArgb(pairOpacity, 51, 51, 51);
+            panelFg = Color.FromArgb(opaqueAlpha, 224, 224, 224);
+            controlBg = Color.FromArgb(opaqueAlpha, 58, 58, 58);
+            controlFg = Color.FromArgb(opaqueAlpha, 232, 232, 232);
+            controlBorder = Color.FromArgb(opaqueAlpha, 58, 58, 58);
+            gridLine = Color.FromArgb(opaqueAlpha, 43, 43, 43);
+            headerBg = Color.FromArgb(opaqueAlpha, 51, 51, 51);
             headerFg = panelFg;
-            selBg = Color.FromArgb(pairOpacity, 74, 106, 138);
-            selFg = Color.FromArgb(pairOpacity, 255, 255, 255);
-            btnBg = Color.FromArgb(pairOpacity, 58, 58, 58);
+            selBg = Color.FromArgb(opaqueAlpha, 74, 106, 138);
+            selFg = Color.FromArgb(opaqueAlpha, 255, 255, 255);
+            btnBg = Color.FromArgb(opaqueAlpha, 58, 58, 58);
             btnFg = panelFg;
             btnBorder = controlBorder;
             comboFg = panelFg;
@@ -448,7 +448,7 @@ public sealed partial class AdvanceSelectionWindow : Window
             Color lightHeaderBg = AppearanceSettings.GetPaintColor((PaintColor)23);
             Color lightSelBg = AppearanceSettings.GetPaintColor(PaintColor.ActiveCaption);
             Color lightBtnBg = AppearanceSettings.GetPaintColor(PaintColor.NormalStart);
-            Color lightBtnRaised = AppearanceSettings.GetPaintColor(PaintColor.NormalBorder);
+            Color lightBtnBorder = AppearanceSettings.GetPaintColor(PaintColor.NormalBorder);
 
             panelFg = lightPanelFg;
             controlBg = lightControlBg;
@@ -461,7 +461,7 @@ public sealed partial class AdvanceSelectionWindow : Window
             selFg = GetContrastingColor(lightSelBg);
             btnBg = lightBtnBg;
             btnFg = Color.Black;
-            btnBorder = lightBtnRaised;
+            btnBorder = lightBtnBorder;
             comboFg = DarkenColor(lightPanelFg, 0.2);
         }
 
@@ -478,8 +478,8 @@ public sealed partial class AdvanceSelectionWindow : Window
         SetBrushResource("ButtonBackgroundBrush", btnBg);
         SetBrushResource("ButtonForegroundBrush", btnFg);
         SetBrushResource("ButtonBorderBrush", btnBorder);
-        SetBrushResource("ButtonActiveBackgroundBrush", Color.FromArgb(pairOpacity, 0, 120, 215));
-        SetBrushResource("ButtonActiveForegroundBrush", Color.FromArgb(pairOpacity, 255, 255, 255));
+        SetBrushResource("ButtonActiveBackgroundBrush", Color.FromArgb(opaqueAlpha, 0, 120, 215));
+        SetBrushResource("ButtonActiveForegroundBrush", Color.FromArgb(opaqueAlpha, 255, 255, 255));
         SetBrushResource("ComboBoxItemForegroundBrush", comboFg);
     }
 

@@ -166,7 +166,6 @@ namespace NorviLin.UI.Windows
         {
             Dispatcher.Invoke(DispatcherPriority.DataBind, new Action(() =>
             {
-                var status = Status;
                 DataContext = null;
                 DataContext = this;
             }));
@@ -177,14 +176,14 @@ namespace NorviLin.UI.Windows
             // Lightweight theme: pull the same palette colours the editor uses.
             var background = AppearanceSettings.GetPaintColor(PaintColor.PanelBackground);
             var foreground = AppearanceSettings.GetPaintColor(PaintColor.TextEnabled);
-            var bool_dark = background.GetBrightness() < 0.5f;
+            var isDark = background.GetBrightness() < 0.5f;
             base.Resources["PanelBackgroundBrush"] = new System.Windows.Media.SolidColorBrush(
                 System.Windows.Media.Color.FromArgb(background.A, background.R, background.G, background.B));
             base.Resources["PanelForegroundBrush"] = new System.Windows.Media.SolidColorBrush(
                 System.Windows.Media.Color.FromArgb(255,
-                    bool_dark ? (byte)224 : foreground.R,
-                    bool_dark ? (byte)224 : foreground.G,
-                    bool_dark ? (byte)224 : foreground.B));
+                    isDark ? (byte)224 : foreground.R,
+                    isDark ? (byte)224 : foreground.G,
+                    isDark ? (byte)224 : foreground.B));
         }
     }
 }

@@ -267,10 +267,10 @@ public partial class BudgetNDocumentEditorWindow : Window
         {
             var container = _blocks.FirstOrDefault(x => x.Id == block.ContainerId);
             var columns = Math.Max(1, container?.SectionLayout.Columns ?? 1);
-            var siblings = _blocks.Count(x => x.ContainerId == block.ContainerId);
-            block.LayoutOrder = siblings + 1;
-            block.LayoutRow = siblings / columns;
-            block.LayoutColumn = targetColumn is null ? siblings % columns : Math.Clamp(targetColumn.Value, 0, columns - 1);
+            var siblingCount = _blocks.Count(x => x.ContainerId == block.ContainerId);
+            block.LayoutOrder = siblingCount + 1;
+            block.LayoutRow = siblingCount / columns;
+            block.LayoutColumn = targetColumn is null ? siblingCount % columns : Math.Clamp(targetColumn.Value, 0, columns - 1);
         }
         _blocks.Add(block);
         NormalizeContainerLayout(block.ContainerId);

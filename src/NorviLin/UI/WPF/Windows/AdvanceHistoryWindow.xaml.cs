@@ -195,7 +195,7 @@ namespace NorviLin.UI.Windows
                 var controlBackground = System.Drawing.Color.FromArgb(255, 58, 58, 58);
                 var rowForeground = System.Drawing.Color.FromArgb(255, 232, 232, 232);
                 var rowBorder = System.Drawing.Color.FromArgb(255, 58, 58, 58);
-                var alternateRow = System.Drawing.Color.FromArgb(255, 43, 43, 43);
+                var gridLine = System.Drawing.Color.FromArgb(255, 43, 43, 43);
                 var headerBackground = System.Drawing.Color.FromArgb(255, 51, 51, 51);
                 var headerForeground = panelForeground;
                 var selectionBackground = System.Drawing.Color.FromArgb(255, 74, 106, 138);
@@ -211,7 +211,7 @@ namespace NorviLin.UI.Windows
                 SetBrushResource("ControlBackgroundBrush", controlBackground);
                 SetBrushResource("ControlForegroundBrush", rowForeground);
                 SetBrushResource("ControlBorderBrush", rowBorder);
-                SetBrushResource("GridLineBrush", alternateRow);
+                SetBrushResource("GridLineBrush", gridLine);
                 SetBrushResource("HeaderBackgroundBrush", headerBackground);
                 SetBrushResource("HeaderForegroundBrush", headerForeground);
                 SetBrushResource("SelectionBrush", selectionBackground);

@@ -73,18 +73,18 @@ namespace NorviLin.UI.Windows
         private void BuildWidgetPreview()
         {
             var layout = _block.FormLayout;
-            var canvas = new Grid
+            var formGrid = new Grid
             {
                 Margin = new Thickness(layout.Padding)
             };
             if (!string.IsNullOrWhiteSpace(_block.Appearance.FontFamily))
-                canvas.SetValue(TextElement.FontFamilyProperty, new System.Windows.Media.FontFamily(_block.Appearance.FontFamily));
-            canvas.SetValue(TextElement.FontWeightProperty, _block.Appearance.Bold ? FontWeights.Bold : FontWeights.Normal);
-            canvas.SetValue(TextElement.FontStyleProperty, _block.Appearance.Italic ? FontStyles.Italic : FontStyles.Normal);
+                formGrid.SetValue(TextElement.FontFamilyProperty, new System.Windows.Media.FontFamily(_block.Appearance.FontFamily));
+            formGrid.SetValue(TextElement.FontWeightProperty, _block.Appearance.Bold ? FontWeights.Bold : FontWeights.Normal);
+            formGrid.SetValue(TextElement.FontStyleProperty, _block.Appearance.Italic ? FontStyles.Italic : FontStyles.Normal);
             for (var rowIndex = 0; rowIndex < Math.Max(1, layout.Rows); rowIndex++)
-                canvas.RowDefinitions.Add(new RowDefinition { Height = new GridLength(Math.Max(28, layout.CellHeight)) });
+                formGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(Math.Max(28, layout.CellHeight)) });
             for (var columnIndex = 0; columnIndex < Math.Max(1, layout.Columns); columnIndex++)
-                canvas.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+                formGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
             foreach (var widget in layout.Widgets)
             {
@@ -206,9 +206,9 @@ namespace NorviLin.UI.Windows
                 Grid.SetColumn(border, Math.Clamp(widget.Column, 0, Math.Max(0, layout.Columns - 1)));
                 Grid.SetRowSpan(border, Math.Max(1, Math.Min(widget.RowSpan, layout.Rows - widget.Row)));
                 Grid.SetColumnSpan(border, Math.Max(1, Math.Min(widget.ColumnSpan, layout.Columns - widget.Column)));
-                canvas.Children.Add(border);
+                formGrid.Children.Add(border);
             }
-            FormPreviewRoot.Children.Add(canvas);
+            FormPreviewRoot.Children.Add(formGrid);
         }
 
         private string GetWidgetDocumentValue(BudgetNFormWidgetState widget, string binding)
