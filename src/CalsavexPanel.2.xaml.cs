@@ -66,11 +66,11 @@ namespace NorviLin.UI.Panels
             foreach (var container in containerList)
             {
                 cancellationToken.ThrowIfCancellationRequested();
-                var cache = orientedBounds[container.Id];
+                var bounds = orientedBounds[container.Id];
                 var containerMeshes = _insContainerCache[container.Id].Meshes;
-                var localBox = cache.LocalBox;
+                var localBox = bounds.LocalBox;
                 localBox.Inflate(tolerance);
-                var worldBox = cache.WorldBox;
+                var worldBox = bounds.WorldBox;
                 worldBox.Inflate(tolerance);
 
                 var rtreeIndices = new List<int>();
@@ -82,8 +82,8 @@ namespace NorviLin.UI.Panels
                     cancellationToken.ThrowIfCancellationRequested();
                     var candidate = candidateList[idx];
                     var candidateBox = candidate.WorldBox.IsValid
-                        ? TransformBoundingBox(candidate.WorldBox, cache.ToLocal)
-                        : TransformBoundingBox(new BoundingBox(candidate.Point, candidate.Point), cache.ToLocal);
+                        ? TransformBoundingBox(candidate.WorldBox, bounds.ToLocal)
+                        : TransformBoundingBox(new BoundingBox(candidate.Point, candidate.Point), bounds.ToLocal);
 
                     if (!candidateBox.IsValid || !BoundingBoxesIntersect(localBox, candidateBox))
                     {
@@ -93,7 +93,7 @@ namespace NorviLin.UI.Panels
                     totalCandidatesAfterObb++;
 
                     var candidatePointLocal = candidate.Point;
-                    candidatePointLocal.Transform(cache.ToLocal);
+                    candidatePointLocal.Transform(bounds.ToLocal);
                     if (!localBox.Contains(candidatePointLocal))
                     {
                         continue;
@@ -623,8 +623,8 @@ namespace NorviLin.UI.Panels
                 return false;
             }
 
-            var breBox = brep.GetBoundingBox(true);
-            if (!breBox.Contains(curve.GetBoundingBox(true)))
+            var brepBox = brep.GetBoundingBox(true);
+            if (!brepBox.Contains(curve.GetBoundingBox(true)))
             {
                 return false;
             }
@@ -755,8 +755,8 @@ namespace NorviLin.UI.Panels
                     continue;
                 }
 
-                var lengthMm = candidate.Curve.GetLength() * RhinoMath.UnitScale(doc.ModelUnitSystem, UnitSystem.Meters);
-                totals[diameter.Value] += lengthMm;
+                var lengthM = candidate.Curve.GetLength() * RhinoMath.UnitScale(doc.ModelUnitSystem, UnitSystem.Meters);
+                totals[diameter.Value] += lengthM;
             }
 
             var steelRow = CreateArmSummaryRow(table, "Acero [kg/m]", ArmDiameterOrder.Select(d => ArmSteelWeights.TryGetValue(d, out var value) ? value : 0.0));

@@ -122,13 +122,13 @@ namespace NorviLin.UI.Panels
             }
 
             var unitScale = Rhino.RhinoMath.UnitScale(Rhino.UnitSystem.Millimeters, doc.ModelUnitSystem);
-            var gridMesh = unitScale * 2.0;
-            var gridVolume = Math.Pow(gridMesh * toMeters, 3.0);
+            var dimensionTolerance = unitScale * 2.0;
+            var volumeTolerance = Math.Pow(dimensionTolerance * toMeters, 3.0);
 
             var duplicates = new Dictionary<string, List<CostCalc>>();
             foreach (var item in solidRows)
             {
-                var key = BuildCostGroupKey(item, gridMesh, gridVolume);
+                var key = BuildCostGroupKey(item, dimensionTolerance, volumeTolerance);
                 if (!duplicates.TryGetValue(key, out var group))
                 {
                     group = new List<CostCalc>();
@@ -137,16 +137,16 @@ namespace NorviLin.UI.Panels
                 group.Add(item);
             }
 
-            double scale = Rhino.RhinoMath.UnitScale(doc.ModelUnitSystem, Rhino.UnitSystem.Centimeters);
+            double toCentimeters = Rhino.RhinoMath.UnitScale(doc.ModelUnitSystem, Rhino.UnitSystem.Centimeters);
             var updatedById = new Dictionary<Guid, CostItem>();
             foreach (var item in solidRows)
             {
-                var key = BuildCostGroupKey(item, gridMesh, gridVolume);
+                var key = BuildCostGroupKey(item, dimensionTolerance, volumeTolerance);
                 var group = duplicates[key];
                 var groupIndex = group.IndexOf(item) + 1;
-                var a = item.AModel * scale;
-                var b = item.BModel * scale;
-                var h = item.HModel * scale;
+                var a = item.AModel * toCentimeters;
+                var b = item.BModel * toCentimeters;
+                var h = item.HModel * toCentimeters;
                 var volumeM3 = item.VolumeModel * toMeters * toMeters * toMeters;
                 var rowQuantia = isRealQuantia
                     ? quantiaById.GetValueOrDefault(item.Id)
@@ -404,13 +404,13 @@ namespace NorviLin.UI.Panels
 
             var fatherMap = LoadArmFatherMap(doc);
             var fatherById = fatherCandidates.ToDictionary(candidate => candidate.Id);
-            var fallbackTotalLengthMm = Rhino.RhinoMath.UnitScale(doc.ModelUnitSystem, Rhino.UnitSystem.Meters);
+            var toMeters = Rhino.RhinoMath.UnitScale(doc.ModelUnitSystem, Rhino.UnitSystem.Meters);
 
             var singleFatherCandidate = fatherCandidates.Count == 1
                 ? fatherCandidates[0]
                 : null;
 
-            var steelByParentMmById = new Dictionary<Guid, double>();
+            var steelKgByParentId = new Dictionary<Guid, double>();
             var armIdsByParentId = new Dictionary<Guid, HashSet<Guid>>();
             var armRefsByParentId = new Dictionary<Guid, HashSet<ArmSelectionRef>>();
             foreach (var candidate in armCandidates)
@@ -443,11 +443,11 @@ namespace NorviLin.UI.Panels
                     if (diameterMm.HasValue &&
                         ArmSteelWeights.TryGetValue(diameterMm.Value, out var kgPerMeter))
                     {
-                        var lengthMm = candidate.Curve.GetLength() * fallbackTotalLengthMm;
-                        if (lengthMm > 0.0)
+                        var lengthM = candidate.Curve.GetLength() * toMeters;
+                        if (lengthM > 0.0)
                         {
-                            steelByParentMmById[selectedFather.Id] =
-                                steelByParentMmById.GetValueOrDefault(selectedFather.Id, 0.0) + (lengthMm * kgPerMeter);
+                            steelKgByParentId[selectedFather.Id] =
+                                steelKgByParentId.GetValueOrDefault(selectedFather.Id, 0.0) + (lengthM * kgPerMeter);
 
                             if (!armIdsByParentId.TryGetValue(selectedFather.Id, out var parentArmIds))
                             {
@@ -469,17 +469,17 @@ namespace NorviLin.UI.Panels
 
             SaveArmFatherMap(doc, fatherMap);
 
-            var rowIds = sourceRows
+            var targetRows = sourceRows
                 .Where(row => targetIds.Contains(row.Id))
                 .ToList();
 
-            foreach (var row in rowIds)
+            foreach (var row in targetRows)
             {
                 var volumeM3 = volumeM3ById.TryGetValue(row.Id, out var measuredVolumeM3)
                     ? measuredVolumeM3
                     : row.VolumeM3;
 
-                if (volumeM3 > 0.0 && steelByParentMmById.TryGetValue(row.Id, out var steelKg) && steelKg > 0.0)
+                if (volumeM3 > 0.0 && steelKgByParentId.TryGetValue(row.Id, out var steelKg) && steelKg > 0.0)
                 {
                     quantiaById[row.Id] = steelKg / volumeM3;
                     armIdsById[row.Id] = armIdsByParentId.TryGetValue(row.Id, out var armIds)

@@ -44,11 +44,11 @@ public partial class CalsavexPanel : UserControl
         NameValueCollection userStrings = obj.Attributes.GetUserStrings();
         if (userStrings == null || userStrings.Count == 0)
             return false;
-        return userStrings.AllKeys.Any<string>((Func<string, bool>)(key =>
+        return userStrings.AllKeys.Any(key =>
         {
             string str = userStrings[key] ?? string.Empty;
             return key?.IndexOf(normalized, StringComparison.OrdinalIgnoreCase) >= 0 || str.IndexOf(normalized, StringComparison.OrdinalIgnoreCase) >= 0;
-        }));
+        });
     }
 
     private List<CalsavexPanel.InsContainer> GetSelectedInsContainers()
@@ -57,7 +57,7 @@ public partial class CalsavexPanel : UserControl
         List<DataRowView> list = this.InsGrid.SelectedItems.Cast<DataRowView>().ToList<DataRowView>();
         if (list.Count == 0)
             return selectedInsContainers;
-        HashSet<Guid> selectedIds = new HashSet<Guid>(list.Select<DataRowView, Guid>((Func<DataRowView, Guid>)(row => (Guid)row["Id"])));
+        HashSet<Guid> selectedIds = new HashSet<Guid>(list.Select(row => (Guid)row["Id"]));
         foreach (CalsavexPanel.InsContainer insContainer in this._insContainers)
         {
             if (selectedIds.Contains(insContainer.Id))
@@ -68,11 +68,11 @@ public partial class CalsavexPanel : UserControl
 
     private List<CalsavexPanel.InsContainer> GetSelectedInsContainersFromCells()
     {
-        List<DataRowView> list = this.InsGrid.SelectedCells.Select<DataGridCellInfo, object>((Func<DataGridCellInfo, object>)(cell => cell.Item)).OfType<DataRowView>().Distinct<DataRowView>().ToList<DataRowView>();
+        List<DataRowView> list = this.InsGrid.SelectedCells.Select(cell => cell.Item).OfType<DataRowView>().Distinct<DataRowView>().ToList<DataRowView>();
         if (list.Count == 0)
             return new List<CalsavexPanel.InsContainer>();
-        HashSet<Guid> selectedIds = new HashSet<Guid>(list.Select<DataRowView, Guid>((Func<DataRowView, Guid>)(row => (Guid)row["Id"])));
-        return this._insContainers.Where<CalsavexPanel.InsContainer>((Func<CalsavexPanel.InsContainer, bool>)(container => selectedIds.Contains(container.Id))).ToList<CalsavexPanel.InsContainer>();
+        HashSet<Guid> selectedIds = new HashSet<Guid>(list.Select(row => (Guid)row["Id"]));
+        return this._insContainers.Where(container => selectedIds.Contains(container.Id)).ToList<CalsavexPanel.InsContainer>();
     }
 
     private List<CalsavexPanel.InsContainer> GetSelectedArmContainers()
@@ -81,7 +81,7 @@ public partial class CalsavexPanel : UserControl
         List<DataRowView> list = this.ArmGrid.SelectedItems.Cast<DataRowView>().ToList<DataRowView>();
         if (list.Count == 0)
             return armContainers;
-        HashSet<Guid> selectedIds = new HashSet<Guid>(list.Select<DataRowView, Guid>((Func<DataRowView, Guid>)(row => (Guid)row["Id"])));
+        HashSet<Guid> selectedIds = new HashSet<Guid>(list.Select(row => (Guid)row["Id"]));
         foreach (CalsavexPanel.InsContainer armContainer in this._armContainers)
         {
             if (selectedIds.Contains(armContainer.Id))
@@ -92,11 +92,11 @@ public partial class CalsavexPanel : UserControl
 
     private List<CalsavexPanel.InsContainer> GetSelectedArmContainersFromCells()
     {
-        List<DataRowView> list = this.ArmGrid.SelectedCells.Select<DataGridCellInfo, object>((Func<DataGridCellInfo, object>)(cell => cell.Item)).OfType<DataRowView>().Distinct<DataRowView>().ToList<DataRowView>();
+        List<DataRowView> list = this.ArmGrid.SelectedCells.Select(cell => cell.Item).OfType<DataRowView>().Distinct<DataRowView>().ToList<DataRowView>();
         if (list.Count == 0)
             return new List<CalsavexPanel.InsContainer>();
-        HashSet<Guid> selectedIds = new HashSet<Guid>(list.Select<DataRowView, Guid>((Func<DataRowView, Guid>)(row => (Guid)row["Id"])));
-        return this._armContainers.Where<CalsavexPanel.InsContainer>((Func<CalsavexPanel.InsContainer, bool>)(container => selectedIds.Contains(container.Id))).ToList<CalsavexPanel.InsContainer>();
+        HashSet<Guid> selectedIds = new HashSet<Guid>(list.Select(row => (Guid)row["Id"]));
+        return this._armContainers.Where(container => selectedIds.Contains(container.Id)).ToList<CalsavexPanel.InsContainer>();
     }
 
     private async Task<(List<CalsavexPanel.InsCandidate>, int)> FindInsertCandidatesAsync(
@@ -107,59 +107,56 @@ public partial class CalsavexPanel : UserControl
     {
         List<CalsavexPanel.InsCandidate> candidates = new List<CalsavexPanel.InsCandidate>();
         int nonBlockCount = 0;
-        IReadOnlyList<string> filters = insFilters.Count > 0 ? insFilters : (IReadOnlyList<string>)new string[1]
-        {
-      "INS"
-        };
-        bool matchAll = filters.Any<string>((Func<string, bool>)(filter => string.Equals(filter, "*", StringComparison.OrdinalIgnoreCase)));
+        IReadOnlyList<string> filters = insFilters.Count > 0 ? insFilters : new[] { "INS" };
+        bool matchAll = filters.Any(filter => string.Equals(filter, "*", StringComparison.OrdinalIgnoreCase));
         Dictionary<int, BoundingBox> definitionBoxCache = new Dictionary<int, BoundingBox>();
-        ObjectEnumeratorSettings objectEnumeratorSettings = new ObjectEnumeratorSettings();
-        objectEnumeratorSettings.ActiveObjects = true;
-        objectEnumeratorSettings.NormalObjects = true;
-        objectEnumeratorSettings.LockedObjects = true;
-        objectEnumeratorSettings.HiddenObjects = true;
-        objectEnumeratorSettings.ReferenceObjects = true;
-        ObjectEnumeratorSettings settings = objectEnumeratorSettings;
+        ObjectEnumeratorSettings settings = new ObjectEnumeratorSettings()
+        {
+            ActiveObjects = true,
+            NormalObjects = true,
+            LockedObjects = true,
+            HiddenObjects = true,
+            ReferenceObjects = true,
+        };
         int index = 0;
         foreach (RhinoObject rhinoObject in doc.Objects.GetObjectList(settings))
         {
             cancellationToken.ThrowIfCancellationRequested();
             if (index % 200 == 0)
                 await Task.Yield();
-            int num = index;
-            index = num + 1;
+            index++;
             if (rhinoObject != null && !rhinoObject.IsDeleted)
             {
                 if (rhinoObject is InstanceObject instanceObject)
                 {
                     InstanceDefinition instanceDefinition = instanceObject.InstanceDefinition;
-                    string str1 = rhinoObject.Attributes?.Name?.Trim() ?? string.Empty;
-                    string str2;
-                    if ((object)instanceDefinition == null)
+                    string instanceName = rhinoObject.Attributes?.Name?.Trim() ?? string.Empty;
+                    string definitionName;
+                    if (instanceDefinition is null)
                     {
-                        str2 = (string)null;
+                        definitionName = null;
                     }
                     else
                     {
-                        string name = ((ModelComponent)instanceDefinition).Name;
-                        str2 = name != null ? name.Trim() : (string)null;
+                        string name = instanceDefinition.Name;
+                        definitionName = name != null ? name.Trim() : null;
                     }
-                    string str3 = str2 ?? string.Empty;
-                    bool passesFilter = CalsavexPanel.NameMatchesFilters(str1, filters, matchAll);
-                    bool definitionPasses = CalsavexPanel.NameMatchesFilters(str3, filters, matchAll);
+                    string definitionNameOrEmpty = definitionName ?? string.Empty;
+                    bool passesFilter = CalsavexPanel.NameMatchesFilters(instanceName, filters, matchAll);
+                    bool definitionPasses = CalsavexPanel.NameMatchesFilters(definitionNameOrEmpty, filters, matchAll);
                     if (!(passesFilter | definitionPasses))
                         continue;
-                    string displayName = !string.IsNullOrWhiteSpace(str1) ? str1 : str3;
+                    string displayName = !string.IsNullOrWhiteSpace(instanceName) ? instanceName : definitionNameOrEmpty;
                     if (string.IsNullOrWhiteSpace(displayName))
                         continue;
                     BoundingBox definitionBox = BoundingBox.Empty;
                     if (instanceDefinition != (InstanceDefinition)null)
                     {
-                        int index1 = ((ModelComponent)instanceDefinition).Index;
-                        if (!definitionBoxCache.TryGetValue(index1, out definitionBox))
+                        int definitionIndex = instanceDefinition.Index;
+                        if (!definitionBoxCache.TryGetValue(definitionIndex, out definitionBox))
                         {
                             definitionBox = CalsavexPanel.GetInstanceDefinitionBox(instanceDefinition);
-                            definitionBoxCache[index1] = definitionBox;
+                            definitionBoxCache[definitionIndex] = definitionBox;
                         }
                     }
                     Point3d centroid;
@@ -168,7 +165,7 @@ public partial class CalsavexPanel : UserControl
                     BoundingBox instanceBox = definitionBox.IsValid ? CalsavexPanel.TransformBoundingBox(definitionBox, instanceObject.InstanceXform) : new BoundingBox(centroid, centroid);
                     if (!instanceBox.IsValid)
                         instanceBox = new BoundingBox(centroid, centroid);
-                    candidates.Add(new CalsavexPanel.InsCandidate(((ModelComponent)rhinoObject).Id, displayName, centroid, instanceBox));
+                    candidates.Add(new CalsavexPanel.InsCandidate(rhinoObject.Id, displayName, centroid, instanceBox));
                 }
                 else if (includeNonBlockSolids
                     && CalsavexPanel.NameMatchesFilters(rhinoObject.Attributes?.Name, filters, matchAll))
@@ -176,19 +173,18 @@ public partial class CalsavexPanel : UserControl
                     string rawName = rhinoObject.Attributes?.Name;
                     if (string.IsNullOrWhiteSpace(rawName))
                         continue;
-                    string displayName2 = rawName.Trim();
-                    Brep brep2;
-                    if (string.IsNullOrWhiteSpace(displayName2) || !CalsavexPanel.TryGetSolidBrep(rhinoObject.Geometry, out brep2))
+                    string solidName = rawName.Trim();
+                    Brep solidBrep;
+                    if (string.IsNullOrWhiteSpace(solidName) || !CalsavexPanel.TryGetSolidBrep(rhinoObject.Geometry, out solidBrep))
                         continue;
-                    num = nonBlockCount;
-                    nonBlockCount = num + 1;
+                    nonBlockCount++;
                     Point3d brepCentroid;
-                    if (!CalsavexPanel.TryGetBrepCentroid(brep2, out brepCentroid))
+                    if (!CalsavexPanel.TryGetBrepCentroid(solidBrep, out brepCentroid))
                         continue;
-                    BoundingBox brepBox = brep2.GetBoundingBox(true);
+                    BoundingBox brepBox = solidBrep.GetBoundingBox(true);
                     if (!brepBox.IsValid)
                         brepBox = new BoundingBox(brepCentroid, brepCentroid);
-                    candidates.Add(new CalsavexPanel.InsCandidate(((ModelComponent)rhinoObject).Id, displayName2, brepCentroid, brepBox));
+                    candidates.Add(new CalsavexPanel.InsCandidate(rhinoObject.Id, solidName, brepCentroid, brepBox));
                 }
             }
         }
@@ -201,10 +197,7 @@ public partial class CalsavexPanel : UserControl
         bool visibleOnly)
     {
         List<CalsavexPanel.ArmCandidate> armCandidates = new List<CalsavexPanel.ArmCandidate>();
-        IReadOnlyList<string> filters = armFilters.Count > 0 ? armFilters : (IReadOnlyList<string>)new string[1]
-        {
-      "ARM"
-        };
+        IReadOnlyList<string> filters = armFilters.Count > 0 ? armFilters : new[] { "ARM" };
         ObjectEnumeratorSettings settings = new ObjectEnumeratorSettings()
         {
             ActiveObjects = true,
@@ -227,10 +220,11 @@ public partial class CalsavexPanel : UserControl
             if (rhinoObject.Geometry is Curve curve
                 && CalsavexPanel.ArmNameMatchesPrefixes(attrName, filters)
                 && CalsavexPanel.TryGetArmDiameterMm(rhinoObject.Attributes, rhinoObject.Geometry).HasValue
-                && attrName is string armName
-                && !string.IsNullOrWhiteSpace(armName)
-                && curve.PointAt(curve.Domain.Mid) is Point3d centroid)
-                armCandidates.Add(new CalsavexPanel.ArmCandidate(rhinoObject.Id, armName, centroid, curve, rhinoObject.Attributes ?? new ObjectAttributes(), rhinoObject.Id, null));
+                && !string.IsNullOrWhiteSpace(attrName))
+            {
+                var midPoint = curve.PointAt(curve.Domain.Mid);
+                armCandidates.Add(new CalsavexPanel.ArmCandidate(rhinoObject.Id, attrName, midPoint, curve, rhinoObject.Attributes ?? new ObjectAttributes(), rhinoObject.Id, null));
+            }
             if (rhinoObject is InstanceObject instanceObject)
             {
                 if (visibleOnly)
@@ -256,20 +250,20 @@ public partial class CalsavexPanel : UserControl
         IReadOnlyList<string> filters,
         List<CalsavexPanel.ArmCandidate> candidates)
     {
-        Guid[] objectIds = ((InstanceDefinitionGeometry)definition).GetObjectIds();
-        Dictionary<Guid, int> dictionary = new Dictionary<Guid, int>();
+        Guid[] objectIds = definition.GetObjectIds();
+        Dictionary<Guid, int> partIndexById = new Dictionary<Guid, int>();
         for (int index = 0; index < objectIds.Length; ++index)
-            dictionary[objectIds[index]] = index;
+            partIndexById[objectIds[index]] = index;
         foreach (RhinoObject rhinoObject in definition.GetObjects())
         {
             switch (rhinoObject)
             {
                 case InstanceObject instanceObject:
-                    InstanceDefinition definition1 = instanceObject.InstanceDefinition;
-                    if (definition1 != null)
+                    InstanceDefinition nestedDefinition = instanceObject.InstanceDefinition;
+                    if (nestedDefinition != null)
                     {
-                        Transform accumulatedTransform1 = accumulatedTransform * instanceObject.InstanceXform;
-                        CalsavexPanel.CollectArmCandidatesFromDefinition(definition1, accumulatedTransform1, instanceId, filters, candidates);
+                        Transform nestedTransform = accumulatedTransform * instanceObject.InstanceXform;
+                        CalsavexPanel.CollectArmCandidatesFromDefinition(nestedDefinition, nestedTransform, instanceId, filters, candidates);
                         break;
                     }
                     break;
@@ -278,12 +272,14 @@ public partial class CalsavexPanel : UserControl
                     if (CalsavexPanel.ArmNameMatchesPrefixes(objectName, filters)
                         && CalsavexPanel.TryGetArmDiameterMm(rhinoObject.Attributes, rhinoObject.Geometry).HasValue
                         && !string.IsNullOrWhiteSpace(objectName)
-                        && dictionary.TryGetValue(rhinoObject.Id, out int value)
+                        && partIndexById.TryGetValue(rhinoObject.Id, out int partIndex)
                         && geometry.DuplicateCurve() is Curve curve)
                     {
-                        if (curve.Transform(accumulatedTransform)
-                            && curve.PointAt(curve.Domain.Mid) is Point3d centroid)
-                            candidates.Add(new CalsavexPanel.ArmCandidate(Guid.NewGuid(), objectName, centroid, curve, rhinoObject.Attributes ?? new ObjectAttributes(), instanceId, value));
+                        if (curve.Transform(accumulatedTransform))
+                        {
+                            var midPoint = curve.PointAt(curve.Domain.Mid);
+                            candidates.Add(new CalsavexPanel.ArmCandidate(Guid.NewGuid(), objectName, midPoint, curve, rhinoObject.Attributes ?? new ObjectAttributes(), instanceId, partIndex));
+                        }
                     }
                     break;
             }
@@ -301,12 +297,12 @@ public partial class CalsavexPanel : UserControl
     {
         if (string.IsNullOrWhiteSpace(name))
             return false;
-        string str = name.Trim();
-        if (filters.Any<string>((Func<string, bool>)(filter => string.Equals(filter, "*", StringComparison.OrdinalIgnoreCase))))
+        string trimmedName = name.Trim();
+        if (filters.Any(filter => string.Equals(filter, "*", StringComparison.OrdinalIgnoreCase)))
             return true;
         foreach (string filter in filters)
         {
-            if (!string.IsNullOrWhiteSpace(filter) && str.StartsWith(filter.Trim(), StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrWhiteSpace(filter) && trimmedName.StartsWith(filter.Trim(), StringComparison.OrdinalIgnoreCase))
                 return true;
         }
         return false;
@@ -325,7 +321,7 @@ public partial class CalsavexPanel : UserControl
         if (string.IsNullOrWhiteSpace(name))
             return false;
         string normalizedName = name.Trim();
-        return !containsMode ? filters.Any<string>((Func<string, bool>)(filter => string.Equals(normalizedName, filter, StringComparison.OrdinalIgnoreCase))) : filters.Any<string>((Func<string, bool>)(filter => normalizedName.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0));
+        return !containsMode ? filters.Any(filter => string.Equals(normalizedName, filter, StringComparison.OrdinalIgnoreCase)) : filters.Any(filter => normalizedName.IndexOf(filter, StringComparison.OrdinalIgnoreCase) >= 0);
     }
 
     private static bool AskIncludeNonBlockInsert(int count)
@@ -345,7 +341,7 @@ public partial class CalsavexPanel : UserControl
             point.Transform(instance.InstanceXform);
             return point.IsValid;
         }
-        BoundingBox instanceBox = ((RhinoObject)instance).Geometry?.GetBoundingBox(true) ?? BoundingBox.Empty;
+        BoundingBox instanceBox = instance.Geometry?.GetBoundingBox(true) ?? BoundingBox.Empty;
         if (instanceBox.IsValid)
         {
             point = instanceBox.Center;
@@ -365,7 +361,7 @@ public partial class CalsavexPanel : UserControl
 
     private static bool TryGetSolidBrep(GeometryBase geometry, out Brep brep)
     {
-        brep = (Brep)null;
+        brep = null;
         if (geometry is Brep brep1 && brep1.IsSolid)
         {
             brep = brep1;
@@ -374,7 +370,7 @@ public partial class CalsavexPanel : UserControl
         if (geometry is Extrusion extrusion && extrusion.IsSolid)
         {
             Brep brep2 = extrusion.ToBrep();
-            if (brep2 != (Brep)null && brep2.IsSolid)
+            if (brep2 != null && brep2.IsSolid)
             {
                 brep = brep2;
                 return true;
@@ -392,7 +388,7 @@ public partial class CalsavexPanel : UserControl
             point = volumeMassProperties.Centroid;
             return true;
         }
-        BoundingBox boundingBox = ((GeometryBase)brep).GetBoundingBox(true);
+        BoundingBox boundingBox = brep.GetBoundingBox(true);
         if (!boundingBox.IsValid)
             return false;
         point = boundingBox.Center;
@@ -401,28 +397,28 @@ public partial class CalsavexPanel : UserControl
 
     private static List<string> GetDistinctInsNames(IEnumerable<CalsavexPanel.InsCandidate> candidates)
     {
-        Dictionary<string, string> source = new Dictionary<string, string>((IEqualityComparer<string>)StringComparer.OrdinalIgnoreCase);
+        Dictionary<string, string> uniqueNames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (CalsavexPanel.InsCandidate insCandidate in candidates)
         {
-            if (!source.ContainsKey(insCandidate.Name))
-                source[insCandidate.Name] = insCandidate.Name;
+            if (!uniqueNames.ContainsKey(insCandidate.Name))
+                uniqueNames[insCandidate.Name] = insCandidate.Name;
         }
-        return source.Values.OrderBy<string, string>((Func<string, string>)(name => name), (IComparer<string>)StringComparer.OrdinalIgnoreCase).ToList<string>();
+        return uniqueNames.Values.OrderBy(name => name, StringComparer.OrdinalIgnoreCase).ToList<string>();
     }
 
     private static List<string> GetDistinctInsNamesFromCounts(
         Dictionary<Guid, Dictionary<string, int>> counts)
     {
-        Dictionary<string, string> source = new Dictionary<string, string>((IEqualityComparer<string>)StringComparer.OrdinalIgnoreCase);
+        Dictionary<string, string> uniqueNames = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (Dictionary<string, int> dictionary in counts.Values)
         {
             foreach (KeyValuePair<string, int> keyValuePair in dictionary)
             {
-                if (keyValuePair.Value > 0 && !source.ContainsKey(keyValuePair.Key))
-                    source[keyValuePair.Key] = keyValuePair.Key;
+                if (keyValuePair.Value > 0 && !uniqueNames.ContainsKey(keyValuePair.Key))
+                    uniqueNames[keyValuePair.Key] = keyValuePair.Key;
             }
         }
-        return source.Values.OrderBy<string, string>((Func<string, string>)(name => name), (IComparer<string>)StringComparer.OrdinalIgnoreCase).ToList<string>();
+        return uniqueNames.Values.OrderBy(name => name, StringComparer.OrdinalIgnoreCase).ToList<string>();
     }
 
     private static Dictionary<Guid, Dictionary<string, int>> MapInsCountsForDisplay(
@@ -432,15 +428,15 @@ public partial class CalsavexPanel : UserControl
         Dictionary<Guid, Dictionary<string, int>> insCountsForDisplay = new Dictionary<Guid, Dictionary<string, int>>();
         foreach (KeyValuePair<Guid, Dictionary<string, int>> keyValuePair in counts)
         {
-            Dictionary<string, int> dictionary1 = new Dictionary<string, int>((IEqualityComparer<string>)StringComparer.OrdinalIgnoreCase);
-            foreach (KeyValuePair<string, int> keyValuePair1 in keyValuePair.Value)
+            Dictionary<string, int> displayCounts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+            foreach (KeyValuePair<string, int> nameCount in keyValuePair.Value)
             {
-                string displayName = CalsavexPanel.BuildInsertDisplayName(keyValuePair1.Key, filters);
-                if (!dictionary1.ContainsKey(displayName))
-                    dictionary1[displayName] = 0;
-                dictionary1[displayName] += keyValuePair1.Value;
+                string displayName = CalsavexPanel.BuildInsertDisplayName(nameCount.Key, filters);
+                if (!displayCounts.ContainsKey(displayName))
+                    displayCounts[displayName] = 0;
+                displayCounts[displayName] += nameCount.Value;
             }
-            insCountsForDisplay[keyValuePair.Key] = dictionary1;
+            insCountsForDisplay[keyValuePair.Key] = displayCounts;
         }
         return insCountsForDisplay;
     }
@@ -449,16 +445,16 @@ public partial class CalsavexPanel : UserControl
     {
         if (string.IsNullOrWhiteSpace(name))
             return name;
-        string str1 = CalsavexPanel.ExtractPrimaryFilter(filters);
-        if (string.IsNullOrWhiteSpace(str1))
+        string primaryFilter = CalsavexPanel.ExtractPrimaryFilter(filters);
+        if (string.IsNullOrWhiteSpace(primaryFilter))
             return name;
-        string str2 = name.Trim();
-        string str3 = str1.Trim();
-        if (str2.StartsWith(str3, StringComparison.OrdinalIgnoreCase))
+        string trimmedName = name.Trim();
+        string trimmedFilter = primaryFilter.Trim();
+        if (trimmedName.StartsWith(trimmedFilter, StringComparison.OrdinalIgnoreCase))
         {
-            string str4 = str2.Substring(str3.Length).TrimStart('.', '-', '_', ' ');
-            if (!string.IsNullOrWhiteSpace(str4))
-                return str4;
+            string suffix = trimmedName.Substring(trimmedFilter.Length).TrimStart('.', '-', '_', ' ');
+            if (!string.IsNullOrWhiteSpace(suffix))
+                return suffix;
         }
         return name;
     }
@@ -467,9 +463,9 @@ public partial class CalsavexPanel : UserControl
     {
         foreach (string filter in filters)
         {
-            string str = filter?.Trim();
-            if (!string.IsNullOrWhiteSpace(str) && !string.Equals(str, "*", StringComparison.OrdinalIgnoreCase))
-                return str;
+            string trimmedFilter = filter?.Trim();
+            if (!string.IsNullOrWhiteSpace(trimmedFilter) && !string.Equals(trimmedFilter, "*", StringComparison.OrdinalIgnoreCase))
+                return trimmedFilter;
         }
         return string.Empty;
     }
@@ -478,20 +474,20 @@ public partial class CalsavexPanel : UserControl
         Dictionary<Guid, Dictionary<string, List<Guid>>> matches,
         IReadOnlyList<string> filters)
     {
-        Dictionary<string, List<string>> insDisplayNameMap = new Dictionary<string, List<string>>((IEqualityComparer<string>)StringComparer.OrdinalIgnoreCase);
+        Dictionary<string, List<string>> insDisplayNameMap = new Dictionary<string, List<string>>(StringComparer.OrdinalIgnoreCase);
         foreach (Dictionary<string, List<Guid>> dictionary in matches.Values)
         {
             foreach (string key in dictionary.Keys)
             {
                 string displayName = CalsavexPanel.BuildInsertDisplayName(key, filters);
-                List<string> stringList;
-                if (!insDisplayNameMap.TryGetValue(displayName, out stringList))
+                List<string> originalNames;
+                if (!insDisplayNameMap.TryGetValue(displayName, out originalNames))
                 {
-                    stringList = new List<string>();
-                    insDisplayNameMap[displayName] = stringList;
+                    originalNames = new List<string>();
+                    insDisplayNameMap[displayName] = originalNames;
                 }
-                if (!stringList.Contains<string>(key, (IEqualityComparer<string>)StringComparer.OrdinalIgnoreCase))
-                    stringList.Add(key);
+                if (!originalNames.Contains<string>(key, StringComparer.OrdinalIgnoreCase))
+                    originalNames.Add(key);
             }
         }
         return insDisplayNameMap;
@@ -503,10 +499,10 @@ public partial class CalsavexPanel : UserControl
         Dictionary<Guid, Dictionary<string, int>> countsFromMatches = new Dictionary<Guid, Dictionary<string, int>>();
         foreach (KeyValuePair<Guid, Dictionary<string, List<Guid>>> match in matches)
         {
-            Dictionary<string, int> dictionary = new Dictionary<string, int>((IEqualityComparer<string>)StringComparer.OrdinalIgnoreCase);
+            Dictionary<string, int> countsByName = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             foreach (KeyValuePair<string, List<Guid>> keyValuePair in match.Value)
-                dictionary[keyValuePair.Key] = keyValuePair.Value.Count;
-            countsFromMatches[match.Key] = dictionary;
+                countsByName[keyValuePair.Key] = keyValuePair.Value.Count;
+            countsFromMatches[match.Key] = countsByName;
         }
         return countsFromMatches;
     }

@@ -295,9 +295,9 @@ namespace NorviLin.UI.Panels
             }
 
             ToggleAllPieceBudgetCardsButton.IsEnabled = true;
-            var anyExpanded = _pieceBudget.All(row => row.IsDetailsExpanded);
-            ToggleAllPieceBudgetCardsButton.Content = anyExpanded ? "▾" : "▴";
-            ToggleAllPieceBudgetCardsButton.ToolTip = anyExpanded
+            var allExpanded = _pieceBudget.All(row => row.IsDetailsExpanded);
+            ToggleAllPieceBudgetCardsButton.Content = allExpanded ? "▾" : "▴";
+            ToggleAllPieceBudgetCardsButton.ToolTip = allExpanded
                 ? "Contraer todas las tarjetas"
                 : "Expandir todas las tarjetas";
 
@@ -347,7 +347,7 @@ namespace NorviLin.UI.Panels
                 .GroupBy(r => r.BudgetGroupId!, StringComparer.OrdinalIgnoreCase)
                 .OrderBy(g => g.Min(r => r.Item))
                 .ToList();
-            var groupedIds = new HashSet<BudgetRowVm>(groupedRows.SelectMany(g => g));
+            var groupedRowSet = new HashSet<BudgetRowVm>(groupedRows.SelectMany(g => g));
 
             foreach (var group in groupedRows)
             {
@@ -356,7 +356,7 @@ namespace NorviLin.UI.Panels
 
             if (BudgetTableMode == BudgetTableViewMode.Libre)
             {
-                foreach (var row in _budget.Where(r => !groupedIds.Contains(r)))
+                foreach (var row in _budget.Where(r => !groupedRowSet.Contains(r)))
                 {
                     _budgetTableRows.Add(CreateCompactSingleRow(row));
                 }
@@ -366,7 +366,7 @@ namespace NorviLin.UI.Panels
             }
 
             var pieceRows = _budget
-                .Where(r => !groupedIds.Contains(r) && string.Equals(r.SourceType, "Piezas", StringComparison.OrdinalIgnoreCase))
+                .Where(r => !groupedRowSet.Contains(r) && string.Equals(r.SourceType, "Piezas", StringComparison.OrdinalIgnoreCase))
                 .ToList();
             if (pieceRows.Count > 0)
             {
@@ -374,14 +374,14 @@ namespace NorviLin.UI.Panels
             }
 
             var transportRows = _budget
-                .Where(r => !groupedIds.Contains(r) && string.Equals(r.SourceType, "Traslado", StringComparison.OrdinalIgnoreCase))
+                .Where(r => !groupedRowSet.Contains(r) && string.Equals(r.SourceType, "Traslado", StringComparison.OrdinalIgnoreCase))
                 .ToList();
             if (transportRows.Count > 0)
             {
                 _budgetTableRows.Add(CreateCompactAggregateRow(transportRows, "Traslado", "Traslado"));
             }
 
-            foreach (var row in _budget.Where(r => !groupedIds.Contains(r)
+            foreach (var row in _budget.Where(r => !groupedRowSet.Contains(r)
                                                     && !string.Equals(r.SourceType, "Piezas", StringComparison.OrdinalIgnoreCase)
                                                     && !string.Equals(r.SourceType, "Traslado", StringComparison.OrdinalIgnoreCase)))
             {
@@ -411,7 +411,7 @@ namespace NorviLin.UI.Panels
             var priceText = rows.Count == 1 ? first.PrecioUnitarioText : TransportBudgetPieceKey;
             var totalText = total.ToString("#,0.###", EsCl);
             var unit = rows.Count == 1 ? first.Unidad : "und";
-            var groupId = rows.Count == 1 ? first.BudgetGroupId : first.BudgetGroupId;
+            var groupId = first.BudgetGroupId;
 
             return new BudgetTableRowVm(rows, normalizedSourceType, label, unit, quantity, quantityText, discountText, priceText, total, totalText, groupId);
         }

@@ -244,16 +244,16 @@ public partial class ApuPanel
             if (cantidad <= 0)
                 continue;
             var subtotal = CalculateResourceTotal(usageType, r) * factor;
-            var equipoCantidadRend = usageType == "labor" && r.FactorA > 0
+            var manoObraCantidadRealHd = usageType == "labor" && r.FactorA > 0
                 ? cantidad / r.FactorA
                 : 0;
-            var equipoCantidadReal = usageType != "materials" && r.FactorA > 0
+            var equipoCantidadRend = usageType != "materials" && r.FactorA > 0
                 ? cantidad / r.FactorA
                 : 0;
             var equipoCostoDia = usageType == "equipment"
                 ? r.FactorB * r.Extra
                 : 0;
-            var manoObraTotalJornal = usageType == "labor" ? equipoCantidadRend * r.FactorB : 0;
+            var manoObraTotalJornal = usageType == "labor" ? manoObraCantidadRealHd * r.FactorB : 0;
             var manoObraTotalCostoLs = usageType == "labor" ? (manoObraTotalJornal * r.Extra / 100.0) : 0;
 
             var existing = target.FirstOrDefault(x => string.Equals(x.Descripcion, r.Descripcion, StringComparison.OrdinalIgnoreCase)
@@ -275,11 +275,11 @@ public partial class ApuPanel
                     // Equipment extra
                     RendUndDia = usageType == "materials" ? "-" : FPct(r.FactorA),
                     CopDep = usageType == "equipment" ? Math.Round(r.FactorB, 6).ToString("0.######", EsCl) : "-",
-                    CantidadRend = usageType == "equipment" ? FQty(equipoCantidadReal) : "-",
+                    CantidadRend = usageType == "equipment" ? FQty(equipoCantidadRend) : "-",
                     CostoDia = usageType == "equipment" ? FInt(equipoCostoDia) : "-",
 
                     // Labor extra
-                    CantidadRealHd = usageType == "labor" ? FQty(equipoCantidadRend) : "-",
+                    CantidadRealHd = usageType == "labor" ? FQty(manoObraCantidadRealHd) : "-",
                     Jornal = usageType == "labor" ? FInt(r.FactorB) : "-",
                     Ls = usageType == "labor" ? FPct(r.Extra) : "-",
                     TotalJornal = usageType == "labor" ? FInt(manoObraTotalJornal) : "-",
@@ -295,13 +295,13 @@ public partial class ApuPanel
 
             if (usageType == "equipment")
             {
-                existing.CantidadRend = FQty(ParseDouble(existing.CantidadRend) + equipoCantidadReal);
+                existing.CantidadRend = FQty(ParseDouble(existing.CantidadRend) + equipoCantidadRend);
                 existing.CostoDia = FInt(equipoCostoDia);
             }
 
             if (usageType == "labor")
             {
-                existing.CantidadRealHd = FQty(ParseDouble(existing.CantidadRealHd) + equipoCantidadRend);
+                existing.CantidadRealHd = FQty(ParseDouble(existing.CantidadRealHd) + manoObraCantidadRealHd);
                 existing.TotalJornal = FInt(ParseDouble(existing.TotalJornal) + manoObraTotalJornal);
                 existing.TotalCostoLs = FInt(ParseDouble(existing.TotalCostoLs) + manoObraTotalCostoLs);
             }
@@ -537,11 +537,11 @@ public partial class ApuPanel
 
     private bool LoadApuByCode(string? code, bool forceReload = false)
     {
-        var sel = (code ?? string.Empty).Trim();
-        if (string.IsNullOrWhiteSpace(sel))
+        var trimmedCode = (code ?? string.Empty).Trim();
+        if (string.IsNullOrWhiteSpace(trimmedCode))
             return false;
 
-        var apu = _apuCatalogService.GetByCode(_apus, sel);
+        var apu = _apuCatalogService.GetByCode(_apus, trimmedCode);
         if (apu == null)
             return false;
         if (!forceReload && string.Equals(_selectedApuCode, apu.Codigo, StringComparison.OrdinalIgnoreCase))

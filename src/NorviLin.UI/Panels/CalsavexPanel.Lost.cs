@@ -16,7 +16,7 @@ using Rhino.Input.Custom;
 
 namespace NorviLin.UI.Panels
 {
-    // The methods and drawing previews that the other pieces call and that no surviving piece declares.
+    // ARM panel search and event handlers, INS container helpers, and the Draw (table/form) previews.
     public partial class CalsavexPanel : UserControl
     {
         private const string ArmNoPanelMatchPrefix = "Ningún panel coincide con";
@@ -182,16 +182,16 @@ namespace NorviLin.UI.Panels
         }
 
         // Names of closed solids that contain the typed text and are not in the INS table yet; closest names first.
-        private List<string> GetInsContainerSuggestions(RhinoDoc doc, string prefix)
+        private List<string> GetInsContainerSuggestions(RhinoDoc doc, string typedText)
         {
             var listed = new HashSet<Guid>(_insContainers.Select(container => container.Id));
             return FindClosedBrepContainers(doc, null)
                 .Where(container => !listed.Contains(container.Id)
-                    && container.Name.IndexOf(prefix, StringComparison.OrdinalIgnoreCase) >= 0)
+                    && container.Name.IndexOf(typedText, StringComparison.OrdinalIgnoreCase) >= 0)
                 .Select(container => container.Name.Trim())
                 .Distinct(StringComparer.OrdinalIgnoreCase)
-                .OrderBy(name => name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) ? 0 : 1)
-                .ThenBy(name => LevenshteinDistance(name, prefix))
+                .OrderBy(name => name.StartsWith(typedText, StringComparison.OrdinalIgnoreCase) ? 0 : 1)
+                .ThenBy(name => LevenshteinDistance(name, typedText))
                 .ThenBy(name => name, StringComparer.OrdinalIgnoreCase)
                 .Take(8)
                 .ToList();

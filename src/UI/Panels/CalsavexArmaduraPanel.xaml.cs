@@ -478,9 +478,9 @@ namespace NorviLin.UI.Panels
             if (extents.U <= RhinoMath.ZeroTolerance || extents.V <= RhinoMath.ZeroTolerance)
                 return null;
 
-            double unitToPanel = RhinoMath.UnitScale(UnitSystem.Centimeters, doc.ModelUnitSystem);
-            double diameterToPanel = RhinoMath.UnitScale(UnitSystem.Millimeters, doc.ModelUnitSystem);
-            double lift = Math.Max(0.0, rule.CoverLevelCm) * unitToPanel + Math.Max(0.0, rule.DiameterMm) * diameterToPanel * 0.2;
+            double cmToModel = RhinoMath.UnitScale(UnitSystem.Centimeters, doc.ModelUnitSystem);
+            double mmToModel = RhinoMath.UnitScale(UnitSystem.Millimeters, doc.ModelUnitSystem);
+            double lift = Math.Max(0.0, rule.CoverLevelCm) * cmToModel + Math.Max(0.0, rule.DiameterMm) * mmToModel * 0.2;
 
             var plane = new Plane(facePlane);
             plane.Origin = plane.Origin - plane.ZAxis * lift;
@@ -519,10 +519,10 @@ namespace NorviLin.UI.Panels
             if (!dir.Unitize())
                 return null;
 
-            double unitToPanel = RhinoMath.UnitScale(UnitSystem.Centimeters, doc.ModelUnitSystem);
-            double diameterToPanel = RhinoMath.UnitScale(UnitSystem.Millimeters, doc.ModelUnitSystem);
-            double lift = Math.Max(0.0, rule.CoverLevelCm) * unitToPanel + Math.Max(0.0, rule.DiameterMm) * diameterToPanel * 0.2;
-            double spacing = Math.Max(doc.ModelAbsoluteTolerance * 10.0, rule.SpacingCm * unitToPanel);
+            double cmToModel = RhinoMath.UnitScale(UnitSystem.Centimeters, doc.ModelUnitSystem);
+            double mmToModel = RhinoMath.UnitScale(UnitSystem.Millimeters, doc.ModelUnitSystem);
+            double lift = Math.Max(0.0, rule.CoverLevelCm) * cmToModel + Math.Max(0.0, rule.DiameterMm) * mmToModel * 0.2;
+            double spacing = Math.Max(doc.ModelAbsoluteTolerance * 10.0, rule.SpacingCm * cmToModel);
 
             var start = facePlane.Origin + dir * lift;
             double maxDepth = GetMaxDepthAlongDirection(brep, facePlane.Origin, dir);

@@ -79,7 +79,7 @@ namespace NorviLin.UI.Panels
         }
 
         CapturePanelUndoSnapshot();
-        var unitScale = RhinoMath.UnitScale(doc.ModelUnitSystem, UnitSystem.Meters);
+        var toMeters = RhinoMath.UnitScale(doc.ModelUnitSystem, UnitSystem.Meters);
         var unitToCm = RhinoMath.UnitScale(doc.ModelUnitSystem, UnitSystem.Centimeters);
         var updated = new List<ObjectInfoDto>(sourceForCalc.Count);
         int countWithVolume = 0;
@@ -107,7 +107,7 @@ namespace NorviLin.UI.Panels
                 var volumeProps = VolumeMassProperties.Compute(brep);
                 if (volumeProps is not null && volumeProps.Volume > 0)
                 {
-                    var volumeM3 = volumeProps.Volume * unitScale * unitScale * unitScale;
+                    var volumeM3 = volumeProps.Volume * toMeters * toMeters * toMeters;
                     var weightKg = density * volumeM3;
                     updated.Add(dto.WithGeometryAndWeight(a, b, h, weightKg, volumeM3));
                     countWithVolume++;

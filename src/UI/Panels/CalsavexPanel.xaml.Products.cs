@@ -297,7 +297,7 @@ public partial class CalsavexPanel
             }
             else if (_productsSelectedKeys.Count == 0)
             {
-                _productsItems = _productsCatalogItems.Take(0).ToList();
+                _productsItems = new List<ProductOdooItem>();
             }
             else
             {

@@ -139,29 +139,29 @@ namespace NorviLin.UI.Panels
                 summaryTable.Rows.Add(resultRow);
             }
 
-            var materialTable = new DataTable();
-            materialTable.Columns.Add("Item", typeof(int));
-            materialTable.Columns.Add("Marca", typeof(string));
-            materialTable.Columns.Add("Tipo", typeof(int));
-            materialTable.Columns.Add("D (mm)", typeof(int));
-            materialTable.Columns.Add("Cant.", typeof(int));
-            materialTable.Columns.Add("A", typeof(double));
-            materialTable.Columns.Add("B", typeof(double));
-            materialTable.Columns.Add("C", typeof(double));
-            materialTable.Columns.Add("D", typeof(double));
-            materialTable.Columns.Add("E", typeof(double));
-            materialTable.Columns.Add("F", typeof(double));
-            materialTable.Columns.Add("G", typeof(double));
-            materialTable.Columns.Add("Long. Unit.", typeof(double));
-            materialTable.Columns.Add("Long. Total", typeof(double));
-            materialTable.Columns.Add("Padre", typeof(string));
-            materialTable.Columns.Add("Observaciones", typeof(string));
-            materialTable.Columns.Add("Ids", typeof(List<Guid>));
-            materialTable.Columns.Add("Refs", typeof(List<ArmSelectionRef>));
+            var detailTable = new DataTable();
+            detailTable.Columns.Add("Item", typeof(int));
+            detailTable.Columns.Add("Marca", typeof(string));
+            detailTable.Columns.Add("Tipo", typeof(int));
+            detailTable.Columns.Add("D (mm)", typeof(int));
+            detailTable.Columns.Add("Cant.", typeof(int));
+            detailTable.Columns.Add("A", typeof(double));
+            detailTable.Columns.Add("B", typeof(double));
+            detailTable.Columns.Add("C", typeof(double));
+            detailTable.Columns.Add("D", typeof(double));
+            detailTable.Columns.Add("E", typeof(double));
+            detailTable.Columns.Add("F", typeof(double));
+            detailTable.Columns.Add("G", typeof(double));
+            detailTable.Columns.Add("Long. Unit.", typeof(double));
+            detailTable.Columns.Add("Long. Total", typeof(double));
+            detailTable.Columns.Add("Padre", typeof(string));
+            detailTable.Columns.Add("Observaciones", typeof(string));
+            detailTable.Columns.Add("Ids", typeof(List<Guid>));
+            detailTable.Columns.Add("Refs", typeof(List<ArmSelectionRef>));
 
             foreach (var row in state.DetailRows)
             {
-                var dataRow = materialTable.NewRow();
+                var dataRow = detailTable.NewRow();
                 dataRow["Item"] = row.Item;
                 dataRow["Marca"] = row.Marca ?? string.Empty;
                 dataRow["Tipo"] = row.Tipo;
@@ -187,11 +187,11 @@ namespace NorviLin.UI.Panels
                 dataRow["Observaciones"] = row.Observaciones ?? string.Empty;
                 dataRow["Ids"] = row.Ids ?? new List<Guid>();
                 dataRow["Refs"] = row.Refs ?? new List<ArmSelectionRef>();
-                materialTable.Rows.Add(dataRow);
+                detailTable.Rows.Add(dataRow);
             }
 
             _armSummaryTable = summaryTable.Rows.Count > 0 ? summaryTable : null;
-            _armTable = materialTable.Rows.Count > 0 ? materialTable : null;
+            _armTable = detailTable.Rows.Count > 0 ? detailTable : null;
             _armMatchMap = state.MatchMap ?? new Dictionary<Guid, Dictionary<string, List<Guid>>>();
             _armCandidateMap = new Dictionary<Guid, ArmCandidate>();
 

@@ -303,16 +303,16 @@ namespace NorviLin.UI.Panels
             border.SetValue(Border.BorderThicknessProperty, new TemplateBindingExtension(Control.BorderThicknessProperty));
             border.SetValue(Border.PaddingProperty, new TemplateBindingExtension(Control.PaddingProperty));
 
-            var contentPresenter = new FrameworkElementFactory(typeof(TextBlock));
-            contentPresenter.SetValue(TextBlock.VerticalAlignmentProperty, VerticalAlignment.Center);
-            contentPresenter.SetValue(TextBlock.ForegroundProperty, new TemplateBindingExtension(Control.ForegroundProperty));
-            contentPresenter.SetBinding(
+            var selectionTextBlock = new FrameworkElementFactory(typeof(TextBlock));
+            selectionTextBlock.SetValue(TextBlock.VerticalAlignmentProperty, VerticalAlignment.Center);
+            selectionTextBlock.SetValue(TextBlock.ForegroundProperty, new TemplateBindingExtension(Control.ForegroundProperty));
+            selectionTextBlock.SetBinding(
                 TextBlock.TextProperty,
                 new System.Windows.Data.Binding("SelectionBoxItem")
                 {
                     RelativeSource = new System.Windows.Data.RelativeSource(System.Windows.Data.RelativeSourceMode.TemplatedParent)
                 });
-            border.AppendChild(contentPresenter);
+            border.AppendChild(selectionTextBlock);
             grid.AppendChild(border);
 
             var toggle = new FrameworkElementFactory(typeof(System.Windows.Controls.Primitives.ToggleButton));

@@ -38,7 +38,7 @@ namespace NorviLin.UI.Panels
     {
         private List<Guid> ExpandObjSelectionIds(IEnumerable<ObjectInfoDto> selectedDtos)
         {
-            var out_ids = new HashSet<Guid>();
+            var expandedIds = new HashSet<Guid>();
             var lookupRows = _objSummarySnapshot ?? _lastResults;
 
             foreach (var dto in selectedDtos)
@@ -56,16 +56,16 @@ namespace NorviLin.UI.Panels
                         if (source.Count > 0)
                         {
                             foreach (var row in source)
-                                out_ids.Add(row.Id);
+                                expandedIds.Add(row.Id);
                             continue;
                         }
                     }
                 }
 
-                out_ids.Add(dto.Id);
+                expandedIds.Add(dto.Id);
             }
 
-            return out_ids.ToList();
+            return expandedIds.ToList();
         }
 
         private void UpdateObjState(string action = null, IReadOnlyCollection<Guid> selectedIds = null)

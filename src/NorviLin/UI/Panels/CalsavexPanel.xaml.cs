@@ -111,40 +111,40 @@ public partial class CalsavexPanel : UserControl
         }
 
         var item = 1;
-        foreach (var pair in grouped.Values.OrderBy(g => g.Marca))
+        foreach (var group in grouped.Values.OrderBy(g => g.Marca))
         {
             var row = table.NewRow();
             row["Item"] = item++;
-            row["Marca"] = pair.Marca;
-            row["Tipo"] = pair.Tipo;
-            if (pair.DiameterMm.HasValue)
+            row["Marca"] = group.Marca;
+            row["Tipo"] = group.Tipo;
+            if (group.DiameterMm.HasValue)
             {
-                row["D (mm)"] = pair.DiameterMm.Value;
+                row["D (mm)"] = group.DiameterMm.Value;
             }
-            row["Cant."] = pair.Count;
+            row["Cant."] = group.Count;
 
             for (var i = 0; i < 7; i++)
             {
-                if (i < pair.Segments.Count)
+                if (i < group.Segments.Count)
                 {
-                    row[5 + i] = pair.Segments[i];
+                    row[5 + i] = group.Segments[i];
                 }
             }
 
-            var totalCm = pair.Segments.Sum();
+            var totalCm = group.Segments.Sum();
             var totalM = totalCm / 100.0;
             row["Long. Unit."] = totalM;
-            row["Long. Total"] = totalM * pair.Count;
-            var parentLabel = pair.Notes.FatherNames.Count switch
+            row["Long. Total"] = totalM * group.Count;
+            var parentLabel = group.Notes.FatherNames.Count switch
             {
                 0 => string.Empty,
-                1 => pair.Notes.FatherNames.First(),
-                _ => string.Join(" | ", pair.Notes.FatherNames.OrderBy(name => name, StringComparer.OrdinalIgnoreCase))
+                1 => group.Notes.FatherNames.First(),
+                _ => string.Join(" | ", group.Notes.FatherNames.OrderBy(name => name, StringComparer.OrdinalIgnoreCase))
             };
             row["Padre"] = parentLabel;
-            row["Observaciones"] = pair.Notes.Observation;
-            row["Ids"] = pair.Ids.ToList();
-            row["Refs"] = pair.Refs.ToList();
+            row["Observaciones"] = group.Notes.Observation;
+            row["Ids"] = group.Ids.ToList();
+            row["Refs"] = group.Refs.ToList();
             table.Rows.Add(row);
         }
 
@@ -482,9 +482,9 @@ public partial class CalsavexPanel : UserControl
         double summaryTotal = 0;
         for (var col = 1; col < _armSummaryTable.Columns.Count; col++)
         {
-            var sectionM = ReadArmSummaryValue(totalRow[col]);
+            var totalLengthM = ReadArmSummaryValue(totalRow[col]);
             var steelKgM = ReadArmSummaryValue(steelRow[col]);
-            var weightKg = sectionM * steelKgM;
+            var weightKg = totalLengthM * steelKgM;
             weightRow[col] = weightKg;
 
             var lossPercent = ReadArmSummaryValue(lossRow[col]);

@@ -33,7 +33,7 @@ namespace NorviLin.UI.Panels
             double largestArea = 0.0;
             foreach (BrepFace face in brep.Faces)
             {
-                var area = AreaMassProperties.Compute((Surface)face)?.Area ?? 0.0;
+                var area = AreaMassProperties.Compute(face)?.Area ?? 0.0;
                 if (area > largestArea)
                 {
                     largestArea = area;
@@ -113,7 +113,7 @@ namespace NorviLin.UI.Panels
             h = 0.0;
             var sorted = new[] { Math.Abs(dx), Math.Abs(dy), Math.Abs(dz) };
             Array.Sort(sorted);
-            if (sorted[2] <= 2.3283064365386963E-10)
+            if (sorted[2] <= RhinoMath.ZeroTolerance)
             {
                 return false;
             }
@@ -379,11 +379,11 @@ namespace NorviLin.UI.Panels
                 var formEntries = definitions.Select(def =>
                 {
                     var req = rawRequests.FirstOrDefault(r => string.Equals(r.LookupName, def.LookupName, StringComparison.OrdinalIgnoreCase));
-                    var equivalent = req == null ? 1 : Math.Max(1, req.Count);
+                    var count = req == null ? 1 : Math.Max(1, req.Count);
                     var sourceRect = BuildCenteredRectangleCurve(def.SourceWidth, def.SourceHeight);
                     return new ArmFormEntry(
                         def.LookupName,
-                        equivalent,
+                        count,
                         sourceRect,
                         Array.Empty<double>());
                 }).ToList();
@@ -530,7 +530,7 @@ namespace NorviLin.UI.Panels
         {
             var context = GetArmDrawingTable();
             var table = context.Item1;
-            var usingSummary = context.Item2;
+            var mode = context.Item2;
 
             if (table == null || table.Columns.Count == 0 || table.Rows.Count == 0)
             {
@@ -538,7 +538,7 @@ namespace NorviLin.UI.Panels
                 return;
             }
 
-            DrawTableFromData(table, $"Drawing ({usingSummary})", ArmStatusTextBlock);
+            DrawTableFromData(table, $"Drawing ({mode})", ArmStatusTextBlock);
         }
 
         private void DrawTableFromData(
@@ -681,8 +681,7 @@ namespace NorviLin.UI.Panels
         {
             foreach (var item in toggles)
             {
-                var optionName = item.OptionName;
-                getPoint.AddOptionToggle(optionName, ref item.Toggle);
+                getPoint.AddOptionToggle(item.OptionName, ref item.Toggle);
             }
         }
 

@@ -8,7 +8,7 @@ using Rhino;
 
 namespace NorviLin.UI.Panels;
 
-// Members the other ApuPanel pieces call and no piece declares.
+// View enums, budget view-model extras, and budget/resource helpers (undo, totals, selection, preview).
 public partial class ApuPanel
 {
     public enum SurfaceMode { Apu, Cubicacion, Itemizado, Presupuesto, PresupuestoN, Resumen }

@@ -86,10 +86,10 @@ public partial class CalsavexPanel : UserControl
                 if (!seenIds.Add(container.Id))
                     continue;
 
-                var pretty = _advanceItems.FirstOrDefault(item => item.Id == container.Id)?.Name;
+                var advanceName = _advanceItems.FirstOrDefault(item => item.Id == container.Id)?.Name;
                 candidates.Add(new ArmFatherCandidate(
                     container.Id,
-                    string.IsNullOrWhiteSpace(pretty) ? container.Name.Trim() : pretty.Trim(),
+                    string.IsNullOrWhiteSpace(advanceName) ? container.Name.Trim() : advanceName.Trim(),
                     container.Brep,
                     CreateContainerMeshes(container.Brep),
                     GetBoundingBoxVolume(container.Brep.GetBoundingBox(true))));
@@ -246,26 +246,26 @@ public partial class CalsavexPanel : UserControl
         var split = curve.DuplicateSegments();
         if (split is not null && split.Length > 0)
         {
-            var raw = new List<Line>();
+            var lines = new List<Line>();
             foreach (var segment in split)
             {
                 if (TryGetLineFromCurve(segment, tolerance, out var line))
-                    raw.Add(line);
+                    lines.Add(line);
             }
 
-            if (raw.Count > 0)
+            if (lines.Count > 0)
             {
                 var adjusted = new List<(Point3d From, Point3d To)>();
-                for (var i = 0; i < raw.Count; i++)
+                for (var i = 0; i < lines.Count; i++)
                 {
-                    var from = raw[i].From;
-                    var to = raw[i].To;
+                    var from = lines[i].From;
+                    var to = lines[i].To;
 
-                    if (i > 0 && TryIntersectLines(raw[i - 1], raw[i], tolerance, out var ix))
-                        from = ix;
+                    if (i > 0 && TryIntersectLines(lines[i - 1], lines[i], tolerance, out var startIntersection))
+                        from = startIntersection;
 
-                    if (i < raw.Count - 1 && TryIntersectLines(raw[i], raw[i + 1], tolerance, out var iy))
-                        to = iy;
+                    if (i < lines.Count - 1 && TryIntersectLines(lines[i], lines[i + 1], tolerance, out var endIntersection))
+                        to = endIntersection;
 
                     adjusted.Add((from, to));
                 }
@@ -479,14 +479,14 @@ public partial class CalsavexPanel : UserControl
         var counts = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         foreach (var cell in InsGrid.SelectedCells)
         {
-            if (cell.Item is not System.Data.DataRowView)
+            if (cell.Item is not System.Data.DataRowView rowView)
                 continue;
 
             var header = SpanishHeader(cell.Column?.Header) ?? string.Empty;
             if (!IsInsInsertHeader(header))
                 continue;
 
-            if (TryGetPositiveCountFromValue(((System.Data.DataRowView)cell.Item).Row[header], out var count))
+            if (TryGetPositiveCountFromValue(rowView.Row[header], out var count))
             {
                 if (!counts.ContainsKey(header))
                     counts[header] = 0;
