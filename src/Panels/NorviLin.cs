@@ -36,8 +36,6 @@ using WpfDataGrid = System.Windows.Controls.DataGrid;
 using WpfButton = System.Windows.Controls.Button;
 using WpfUserControl = System.Windows.Controls.UserControl;
 using WpfMessageBox = System.Windows.MessageBox;
-using QWRectangle = Rhino.Geometry.Rectangle3d;
-using RhinoColor = Rhino.Display.Color4f;
 
 namespace NorviLin.UI.Panels
 {

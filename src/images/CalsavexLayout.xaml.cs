@@ -301,13 +301,13 @@ public partial class CalsavexLayoutPanel
             M2DTemplatePreviewBorder.Height = autoHeight;
 
         const double padding = 8.0;
-        var arm = Math.Max(1.0, width - (padding * 2.0));
-        var ext = Math.Max(1.0, height - (padding * 2.0));
+        var availableWidth = Math.Max(1.0, width - (padding * 2.0));
+        var availableHeight = Math.Max(1.0, height - (padding * 2.0));
 
-        var sx = arm / Math.Max(1e-6, bbox.Max.X - bbox.Min.X);
-        var sy = ext / Math.Max(1e-6, bbox.Max.Y - bbox.Min.Y);
+        var sx = availableWidth / Math.Max(1e-6, bbox.Max.X - bbox.Min.X);
+        var sy = availableHeight / Math.Max(1e-6, bbox.Max.Y - bbox.Min.Y);
         var scale = sx;
-        if (modelHeight * scale > ext)
+        if (modelHeight * scale > availableHeight)
             scale = sy;
 
         var offX = (width - (modelWidth * scale)) * 0.5;
@@ -357,10 +357,10 @@ public partial class CalsavexLayoutPanel
             if (isMarco)
             {
                 // MARCO: left-aligned with 4px padding from left edge, just inside the bottom edge
-                var topLeft = ToCanvas(new Rhino.Geometry.Point3d(item.Box.Min.X, item.Box.Min.Y, 0));
-                var bottomRight = ToCanvas(new Rhino.Geometry.Point3d(item.Box.Max.X, item.Box.Max.Y, 0));
-                var labelLeft = Math.Min(topLeft.X, bottomRight.X) + 4.0;
-                var labelTop = Math.Max(topLeft.Y, bottomRight.Y) - labelSize.Height - 2.0;
+                var minCorner = ToCanvas(new Rhino.Geometry.Point3d(item.Box.Min.X, item.Box.Min.Y, 0));
+                var maxCorner = ToCanvas(new Rhino.Geometry.Point3d(item.Box.Max.X, item.Box.Max.Y, 0));
+                var labelLeft = Math.Min(minCorner.X, maxCorner.X) + 4.0;
+                var labelTop = Math.Max(minCorner.Y, maxCorner.Y) - labelSize.Height - 2.0;
                 System.Windows.Controls.Canvas.SetLeft(label, labelLeft);
                 System.Windows.Controls.Canvas.SetTop(label, labelTop);
             }
@@ -369,10 +369,10 @@ public partial class CalsavexLayoutPanel
                 // PAPER: rotated -90° (reads from bottom to top), placed at right edge
                 label.RenderTransform = new System.Windows.Media.RotateTransform(-90);
                 label.RenderTransformOrigin = new System.Windows.Point(0, 0);
-                var topLeft = ToCanvas(new Rhino.Geometry.Point3d(item.Box.Min.X, item.Box.Min.Y, 0));
-                var bottomRight = ToCanvas(new Rhino.Geometry.Point3d(item.Box.Max.X, item.Box.Max.Y, 0));
-                var labelRight = Math.Max(topLeft.X, bottomRight.X);
-                var midY = (Math.Min(topLeft.Y, bottomRight.Y) + Math.Max(topLeft.Y, bottomRight.Y)) * 0.5;
+                var minCorner = ToCanvas(new Rhino.Geometry.Point3d(item.Box.Min.X, item.Box.Min.Y, 0));
+                var maxCorner = ToCanvas(new Rhino.Geometry.Point3d(item.Box.Max.X, item.Box.Max.Y, 0));
+                var labelRight = Math.Max(minCorner.X, maxCorner.X);
+                var midY = (Math.Min(minCorner.Y, maxCorner.Y) + Math.Max(minCorner.Y, maxCorner.Y)) * 0.5;
                 System.Windows.Controls.Canvas.SetLeft(label, labelRight - labelSize.Height - 2.0);
                 System.Windows.Controls.Canvas.SetTop(label, midY + (labelSize.Width * 0.5));
             }
@@ -477,12 +477,12 @@ public partial class CalsavexLayoutPanel
     {
         return new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase)
         {
-            ["Front"] = _m2dFacesEnabled.TryGetValue("Front", out var myFront) && myFront,
-            ["Back"] = _m2dFacesEnabled.TryGetValue("Back", out var myBack) && myBack,
-            ["Right"] = _m2dFacesEnabled.TryGetValue("Right", out var myRight) && myRight,
-            ["Left"] = _m2dFacesEnabled.TryGetValue("Left", out var myLeft) && myLeft,
-            ["Top"] = _m2dFacesEnabled.TryGetValue("Top", out var myTop) && myTop,
-            ["Bottom"] = _m2dFacesEnabled.TryGetValue("Bottom", out var myBottom) && myBottom
+            ["Front"] = _m2dFacesEnabled.TryGetValue("Front", out var front) && front,
+            ["Back"] = _m2dFacesEnabled.TryGetValue("Back", out var back) && back,
+            ["Right"] = _m2dFacesEnabled.TryGetValue("Right", out var right) && right,
+            ["Left"] = _m2dFacesEnabled.TryGetValue("Left", out var left) && left,
+            ["Top"] = _m2dFacesEnabled.TryGetValue("Top", out var top) && top,
+            ["Bottom"] = _m2dFacesEnabled.TryGetValue("Bottom", out var bottom) && bottom
         };
     }
 

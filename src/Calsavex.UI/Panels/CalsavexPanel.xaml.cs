@@ -394,8 +394,8 @@ public partial class CalsavexPanel : System.Windows.Controls.UserControl
         int cantCix = col("Cant. [und]");
         int volCix = col("Volumen [m3]");
         int feCix = col("fe [kg]");
-        int qtyCix = col("Cuantia [Kg/M3]");
-        if (qtyCix < 0) qtyCix = col("Cuantía [Kg/M3]");
+        int cuantiaCix = col("Cuantia [Kg/M3]");
+        if (cuantiaCix < 0) cuantiaCix = col("Cuantía [Kg/M3]");
         int areaUnitCix = col("Area molde [m2]");
         int volTotCix = col("Volumen total [m3]");
         int feTotCix = col("fe total [kg]");
@@ -419,7 +419,7 @@ public partial class CalsavexPanel : System.Windows.Controls.UserControl
                 H = ParseExcelDouble(get(hCix)),
                 Count = Math.Max(0, (int)Math.Round(ParseExcelDouble(get(cantCix)), MidpointRounding.AwayFromZero)),
                 VolumeM3 = Math.Max(0, ParseExcelDouble(get(volCix))),
-                QuantiaKgM3 = ParseExcelDouble(get(qtyCix)),
+                QuantiaKgM3 = ParseExcelDouble(get(cuantiaCix)),
                 FeKgUnit = Math.Max(0, ParseExcelDouble(get(feCix))),
                 MoldUnitM2 = Math.Max(0, ParseExcelDouble(get(areaUnitCix))),
                 TotalVolumeM3 = Math.Max(0, ParseExcelDouble(get(volTotCix))),
@@ -556,7 +556,7 @@ public partial class CalsavexPanel : System.Windows.Controls.UserControl
         var source = CostGrid.ItemsSource;
         if (source != null)
         {
-            var rows = source.Cast<object>().OfType<CostItem>().ToList();
+            var rows = source.OfType<CostItem>().ToList();
             if (rows.Count > 0)
                 return rows;
         }

@@ -27,7 +27,7 @@ public partial class ApuPanel : UserControl
     {
       if (!(sender is TextBox textBox))
         return;
-      textBox.Text = ParseDouble(textBox.Text).ToString("0.##", (IFormatProvider) ApuPanel.EsCl);
+      textBox.Text = ParseDouble(textBox.Text).ToString("0.##", ApuPanel.EsCl);
     }
 
     private void OnApplyApuCatalogBulkToSelectedClick(object sender, RoutedEventArgs e)
@@ -73,41 +73,41 @@ public partial class ApuPanel : UserControl
       }
       else
       {
-        HashSet<string> selectedCodes = this.ApuCatalogGrid.SelectedItems.OfType<ApuPanel.ApuCatalogVm>().Select<ApuPanel.ApuCatalogVm, string>((Func<ApuPanel.ApuCatalogVm, string>) (row => (row.Codigo ?? string.Empty).Trim())).Where<string>((Func<string, bool>) (code => !string.IsNullOrWhiteSpace(code))).ToHashSet<string>((IEqualityComparer<string>) StringComparer.OrdinalIgnoreCase);
+        HashSet<string> selectedCodes = this.ApuCatalogGrid.SelectedItems.OfType<ApuPanel.ApuCatalogVm>().Select(row => (row.Codigo ?? string.Empty).Trim()).Where(code => !string.IsNullOrWhiteSpace(code)).ToHashSet(StringComparer.OrdinalIgnoreCase);
         if (!applyToAll && selectedCodes.Count == 0)
         {
           this.ApuStatusTextBlock.Text = "Selecciona una o más APUs para aplicar los recargos.";
         }
         else
         {
-          double num1 = reset ? 0.0 : Math.Max(0.0, ParseDouble(this.ApuCatalogBulkGgTextBox.Text));
-          double num2 = reset ? 0.0 : Math.Max(0.0, ParseDouble(this.ApuCatalogBulkUtilTextBox.Text));
-          List<ApuDefinition> list = applyToAll ? this._apus.ToList<ApuDefinition>() : this._apus.Where<ApuDefinition>((Func<ApuDefinition, bool>) (apu => selectedCodes.Contains((apu.Codigo ?? string.Empty).Trim()))).ToList<ApuDefinition>();
-          if (list.Count == 0)
+          double ggPct = reset ? 0.0 : Math.Max(0.0, ParseDouble(this.ApuCatalogBulkGgTextBox.Text));
+          double utilidadPct = reset ? 0.0 : Math.Max(0.0, ParseDouble(this.ApuCatalogBulkUtilTextBox.Text));
+          List<ApuDefinition> targetApus = applyToAll ? this._apus.ToList() : this._apus.Where(apu => selectedCodes.Contains((apu.Codigo ?? string.Empty).Trim())).ToList();
+          if (targetApus.Count == 0)
           {
             this.ApuStatusTextBlock.Text = "No se encontraron APUs para modificar.";
           }
           else
           {
-            string str1 = applyToAll ? "todas las APUs" : "las " + list.Count.ToString() + " APUs seleccionadas";
-            string str2 = reset ? "restablecer los recargos a 0% en " + str1 : "aplicar GG " + num1.ToString("0.##", (IFormatProvider) ApuPanel.EsCl) + "% y Utilidades " + num2.ToString("0.##", (IFormatProvider) ApuPanel.EsCl) + "% en " + str1;
-            if (MessageBox.Show("Se van a " + str2 + ".\n\nEsta acción actualizará sus valores de venta. ¿Continuar?", "Confirmar recargos masivos", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+            string scopeText = applyToAll ? "todas las APUs" : "las " + targetApus.Count.ToString() + " APUs seleccionadas";
+            string actionText = reset ? "restablecer los recargos a 0% en " + scopeText : "aplicar GG " + ggPct.ToString("0.##", ApuPanel.EsCl) + "% y Utilidades " + utilidadPct.ToString("0.##", ApuPanel.EsCl) + "% en " + scopeText;
+            if (MessageBox.Show("Se van a " + actionText + ".\n\nEsta acción actualizará sus valores de venta. ¿Continuar?", "Confirmar recargos masivos", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
               return;
             this.CommitCurrentApuDraftToCatalog();
-            foreach (ApuDefinition apuDefinition in list)
+            foreach (ApuDefinition apuDefinition in targetApus)
             {
-              apuDefinition.GastosGeneralesPct = num1;
-              apuDefinition.UtilidadPct = num2;
+              apuDefinition.GastosGeneralesPct = ggPct;
+              apuDefinition.UtilidadPct = utilidadPct;
               apuDefinition.Totals = ComputeApuTotals(apuDefinition);
             }
-            if (!string.IsNullOrWhiteSpace(this._selectedApuCode) && list.Any<ApuDefinition>((Func<ApuDefinition, bool>) (apu => string.Equals(apu.Codigo, this._selectedApuCode, StringComparison.OrdinalIgnoreCase))))
+            if (!string.IsNullOrWhiteSpace(this._selectedApuCode) && targetApus.Any(apu => string.Equals(apu.Codigo, this._selectedApuCode, StringComparison.OrdinalIgnoreCase)))
             {
-              this.ApuGgTextBox.Text = num1.ToString("0.##", (IFormatProvider) ApuPanel.EsCl);
-              this.ApuUtilTextBox.Text = num2.ToString("0.##", (IFormatProvider) ApuPanel.EsCl);
+              this.ApuGgTextBox.Text = ggPct.ToString("0.##", ApuPanel.EsCl);
+              this.ApuUtilTextBox.Text = utilidadPct.ToString("0.##", ApuPanel.EsCl);
             }
-            this.SaveToDocument((RhinoDoc) null);
+            this.SaveToDocument(null);
             this.Recalculate();
-            this.ApuStatusTextBlock.Text = reset ? "Recargos restablecidos en " + list.Count.ToString() + " APU(s)." : "Recargos aplicados en " + list.Count.ToString() + " APU(s).";
+            this.ApuStatusTextBlock.Text = reset ? "Recargos restablecidos en " + targetApus.Count.ToString() + " APU(s)." : "Recargos aplicados en " + targetApus.Count.ToString() + " APU(s).";
           }
         }
       }
@@ -123,12 +123,12 @@ public partial class ApuPanel : UserControl
 
     private void OnApuCatalogExportClick(object sender, RoutedEventArgs e)
     {
-      this.OnExportApusFromCatalogBrowser();
+      this.ExportApusToFile();
     }
 
     private void OnApuCatalogImportClick(object sender, RoutedEventArgs e)
     {
-      this.OnImportApusFromCatalogBrowser();
+      this.ImportApusFromFile();
       this.SelectApuCatalogRow(this._selectedApuCode);
     }
 
@@ -138,13 +138,11 @@ public partial class ApuPanel : UserControl
         return;
       try
       {
-        AdvancedPieceBudgetConfigWindow budgetConfigWindow = new AdvancedPieceBudgetConfigWindow(this.BuildPieceBudgetCardDescriptors(), this._apuCodes, this._apuCodes.FirstOrDefault<string>())
+        AdvancedPieceBudgetConfigWindow budgetConfigWindow = new AdvancedPieceBudgetConfigWindow(this.BuildPieceBudgetCardDescriptors(), this._apuCodes, this._apuCodes.FirstOrDefault())
         {
-          Owner = Window.GetWindow((DependencyObject) this)
+          Owner = Window.GetWindow(this)
         };
-        bool? nullable = budgetConfigWindow.ShowDialog();
-        bool flag = true;
-        if (!(nullable.GetValueOrDefault() == flag & nullable.HasValue))
+        if (budgetConfigWindow.ShowDialog() != true)
           return;
         this.ApplyAdvancedPieceBudgetConfig(budgetConfigWindow);
       }
@@ -156,44 +154,44 @@ public partial class ApuPanel : UserControl
 
     private List<ApuPanel.PieceBudgetCardDescriptor> BuildPieceBudgetCardDescriptors()
     {
-      return this._pieceBudget.Select<ApuPanel.PieceBudgetRowVm, ApuPanel.PieceBudgetCardDescriptor>((Func<ApuPanel.PieceBudgetRowVm, ApuPanel.PieceBudgetCardDescriptor>) (row => new ApuPanel.PieceBudgetCardDescriptor()
+      return this._pieceBudget.Select(row => new ApuPanel.PieceBudgetCardDescriptor()
       {
         TakeoffId = row.TakeoffId,
         Pieza = row.Pieza,
         CantidadPiezas = row.CantidadPiezas
-      })).ToList<ApuPanel.PieceBudgetCardDescriptor>();
+      }).ToList();
     }
 
     private void ApplyAdvancedPieceBudgetConfig(AdvancedPieceBudgetConfigWindow window)
     {
-      string str1 = (window.VariableName ?? string.Empty).Trim();
-      string str2 = string.IsNullOrWhiteSpace(window.VariableUnit) ? "und" : window.VariableUnit.Trim();
-      string str3 = (window.VariableApuCode ?? string.Empty).Trim();
+      string nombre = (window.VariableName ?? string.Empty).Trim();
+      string unidad = string.IsNullOrWhiteSpace(window.VariableUnit) ? "und" : window.VariableUnit.Trim();
+      string apuCodigo = (window.VariableApuCode ?? string.Empty).Trim();
       double variableQuantity = window.VariableQuantity;
-      if (string.IsNullOrWhiteSpace(str1))
-        str1 = "Nueva variable";
+      if (string.IsNullOrWhiteSpace(nombre))
+        nombre = "Nueva variable";
       if (variableQuantity <= 0.0)
         variableQuantity = 1.0;
-      HashSet<string> targetIds = window.ApplyToAllCards ? this._pieceBudget.Select<ApuPanel.PieceBudgetRowVm, string>((Func<ApuPanel.PieceBudgetRowVm, string>) (row => row.TakeoffId)).Where<string>((Func<string, bool>) (id => !string.IsNullOrWhiteSpace(id))).ToHashSet<string>((IEqualityComparer<string>) StringComparer.OrdinalIgnoreCase) : window.SelectedTakeoffIds.Where<string>((Func<string, bool>) (id => !string.IsNullOrWhiteSpace(id))).ToHashSet<string>((IEqualityComparer<string>) StringComparer.OrdinalIgnoreCase);
+      HashSet<string> targetIds = window.ApplyToAllCards ? this._pieceBudget.Select(row => row.TakeoffId).Where(id => !string.IsNullOrWhiteSpace(id)).ToHashSet(StringComparer.OrdinalIgnoreCase) : window.SelectedTakeoffIds.Where(id => !string.IsNullOrWhiteSpace(id)).ToHashSet(StringComparer.OrdinalIgnoreCase);
       if (targetIds.Count == 0)
         return;
-      foreach (ApuPanel.PieceBudgetRowVm pieceBudgetRowVm in this._pieceBudget.Where<ApuPanel.PieceBudgetRowVm>((Func<ApuPanel.PieceBudgetRowVm, bool>) (row => targetIds.Contains(row.TakeoffId))))
+      foreach (ApuPanel.PieceBudgetRowVm pieceBudgetRowVm in this._pieceBudget.Where(row => targetIds.Contains(row.TakeoffId)))
       {
         pieceBudgetRowVm.VariableRows.Add(new ApuPanel.PieceVariableRowVm()
         {
           Tipo = "Adicional",
-          Nombre = str1,
+          Nombre = nombre,
           Cantidad = variableQuantity,
-          Unidad = str2,
-          ApuCodigo = str3
+          Unidad = unidad,
+          ApuCodigo = apuCodigo
         });
         this.TrackPieceBudgetRowVariables(pieceBudgetRowVm);
         pieceBudgetRowVm.IsDetailsExpanded = true;
       }
-      this._activePieceBudgetRow = this._pieceBudget.FirstOrDefault<ApuPanel.PieceBudgetRowVm>((Func<ApuPanel.PieceBudgetRowVm, bool>) (row => targetIds.Contains(row.TakeoffId)));
+      this._activePieceBudgetRow = this._pieceBudget.FirstOrDefault(row => targetIds.Contains(row.TakeoffId));
       this.RecalculatePieceBudgetRows();
       this.Recalculate();
-      this.SaveToDocument((RhinoDoc) null);
+      this.SaveToDocument(null);
       this.ApuStatusTextBlock.Text = window.TemplateSelection == "Plantilla actual" ? "Cambios avanzados aplicados a " + targetIds.Count.ToString() + " tarjeta(s)." : "Cambios avanzados aplicados con plantilla '" + window.TemplateSelection + "'.";
     }
 
@@ -209,7 +207,7 @@ public partial class ApuPanel : UserControl
         else
         {
           ApuPanel apuPanel = new ApuPanel(true);
-          apuPanel.LoadFromDocument((RhinoDoc) null);
+          apuPanel.LoadFromDocument(null);
           if (!apuPanel.LoadApuForEditing(code, true))
           {
             this.ApuStatusTextBlock.Text = "No se pudo cargar el APU '" + code + "' para edición.";
@@ -218,10 +216,10 @@ public partial class ApuPanel : UserControl
           {
             ApuEditorWindow apuEditorWindow = new ApuEditorWindow(apuPanel)
             {
-              Owner = Window.GetWindow((DependencyObject) this)
+              Owner = Window.GetWindow(this)
             };
             apuEditorWindow.ShowDialog();
-            this.LoadFromDocument((RhinoDoc) null);
+            this.LoadFromDocument(null);
             this.RefreshApuCatalogGrid();
             if (!string.IsNullOrWhiteSpace(this._selectedApuCode))
               this.LoadApuByCode(this._selectedApuCode, true);
@@ -243,12 +241,12 @@ public partial class ApuPanel : UserControl
       RhinoDoc activeDoc = RhinoDoc.ActiveDoc;
       if (activeDoc == null || activeDoc.RuntimeSerialNumber != documentSerial)
         return;
-      this.Dispatcher.BeginInvoke((Delegate) new Action(() =>
+      this.Dispatcher.BeginInvoke(new Action(() =>
       {
         if (this._sharedStateSyncDisposed)
           return;
         this.LoadFromDocument(activeDoc);
-      }), DispatcherPriority.Background, Array.Empty<object>());
+      }), DispatcherPriority.Background);
     }
 
     public void DisposeSharedSynchronization()
@@ -263,79 +261,76 @@ public partial class ApuPanel : UserControl
     {
       if (e.EditAction == DataGridEditAction.Cancel)
         return;
-      object obj = e.Row.Item;
-      if (!(obj is ApuPanel.ApuCatalogVm row))
+      if (e.Row.Item is not ApuPanel.ApuCatalogVm row)
         return;
-      System.Windows.Controls.TextBox textBox;
-      if ((textBox = e.EditingElement as System.Windows.Controls.TextBox) == null)
+      if (e.EditingElement is not System.Windows.Controls.TextBox textBox)
         return;
-      string str = textBox.Text == null ? string.Empty : textBox.Text.Trim();
-      if (string.IsNullOrWhiteSpace(str))
+      string editedText = textBox.Text == null ? string.Empty : textBox.Text.Trim();
+      if (string.IsNullOrWhiteSpace(editedText))
         return;
       Binding binding;
       string path = e.Column is DataGridBoundColumn column && (binding = column.Binding as Binding) != null ? binding.Path?.Path ?? string.Empty : string.Empty;
       if (!string.Equals(path, "Codigo", StringComparison.Ordinal))
       {
-        if (!this._apuCatalogService.Rename(this._apus, row.Codigo, str))
+        if (!this._apuCatalogService.Rename(this._apus, row.Codigo, editedText))
           return;
         if (string.Equals(this._selectedApuCode, row.Codigo, StringComparison.OrdinalIgnoreCase))
-          this.ApuNameTextBox.Text = str;
-        row.Nombre = str;
+          this.ApuNameTextBox.Text = editedText;
+        row.Nombre = editedText;
         this.RefreshApuCatalogGrid();
-        this.SaveToDocument((RhinoDoc) null);
+        this.SaveToDocument(null);
         this.Recalculate();
       }
       else
       {
-        string newCode = str;
-        if (string.IsNullOrWhiteSpace(newCode))
+        if (string.IsNullOrWhiteSpace(editedText))
         {
           e.Cancel = true;
           this.ApuStatusTextBlock.Text = "El código no puede quedar vacío.";
         }
-        else if (this._apus.Any<ApuDefinition>((Func<ApuDefinition, bool>) (a => !string.Equals(a.Codigo, row.Codigo, StringComparison.OrdinalIgnoreCase) && string.Equals(a.Codigo, newCode, StringComparison.OrdinalIgnoreCase))))
+        else if (this._apus.Any(a => !string.Equals(a.Codigo, row.Codigo, StringComparison.OrdinalIgnoreCase) && string.Equals(a.Codigo, editedText, StringComparison.OrdinalIgnoreCase)))
         {
           e.Cancel = true;
           if (!this._isApuCatalogDuplicateWarningOpen)
           {
             this._isApuCatalogDuplicateWarningOpen = true;
-            this.Dispatcher.BeginInvoke((Delegate) new Action(() =>
+            this.Dispatcher.BeginInvoke(new Action(() =>
             {
               try
               {
                 this.ApuCatalogGrid.CancelEdit(DataGridEditingUnit.Cell);
                 this.ApuCatalogGrid.CancelEdit(DataGridEditingUnit.Row);
-                MessageBox.Show("No es posible crear un nuevo APU con un código ya registrado.\n\nCódigo: " + newCode, "Código de APU duplicado", MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                MessageBox.Show("No es posible crear un nuevo APU con un código ya registrado.\n\nCódigo: " + editedText, "Código de APU duplicado", MessageBoxButton.OK, MessageBoxImage.Exclamation);
               }
               finally
               {
                 this._isApuCatalogDuplicateWarningOpen = false;
               }
-            }), DispatcherPriority.Background, Array.Empty<object>());
+            }), DispatcherPriority.Background);
           }
-          this.ApuStatusTextBlock.Text = "Código APU duplicado: '" + newCode + "'.";
+          this.ApuStatusTextBlock.Text = "Código APU duplicado: '" + editedText + "'.";
         }
         else
         {
           string oldCode = row.Codigo;
-          if (!this._apuCatalogService.RenameCode(this._apus, row.Codigo, newCode))
+          if (!this._apuCatalogService.RenameCode(this._apus, row.Codigo, editedText))
           {
             e.Cancel = true;
             this.ApuStatusTextBlock.Text = "No se pudo cambiar el código del APU.";
           }
           else
           {
-            row.Codigo = newCode;
-            this.UpdateApuCodeReferences(oldCode, newCode);
+            row.Codigo = editedText;
+            this.UpdateApuCodeReferences(oldCode, editedText);
             if (string.Equals(this._selectedApuCode, oldCode, StringComparison.OrdinalIgnoreCase))
             {
-              this._selectedApuCode = newCode;
-              this.ApuCodeTextBox.Text = newCode;
+              this._selectedApuCode = editedText;
+              this.ApuCodeTextBox.Text = editedText;
             }
             this.RefreshApuCatalogGrid();
-            this.SaveToDocument((RhinoDoc) null);
+            this.SaveToDocument(null);
             this.Recalculate();
-            this.ApuStatusTextBlock.Text = "Código APU cambiado a '" + newCode + "'.";
+            this.ApuStatusTextBlock.Text = "Código APU cambiado a '" + editedText + "'.";
           }
         }
       }
@@ -345,12 +340,12 @@ public partial class ApuPanel : UserControl
     {
       if (string.IsNullOrWhiteSpace(oldCode) || string.IsNullOrWhiteSpace(newCode) || string.Equals(oldCode, newCode, StringComparison.OrdinalIgnoreCase))
         return;
-      foreach (ApuPanel.BudgetRowVm budgetRowVm in (Collection<ApuPanel.BudgetRowVm>) this._budget)
+      foreach (ApuPanel.BudgetRowVm budgetRowVm in this._budget)
       {
         if (string.Equals(budgetRowVm.ApuCodigo, oldCode, StringComparison.OrdinalIgnoreCase))
           budgetRowVm.ApuCodigo = newCode;
       }
-      foreach (ApuPanel.PieceBudgetRowVm pieceBudgetRowVm in (Collection<ApuPanel.PieceBudgetRowVm>) this._pieceBudget)
+      foreach (ApuPanel.PieceBudgetRowVm pieceBudgetRowVm in this._pieceBudget)
       {
         if (string.Equals(pieceBudgetRowVm.ApuVolumenCodigo, oldCode, StringComparison.OrdinalIgnoreCase))
           pieceBudgetRowVm.ApuVolumenCodigo = newCode;
@@ -383,7 +378,7 @@ public partial class ApuPanel : UserControl
       ApuPanel.ApuCatalogVm apuCatalogVm = dataGridRow?.Item as ApuPanel.ApuCatalogVm;
       if (apuCatalogVm == null)
         return;
-      this.ApuCatalogGrid.SelectedItem = (object) apuCatalogVm;
+      this.ApuCatalogGrid.SelectedItem = apuCatalogVm;
       this.OpenApuEditorWindow(apuCatalogVm.Codigo);
       e.Handled = true;
     }
@@ -393,29 +388,27 @@ public partial class ApuPanel : UserControl
       if (!(this.ApuCatalogGrid.ItemsSource is IEnumerable<ApuPanel.ApuCatalogVm> itemsSource))
         return;
       string normalized = (code ?? string.Empty).Trim();
-      ApuPanel.ApuCatalogVm apuCatalogVm = (string.IsNullOrWhiteSpace(normalized) ? (ApuPanel.ApuCatalogVm) null : itemsSource.FirstOrDefault<ApuPanel.ApuCatalogVm>((Func<ApuPanel.ApuCatalogVm, bool>) (r => string.Equals(r.Codigo, normalized, StringComparison.OrdinalIgnoreCase)))) ?? itemsSource.FirstOrDefault<ApuPanel.ApuCatalogVm>();
+      ApuPanel.ApuCatalogVm apuCatalogVm = (string.IsNullOrWhiteSpace(normalized) ? (ApuPanel.ApuCatalogVm) null : itemsSource.FirstOrDefault(r => string.Equals(r.Codigo, normalized, StringComparison.OrdinalIgnoreCase))) ?? itemsSource.FirstOrDefault();
       if (apuCatalogVm == null)
         return;
-      this.ApuCatalogGrid.SelectedItem = (object) apuCatalogVm;
-      this.ApuCatalogGrid.ScrollIntoView((object) apuCatalogVm);
+      this.ApuCatalogGrid.SelectedItem = apuCatalogVm;
+      this.ApuCatalogGrid.ScrollIntoView(apuCatalogVm);
     }
 
-    private void OnExportApusFromCatalogBrowser()
+    private void ExportApusToFile()
     {
       try
       {
-        string str1 = (this.ProjectNameTextBox.Text ?? "catalogo_apus").Trim().Replace(' ', '_') + ".apu";
+        string defaultFileName = (this.ProjectNameTextBox.Text ?? "catalogo_apus").Trim().Replace(' ', '_') + ".apu";
         SaveFileDialog saveFileDialog = new SaveFileDialog()
         {
           Title = "Exportar APUs (intercambio)",
           Filter = "Archivo APU (*.apu)|*.apu",
           DefaultExt = ".apu",
           AddExtension = true,
-          FileName = string.IsNullOrWhiteSpace(str1) ? "catalogo_apus.apu" : str1
+          FileName = string.IsNullOrWhiteSpace(defaultFileName) ? "catalogo_apus.apu" : defaultFileName
         };
-        bool? nullable = saveFileDialog.ShowDialog();
-        bool flag = true;
-        if (!(nullable.GetValueOrDefault() == flag & nullable.HasValue))
+        if (saveFileDialog.ShowDialog() != true)
           return;
         ApuPanel.ApuExchangeEnvelope exchangeEnvelope = new ApuPanel.ApuExchangeEnvelope()
         {
@@ -423,16 +416,16 @@ public partial class ApuPanel : UserControl
           ExportedAtUtc = DateTime.UtcNow,
           Apus = this._apus.Select<ApuDefinition, ApuDefinition>(new Func<ApuDefinition, ApuDefinition>(Clone)).ToList<ApuDefinition>()
         };
-        string str2 = JsonSerializer.Serialize<ApuPanel.ApuExchangeEnvelope>(exchangeEnvelope, ApuPanel.ExternalJsonOptions);
+        string json = JsonSerializer.Serialize<ApuPanel.ApuExchangeEnvelope>(exchangeEnvelope, ApuPanel.ExternalJsonOptions);
         using (FileStream destination = File.Create(saveFileDialog.FileName))
         {
-          using (ZipArchive zipArchive = new ZipArchive((Stream) destination, ZipArchiveMode.Create, false))
+          using (ZipArchive zipArchive = new ZipArchive(destination, ZipArchiveMode.Create, false))
           {
             using (Stream stream = zipArchive.CreateEntry("apus.json", CompressionLevel.Optimal).Open())
             {
-              using (StreamWriter streamWriter = new StreamWriter(stream, (Encoding) new UTF8Encoding(false)))
+              using (StreamWriter streamWriter = new StreamWriter(stream, new UTF8Encoding(false)))
               {
-                streamWriter.Write(str2);
+                streamWriter.Write(json);
                 this.ApuStatusTextBlock.Text = "APUs exportadas: " + Path.GetFileName(saveFileDialog.FileName);
               }
             }
@@ -446,7 +439,7 @@ public partial class ApuPanel : UserControl
       }
     }
 
-    private IEnumerable<ApuCatalogBrowserWindow.RowVm> OnImportApusFromCatalogBrowser()
+    private IEnumerable<ApuCatalogBrowserWindow.RowVm> ImportApusFromFile()
     {
       try
       {
@@ -456,19 +449,17 @@ public partial class ApuPanel : UserControl
           Filter = "Archivo APU (*.apu)|*.apu|Todos los archivos (*.*)|*.*",
           CheckFileExists = true
         };
-        bool? nullable = openFileDialog.ShowDialog();
-        bool flag = true;
-        if (!(nullable.GetValueOrDefault() == flag & nullable.HasValue))
-          return (IEnumerable<ApuCatalogBrowserWindow.RowVm>) this.BuildCatalogBrowserRows();
-        using (FileStream foundation = File.OpenRead(openFileDialog.FileName))
+        if (openFileDialog.ShowDialog() != true)
+          return this.BuildCatalogBrowserRows();
+        using (FileStream fileStream = File.OpenRead(openFileDialog.FileName))
         {
-          using (ZipArchive zipArchive = new ZipArchive((Stream) foundation, ZipArchiveMode.Read, false))
+          using (ZipArchive zipArchive = new ZipArchive(fileStream, ZipArchiveMode.Read, false))
           {
             ZipArchiveEntry entry = zipArchive.GetEntry("apus.json");
             if (entry == null)
             {
               this.ApuStatusTextBlock.Text = "Archivo .apu inválido (falta apus.json).";
-              return (IEnumerable<ApuCatalogBrowserWindow.RowVm>) this.BuildCatalogBrowserRows();
+              return this.BuildCatalogBrowserRows();
             }
             using (Stream stream = entry.Open())
             {
@@ -478,22 +469,22 @@ public partial class ApuPanel : UserControl
                 if (exchangeEnvelope?.Apus == null || exchangeEnvelope.Apus.Count == 0)
                 {
                   this.ApuStatusTextBlock.Text = "No se encontraron APUs para importar.";
-                  return (IEnumerable<ApuCatalogBrowserWindow.RowVm>) this.BuildCatalogBrowserRows();
+                  return this.BuildCatalogBrowserRows();
                 }
-                int num = 0;
+                int importedCount = 0;
                 foreach (ApuDefinition apu in exchangeEnvelope.Apus)
                 {
                   string normalized = (apu.Codigo ?? string.Empty).Trim();
                   if (!string.IsNullOrWhiteSpace(normalized))
                   {
                     this._apuCatalogService.Upsert(this._apus, Clone(apu), normalized);
-                    ++num;
+                    ++importedCount;
                   }
                 }
                 this.RefreshApuCatalogGrid();
-                this.SaveToDocument((RhinoDoc) null);
+                this.SaveToDocument(null);
                 this.Recalculate();
-                this.ApuStatusTextBlock.Text = string.Format("APUs importadas: {0}", (object) num);
+                this.ApuStatusTextBlock.Text = string.Format("APUs importadas: {0}", importedCount);
               }
             }
           }
@@ -504,39 +495,39 @@ public partial class ApuPanel : UserControl
         RhinoApp.WriteLine("[Calsavex APU] Error al importar APUs: " + ex.ToString());
         this.ApuStatusTextBlock.Text = "Error al importar APUs.";
       }
-      return (IEnumerable<ApuCatalogBrowserWindow.RowVm>) this.BuildCatalogBrowserRows();
+      return this.BuildCatalogBrowserRows();
     }
 
     private List<ApuCatalogBrowserWindow.RowVm> BuildCatalogBrowserRows()
     {
-      return this._apus.Select<ApuDefinition, ApuCatalogBrowserWindow.RowVm>((Func<ApuDefinition, ApuCatalogBrowserWindow.RowVm>) (a => new ApuCatalogBrowserWindow.RowVm()
+      return this._apus.Select(a => new ApuCatalogBrowserWindow.RowVm()
       {
         Code = a.Codigo,
         Name = a.Nombre,
         Unit = a.Unidad,
-        SaleValue = ComputeApuSaleValue(a).ToString("N0", (IFormatProvider) ApuPanel.EsCl)
-      })).ToList<ApuCatalogBrowserWindow.RowVm>();
+        SaleValue = ComputeApuSaleValue(a).ToString("N0", ApuPanel.EsCl)
+      }).ToList();
     }
 
     private void LoadApuIntoEditor(string code)
     {
-      ApuDefinition byCode = this._apuCatalogService.GetByCode(this._apus, code);
-      if (byCode == null)
+      ApuDefinition apu = this._apuCatalogService.GetByCode(this._apus, code);
+      if (apu == null)
         return;
-      this._selectedApuCode = byCode.Codigo;
-      this.ApuCodeTextBox.Text = byCode.Codigo;
-      this.ApuNameTextBox.Text = byCode.Nombre;
-      this.ApuUnitTextBox.Text = byCode.Unidad;
-      this.ApuGgTextBox.Text = byCode.GastosGeneralesPct.ToString("0.##", (IFormatProvider) ApuPanel.EsCl);
-      this.ApuUtilTextBox.Text = byCode.UtilidadPct.ToString("0.##", (IFormatProvider) ApuPanel.EsCl);
+      this._selectedApuCode = apu.Codigo;
+      this.ApuCodeTextBox.Text = apu.Codigo;
+      this.ApuNameTextBox.Text = apu.Nombre;
+      this.ApuUnitTextBox.Text = apu.Unidad;
+      this.ApuGgTextBox.Text = apu.GastosGeneralesPct.ToString("0.##", ApuPanel.EsCl);
+      this.ApuUtilTextBox.Text = apu.UtilidadPct.ToString("0.##", ApuPanel.EsCl);
       this._materials.Clear();
-      foreach (ApuResourceItem material in byCode.Materiales)
+      foreach (ApuResourceItem material in apu.Materiales)
         this._materials.Add(Clone(material));
       this._equipments.Clear();
-      foreach (ApuResourceItem equipment in byCode.Equipos)
+      foreach (ApuResourceItem equipment in apu.Equipos)
         this._equipments.Add(Clone(equipment));
       this._labor.Clear();
-      foreach (ApuResourceItem item in byCode.ManoDeObra)
+      foreach (ApuResourceItem item in apu.ManoDeObra)
         this._labor.Add(Clone(item));
       this.Recalculate();
     }

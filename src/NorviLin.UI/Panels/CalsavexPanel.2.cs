@@ -231,7 +231,6 @@ public partial class CalsavexPanel : UserControl
         }
 
         var headerStr = SpanishHeader(selectedTab.Header) ?? string.Empty;
-        ContentControl? targetHost = null;
 
         if (string.Equals(headerStr, "Producción", StringComparison.OrdinalIgnoreCase))
         {
@@ -249,7 +248,7 @@ public partial class CalsavexPanel : UserControl
             _ => null
         };
 
-        targetHost = headerStr switch
+        ContentControl? targetHost = headerStr switch
         {
             "APU" => ApuMainHost,
             "APUs" => ApuMainHost,

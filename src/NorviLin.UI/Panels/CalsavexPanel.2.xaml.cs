@@ -200,7 +200,8 @@ namespace NorviLin.UI.Panels
             }
 
             // Stop the Rhino-docked instance from competing with the floating
-            // window for the same SharedArmState. Flush whatever it had in
+            // window for the shared document state (explorer state and APU)
+            // that FlushSharedWorkspaceState writes. Flush whatever it had in
             // memory, then let the floating window re-load fresh.
             FlushSharedWorkspaceState();
 

@@ -88,10 +88,10 @@ namespace NorviLin.UI.Panels
 
         private void UpdateProductsStatus()
         {
-            int visibleCount = _productsItems.Count;
+            int selectedCount = _productsItems.Count;
 
-            int shownCount = _productsView == null
-                ? visibleCount
+            int visibleCount = _productsView == null
+                ? selectedCount
                 : _productsView.Cast<object>().Count();
 
             int catalogCount = _productsCatalogItems.Count;
@@ -100,7 +100,7 @@ namespace NorviLin.UI.Panels
                 : string.Empty;
 
             ProductsStatusTextBlock.Text =
-                $"Seleccionados: {shownCount} visibles de {visibleCount} | Catálogo Odoo: {catalogCount}{syncInfo}.";
+                $"Seleccionados: {visibleCount} visibles de {selectedCount} | Catálogo Odoo: {catalogCount}{syncInfo}.";
         }
 
         public IReadOnlyList<UserProductRow> GetVisibleProductRowsForWorkspaceExport()
@@ -110,7 +110,7 @@ namespace NorviLin.UI.Panels
                 return _productsItems.Select(MapToPersist).ToList();
             }
 
-            return _productsView.Cast<object>()
+            return _productsView
                 .OfType<ProductOdooItem>()
                 .Select(MapVisibleProductToPersist)
                 .ToList();
@@ -290,12 +290,12 @@ namespace NorviLin.UI.Panels
             var selectedIds = ExpandObjSelectionIds(selectedFromGrid).ToHashSet();
             bool hasGridSelection = selectedIds.Count > 0;
 
-            var selectedSummaryKeys = _lastResults
+            var summaryBaseNames = _lastResults
                 .Where(IsObjSummaryRow)
                 .Select(dto => GetObjBaseName(dto.Name))
                 .Where(name => !string.IsNullOrWhiteSpace(name))
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
-            bool hasSummarySelection = selectedSummaryKeys.Count > 0;
+            bool hasSummaryRows = summaryBaseNames.Count > 0;
 
             List<ObjectInfoDto> sourceRowsForRefresh = ResolveObjRowsForRefresh();
 
@@ -312,10 +312,10 @@ namespace NorviLin.UI.Panels
             bool hasDensity = TryParseDensity(out double density);
 
             var refreshedRows = RefreshObjRowsFromModel(doc, sourceRowsForRefresh, hasDensity ? density : 0d, hasDensity, idsToRefresh);
-            if (hasSummarySelection)
+            if (hasSummaryRows)
             {
                 _objSummarySnapshot = refreshedRows.ToList();
-                var rebuilt = BuildObjSummarizedRows(refreshedRows, refreshedRows, selectedSummaryKeys);
+                var rebuilt = BuildObjSummarizedRows(refreshedRows, refreshedRows, summaryBaseNames);
                 _lastResults = RenumberObjectResults(rebuilt);
             }
             else
@@ -381,23 +381,23 @@ namespace NorviLin.UI.Panels
                     continue;
                 }
 
-                double? measuredAlturaM = null;
-                double? measuredAnchoM = null;
-                double? measuredEspesorM = null;
+                double? measuredAlturaCm = null;
+                double? measuredAnchoCm = null;
+                double? measuredEspesorCm = null;
                 if (TryGetOrientedDimensions(solidBrep, out double localX, out double localY, out double localZ))
                 {
-                    measuredAlturaM = localX * toCm;
-                    measuredAnchoM = localY * toCm;
-                    measuredEspesorM = localZ * toCm;
+                    measuredAlturaCm = localX * toCm;
+                    measuredAnchoCm = localY * toCm;
+                    measuredEspesorCm = localZ * toCm;
                 }
 
                 VolumeMassProperties mass = VolumeMassProperties.Compute(solidBrep);
                 if (mass == null || mass.Volume <= 0)
                 {
                     updated.Add(refreshed.WithGeometryAndWeight(
-                        measuredAlturaM,
-                        measuredAnchoM,
-                        measuredEspesorM,
+                        measuredAlturaCm,
+                        measuredAnchoCm,
+                        measuredEspesorCm,
                         null,
                         null));
                     continue;
@@ -406,9 +406,9 @@ namespace NorviLin.UI.Panels
                 double measuredVolumeM3 = mass.Volume * toM * toM * toM;
                 double? weight = hasDensity ? density * measuredVolumeM3 : row.WeightKg;
                 updated.Add(refreshed.WithGeometryAndWeight(
-                    measuredAlturaM,
-                    measuredAnchoM,
-                    measuredEspesorM,
+                    measuredAlturaCm,
+                    measuredAnchoCm,
+                    measuredEspesorCm,
                     weight,
                     measuredVolumeM3));
             }
@@ -508,14 +508,14 @@ namespace NorviLin.UI.Panels
         private List<ObjectInfoDto> RenumberObjectResults(IEnumerable<ObjectInfoDto> source)
         {
             var materialized = source.ToList();
-            var renamed = new List<ObjectInfoDto>(materialized.Count);
+            var renumbered = new List<ObjectInfoDto>(materialized.Count);
 
             for (int i = 0; i < materialized.Count; i++)
             {
-                renamed.Add(materialized[i].WithItemNumber(i + 1));
+                renumbered.Add(materialized[i].WithItemNumber(i + 1));
             }
 
-            return renamed;
+            return renumbered;
         }
 
         private HashSet<Guid> GetSelectedObjectIds()

@@ -242,23 +242,23 @@ namespace NorviLin.UI.Panels
             }
 
             var documentProjectName = (doc.Strings.GetValue(DocumentProjectUserTextKey) ?? string.Empty).Trim();
-            var docProjectName = (doc.Strings.GetValue(TrackingProjectNameDocKey) ?? string.Empty).Trim();
+            var trackingProjectName = (doc.Strings.GetValue(TrackingProjectNameDocKey) ?? string.Empty).Trim();
             var current = documentProjectName;
             if (!IsUsableLogicalProjectName(current))
-                current = docProjectName;
+                current = trackingProjectName;
             if (!IsUsableLogicalProjectName(current))
                 current = ResolveProjectNameFromDocPath(doc);
 
             if (IsUsableLogicalProjectName(documentProjectName))
             {
-                if (!string.Equals(docProjectName, documentProjectName, StringComparison.Ordinal))
+                if (!string.Equals(trackingProjectName, documentProjectName, StringComparison.Ordinal))
                     doc.Strings.SetString(TrackingProjectNameDocKey, documentProjectName);
             }
-            else if (IsUsableLogicalProjectName(docProjectName))
+            else if (IsUsableLogicalProjectName(trackingProjectName))
             {
-                doc.Strings.SetString(DocumentProjectUserTextKey, docProjectName);
-                doc.Strings.SetString(TrackingProjectNameDocKey, docProjectName);
-                current = docProjectName;
+                doc.Strings.SetString(DocumentProjectUserTextKey, trackingProjectName);
+                doc.Strings.SetString(TrackingProjectNameDocKey, trackingProjectName);
+                current = trackingProjectName;
             }
 
             AdvanceProjectNameTextBox.Text = current;
@@ -274,8 +274,8 @@ namespace NorviLin.UI.Panels
                 return;
             }
 
-            var tracking = (doc.Strings.GetValue(DocumentProjectUserTextKey) ?? string.Empty).Trim();
-            if (!IsUsableLogicalProjectName(tracking))
+            var projectName = (doc.Strings.GetValue(DocumentProjectUserTextKey) ?? string.Empty).Trim();
+            if (!IsUsableLogicalProjectName(projectName))
             {
                 AdvanceStatusTextBlock.Text = "Define PROYECTO en DocumentUserText para vincular este documento al workflow.";
                 MessageBox.Show(
@@ -288,7 +288,7 @@ namespace NorviLin.UI.Panels
 
             if (TrackingSyncExportService.TryExportTrackingProject(doc, out var trackingError))
             {
-                AdvanceStatusTextBlock.Text = "Proyecto actualizado desde PROYECTO: " + tracking;
+                AdvanceStatusTextBlock.Text = "Proyecto actualizado desde PROYECTO: " + projectName;
                 RefreshAdvanceRequestsNews();
                 ApuPanelControl?.LoadFromDocument(RhinoDoc.ActiveDoc);
                 return;
@@ -364,8 +364,8 @@ namespace NorviLin.UI.Panels
                 return false;
             }
 
-            var tracking = (doc.Strings.GetValue(DocumentProjectUserTextKey) ?? string.Empty).Trim();
-            if (IsUsableLogicalProjectName(tracking))
+            var projectName = (doc.Strings.GetValue(DocumentProjectUserTextKey) ?? string.Empty).Trim();
+            if (IsUsableLogicalProjectName(projectName))
                 return true;
 
             var message = "No se puede modificar Avance si no defines un nombre de proyecto valido en DocumentUserText con la clave PROYECTO.";

@@ -33,7 +33,6 @@ using OpenXmlBorder = DocumentFormat.OpenXml.Spreadsheet.Border;
 using OpenXmlBorders = DocumentFormat.OpenXml.Spreadsheet.Borders;
 using OpenXmlCellFormat = DocumentFormat.OpenXml.Spreadsheet.CellFormat;
 using OpenXmlCellFormats = DocumentFormat.OpenXml.Spreadsheet.CellFormats;
-using OpenXmlCellAlignmentValues = DocumentFormat.OpenXml.Spreadsheet.HorizontalAlignmentValues;
 using OpenXmlVerticalAlignmentValues = DocumentFormat.OpenXml.Spreadsheet.VerticalAlignmentValues;
 using OpenXmlLeftBorder = DocumentFormat.OpenXml.Spreadsheet.LeftBorder;
 using OpenXmlRightBorder = DocumentFormat.OpenXml.Spreadsheet.RightBorder;
@@ -41,12 +40,10 @@ using OpenXmlTopBorder = DocumentFormat.OpenXml.Spreadsheet.TopBorder;
 using OpenXmlBottomBorder = DocumentFormat.OpenXml.Spreadsheet.BottomBorder;
 using OpenXmlPatternValues = DocumentFormat.OpenXml.Spreadsheet.PatternValues;
 using OpenXmlBorderStyleValues = DocumentFormat.OpenXml.Spreadsheet.BorderStyleValues;
-using OpenXmlValues = DocumentFormat.OpenXml.Spreadsheet.CellValues;
 using OpenXmlCell = DocumentFormat.OpenXml.Spreadsheet.Cell;
 using OpenXmlRow = DocumentFormat.OpenXml.Spreadsheet.Row;
 using OpenXmlSheetData = DocumentFormat.OpenXml.Spreadsheet.SheetData;
 using OpenXmlCellFormula = DocumentFormat.OpenXml.Spreadsheet.CellFormula;
-using OpenXmlOpenXmlElement = DocumentFormat.OpenXml.OpenXmlElement;
 using OpenXmlSharedStringItem = DocumentFormat.OpenXml.Spreadsheet.SharedStringItem;
 using Rhino;
 using Rhino.Display;
@@ -328,7 +325,7 @@ namespace NorviLin.UI.Panels
                 return;
             }
 
-            var items = (CostGrid.ItemsSource as System.Collections.IEnumerable)?.OfType<CostItem>().ToList()
+            var items = CostGrid.ItemsSource?.OfType<CostItem>().ToList()
                         ?? new List<CostItem>();
             var group = items.Where(i => string.Equals(i.Name ?? string.Empty, name, StringComparison.OrdinalIgnoreCase))
                              .ToList();

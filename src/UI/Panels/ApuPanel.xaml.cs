@@ -13,8 +13,8 @@ namespace NorviLin.UI.Panels
     {
         private void UpdateAllMaterialOverrideFlags()
         {
-            foreach (var l in _materials)
-                UpdateMaterialOverrideFlags(l);
+            foreach (var material in _materials)
+                UpdateMaterialOverrideFlags(material);
         }
 
         private static ApuResourceItem Clone(ApuResourceItem item)

@@ -38,7 +38,6 @@ using Rhino.UI;
 using DrawingColor = System.Drawing.Color;
 using DrawingFontStyle = System.Drawing.FontStyle;
 using DrawingRectangle = System.Drawing.Rectangle;
-using RedoAction = System.Windows.Input.ApplicationCommands;
 using RhinoApp = Rhino.RhinoApp;
 
 namespace NorviLin.UI.Panels
@@ -321,13 +320,13 @@ namespace NorviLin.UI.Panels
             item.PlanCount = dialog.PlanLinks.Count;
             AdvanceGrid.Items.Refresh();
 
-            bool trackingExported = TrackingSyncExportService.TryExportTrackingProject(doc, out string trackingPath);
+            bool trackingExported = TrackingSyncExportService.TryExportTrackingProject(doc, out string trackingMessage);
             string message = "Historial de planos actualizado.";
-            if (!string.IsNullOrWhiteSpace(trackingPath))
+            if (!string.IsNullOrWhiteSpace(trackingMessage))
             {
                 message += trackingExported
                     ? " Sincronizacion Calsavex_Tracking OK."
-                    : " " + trackingPath;
+                    : " " + trackingMessage;
             }
 
             UpdateAdvanceState(message, new[] { item.Id });

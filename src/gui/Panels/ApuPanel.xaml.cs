@@ -278,9 +278,9 @@ namespace NorviLin.UI.Panels
                 return false;
             }
 
-            var repairs = string.Equals(block.FormLayout.StyleId, "Cymeria", StringComparison.OrdinalIgnoreCase)
+            var alreadyCymeriaLayout = string.Equals(block.FormLayout.StyleId, "Cymeria", StringComparison.OrdinalIgnoreCase)
                 && block.FormLayout.Widgets.Count > 0;
-            if (repairs)
+            if (alreadyCymeriaLayout)
             {
                 return false;
             }

@@ -9,8 +9,8 @@ namespace NorviLin.UI.Panels
     {
         private sealed partial class ApuBackupEnvelope
         {
-            public string Kind { get; set; } = "calsavex-costeo/apu-backup";
-            public int Version { get; set; } = 1;
+            public string Kind { get; set; } = BackupFileKind;
+            public int Version { get; set; } = BackupFileVersion;
             public DateTime ExportedAtUtc { get; set; } = DateTime.UtcNow;
             public string ProjectName { get; set; } = string.Empty;
         }
@@ -26,7 +26,7 @@ namespace NorviLin.UI.Panels
 
         private sealed class CalsavexCloudProjectExportPayload
         {
-            public string Kind { get; set; } = "calsavex-costeo/oriolcloud-project-export";
+            public string Kind { get; set; } = CalsavexCloudPayloadKind;
             public int SchemaVersion { get; set; } = 1;
             public DateTime ExportedAtUtc { get; set; } = DateTime.UtcNow;
             public string Source { get; set; } = "norvilin-rhino";

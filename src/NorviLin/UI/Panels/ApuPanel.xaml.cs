@@ -206,14 +206,13 @@ public partial class ApuPanel : UserControl
                 continue;
             }
 
-            double unit = row.PrecioUnitarioItem;
             _budget.Add(new BudgetRowVm(new ApuBudgetLine
             {
                 Descripcion = key,
                 Unidad = "und",
                 Cantidad = row.CantidadPiezas,
                 CantidadBase = row.CantidadPiezas,
-                PrecioUnitario = unit,
+                PrecioUnitario = row.PrecioUnitarioItem,
                 Origen = "Piezas",
                 PieceKey = key
             }));
@@ -378,8 +377,7 @@ public partial class ApuPanel : UserControl
             return;
         }
 
-        object? raw = (sender as FrameworkElement)?.Tag;
-        if (raw is not PieceVariableRowVm variable)
+        if ((sender as FrameworkElement)?.Tag is not PieceVariableRowVm variable)
         {
             return;
         }
@@ -608,8 +606,7 @@ public partial class ApuPanel : UserControl
 
     private void OnRemovePieceExtraFromCardClick(object sender, RoutedEventArgs e)
     {
-        object? raw = (sender as FrameworkElement)?.Tag;
-        if (raw is not ApuPieceBudgetExtra extra)
+        if ((sender as FrameworkElement)?.Tag is not ApuPieceBudgetExtra extra)
         {
             return;
         }
@@ -661,8 +658,7 @@ public partial class ApuPanel : UserControl
 
     private void OnRemoveVariableRowFromContextClick(object sender, RoutedEventArgs e)
     {
-        object? raw = (sender as FrameworkElement)?.Tag;
-        if (raw is not PieceVariableRowVm variable)
+        if ((sender as FrameworkElement)?.Tag is not PieceVariableRowVm variable)
         {
             return;
         }

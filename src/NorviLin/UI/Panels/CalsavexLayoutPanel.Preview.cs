@@ -122,34 +122,33 @@ namespace NorviLin.UI.Panels
 
             var orientedViews = new List<(string ViewKey, string DestinationName, List<Make2DPlusCommand.PanelProjectedCurve> Curves, BoundingBox SrcBox, BoundingBox DstBox)>();
             var missing = new List<string>();
-            var effFace = string.IsNullOrWhiteSpace(_m2dFrontFace) ? "Top" : _m2dFrontFace;
             var effUp = Make2DPlusCommand.GetFrontUpForPanel();
-            var displayToPhysical = BuildDisplayToPhysicalFaceMap(effFace, effUp);
-            foreach (var mr in _m2dViewMapRows)
+            var displayToPhysical = BuildDisplayToPhysicalFaceMap(frontFace, effUp);
+            foreach (var mappingRow in _m2dViewMapRows)
             {
-                if (!enabled.TryGetValue(mr.ViewKey, out var isOn) || !isOn)
+                if (!enabled.TryGetValue(mappingRow.ViewKey, out var isOn) || !isOn)
                     continue;
-                if (string.IsNullOrWhiteSpace(mr.DestinationName) || !info.NamedDestinationCurves.TryGetValue(mr.DestinationName, out var target))
+                if (string.IsNullOrWhiteSpace(mappingRow.DestinationName) || !info.NamedDestinationCurves.TryGetValue(mappingRow.DestinationName, out var target))
                 {
-                    missing.Add(mr.ViewKey);
+                    missing.Add(mappingRow.ViewKey);
                     continue;
                 }
-                if (!viewsByRole.TryGetValue(mr.ViewKey, out var srcRaw) || srcRaw.Count == 0)
+                if (!viewsByRole.TryGetValue(mappingRow.ViewKey, out var srcRaw) || srcRaw.Count == 0)
                 {
-                    missing.Add(mr.ViewKey);
+                    missing.Add(mappingRow.ViewKey);
                     continue;
                 }
 
-                var oriented = OrientProjectedCurvesForLayout(mr.ViewKey, displayToPhysical, effFace, effUp, srcRaw);
+                var oriented = OrientProjectedCurvesForLayout(mappingRow.ViewKey, displayToPhysical, frontFace, effUp, srcRaw);
                 if (oriented.Count == 0)
                 {
-                    missing.Add(mr.ViewKey);
+                    missing.Add(mappingRow.ViewKey);
                     continue;
                 }
-                var adjusted = ApplyLayoutAdjustment(mr.ViewKey, oriented);
+                var adjusted = ApplyLayoutAdjustment(mappingRow.ViewKey, oriented);
                 if (adjusted.Count == 0)
                 {
-                    missing.Add(mr.ViewKey);
+                    missing.Add(mappingRow.ViewKey);
                     continue;
                 }
                 var src = BoundingBox.Empty;
@@ -158,11 +157,11 @@ namespace NorviLin.UI.Panels
                 var dst = ApplyLayoutPadding(target.GetBoundingBox(true), _m2dLayoutViewPadding);
                 if (!src.IsValid || !dst.IsValid)
                 {
-                    missing.Add(mr.ViewKey);
+                    missing.Add(mappingRow.ViewKey);
                     continue;
                 }
 
-                orientedViews.Add((mr.ViewKey, mr.DestinationName, adjusted, src, dst));
+                orientedViews.Add((mappingRow.ViewKey, mappingRow.DestinationName, adjusted, src, dst));
             }
 
             if (orientedViews.Count == 0)
@@ -363,7 +362,7 @@ namespace NorviLin.UI.Panels
             var normalizedFront = NormalizeFrontFace(frontFaceKey);
             BuildFrontVectors(normalizedFront, frontUpKey, out _, out var frontUp, out var frontRight);
             var frontNormalPhysical = GetPhysicalFaceNormal(normalizedFront);
-            var displayRoles = new Dictionary<string, Vector3d>(StringComparer.OrdinalIgnoreCase)
+            var physicalFaceNormals = new Dictionary<string, Vector3d>(StringComparer.OrdinalIgnoreCase)
             {
                 ["Front"] = -Vector3d.YAxis,
                 ["Back"] = Vector3d.YAxis,
@@ -375,11 +374,11 @@ namespace NorviLin.UI.Panels
 
             var map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             map["Front"] = normalizedFront;
-            map["Back"] = FindClosestFaceKey(displayRoles, -frontNormalPhysical);
-            map["Right"] = FindClosestFaceKey(displayRoles, frontRight);
-            map["Left"] = FindClosestFaceKey(displayRoles, -frontRight);
-            map["Top"] = FindClosestFaceKey(displayRoles, frontUp);
-            map["Bottom"] = FindClosestFaceKey(displayRoles, -frontUp);
+            map["Back"] = FindClosestFaceKey(physicalFaceNormals, -frontNormalPhysical);
+            map["Right"] = FindClosestFaceKey(physicalFaceNormals, frontRight);
+            map["Left"] = FindClosestFaceKey(physicalFaceNormals, -frontRight);
+            map["Top"] = FindClosestFaceKey(physicalFaceNormals, frontUp);
+            map["Bottom"] = FindClosestFaceKey(physicalFaceNormals, -frontUp);
             return map;
         }
 
@@ -387,12 +386,12 @@ namespace NorviLin.UI.Panels
             string frontFaceKey,
             string frontUpKey,
             out Vector3d frontNormal,
-            out Vector3d upNormal,
-            out Vector3d rightNormal)
+            out Vector3d upDirection,
+            out Vector3d rightDirection)
         {
             var normalizedFace = NormalizeFrontFace(frontFaceKey);
             frontNormal = GetPhysicalFaceNormal(normalizedFace);
-            upNormal = normalizedFace switch
+            upDirection = normalizedFace switch
             {
                 "Top" => Vector3d.YAxis,
                 "Bottom" => Vector3d.YAxis,
@@ -403,24 +402,24 @@ namespace NorviLin.UI.Panels
             if (!string.Equals(normalizedUp, "Auto", StringComparison.OrdinalIgnoreCase))
             {
                 var plane = BuildPhysicalFacePlane(normalizedFace);
-                upNormal = normalizedUp switch
+                upDirection = normalizedUp switch
                 {
                     "UPlus" => plane.YAxis,
                     "UMinus" => -plane.YAxis,
                     "VPlus" => plane.XAxis,
                     "VMinus" => -plane.XAxis,
-                    _ => upNormal
+                    _ => upDirection
                 };
             }
 
-            if (Math.Abs(frontNormal * upNormal) > 0.95)
-                upNormal = Vector3d.XAxis;
-            if (!upNormal.Unitize())
-                upNormal = Vector3d.ZAxis;
+            if (Math.Abs(frontNormal * upDirection) > 0.95)
+                upDirection = Vector3d.XAxis;
+            if (!upDirection.Unitize())
+                upDirection = Vector3d.ZAxis;
 
-            rightNormal = Vector3d.CrossProduct(upNormal, frontNormal);
-            if (!rightNormal.Unitize())
-                rightNormal = Vector3d.XAxis;
+            rightDirection = Vector3d.CrossProduct(upDirection, frontNormal);
+            if (!rightDirection.Unitize())
+                rightDirection = Vector3d.XAxis;
         }
 
         private static Vector3d GetPhysicalFaceNormal(string face)

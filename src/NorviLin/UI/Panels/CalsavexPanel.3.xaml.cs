@@ -101,11 +101,11 @@ public partial class CalsavexPanel : UserControl
                 var slotMinV = slotMaxV - slotHeight;
                 var drawableTopPadding = clampedLocalPadding;
                 var drawableBottomPadding = clampedLocalPadding;
-                var labelMinV = Math.Max(textHeight * 1.2, clampedLocalPadding);
+                var labelBandHeight = Math.Max(textHeight * 1.2, clampedLocalPadding);
                 var shapeMinU = slotMinU + drawableTopPadding;
                 var shapeMaxU = slotMaxU - drawableTopPadding;
                 var shapeMaxV = slotMaxV - drawableBottomPadding;
-                var shapeMinV = slotMinV + drawableBottomPadding + labelMinV;
+                var shapeMinV = slotMinV + drawableBottomPadding + labelBandHeight;
                 var entry = _forms[index];
 
                 if (!TryPlaceCurveInSlot(
@@ -404,8 +404,7 @@ public partial class CalsavexPanel : UserControl
                 return false;
             }
 
-            Curve? workingCurve = null;
-            if (!TryBuildProjectedCurveOnPlane(sourceCurve, plane, out workingCurve))
+            if (!TryBuildProjectedCurveOnPlane(sourceCurve, plane, out var workingCurve))
             {
                 return false;
             }
@@ -596,7 +595,7 @@ public partial class CalsavexPanel : UserControl
             return localPlane.IsValid;
         }
 
-        private static IReadOnlyList<(Point3d MidPoint, string Text, double Angle)> BuildSegmentLabels(
+        private static IReadOnlyList<(Point3d Point, string Text, double Rotation)> BuildSegmentLabels(
             Curve curve,
             IReadOnlyList<double> segmentsCm,
             double textHeight,
@@ -604,7 +603,7 @@ public partial class CalsavexPanel : UserControl
             Point3d marcaPoint,
             string unitLabel)
         {
-            var labels = new List<(Point3d MidPoint, string Text, double Angle)>();
+            var labels = new List<(Point3d Point, string Text, double Rotation)>();
             if (segmentsCm.Count == 0)
             {
                 return labels;
