@@ -147,8 +147,7 @@ public partial class ApuPanel : UserControl
         if (selectedProducts.Count == 0) return;
         int currentIndex = _materials.IndexOf(targetRow);
         if (currentIndex < 0) return;
-        var first = selectedProducts[0];
-        ApplyProductToMaterialRow(targetRow, first);
+        ApplyProductToMaterialRow(targetRow, selectedProducts[0]);
         for (int i = 1; i < selectedProducts.Count; i++)
         {
             var row = new ApuResourceItem
@@ -165,8 +164,7 @@ public partial class ApuPanel : UserControl
         if (selectedProducts.Count == 0) return;
         int currentIndex = _equipments.IndexOf(targetRow);
         if (currentIndex < 0) return;
-        var first = selectedProducts[0];
-        ApplyProductToEquipmentRow(targetRow, first);
+        ApplyProductToEquipmentRow(targetRow, selectedProducts[0]);
         for (int i = 1; i < selectedProducts.Count; i++)
         {
             var row = new ApuResourceItem
@@ -215,8 +213,7 @@ public partial class ApuPanel : UserControl
         if (selectedLabor.Count == 0) return;
         int currentIndex = _labor.IndexOf(targetRow);
         if (currentIndex < 0) return;
-        var first = selectedLabor[0];
-        ApplyLaborToRow(targetRow, first);
+        ApplyLaborToRow(targetRow, selectedLabor[0]);
         for (int i = 1; i < selectedLabor.Count; i++)
         {
             var row = new ApuResourceItem
@@ -368,7 +365,7 @@ private void OnImportSyncCosteoClick(object? sender, RoutedEventArgs e)
             double b = Math.Round(Math.Max(0, src.B), 1);
             double h = Math.Round(Math.Max(0, src.H), 1);
             string incomingIdentity = BuildTakeoffId(elemento, a, b, h);
-            double quantyPerM3 = src.QuantiaKgM3 ?? 0;
+            double quantiaKgM3 = src.QuantiaKgM3 ?? 0;
 
             if (!takeoffByIdentity.TryGetValue(incomingIdentity, out var row) || (syncedRows.Contains(row) && !syncedIdentities.Contains(incomingIdentity)))
             {
@@ -398,7 +395,7 @@ private void OnImportSyncCosteoClick(object? sender, RoutedEventArgs e)
             row.Cantidad = Math.Max(0, src.Cantidad) + (syncedIdentities.Add(incomingIdentity) ? 0 : row.Cantidad);
             row.VolumeMode = "Auto";
             row.FeMode = "Ratio";
-            row.RatioKgM3 = Math.Max(0, quantyPerM3);
+            row.RatioKgM3 = Math.Max(0, quantiaKgM3);
             row.UseImportedComputed = false;
             row.IsLinkedToCosteo = true;
             row.Recalculate();

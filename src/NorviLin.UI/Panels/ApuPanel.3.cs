@@ -559,8 +559,7 @@ public partial class ApuPanel : UserControl
                 return Math.Max(0d, parsed).ToString("N2", EsCl);
             }
 
-            var trimmed = value.Trim();
-            return trimmed;
+            return value.Trim();
         }
 
         private bool SetField<T>(ref T field, T value, [CallerMemberName] string? propertyName = null)

@@ -455,10 +455,8 @@ public partial class ApuPanel
             paletteKind = parsedKind;
         }
 
-        if (paletteKind is { } paletteModule)
+        if (paletteKind is { } paletteKindValue)
         {
-            var paletteKindValue = paletteModule;
-
             var insertIndex = _budgetNDropIndex < 0 ? _budgetNBlocks.Count : Math.Clamp(_budgetNDropIndex, 0, _budgetNBlocks.Count);
             var newWidget = new BudgetNBlockVm(paletteKindValue);
             if (paletteKindValue != CosteoPdfSectionKind.Section &&
@@ -547,8 +545,8 @@ public partial class ApuPanel
     private void UpdateBudgetNDropPreview(Point pointer)
     {
         _budgetNDropIndex = CalculateBudgetNDropIndex(pointer);
-        var insertDistance = CalculateBudgetNInsertionY(pointer, _budgetNDropIndex);
-        _budgetNDragAdorner?.Update(pointer, insertDistance, showInsertion: true);
+        var insertionY = CalculateBudgetNInsertionY(pointer, _budgetNDropIndex);
+        _budgetNDragAdorner?.Update(pointer, insertionY, showInsertion: true);
     }
 
     private int CalculateBudgetNDropIndex(Point pointer)

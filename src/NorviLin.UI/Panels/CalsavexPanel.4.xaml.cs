@@ -23,8 +23,8 @@ namespace NorviLin.UI.Panels
     {
       _insLastSelectedRow = null;
       _insLastSelectedRowIds.Clear();
-      if (InsGrid.SelectedItem is DataRowView selectedRow0)
-        _insLastSelectedRow = selectedRow0.Row;
+      if (InsGrid.SelectedItem is DataRowView selectedRowView)
+        _insLastSelectedRow = selectedRowView.Row;
       else if (InsGrid.CurrentItem is DataRowView currentRow)
         _insLastSelectedRow = currentRow.Row;
 
@@ -294,9 +294,8 @@ namespace NorviLin.UI.Panels
     {
       var headerText = SpanishHeader(e.Column?.Header);
       var isFilaColumn = string.Equals(headerText, "Fila", StringComparison.OrdinalIgnoreCase);
-      var rowItem = e.Row?.Item;
 
-      if (isFilaColumn || !IsArmSummaryEditableRow(rowItem))
+      if (isFilaColumn || !IsArmSummaryEditableRow(e.Row?.Item))
       {
         e.Cancel = true;
       }

@@ -63,7 +63,6 @@ namespace NorviLin.UI.Panels
                     .SelectMany(bucket => bucket.Values)
                     .SelectMany(list => list)
                     .Distinct()
-                    .ToList()
                     .Select(id => _armCandidateMap.TryGetValue(id, out var c) ? c : null)
                     .Where(candidate => candidate != null)
                     .Select(candidate => candidate!)
@@ -155,9 +154,9 @@ namespace NorviLin.UI.Panels
                     token);
                 var countsForDisplay = MapInsCountsForDisplay(BuildCountsFromMatches(_insMatchMap), filters);
                 var distinctCandidateNames = GetDistinctInsNamesFromCounts(countsForDisplay);
-                var sidedBlockNames = new HashSet<Guid>(
+                var processedContainerIds = new HashSet<Guid>(
                     selectedContainers.Select(c => c.Id));
-                _insTable = BuildInsTable(doc, _insContainers, distinctCandidateNames, countsForDisplay, sidedBlockNames);
+                _insTable = BuildInsTable(doc, _insContainers, distinctCandidateNames, countsForDisplay, processedContainerIds);
                 InsGrid.ItemsSource = _insTable.DefaultView;
                 _insDisplayNameMap = BuildInsDisplayNameMap(_insMatchMap, filters);
                 InsStatusTextBlock.Text = $"Insertos encontrados: {candidates.Count}.";

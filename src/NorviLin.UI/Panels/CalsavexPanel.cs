@@ -221,7 +221,7 @@ public partial class CalsavexPanel : UserControl
             }
 
             var secondPoint = preview.GetFinalPoint(getPoint.Point(), getPoint.LastShiftDown);
-            if (!preview.TryBuildLayout(secondPoint, out var globalPreviewLayout))
+            if (!preview.TryBuildLayout(secondPoint, out _))
             {
                 ArmStatusTextBlock.Text = "Draw.Form: rectángulo muy pequeño.";
                 RhinoApp.WriteLine("Draw.Form: el rectangulo es muy pequeno.");
@@ -230,20 +230,20 @@ public partial class CalsavexPanel : UserControl
 
             ArmStatusTextBlock.Text = "Draw.Form: define padding global (clic o numero).";
             RhinoApp.WriteLine("Draw.Form: paso 3/5 -> define padding global con clic o escribe un numero.");
-            using var paddingPoint = new ArmDrawingFormPaddingGetPoint(preview, secondPoint);
-            paddingPoint.SetCommandPrompt("Draw.Form: define padding global (clic o numero).");
-            paddingPoint.ConstrainToConstructionPlane(true);
-            paddingPoint.AcceptNumber(true, false);
-            var paddingResult = paddingPoint.Get();
-            if (paddingResult == GetResult.Cancel)
+            using var globalPaddingPoint = new ArmDrawingFormPaddingGetPoint(preview, secondPoint);
+            globalPaddingPoint.SetCommandPrompt("Draw.Form: define padding global (clic o numero).");
+            globalPaddingPoint.ConstrainToConstructionPlane(true);
+            globalPaddingPoint.AcceptNumber(true, false);
+            var globalPaddingResult = globalPaddingPoint.Get();
+            if (globalPaddingResult == GetResult.Cancel)
             {
                 ArmStatusTextBlock.Text = "Draw.Form: cancelado.";
                 RhinoApp.WriteLine("Draw.Form: cancelado al definir padding global.");
                 return;
             }
 
-            var globalPadding = paddingResult == GetResult.Number ? Math.Max(0d, paddingPoint.Number()) : paddingPoint.LastPadding;
-            if (!preview.TryBuildLayout(secondPoint, globalPadding, out var localPreviewLayout))
+            var globalPadding = globalPaddingResult == GetResult.Number ? Math.Max(0d, globalPaddingPoint.Number()) : globalPaddingPoint.LastPadding;
+            if (!preview.TryBuildLayout(secondPoint, globalPadding, out _))
             {
                 ArmStatusTextBlock.Text = "Draw.Form: padding global excesivo para el rectangulo.";
                 RhinoApp.WriteLine("Draw.Form: padding global excesivo para el rectangulo.");

@@ -87,7 +87,6 @@ namespace NorviLin.UI.Panels
             }
             else
             {
-                int removed = _budget.Count;
                 _budget.Clear();
                 ApuStatusTextBlock.Text = "Tabla de presupuesto limpiada.";
             }
@@ -102,15 +101,15 @@ namespace NorviLin.UI.Panels
             try
             {
                 RecalculatePieceBudgetRows();
-                var buyableRows = _pieceBudget.Where(r => r != null).Select(r => r).ToList();
-                if (buyableRows.Count == 0)
+                var pieceRows = _pieceBudget.Where(r => r != null).ToList();
+                if (pieceRows.Count == 0)
                 {
                     ApuStatusTextBlock.Text = "No hay filas en Itemizado para sincronizar.";
                     return;
                 }
 
                 int added = 0;
-                foreach (var row in buyableRows)
+                foreach (var row in pieceRows)
                 {
                     string pieceKey = (row.Pieza ?? string.Empty).Trim();
                     if (string.IsNullOrWhiteSpace(pieceKey))
@@ -449,7 +448,7 @@ namespace NorviLin.UI.Panels
 
             // Libre + fila agrupada = solo lectura
             if (BudgetTableMode == BudgetTableViewMode.Libre
-                && e.Row?.Item is BudgetTableRowVm ttRow && ttRow.IsGrouped)
+                && e.Row?.Item is BudgetTableRowVm groupedTableRow && groupedTableRow.IsGrouped)
             {
                 e.Cancel = true;
                 ApuStatusTextBlock.Text = "Las filas agrupadas en modo libre son de solo lectura.";
@@ -458,8 +457,8 @@ namespace NorviLin.UI.Panels
 
             // Consolidar filas planas
             BudgetRowVm? row = e.Row?.Item as BudgetRowVm;
-            if (row == null && e.Row?.Item is BudgetTableRowVm ttFlatRow && ttFlatRow.UnderlyingRows.Count == 1)
-                row = ttFlatRow.UnderlyingRows[0];
+            if (row == null && e.Row?.Item is BudgetTableRowVm flatTableRow && flatTableRow.UnderlyingRows.Count == 1)
+                row = flatTableRow.UnderlyingRows[0];
 
             if (row == null) { e.Cancel = true; return; }
 

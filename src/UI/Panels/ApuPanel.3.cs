@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using UWinIo = System.Windows.Input;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
@@ -10,8 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using NorviLin.Core.Dto;
 using NorviLin.Core.Services;
-using UWindows = System.Windows;
-using UMessageBox = System.Windows.MessageBox;
 
 namespace NorviLin.UI.Panels
 {
@@ -45,12 +42,12 @@ namespace NorviLin.UI.Panels
             SaveToDocument(null);
         }
 
-        private static bool IsEmptyExtra(ApuPieceBudgetExtra ex)
+        private static bool IsEmptyExtra(ApuPieceBudgetExtra extra)
         {
-            return string.IsNullOrWhiteSpace(ex.Nombre)
-                && string.IsNullOrWhiteSpace(ex.Unidad)
-                && string.IsNullOrWhiteSpace(ex.ApuCodigo)
-                && Math.Abs(ex.CantidadUnitaria) < 1e-7;
+            return string.IsNullOrWhiteSpace(extra.Nombre)
+                && string.IsNullOrWhiteSpace(extra.Unidad)
+                && string.IsNullOrWhiteSpace(extra.ApuCodigo)
+                && Math.Abs(extra.CantidadUnitaria) < 1e-7;
         }
 
         private void UpdatePieceBudgetSummaryUi()

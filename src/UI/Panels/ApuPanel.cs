@@ -184,7 +184,6 @@ public partial class ApuPanel : UserControl
 
         if (existing == null)
         {
-            var itemKey = TransportBudgetPieceKey;
             var unitPrice = payload.Trips > 0
                 ? Math.Max(0, payload.TotalCost) / payload.Trips
                 : Math.Max(0, payload.TotalCost);
@@ -197,7 +196,7 @@ public partial class ApuPanel : UserControl
                 CantidadBase = Math.Max(1, payload.Trips),
                 PrecioUnitario = unitPrice,
                 Origen = "Traslado",
-                PieceKey = itemKey,
+                PieceKey = TransportBudgetPieceKey,
             });
             existing.SourceType = "Traslado";
             existing.Origen = "Traslado";

@@ -879,7 +879,7 @@ namespace NorviLin.UI.Panels
                 {
                     foreach (var p in prices.EnumerateArray())
                     {
-                        var units = p.TryGetProperty("units", out var u) ? ParseDoubleInvariant(u.GetString()) : 0d;
+                        var units = p.TryGetProperty("units", out var u) ? ParseFlexibleDoubleOrZero(u.GetString()) : 0d;
                         var nanos = p.TryGetProperty("nanos", out var n) ? (n.GetDouble() / 1_000_000_000d) : 0d;
                         tollCost += units + nanos;
                         if (string.IsNullOrWhiteSpace(tollCurrency) && p.TryGetProperty("currencyCode", out var cur))
@@ -1129,8 +1129,7 @@ namespace NorviLin.UI.Panels
                 {
                     warningBrush = TryFindResource("PanelAccentBrush") as Brush ?? Brushes.DarkOrange;
                 }
-                var active = warningBrush;
-                AppliedUnitCostTextBlock.Foreground = active;
+                AppliedUnitCostTextBlock.Foreground = warningBrush;
             }
             else
             {
@@ -1172,7 +1171,7 @@ namespace NorviLin.UI.Panels
                 Trips = Math.Max(0, _tripsRequired),
                 Factor = Math.Max(0d, ParsePositiveDouble(CostFactorTextBox?.Text, 1d)),
                 RoundTrip = false,
-                ValueByKm = EstimateValueByKmForCurrentSelection(),
+                ValueByKm = GetSelectedValueByKm(),
                 AddAsNewLine = false
             };
 
@@ -1633,7 +1632,7 @@ namespace NorviLin.UI.Panels
             SaveStateToDocument();
         }
 
-        private double EstimateValueByKmForCurrentSelection()
+        private double GetSelectedValueByKm()
         {
             var rates = _transportRatesProvider?.Invoke() ?? new List<TransportRateRef>();
             if (rates.Count == 0)
@@ -1870,7 +1869,7 @@ namespace NorviLin.UI.Panels
                 : fallback;
         }
 
-        private static double ParseDoubleInvariant(string? text)
+        private static double ParseFlexibleDoubleOrZero(string? text)
         {
             return TryParseFlexibleDouble(text, out var val) ? val : 0d;
         }
@@ -1997,7 +1996,7 @@ namespace NorviLin.UI.Panels
                     else
                     {
                         var automaticBase = _lastDistanceKm > 0
-                            ? _lastDistanceKm * EstimateValueByKmForCurrentSelection()
+                            ? _lastDistanceKm * GetSelectedValueByKm()
                             : 0d;
                         var baseToShow = _lastManualUnitCostBase > 0
                             ? _lastManualUnitCostBase

@@ -161,9 +161,7 @@ namespace NorviLin.UI.Panels
         if (bb.IsValid)
         {
           var center = ToScreen(bb.Center);
-          bool isGlobal = string.Equals(kv.Key, "MARCO", StringComparison.OrdinalIgnoreCase) ||
-                          string.Equals(kv.Key, "PAPER", StringComparison.OrdinalIgnoreCase);
-          if (!isGlobal)
+          if (!isGlobalPaper)
           {
             var label = new TextBlock
             {

@@ -76,17 +76,17 @@ namespace NorviLin.UI.Panels
             var existingLayout = doc.Views.GetPageViews().FirstOrDefault(x => string.Equals(x.PageName, requestedName, StringComparison.OrdinalIgnoreCase));
             if (existingLayout != null)
             {
-                var overwrite = MessageBox.Show(
+                var choice = MessageBox.Show(
                     $"Ya existe '{requestedName}'.\n\nSí = Actualizar existente\nNo = Crear nuevo",
                     "Generar Layout",
                     MessageBoxButton.YesNoCancel,
                     MessageBoxImage.Question);
-                if (overwrite == MessageBoxResult.Cancel)
+                if (choice == MessageBoxResult.Cancel)
                 {
                     return;
                 }
 
-                if (overwrite == MessageBoxResult.No)
+                if (choice == MessageBoxResult.No)
                 {
                     requestedName = CreateUniqueLayoutName(doc, requestedName);
                     pageView = doc.Views.AddPageView(requestedName, template.PageWidth, template.PageHeight);
@@ -119,7 +119,7 @@ namespace NorviLin.UI.Panels
             }
 
             var rowByKey = _m2dCurveRows.ToDictionary(x => x.Key, StringComparer.OrdinalIgnoreCase);
-            foreach ((var curveCopy, var heritageKey) in placedCurves)
+            foreach ((var curveCopy, var styleKey) in placedCurves)
             {
                 var attributes = new ObjectAttributes
                 {
@@ -127,9 +127,9 @@ namespace NorviLin.UI.Panels
                     ViewportId = pageView.ActiveViewportID
                 };
                 attributes.SetUserString("CALSAVEX_SCALE", globalScale.ToString("0.######", CultureInfo.InvariantCulture));
-                attributes.SetUserString("M2DStyleKey", heritageKey);
+                attributes.SetUserString("M2DStyleKey", styleKey);
 
-                if (rowByKey.TryGetValue(heritageKey ?? string.Empty, out var row))
+                if (rowByKey.TryGetValue(styleKey ?? string.Empty, out var row))
                 {
                     var linetypeIndex = ResolveLinetypeIndex(doc, row.Pattern);
                     if (linetypeIndex >= 0)
@@ -237,7 +237,7 @@ namespace NorviLin.UI.Panels
                 return false;
             }
 
-            var pageViewportId = new HashSet<Guid> { pageView.ActiveViewportID };
+            var pageViewportIds = new HashSet<Guid> { pageView.ActiveViewportID };
             try
             {
                 var detailViews = pageView.GetDetailViews();
@@ -248,14 +248,14 @@ namespace NorviLin.UI.Panels
                         var detailViewportId = detail?.Attributes?.ViewportId;
                         if (detailViewportId.HasValue && detailViewportId.Value != Guid.Empty)
                         {
-                            pageViewportId.Add(detailViewportId.Value);
+                            pageViewportIds.Add(detailViewportId.Value);
                         }
 
                         var detailGeom = detail?.GetType().GetProperty("DetailGeometry")?.GetValue(detail);
                         var detailGeomVpId = detailGeom?.GetType().GetProperty("ViewportId")?.GetValue(detailGeom);
                         if (detailGeomVpId is Guid detailGeomId && detailGeomId != Guid.Empty)
                         {
-                            pageViewportId.Add(detailGeomId);
+                            pageViewportIds.Add(detailGeomId);
                         }
                     }
                 }
@@ -265,7 +265,7 @@ namespace NorviLin.UI.Panels
                 // If API differs, at least PageView ViewportId still works.
             }
 
-            return pageViewportId.Contains(obj.Attributes.ViewportId);
+            return pageViewportIds.Contains(obj.Attributes.ViewportId);
         }
 
         private void OnM2DClearClick(object sender, RoutedEventArgs e)

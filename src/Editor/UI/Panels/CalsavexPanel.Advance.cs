@@ -195,8 +195,7 @@ namespace NorviLin.UI.Panels
       {
         Owner = Window.GetWindow(this)
       };
-      var result = window.ShowDialog();
-      if (result != true)
+      if (window.ShowDialog() != true)
         return;
 
       var doc = RhinoDoc.ActiveDoc;
@@ -385,8 +384,7 @@ namespace NorviLin.UI.Panels
       {
         Owner = Window.GetWindow(this)
       };
-      var result = window.ShowDialog();
-      if (result != true)
+      if (window.ShowDialog() != true)
         return;
 
       var updatedHistory = window.HistoryItems.ToList();
@@ -482,8 +480,7 @@ namespace NorviLin.UI.Panels
       var doc = RhinoDoc.ActiveDoc;
       if (doc is not null)
       {
-        var when = AppendAdvanceHistoryEntry(doc, item.Id, status);
-        item.CurrentDate = when;
+        item.CurrentDate = AppendAdvanceHistoryEntry(doc, item.Id, status);
         AppendAdvanceAuditEntry(doc, item.Id, item.Name, "Cambio de estado", previousStatus, status, "Cambio desde menu contextual.");
         doc.Views.Redraw();
       }

@@ -14,8 +14,6 @@ using System;
 using System.Linq;
 using System.Windows.Input;
 using NorviLin.Core.Services;
-using Path = System.Windows.Shapes.Path;
-using WFileDialog = System.Windows.Forms.FileDialog;
 
 namespace NorviLin.UI.Panels
 {
@@ -365,8 +363,6 @@ namespace NorviLin.UI.Panels
         {
             var result = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var selectedRows = GetSelectedTakeoffRows();
-            if (selectedRows.Count == 0)
-                selectedRows = new List<TakeoffRowVm>();
 
             foreach (var row in selectedRows)
             {

@@ -158,8 +158,7 @@ public partial class ApuPanel : UserControl
         var added = 0;
         foreach (var apu in fromUser)
         {
-            var exists = _apus.Any(a => string.Equals(a.Codigo, apu.Codigo, StringComparison.OrdinalIgnoreCase));
-            if (exists)
+            if (_apus.Any(a => string.Equals(a.Codigo, apu.Codigo, StringComparison.OrdinalIgnoreCase)))
                 continue;
             _apus.Add(Clone(apu));
             added++;

@@ -149,7 +149,6 @@ namespace NorviLin.UI.Panels
 
             if (_armMatchMap.Count == 0) return new List<Guid>();
 
-            var target = _armMatchMap;
             foreach (var cell in ArmGrid.SelectedCells)
             {
                 if (cell.Item is not DataRowView drv) continue;
@@ -168,7 +167,7 @@ namespace NorviLin.UI.Panels
                     continue;
                 }
 
-                if (target.TryGetValue(rowId, out var map))
+                if (_armMatchMap.TryGetValue(rowId, out var map))
                 {
                     if (map.TryGetValue(colHeader, out var ids))
                         foreach (var id in ids) set.Add(id);
@@ -457,7 +456,7 @@ namespace NorviLin.UI.Panels
         }
 
         private void UpdateAdvanceState(
-            string? action = null,
+            string? statusMessage = null,
             IReadOnlyCollection<Guid>? selectedIds = null)
         {
             RefreshAdvanceModel3dAvailability();

@@ -329,7 +329,7 @@ public partial class ApuPanel
 
         public CosteoPdfSectionDefinition ToSectionDefinition()
         {
-            var definition = new CosteoPdfSectionDefinition
+            return new CosteoPdfSectionDefinition
             {
                 Kind = Kind,
                 Id = Id,
@@ -420,7 +420,6 @@ public partial class ApuPanel
                     KeepTogether = SectionLayout.KeepTogether
                 }
             };
-            return definition;
         }
 
         public void ApplyDefaultsForKind(CosteoPdfSectionKind kind)

@@ -291,8 +291,7 @@ namespace NorviLin.UI.Panels
 
         private void OnTakeoffGridCellEditEnding(object? sender, DataGridCellEditEndingEventArgs e)
         {
-            var row = e.Row?.Item as TakeoffRowVm;
-            if (row is not null)
+            if (e.Row?.Item is TakeoffRowVm row)
             {
                 // Si el usuario editó celdas relevantes, desactiva cálculo importado para
                 // respetar sus cambios y recalcular con lógica Auto/Manual o Ratio/Manual.
