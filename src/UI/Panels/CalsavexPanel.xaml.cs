@@ -1,472 +1,580 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.Data.Common;
-using System.Drawing;
-using System.IO;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Text;
-using System.Text.Json;
 using System.Linq;
-using System.Net.Http;
-using System.Net.Sockets;
-using System.Net.Mail;
-using System.Timers;
+using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Input;
-using System.Windows.Media;
-using System.Windows.Threading;
-using System.Windows.Markup;
-using PdfiumViewer;
+using System.Windows.Data;
+using NorviLin.Core.Dto;
 using NorviLin.Core.Services;
+using NorviLin.Core.Services.Cloud;
+using NorviLin.Core.Services.Ui;
 using NorviLin.UI.Models;
-using QRCoder;
-using QuestPDF.Fluent;
-using QuestPDF.Infrastructure;
-using Rhino;
-using Rhino.Commands;
-using Rhino.Display;
-using Rhino.DocObjects;
-using Rhino.DocObjects.Custom;
-using Rhino.Geometry;
-using Rhino.Geometry.Collections;
-using Rhino.Input;
-using Rhino.Input.Custom;
-using Rhino.UI;
-using DrawingColor = System.Drawing.Color;
-using DrawingFontStyle = System.Drawing.FontStyle;
-using DrawingRectangle = System.Drawing.Rectangle;
-using RhinoApp = Rhino.RhinoApp;
+using NorviLin.Core.Services.Products;
+using NorviLin.UI.Rendering;
+using NorviLin.UI.Windows;
 
 namespace NorviLin.UI.Panels
 {
-    public partial class CalsavexPanel
+    public partial class CalsavexPanel : UserControl
     {
-        private static List<AdvanceAuditVersionEntry> LoadAdvanceVersionMap(RhinoDoc doc)
+        protected CalsavexPanel(bool isFloatingWorkspaceHost)
         {
-            string json = doc.Strings.GetValue(AdvanceAuditVersionKey);
-            if (string.IsNullOrWhiteSpace(json))
-            {
-                return new List<AdvanceAuditVersionEntry>();
-            }
-
+            _isFloatingWorkspaceHost = isFloatingWorkspaceHost;
+            ApuPanelControl = new ApuPanel(isFloatingWorkspaceHost);
             try
             {
-                return JsonSerializer.Deserialize<List<AdvanceAuditVersionEntry>>(json) ?? new List<AdvanceAuditVersionEntry>();
-            }
-            catch
-            {
-                return new List<AdvanceAuditVersionEntry>();
-            }
-        }
-
-        private static void SaveAdvanceVersionMap(RhinoDoc doc, IReadOnlyList<AdvanceAuditVersionEntry> map)
-        {
-            if (map.Count == 0)
-            {
-                doc.Strings.Delete(AdvanceAuditVersionKey);
-                return;
-            }
-
-            string json = JsonSerializer.Serialize(map);
-            doc.Strings.SetString(AdvanceAuditVersionKey, json);
-        }
-
-        private static Dictionary<string, string> LoadAdvanceAuditTeamAliases(RhinoDoc doc)
-        {
-            string json = doc.Strings.GetValue(AdvanceAuditTeamAliasesKey);
-            if (string.IsNullOrWhiteSpace(json))
-            {
-                return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            }
-
-            try
-            {
-                List<AdvanceAuditTeamAliasEntry> entries = JsonSerializer.Deserialize<List<AdvanceAuditTeamAliasEntry>>(json)
-                    ?? new List<AdvanceAuditTeamAliasEntry>();
-
-                return entries
-                    .Where(item => !string.IsNullOrWhiteSpace(item.Code))
-                    .GroupBy(item => item.Code.Trim(), StringComparer.OrdinalIgnoreCase)
-                    .ToDictionary(
-                        group => group.Key,
-                        group => group.Last().Alias ?? string.Empty,
-                        StringComparer.OrdinalIgnoreCase);
-            }
-            catch
-            {
-                return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            }
-        }
-
-        private static Dictionary<string, string> LoadAdvanceAuditLocalTeamAliases()
-        {
-            try
-            {
-                Rhino.PersistentSettings? settings = NorviLinPlugin.Instance?.Settings;
-                if (settings == null)
+                ApuPanelControl.OpenApuInFloatingWorkspaceAction = OpenFloatingWorkspace;
+                _isCosteoPanelHost = GetType() == typeof(NorviLineoPanel);
+                InitializeComponent();
+                if (_isFloatingWorkspaceHost && OpenFloatingWorkspaceButton != null)
                 {
-                    return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+                    OpenFloatingWorkspaceButton.Visibility = Visibility.Collapsed;
+                }
+                AttachApuPanelToHost(ApuMainHost, ApuPanel.SurfaceMode.Apu);
+                ApplyRhinoTheme();
+                _currentUiLanguage = UiLocalizationService.GetLanguage();
+                LoadGeneralUiSettings();
+                ConfigureObjectTypeCombo();
+                LoadLayerCombo();
+                ConfigureCostControls();
+                if (_isCosteoPanelHost)
+                {
+                    ConfigureProductsControls();
+                    ApuPanelControl.SetProductsContent(ProductsContentRoot);
+                }
+                if (MainTabControl != null && ProductsTab != null)
+                {
+                    MainTabControl.Items.Remove(ProductsTab);
+                }
+                EnsureApuThenCosteoTabOrder();
+                SyncProduccionSurfaceFromSelection();
+                if (InsFormFolderTextBox != null && string.IsNullOrWhiteSpace(InsFormFolderTextBox.Text))
+                {
+                    InsFormFolderTextBox.Text = InsDrawFormDefaultFolder;
                 }
 
-                string json = settings.GetString(AdvanceAuditLocalTeamAliasesSettingsKey, string.Empty) ?? string.Empty;
-                if (string.IsNullOrWhiteSpace(json))
+                _highlightConduit.Enabled = true;
+                AdvanceGrid.ItemsSource = _advanceItems;
+                LoadAdvanceFromDocument();
+                InitializeAdvanceProjectNameEditor();
+                UpdateObjState(null, null);
+                UpdateAdvanceState(null, null);
+                RefreshAdvanceRequestsNews();
+                ApuPanelControl?.LoadFromDocument(Rhino.RhinoDoc.ActiveDoc);
+                UpdateAdvanceExportButtons();
+                UpdateObjExportButtons();
+                UpdateInsExportButtons();
+                UpdateArmExportButtons();
+                UpdateCostExportButtons();
+                ConfigureTrasladoDependencies();
+                ApplyCloudLicenseGating();
+                EnsureConfigTabVisible();
+                UpdateConfigCloudSummary();
+                ApplyUiLanguage();
+                _insSearchSuggestionTimer.Interval = TimeSpan.FromMilliseconds(500);
+                _insSearchSuggestionTimer.Tick += (_, _) => RefreshInsSearchSuggestions();
+                _armSearchSuggestionTimer.Interval = TimeSpan.FromMilliseconds(500);
+                _armSearchSuggestionTimer.Tick += (_, _) => RefreshArmSearchSuggestions();
+                _armBlockEditReloadTimer.Interval = TimeSpan.FromMilliseconds(500);
+                _armBlockEditReloadTimer.Tick += OnArmBlockEditReloadTimerTick;
+                _cloudSessionWatchdogTimer.Interval = TimeSpan.FromSeconds(2);
+                _cloudSessionWatchdogTimer.Tick += (_, _) =>
                 {
-                    return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                }
-
-                List<AdvanceAuditTeamAliasEntry> entries = JsonSerializer.Deserialize<List<AdvanceAuditTeamAliasEntry>>(json)
-                    ?? new List<AdvanceAuditTeamAliasEntry>();
-
-                return entries
-                    .Where(item => !string.IsNullOrWhiteSpace(item.Code))
-                    .GroupBy(item => item.Code.Trim(), StringComparer.OrdinalIgnoreCase)
-                    .ToDictionary(
-                        group => group.Key,
-                        group => string.IsNullOrWhiteSpace(group.Last().Alias) ? string.Empty : group.Last().Alias!.Trim(),
-                        StringComparer.OrdinalIgnoreCase);
-            }
-            catch
-            {
-                return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            }
-        }
-
-        private static void SaveAdvanceAuditLocalTeamAliases(IReadOnlyDictionary<string, string> aliases)
-        {
-            try
-            {
-                Rhino.PersistentSettings? settings = NorviLinPlugin.Instance?.Settings;
-                if (settings == null)
-                {
-                    return;
-                }
-
-                List<AdvanceAuditTeamAliasEntry> entries = aliases
-                    .Where(pair => !string.IsNullOrWhiteSpace(pair.Key))
-                    .Select(pair => new AdvanceAuditTeamAliasEntry
+                    var session = CalsavexCloudSettingsService.GetSession();
+                    var hasSession = session != null;
+                    var fingerprint = BuildSessionFingerprint(session);
+                    if (hasSession != _lastSessionPresent || !string.Equals(fingerprint, _lastSessionFingerprint, StringComparison.Ordinal))
                     {
-                        Code = pair.Key.Trim(),
-                        Alias = string.IsNullOrWhiteSpace(pair.Value) ? string.Empty : pair.Value.Trim()
-                    })
-                    .OrderBy(item => item.Code, StringComparer.OrdinalIgnoreCase)
-                    .ToList();
+                        _lastSessionPresent = hasSession;
+                        _lastSessionFingerprint = fingerprint;
+                        if (hasSession && !CanUseSessionForOnlineCloud(session))
+                        {
+                            RestoreTrustedLicenseStateFromCache(session);
+                            _cloudLicenseLastErrorMessage = GetOnlineCloudSessionUnavailableMessage(session);
+                            CalsavexCloudSettingsService.ClearFeatureAccess();
+                            ApplyCloudLicenseGating();
+                            UpdateConfigCloudSummary();
+                            SetCloudValidationProgressUi(
+                                "Sesion CalsavexCloudLogin vencida.",
+                                _cloudLicenseLastErrorMessage,
+                                "Calsavex Cloud: sesion vencida. Renueva CalsavexCloudLogin.");
+                            return;
+                        }
+                        _cloudLicenseValidatedThisSession = false;
+                        _cloudLicenseLastErrorMessage = string.Empty;
+                        CalsavexCloudSettingsService.ClearLicenseValidationCache(preserveLastKnown: false);
+                        CalsavexCloudSettingsService.ClearFeatureAccess();
+                        ApuPanelControl?.SetCloudWorkspaceAvailability(false, "Licencia NorviLin no validada aún.");
+                        ApplyCloudLicenseGating();
+                        UpdateConfigCloudSummary();
 
-                if (entries.Count == 0)
-                {
-                    settings.SetString(AdvanceAuditLocalTeamAliasesSettingsKey, string.Empty);
-                    return;
-                }
-
-                string json = JsonSerializer.Serialize(entries);
-                settings.SetString(AdvanceAuditLocalTeamAliasesSettingsKey, json);
-            }
-            catch
-            {
-                // Ignore local preference persistence failures.
-            }
-        }
-
-        private static Dictionary<string, string> MergeAdvanceAuditTeamAliases(
-            IReadOnlyDictionary<string, string> docAliases,
-            IReadOnlyDictionary<string, string> localAliases)
-        {
-            Dictionary<string, string> merged = SanitizeAliasMap(docAliases);
-            foreach (KeyValuePair<string, string> pair in SanitizeAliasMap(localAliases))
-            {
-                if (!string.IsNullOrWhiteSpace(pair.Value))
-                {
-                    merged[pair.Key] = pair.Value;
-                }
-            }
-
-            return merged;
-        }
-
-        private static Dictionary<string, string> SanitizeAliasMap(IReadOnlyDictionary<string, string> aliases)
-        {
-            var cleaned = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            foreach (KeyValuePair<string, string> pair in aliases)
-            {
-                if (string.IsNullOrWhiteSpace(pair.Key))
-                {
-                    continue;
-                }
-
-                string key = pair.Key.Trim();
-                string value = string.IsNullOrWhiteSpace(pair.Value) ? string.Empty : pair.Value.Trim();
-                cleaned[key] = value;
-            }
-
-            return cleaned;
-        }
-
-        private static void SaveAdvanceAuditTeamAliases(RhinoDoc doc, IReadOnlyDictionary<string, string> aliases)
-        {
-            if (aliases.Count == 0)
-            {
-                doc.Strings.Delete(AdvanceAuditTeamAliasesKey);
-                return;
-            }
-
-            List<AdvanceAuditTeamAliasEntry> entries = aliases
-                .Where(pair => !string.IsNullOrWhiteSpace(pair.Key))
-                .Select(pair => new AdvanceAuditTeamAliasEntry
-                {
-                    Code = pair.Key.Trim(),
-                    Alias = string.IsNullOrWhiteSpace(pair.Value) ? string.Empty : pair.Value.Trim()
-                })
-                .OrderBy(item => item.Code, StringComparer.OrdinalIgnoreCase)
-                .ToList();
-
-            string json = JsonSerializer.Serialize(entries);
-            doc.Strings.SetString(AdvanceAuditTeamAliasesKey, json);
-        }
-
-        private void OnAdvanceEditPlanHistoryClick(object sender, RoutedEventArgs e)
-        {
-            AdvanceItem? item = AdvanceGrid.CurrentItem as AdvanceItem
-                ?? AdvanceGrid.SelectedItems.Cast<AdvanceItem>().FirstOrDefault();
-            if (item == null)
-            {
-                AdvanceStatusTextBlock.Text = "Selecciona una fila de avance.";
-                return;
-            }
-
-            OpenAdvancePlanHistory(item);
-        }
-
-        private void OnAdvanceGridPreviewMouseDoubleClick(object sender, MouseButtonEventArgs e)
-        {
-            DataGridCell? cell = FindParent<DataGridCell>(e.OriginalSource as DependencyObject);
-            if (cell == null || cell.DataContext is not AdvanceItem item)
-            {
-                return;
-            }
-
-            string header = SpanishHeader(cell.Column?.Header) ?? string.Empty;
-            bool isPlansColumn = string.Equals(header, "Planos", StringComparison.OrdinalIgnoreCase);
-            if (!isPlansColumn)
-            {
-                return;
-            }
-
-            OpenAdvancePlanHistory(item);
-            e.Handled = true;
-        }
-
-        private void OpenAdvancePlanHistory(AdvanceItem item)
-        {
-            RhinoDoc? doc = RhinoDoc.ActiveDoc;
-            if (doc == null)
-            {
-                AdvanceStatusTextBlock.Text = "No hay documento activo en Rhino.";
-                return;
-            }
-
-            RhinoObject? rhinoObject = doc.Objects.FindId(item.Id);
-            if (rhinoObject == null)
-            {
-                AdvanceStatusTextBlock.Text = "No se encontro el objeto en el modelo.";
-                return;
-            }
-
-            List<AdvancePlanPersistItem> original = LoadAdvancePlanLinks(rhinoObject);
-            var links = original.Select(link => new NorviLin.UI.Windows.AdvancePlanHistoryWindow.PlanLinkData
-            {
-                FilePath = link.Path,
-                Version = Math.Max(1, link.Version),
-                AddedOn = link.AddedOn,
-                Comments = link.Comments ?? string.Empty
-            }).ToList();
-
-            NorviLin.UI.Windows.AdvancePlanHistoryWindow dialog;
-            try
-            {
-                dialog = new NorviLin.UI.Windows.AdvancePlanHistoryWindow(links, item.Name, doc)
-                {
-                    Owner = Window.GetWindow(this)
+                        SetCloudValidationProgressUi(
+                            "Validando licencia NorviLin...",
+                            "Sesión detectada. Consultando autorización del servicio NorviLin.",
+                            "Calsavex Cloud: validando licencia NorviLin...");
+                        if (hasSession && !_isConfigCloudRefreshInFlight)
+                        {
+                            Dispatcher.BeginInvoke(new Action(async () =>
+                            {
+                                UpdateConfigCloudSummary();
+                                await RefreshConfigLicenseSummaryAsync().ConfigureAwait(true);
+                                UpdateConfigCloudSummary();
+                            }), System.Windows.Threading.DispatcherPriority.Background);
+                        }
+                    }
                 };
+                var initialSession = CalsavexCloudSettingsService.GetSession();
+                _lastSessionPresent = initialSession != null;
+                _lastSessionFingerprint = BuildSessionFingerprint(initialSession);
+                RestoreTrustedLicenseStateFromCache(initialSession);
+                ApplyCloudLicenseGating();
+                if (initialSession != null && !CanUseSessionForOnlineCloud(initialSession))
+                {
+                    _cloudLicenseLastErrorMessage = GetOnlineCloudSessionUnavailableMessage(initialSession);
+                    UpdateConfigCloudSummary();
+                    SetCloudValidationProgressUi(
+                        "Sesion CalsavexCloudLogin vencida.",
+                        _cloudLicenseLastErrorMessage,
+                        "Calsavex Cloud: sesion vencida. Renueva CalsavexCloudLogin.");
+                }
+                else if (initialSession != null && !_isConfigCloudRefreshInFlight)
+                {
+                    SetCloudValidationProgressUi(
+                        "Validando licencia NorviLin...",
+                        "Sesión detectada al abrir el panel. Consultando autorización del servicio NorviLin.",
+                        "Calsavex Cloud: validando licencia NorviLin...");
+                    Dispatcher.BeginInvoke(new Action(async () =>
+                    {
+                        UpdateConfigCloudSummary();
+                        await RefreshConfigLicenseSummaryAsync().ConfigureAwait(true);
+                        UpdateConfigCloudSummary();
+                    }), System.Windows.Threading.DispatcherPriority.Background);
+                }
+                _explorerStatePersistTimer.Interval = TimeSpan.FromMilliseconds(900);
+                _explorerStatePersistTimer.Tick += (_, _) => PersistExplorerStateIfPending();
+                ResetPanelHistory();
+                Loaded += OnPanelLoaded;
+                Unloaded += OnPanelUnloaded;
             }
             catch (Exception ex)
             {
-                AdvanceStatusTextBlock.Text = "No se pudo abrir Historial de planos: " + ex.Message;
-                RhinoApp.WriteLine($"NorviLin: error al abrir Historial de planos. {ex}");
+                Rhino.RhinoApp.WriteLine($"[NorviLin][PanelInit] Error inicializando panel: {ex}");
+                var host = new Grid();
+                host.Children.Add(new TextBlock
+                {
+                    Text = "Error al cargar Calsavex-Costeo. Revisa consola de Rhino para detalle.",
+                    Margin = new Thickness(12),
+                    TextWrapping = TextWrapping.Wrap
+                });
+                Content = host;
+            }
+        }
+
+        private void OnOpenFloatingWorkspaceClick(object sender, RoutedEventArgs e)
+        {
+            if (_isFloatingWorkspaceHost
+                && Window.GetWindow(this) is CalsavexWorkspaceWindow existingHostWindow)
+            {
+                existingHostWindow.ToggleMaximize();
+                return;
+            }
+            OpenFloatingWorkspace();
+        }
+
+        /// <summary>
+        /// Abre el panel de costeo en una ventana flotante sobre Rhino.
+        /// Solo puede existir una instancia simultánea (_floatingWorkspaceWindow).
+        /// Si ya existe, la trae al frente en lugar de abrir una segunda.
+        /// </summary>
+        private void OpenFloatingWorkspace(string? apuCode = null)
+        {
+            if (_isFloatingWorkspaceHost)
+            {
+                if (!string.IsNullOrWhiteSpace(apuCode))
+                {
+                    NavigateToApuEditor(apuCode);
+                }
                 return;
             }
 
-            bool accepted = dialog.ShowDialog() == true;
-            AppendPlanUsageAuditEvents(doc, item.Id, item.Name, dialog.UsageEvents);
+            // Stop the Rhino-docked instance from competing with the floating
+            // window for the shared document state (explorer state and APU)
+            // that FlushSharedWorkspaceState writes. Flush whatever it had in
+            // memory, then let the floating window re-load fresh.
+            FlushSharedWorkspaceState();
 
-            if (!accepted)
+            if (_floatingWorkspaceWindow != null)
+            {
+                if (!string.IsNullOrWhiteSpace(apuCode))
+                {
+                    _floatingWorkspaceWindow.Workspace.NavigateToApuEditor(apuCode);
+                }
+                _floatingWorkspaceWindow.RestoreAndActivate();
+                return;
+            }
+
+            var workspaceHost = new NorviLineoPanel(isFloatingWorkspaceHost: true);
+            workspaceHost.ReloadSharedWorkspaceState();
+            if (!string.IsNullOrWhiteSpace(apuCode))
+            {
+                workspaceHost.NavigateToApuEditor(apuCode);
+            }
+            var window = new CalsavexWorkspaceWindow(workspaceHost);
+            _floatingWorkspaceWindow = window;
+            window.Activated += (_, _) => workspaceHost.ReloadSharedWorkspaceState();
+            window.Deactivated += (_, _) => workspaceHost.FlushSharedWorkspaceState();
+            window.Closed += (_, _) =>
+            {
+                workspaceHost.FlushSharedWorkspaceState();
+                workspaceHost.DisposeSharedWorkspace();
+                _floatingWorkspaceWindow = null;
+                // Re-bind the docked instance to the now-clean shared state.
+                ReloadSharedWorkspaceState();
+            };
+            window.Show();
+        }
+
+        internal void NavigateToApuEditor(string code)
+        {
+            if (MainTabControl != null && ApuTab != null)
+            {
+                ApuTab.Visibility = Visibility.Visible;
+                MainTabControl.SelectedItem = ApuTab;
+                AttachApuPanelToHost(ApuMainHost, ApuPanel.SurfaceMode.Apu);
+            }
+
+            ApuPanelControl.LoadApuForEditing(code, forceReload: true);
+        }
+
+        internal void FlushSharedWorkspaceState()
+        {
+            PersistExplorerStateNow();
+            ApuPanelControl.SaveToDocument(Rhino.RhinoDoc.ActiveDoc);
+        }
+
+        internal void ReloadSharedWorkspaceState()
+        {
+            RefreshAdvanceUiFromActiveDocument();
+        }
+
+        internal void DisposeSharedWorkspace()
+        {
+            ApuPanelControl.DisposeSharedSynchronization();
+        }
+
+        /// <summary>
+        /// Conecta la pestaña Traslado con las tarifas y el envío al presupuesto
+        /// del APU activo. La conexión es opcional: si no hay panel de traslado
+        /// o no tenemos el APU panel, no se ejecuta nada.
+        /// </summary>
+        private void ConfigureTrasladoDependencies()
+        {
+            if (TrasladoPanelControl == null || ApuPanelControl == null) return;
+
+            TrasladoPanelControl.SetTransportRatesProvider(() =>
+                ApuPanelControl.GetTransportRatesSnapshot()
+                    .Select(r => new TrasladoPanel.TransportRateRef
+                    {
+                        TipoEquipo = r.TipoEquipo,
+                        Destino = r.Destino,
+                        PrecioVenta = r.PrecioVenta,
+                        Km = r.Km,
+                        ValorPorKm = r.ValorPorKm
+                    })
+                    .ToList());
+
+            TrasladoPanelControl.SetApplyTransportToBudgetAction(payload =>
+                ApuPanelControl.UpsertTransportBudgetLine(payload));
+
+            // Wire live-injection providers so the panel recomputes inmediatamente
+            // cuando cambies la carga desde cualquier APU, sin tener que pulsar
+            // por separado "Cargar viaje" / contar piezas.
+            TrasladoPanelControl.SetTotalLoadProvider(() =>
+                ApuPanelControl.GetItemizadoTotalWeightKg());
+            TrasladoPanelControl.SetPieceCountProvider(() =>
+                ApuPanelControl.GetItemizadoTotalPieceCount());
+        }
+
+        /// <summary>
+        /// Ajusta el panel embebido para el flujo de "Costeo": conserva las
+        /// pestañas Costeo, Costeo IA, PDF Gen., APU, Producción, Presupuesto,
+        /// PresupuestoN, Resumen, Productos y Config., y elimina el resto.
+        /// Selecciona la pestaña Costeo y oculta el botón de Costeo IA.
+        /// </summary>
+        public void ConfigureAsCosteoOnlyPanel()
+        {
+            if (_isCosteoStandaloneMode || MainTabControl == null)
             {
                 return;
             }
 
-            var persisted = dialog.PlanLinks.Select(link => new AdvancePlanPersistItem
+            _isCosteoStandaloneMode = true;
+
+            TabItem? costeoTab = null;
+            var tabsToRemove = new List<TabItem>();
+            foreach (var tab in MainTabControl.Items.OfType<TabItem>())
             {
-                Path = link.FilePath,
-                Version = Math.Max(1, link.Version),
-                AddedOn = link.AddedOn,
-                Comments = link.Comments ?? string.Empty
-            }).ToList();
+                var headerText = SpanishHeader(tab.Header) ?? string.Empty;
+                if (string.Equals(headerText, "Costeo", StringComparison.OrdinalIgnoreCase))
+                {
+                    costeoTab = tab;
+                    continue;
+                }
 
-            CapturePanelUndoSnapshot();
-            SaveAdvancePlanLinks(doc, rhinoObject, persisted);
-            AuditAdvancePlanLinkChanges(doc, item.Id, item.Name, original, persisted);
-            item.HasPlanLinks = dialog.PlanLinks.Count > 0;
-            item.PlanCount = dialog.PlanLinks.Count;
-            AdvanceGrid.Items.Refresh();
-
-            bool trackingExported = TrackingSyncExportService.TryExportTrackingProject(doc, out string trackingMessage);
-            string message = "Historial de planos actualizado.";
-            if (!string.IsNullOrWhiteSpace(trackingMessage))
-            {
-                message += trackingExported
-                    ? " Sincronizacion Calsavex_Tracking OK."
-                    : " " + trackingMessage;
-            }
-
-            UpdateAdvanceState(message, new[] { item.Id });
-        }
-
-        private static void AppendPlanUsageAuditEvents(
-            RhinoDoc doc,
-            Guid objectId,
-            string pieceName,
-            IReadOnlyList<NorviLin.UI.Windows.AdvancePlanHistoryWindow.PlanUsageEvent> usageEvents)
-        {
-            foreach (NorviLin.UI.Windows.AdvancePlanHistoryWindow.PlanUsageEvent usageEvent in usageEvents ?? Array.Empty<NorviLin.UI.Windows.AdvancePlanHistoryWindow.PlanUsageEvent>())
-            {
-                if (string.IsNullOrWhiteSpace(usageEvent.Action))
+                if (string.Equals(headerText, "Costeo IA", StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(headerText, "PDF Gen.", StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
 
-                AppendPlanAuditEntry(
-                    doc,
-                    objectId,
-                    pieceName,
-                    usageEvent.FilePath,
-                    usageEvent.Action,
-                    usageEvent.VersionBefore,
-                    usageEvent.VersionAfter,
-                    usageEvent.Details);
-            }
-        }
-
-        private static void AuditAdvancePlanLinkChanges(
-            RhinoDoc doc,
-            Guid objectId,
-            string pieceName,
-            IReadOnlyList<AdvancePlanPersistItem> beforeLinks,
-            IReadOnlyList<AdvancePlanPersistItem> afterLinks)
-        {
-            Dictionary<string, AdvancePlanPersistItem> beforeByName = (beforeLinks ?? Array.Empty<AdvancePlanPersistItem>())
-                .Where(link => !string.IsNullOrWhiteSpace(link.Path))
-                .GroupBy(link => Path.GetFileName(link.Path), StringComparer.OrdinalIgnoreCase)
-                .ToDictionary(
-                    group => group.Key,
-                    group => group
-                        .OrderBy(item => item.Version)
-                        .ThenBy(item => item.AddedOn ?? DateTime.MinValue)
-                        .Last(),
-                    StringComparer.OrdinalIgnoreCase);
-            Dictionary<string, AdvancePlanPersistItem> afterByName = (afterLinks ?? Array.Empty<AdvancePlanPersistItem>())
-                .Where(link => !string.IsNullOrWhiteSpace(link.Path))
-                .GroupBy(link => Path.GetFileName(link.Path), StringComparer.OrdinalIgnoreCase)
-                .ToDictionary(
-                    group => group.Key,
-                    group => group
-                        .OrderBy(item => item.Version)
-                        .ThenBy(item => item.AddedOn ?? DateTime.MinValue)
-                        .Last(),
-                    StringComparer.OrdinalIgnoreCase);
-
-            var allNames = new HashSet<string>(beforeByName.Keys, StringComparer.OrdinalIgnoreCase);
-            allNames.UnionWith(afterByName.Keys);
-            foreach (string name in allNames.OrderBy(value => value, StringComparer.OrdinalIgnoreCase))
-            {
-                beforeByName.TryGetValue(name, out AdvancePlanPersistItem? before);
-                afterByName.TryGetValue(name, out AdvancePlanPersistItem? after);
-
-                if (before == null && after != null)
+                if (string.Equals(headerText, "APU", StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(headerText, "APUs", StringComparison.OrdinalIgnoreCase))
                 {
-                    AppendPlanAuditEntry(doc, objectId, pieceName, after.Path, "Agregar plano", null, after.Version, "Plano agregado al historial.");
+                    if (ApuTab != null)
+                    {
+                        ApuTab.Visibility = Visibility.Visible;
+                    }
                     continue;
                 }
 
-                if (before != null && after == null)
+                if (string.Equals(headerText, "Producción", StringComparison.OrdinalIgnoreCase))
                 {
-                    AppendPlanAuditEntry(doc, objectId, pieceName, before.Path, "Eliminar plano", before.Version, null, "Plano eliminado del historial.");
+                    if (ProduccionTab != null)
+                    {
+                        ProduccionTab.Visibility = Visibility.Visible;
+                    }
                     continue;
                 }
 
-                if (before != null && after != null)
+                if (string.Equals(headerText, "Presupuesto", StringComparison.OrdinalIgnoreCase))
                 {
-                    string beforePath = NormalizePlanPath(before.Path);
-                    string afterPath = NormalizePlanPath(after.Path);
-                    bool pathChanged = !string.Equals(beforePath, afterPath, StringComparison.OrdinalIgnoreCase);
-                    bool versionChanged = before.Version != after.Version;
-                    string beforeComments = before.Comments ?? string.Empty;
-                    string afterComments = after.Comments ?? string.Empty;
-                    bool commentsChanged = !string.Equals(beforeComments, afterComments, StringComparison.Ordinal);
-
-                    if (versionChanged)
+                    if (ApuPresupuestoTab != null)
                     {
-                        string versionDetails = pathChanged
-                            ? $"Ruta actualizada: \"{before.Path}\" -> \"{after.Path}\""
-                            : "Version incrementada manualmente.";
-
-                        AppendPlanAuditEntry(
-                            doc,
-                            objectId,
-                            pieceName,
-                            after.Path,
-                            "Incrementar version",
-                            before.Version,
-                            after.Version,
-                            versionDetails);
+                        ApuPresupuestoTab.Visibility = Visibility.Visible;
                     }
-                    else if (pathChanged)
-                    {
-                        AppendPlanAuditEntry(
-                            doc,
-                            objectId,
-                            pieceName,
-                            after.Path,
-                            "Sobrescribir link sin subir version",
-                            before.Version,
-                            after.Version,
-                            $"Ruta: \"{before.Path}\" -> \"{after.Path}\"");
-                    }
+                    continue;
+                }
 
-                    if (commentsChanged)
+                if (string.Equals(headerText, "PresupuestoN", StringComparison.OrdinalIgnoreCase))
+                {
+                    if (ApuPresupuestoNTab != null)
                     {
-                        AppendPlanAuditEntry(
-                            doc,
-                            objectId,
-                            pieceName,
-                            after.Path,
-                            "Editar comentarios",
-                            before.Version,
-                            after.Version,
-                            $"Comentarios: \"{beforeComments}\" -> \"{afterComments}\"");
+                        ApuPresupuestoNTab.Visibility = Visibility.Visible;
+                    }
+                    continue;
+                }
+
+                if (string.Equals(headerText, "Resumen", StringComparison.OrdinalIgnoreCase))
+                {
+                    if (ApuResumenTab != null)
+                    {
+                        ApuResumenTab.Visibility = Visibility.Visible;
+                    }
+                    continue;
+                }
+
+                if (string.Equals(headerText, "Productos", StringComparison.OrdinalIgnoreCase))
+                {
+                    if (ProductsTab != null)
+                    {
+                        ProductsTab.Visibility = Visibility.Visible;
+                    }
+                    continue;
+                }
+
+                if (string.Equals(headerText, "Config.", StringComparison.OrdinalIgnoreCase))
+                {
+                    continue;
+                }
+
+                tabsToRemove.Add(tab);
+            }
+
+            foreach (var tab in tabsToRemove)
+            {
+                MainTabControl.Items.Remove(tab);
+            }
+
+            EnsureConfigTabVisible();
+
+            if (costeoTab != null)
+            {
+                MainTabControl.SelectedItem = costeoTab;
+            }
+
+            if (CostAiButton != null)
+            {
+                CostAiButton.Visibility = Visibility.Collapsed;
+            }
+
+            ApplyCloudLicenseGating();
+            UpdateCosteoAiPanelData();
+            ApuPanelControl?.LoadFromDocument(Rhino.RhinoDoc.ActiveDoc);
+        }
+
+        private void LoadGeneralUiSettings()
+        {
+        }
+
+        private void SaveGeneralUiSettings()
+        {
+        }
+
+        private void OnEnableHintsCheckBoxChanged(object sender, RoutedEventArgs e)
+        {
+        }
+
+        private void ApplyUiLanguage()
+        {
+            _currentUiLanguage = UiLocalizationService.GetLanguage();
+            _isApplyingLanguageSelection = true;
+            try
+            {
+                if (UiLanguageComboBox != null)
+                {
+                    var selectedTag = _currentUiLanguage == UiLanguage.English ? "en" : "es";
+                    foreach (var item in UiLanguageComboBox.Items.OfType<ComboBoxItem>())
+                    {
+                        if (string.Equals(item.Tag?.ToString(), selectedTag, StringComparison.OrdinalIgnoreCase))
+                        {
+                            UiLanguageComboBox.SelectedItem = item;
+                            break;
+                        }
                     }
                 }
+
+                UiLocalizationService.ApplyToVisualTree(this, _currentUiLanguage);
+                UpdateConfigCloudSummary();
+            }
+            finally
+            {
+                _isApplyingLanguageSelection = false;
             }
         }
 
-        private static bool HasAdvancePlanLinks(RhinoDoc doc, Guid objectId)
+        private void OnUiLanguageSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (doc == null || objectId == Guid.Empty)
+            if (_isApplyingLanguageSelection || UiLanguageComboBox?.SelectedItem is not ComboBoxItem item)
             {
-                return false;
+                return;
             }
 
-            return GetAdvancePlanCount(doc, objectId) > 0;
+            var tag = item.Tag?.ToString() ?? "es";
+            var language = string.Equals(tag, "en", StringComparison.OrdinalIgnoreCase)
+                ? UiLanguage.English
+                : UiLanguage.Spanish;
+
+            UiLocalizationService.SetLanguage(language);
+            ApplyUiLanguage();
+            UpdateConfigCloudSummary();
+        }
+
+        private void OnPanelLoaded(object sender, RoutedEventArgs e)
+        {
+            Rhino.RhinoDoc.InstanceDefinitionTableEvent -= OnInstanceDefinitionTableEvent;
+            Rhino.RhinoDoc.InstanceDefinitionTableEvent += OnInstanceDefinitionTableEvent;
+            Rhino.RhinoDoc.ActiveDocumentChanged -= OnRhinoActiveDocumentChanged;
+            Rhino.RhinoDoc.ActiveDocumentChanged += OnRhinoActiveDocumentChanged;
+            Rhino.RhinoDoc.NewDocument -= OnRhinoNewDocument;
+            Rhino.RhinoDoc.NewDocument += OnRhinoNewDocument;
+            Rhino.RhinoDoc.EndOpenDocument -= OnRhinoEndOpenDocument;
+            Rhino.RhinoDoc.EndOpenDocument += OnRhinoEndOpenDocument;
+            Rhino.RhinoDoc.BeginSaveDocument -= OnRhinoBeginSaveDocument;
+            Rhino.RhinoDoc.BeginSaveDocument += OnRhinoBeginSaveDocument;
+            _lastSessionPresent = CalsavexCloudSettingsService.GetSession() != null;
+            _cloudSessionWatchdogTimer.Start();
+
+            RefreshAdvanceUiFromActiveDocument();
+            Dispatcher.BeginInvoke(new Action(async () =>
+            {
+                UpdateConfigCloudSummary();
+                await RefreshConfigLicenseSummaryAsync().ConfigureAwait(true);
+                UpdateConfigCloudSummary();
+            }), System.Windows.Threading.DispatcherPriority.Background);
+        }
+
+        private void OnPanelUnloaded(object sender, RoutedEventArgs e)
+        {
+            PersistExplorerStateNow();
+            Rhino.RhinoDoc.InstanceDefinitionTableEvent -= OnInstanceDefinitionTableEvent;
+            Rhino.RhinoDoc.ActiveDocumentChanged -= OnRhinoActiveDocumentChanged;
+            Rhino.RhinoDoc.NewDocument -= OnRhinoNewDocument;
+            Rhino.RhinoDoc.EndOpenDocument -= OnRhinoEndOpenDocument;
+            Rhino.RhinoDoc.BeginSaveDocument -= OnRhinoBeginSaveDocument;
+            _explorerStatePersistTimer.Stop();
+            _cloudSessionWatchdogTimer.Stop();
+            _armBlockEditReloadTimer.Stop();
+        }
+
+        private void OnRhinoActiveDocumentChanged(object? sender, Rhino.DocumentEventArgs e)
+        {
+            _ = Dispatcher.BeginInvoke(new Action(RefreshAdvanceUiFromActiveDocument), System.Windows.Threading.DispatcherPriority.Background);
+        }
+
+        private void OnRhinoNewDocument(object? sender, Rhino.DocumentEventArgs e)
+        {
+            _ = Dispatcher.BeginInvoke(new Action(RefreshAdvanceUiFromActiveDocument), System.Windows.Threading.DispatcherPriority.Background);
+        }
+
+        private void OnRhinoEndOpenDocument(object? sender, Rhino.DocumentOpenEventArgs e)
+        {
+            _ = Dispatcher.BeginInvoke(new Action(RefreshAdvanceUiFromActiveDocument), System.Windows.Threading.DispatcherPriority.Background);
+        }
+
+        private void OnRhinoBeginSaveDocument(object? sender, Rhino.DocumentSaveEventArgs e)
+        {
+            var doc = Rhino.RhinoDoc.ActiveDoc;
+            if (doc == null)
+            {
+                return;
+            }
+
+            SaveExplorerStateToDocument(doc);
+            ApuPanelControl?.SaveToDocument(doc);
+        }
+
+        private void RefreshAdvanceUiFromActiveDocument()
+        {
+            LoadAdvanceFromDocument();
+            LoadExplorerStateFromDocument();
+            InitializeAdvanceProjectNameEditor();
+            UpdateAdvanceExportButtons();
+            UpdateObjExportButtons();
+            UpdateInsExportButtons();
+            UpdateArmExportButtons();
+            UpdateCostExportButtons();
+            RefreshAdvanceRequestsNews();
+            ApuPanelControl?.LoadFromDocument(Rhino.RhinoDoc.ActiveDoc);
+        }
+
+        private void ConfigureObjectTypeCombo()
+        {
+            ObjectTypeComboBox.ItemsSource = _objectTypeOptions;
+            ObjectTypeComboBox.DisplayMemberPath = nameof(ObjectTypeOption.Label);
+            ObjectTypeComboBox.SelectedValuePath = nameof(ObjectTypeOption.Type);
+            ObjectTypeComboBox.SelectedIndex = _objectTypeOptions
+                .FindIndex(option => option.Type == Rhino.DocObjects.ObjectType.Brep);
+        }
+
+        private void ConfigureCostControls()
+        {
+            CostObjectTypeComboBox.ItemsSource = _objectTypeOptions;
+            CostObjectTypeComboBox.DisplayMemberPath = nameof(ObjectTypeOption.Label);
+            CostObjectTypeComboBox.SelectedValuePath = nameof(ObjectTypeOption.Type);
+            CostObjectTypeComboBox.SelectedIndex = _objectTypeOptions
+                .FindIndex(option => option.Type == Rhino.DocObjects.ObjectType.Brep);
+        }
+
+        private void ConfigureProductsControls()
+        {
+            LoadProductsFromUserStore();
+            ProductsGrid.ItemsSource = _productsItems;
+            _productsView = CollectionViewSource.GetDefaultView(ProductsGrid.ItemsSource);
+            _productsView.Filter = ProductFilter;
+            ApplyProductsFilter();
+            UpdateProductsStatus();
         }
     }
 }
