@@ -42,7 +42,7 @@ public partial class CalsavexLayoutPanel
             return;
         }
 
-        if (_m2DTemplateLayoutsByName.TryGetValue(blockName, out var template))
+        if (_m2dTemplateLayoutsByName.TryGetValue(blockName, out var template))
         {
             ApplyAutoMappingFromSelectedTemplate();
             RenderTemplatePreview(template);
@@ -54,8 +54,8 @@ public partial class CalsavexLayoutPanel
     // ---- Template preview ----
     private void LoadTemplateLayouts(string filePath)
     {
-        _m2DTemplateBlockNames.Clear();
-        _m2DTemplateLayoutsByName.Clear();
+        _m2dTemplateBlockNames.Clear();
+        _m2dTemplateLayoutsByName.Clear();
         M2DAvailableDestinations.Clear();
 
         try
@@ -96,7 +96,7 @@ public partial class CalsavexLayoutPanel
                 var targetUnitSystem = Rhino.RhinoDoc.ActiveDoc?.PageUnitSystem ?? Rhino.UnitSystem.Millimeters;
                 (pageWidth, pageHeight) = SnapToNearestIsoAPaperSize(pageWidth, pageHeight, targetUnitSystem);
 
-                _m2DTemplateLayoutsByName[blockName] = new TemplateLayoutInfo
+                _m2dTemplateLayoutsByName[blockName] = new TemplateLayoutInfo
                 {
                     LayoutName = blockName,
                     BlockName = blockName,
@@ -107,18 +107,18 @@ public partial class CalsavexLayoutPanel
                     BlockObjects = blockObjects
                 };
 
-                _m2DTemplateBlockNames.Add(blockName);
+                _m2dTemplateBlockNames.Add(blockName);
             }
 
-            if (_m2DTemplateBlockNames.Count > 0)
+            if (_m2dTemplateBlockNames.Count > 0)
             {
                 var savedBlock = GetDocSettingString(DocKeyTemplateBlock, string.Empty);
-                if (!string.IsNullOrWhiteSpace(savedBlock) && _m2DTemplateBlockNames.Contains(savedBlock))
+                if (!string.IsNullOrWhiteSpace(savedBlock) && _m2dTemplateBlockNames.Contains(savedBlock))
                     M2DTemplateBlockComboBox.SelectedItem = savedBlock;
                 else
                     M2DTemplateBlockComboBox.SelectedItem = null;
 
-                LayoutStatusText.Text = $"Plantilla cargada: {_m2DTemplateBlockNames.Count} bloque(s) viñeta. Selecciona un bloque para ver preview.";
+                LayoutStatusText.Text = $"Plantilla cargada: {_m2dTemplateBlockNames.Count} bloque(s) viñeta. Selecciona un bloque para ver preview.";
                 RenderTemplatePreview(GetSelectedTemplateInfo());
             }
             else
@@ -247,7 +247,7 @@ public partial class CalsavexLayoutPanel
         if (string.IsNullOrWhiteSpace(blockName))
             return null;
 
-        return _m2DTemplateLayoutsByName.TryGetValue(blockName, out var info) ? info : null;
+        return _m2dTemplateLayoutsByName.TryGetValue(blockName, out var info) ? info : null;
     }
 
     private void RenderTemplatePreview(TemplateLayoutInfo? template)

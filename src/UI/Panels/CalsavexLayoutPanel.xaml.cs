@@ -72,8 +72,8 @@ namespace NorviLin.UI.Panels
             ["Top"] = true,
             ["Bottom"] = false
         };
-        private readonly ObservableCollection<string> _m2DTemplateBlockNames = new ObservableCollection<string>();
-        private readonly Dictionary<string, TemplateLayoutInfo> _m2DTemplateLayoutsByName =
+        private readonly ObservableCollection<string> _m2dTemplateBlockNames = new ObservableCollection<string>();
+        private readonly Dictionary<string, TemplateLayoutInfo> _m2dTemplateLayoutsByName =
             new Dictionary<string, TemplateLayoutInfo>(StringComparer.OrdinalIgnoreCase);
         private readonly Dictionary<string, ViewLayoutAdjustment> _m2dViewLayoutAdjustments =
             new Dictionary<string, ViewLayoutAdjustment>(StringComparer.OrdinalIgnoreCase);
@@ -210,7 +210,7 @@ namespace NorviLin.UI.Panels
             }
 
             var docTemplateBlock = GetDocSettingString(DocKeyTemplateBlock, string.Empty);
-            if (!string.IsNullOrWhiteSpace(docTemplateBlock) && _m2DTemplateBlockNames.Contains(docTemplateBlock))
+            if (!string.IsNullOrWhiteSpace(docTemplateBlock) && _m2dTemplateBlockNames.Contains(docTemplateBlock))
             {
                 M2DTemplateBlockComboBox.SelectedItem = docTemplateBlock;
             }
@@ -400,7 +400,7 @@ namespace NorviLin.UI.Panels
             }
 
             RefreshM2DAvailableLineTypes();
-            M2DTemplateBlockComboBox.ItemsSource = _m2DTemplateBlockNames;
+            M2DTemplateBlockComboBox.ItemsSource = _m2dTemplateBlockNames;
             ConfigureViewMappingDestinationItemsSource();
 
             _m2dViewMapRows.Clear();
@@ -447,7 +447,7 @@ namespace NorviLin.UI.Panels
             var previousLayout = M2DTemplateBlockComboBox.SelectedItem as string;
             LoadTemplateLayouts(path);
 
-            if (!string.IsNullOrWhiteSpace(previousLayout) && _m2DTemplateBlockNames.Contains(previousLayout))
+            if (!string.IsNullOrWhiteSpace(previousLayout) && _m2dTemplateBlockNames.Contains(previousLayout))
             {
                 M2DTemplateBlockComboBox.SelectedItem = previousLayout;
             }
