@@ -115,6 +115,35 @@ public sealed class CloudClientTests
     }
 
     [Fact]
+    public async Task WebSyncTakesOnlyTheTokensOfTheSignInItOpened()
+    {
+        // The system browser is a script that keeps the URL it is asked to open.
+        var browser = Directory.CreateTempSubdirectory();
+        var openedUrl = Path.Combine(browser.FullName, "url");
+        File.WriteAllText(Path.Combine(browser.FullName, "xdg-open"), $"#!/bin/sh\necho \"$1\" > '{openedUrl}'\n");
+        File.SetUnixFileMode(Path.Combine(browser.FullName, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Environment.SetEnvironmentVariable("PATH", browser.FullName + ":" + Environment.GetEnvironmentVariable("PATH"));
+        var dashboard = Environment.GetEnvironmentVariable(CalsavexCloudSettingsService.ApiBaseUrlEnvironmentVariable)!;
+
+        var sync = CalsavexCloudRhinoSyncService.SyncSessionFromWebAsync(dashboard, TimeSpan.FromSeconds(30));
+        while (!File.Exists(openedUrl) || File.ReadAllText(openedUrl).Trim().Length == 0)
+            await Task.Delay(50);
+        var callback = System.Web.HttpUtility.ParseQueryString(new Uri(File.ReadAllText(openedUrl).Trim()).Query)["callback"]!;
+        using var http = new HttpClient();
+
+        var other = await http.GetAsync(new Uri(new Uri(callback), "/token?access_token=ajeno&email=otro@obra.cl"));
+        var signIn = await http.PostAsync(dashboard + "/auth", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["email"] = "sync@obra.cl", ["password"] = "clave", ["callback"] = callback,
+        }));
+        var session = await sync;
+
+        Assert.False(other.IsSuccessStatusCode);
+        Assert.True(signIn.IsSuccessStatusCode);
+        Assert.Equal("sync@obra.cl", session.Email);
+    }
+
+    [Fact]
     public async Task CloudErrorBodyBecomesTheClientMessage()
     {
         await SignInAsync("error@obra.cl");

@@ -30,7 +30,8 @@ internal static class CalsavexCloudRhinoSyncService
 
         var localPort = FindFreeLocalPort();
         var loopbackBase = $"http://127.0.0.1:{localPort}";
-        var callbackUrl = $"{loopbackBase}/token";
+        var state = Guid.NewGuid().ToString("N");
+        var callbackUrl = $"{loopbackBase}/token?state={state}";
         var dashboardBase = baseUri.AbsoluteUri.TrimEnd('/');
         var authUrl = dashboardBase + "/auth?source=rhino_sync&callback=" + Uri.EscapeDataString(callbackUrl);
 
@@ -49,6 +50,12 @@ internal static class CalsavexCloudRhinoSyncService
                 if (!string.Equals(context.Request.Url?.AbsolutePath ?? "/", "/token", StringComparison.OrdinalIgnoreCase))
                 {
                     await WriteResponseAsync(context.Response, 404, "text/plain; charset=utf-8", "Ruta no encontrada.").ConfigureAwait(false);
+                    continue;
+                }
+
+                if (!string.Equals(context.Request.QueryString["state"], state, StringComparison.Ordinal))
+                {
+                    await WriteResponseAsync(context.Response, 400, "text/plain; charset=utf-8", "Solicitud no iniciada por esta sincronizacion.").ConfigureAwait(false);
                     continue;
                 }
 
