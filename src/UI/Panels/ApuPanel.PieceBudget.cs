@@ -201,7 +201,7 @@ public partial class ApuPanel : UserControl
                 key = (row.TakeoffId ?? string.Empty).Trim();
             }
 
-            if (string.IsNullOrWhiteSpace(key))
+            if (string.IsNullOrWhiteSpace(key) || _budget.Any(b => string.Equals((b.PieceKey ?? string.Empty).Trim(), key, StringComparison.OrdinalIgnoreCase)))
             {
                 continue;
             }

@@ -398,10 +398,6 @@ public partial class ApuPanel : UserControl
 
         public double ComputeUnitPrice(IEnumerable<ApuDefinition> apus)
         {
-            VolumenTotal = Math.Max(0d, CantidadPiezas) * Math.Max(0d, VolumenUnitario);
-            FeTotal = Math.Max(0d, CantidadPiezas) * Math.Max(0d, FeUnitario);
-            MoldeTotal = Math.Max(0d, CantidadPiezas) * Math.Max(0d, MoldeUnitario);
-
             foreach (var row in this.VariableRows)
             {
                 var apu = FindApuByCode(apus, row.ApuCodigo);
@@ -446,6 +442,10 @@ public partial class ApuPanel : UserControl
                 ValorApuMolde = moldRow.ValorApu;
                 PrecioMoldeUnit = moldRow.Pu;
             }
+
+            VolumenTotal = Math.Max(0d, CantidadPiezas) * Math.Max(0d, VolumenUnitario);
+            FeTotal = Math.Max(0d, CantidadPiezas) * Math.Max(0d, FeUnitario);
+            MoldeTotal = Math.Max(0d, CantidadPiezas) * Math.Max(0d, MoldeUnitario);
 
             var extras = this.VariableRows
                 .Where(v => !string.Equals(v.Tipo, "Volumen", StringComparison.OrdinalIgnoreCase)

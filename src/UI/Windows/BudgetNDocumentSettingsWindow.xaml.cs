@@ -36,9 +36,8 @@ public partial class BudgetNDocumentSettingsWindow
         if (dialog.ShowDialog() == true)
         {
             EditedDocument.Header.LogoPath = dialog.FileName;
+            EditedDocument.Header.LogoAssetId = string.Empty;
         }
-
-        EditedDocument.Header.LogoAssetId = string.Empty;
     }
 
     private void OnChooseCloudLogoClick(object sender, RoutedEventArgs e)
