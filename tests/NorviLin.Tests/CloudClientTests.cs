@@ -127,7 +127,7 @@ public sealed class CloudClientTests
 
         var sync = CalsavexCloudRhinoSyncService.SyncSessionFromWebAsync(dashboard, TimeSpan.FromSeconds(30));
         while (!File.Exists(openedUrl) || File.ReadAllText(openedUrl).Trim().Length == 0)
-            await Task.Delay(50);
+            await (sync.IsCompleted ? sync : Task.Delay(50));
         var callback = System.Web.HttpUtility.ParseQueryString(new Uri(File.ReadAllText(openedUrl).Trim()).Query)["callback"]!;
         using var http = new HttpClient();
 
